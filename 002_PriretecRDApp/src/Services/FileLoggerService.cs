@@ -1,0 +1,60 @@
+using Priretec.RD.Common.Logging;
+
+namespace Priretec.RD.App.Services;
+
+/// <summary>
+/// Client-side file logger; a thin adapter over the shared file logger.
+/// </summary>
+public class FileLoggerService : IDisposable
+{
+    private readonly SharedFileLogger _sharedLogger;
+
+    public string LogFilePath => _sharedLogger.LogFilePath;
+
+    public FileLoggerService()
+    {
+        _sharedLogger = new SharedFileLogger("client", null);
+    }
+
+    public void Log(string level, string source, string message)
+    {
+        _sharedLogger.Log(level, source, message);
+    }
+
+    public void LogJS(string level, string message)
+    {
+        _sharedLogger.LogJS(level, message);
+    }
+
+    public void Dispose()
+    {
+        _sharedLogger.Dispose();
+    }
+}
+
+/// <summary>
+/// Every category gets a FileLogger over the same FileLoggerService, so all categories share one
+/// log file.
+/// </summary>
+public class FileLoggerProvider : Microsoft.Extensions.Logging.ILoggerProvider
+{
+    private readonly FileLoggerService _fileLogger;
+
+    public FileLoggerProvider(FileLoggerService fileLogger)
+    {
+        _fileLogger = fileLogger;
+    }
+
+    public Microsoft.Extensions.Logging.ILogger CreateLogger(string categoryName)
+    {
+        return new FileLogger(_fileLogger, categoryName);
+    }
+
+    /// <summary>
+    /// Empty on purpose: the provider does not own the FileLoggerService, and disposing it here
+    /// would close the shared file under other users.
+    /// </summary>
+    public void Dispose()
+    {
+    }
+}
