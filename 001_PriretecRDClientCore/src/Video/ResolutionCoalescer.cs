@@ -177,3 +177,6 @@ public sealed class ResolutionCoalescer
         }
     }
 }
+
+/// <summary>What the coalescer does with a resolution request now.</summary>
+public enum ResolutionSendDecision { Ignore, AwaitTransport, Defer, Send }

@@ -111,3 +111,6 @@ public static class ResolutionDwellPolicy
         return (int)Math.Clamp(remaining, 0, DwellMs);
     }
 }
+
+/// <summary>What the host does with a viewer's resolution request now.</summary>
+public enum ResolutionRequestDecision { Ignore, Defer, Apply }

@@ -58,3 +58,29 @@ public class FileLoggerProvider : Microsoft.Extensions.Logging.ILoggerProvider
     {
     }
 }
+
+/// <summary>One category's ILogger, writing through the app's FileLoggerService.</summary>
+public class FileLogger : Microsoft.Extensions.Logging.ILogger
+{
+    private readonly FileLoggerService _fileLogger;
+    private readonly string _categoryName;
+
+    public FileLogger(FileLoggerService fileLogger, string categoryName)
+    {
+        _fileLogger = fileLogger;
+        _categoryName = categoryName;
+    }
+
+    public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+
+    public bool IsEnabled(Microsoft.Extensions.Logging.LogLevel logLevel) => logLevel != Microsoft.Extensions.Logging.LogLevel.None;
+
+    public void Log<TState>(Microsoft.Extensions.Logging.LogLevel logLevel, Microsoft.Extensions.Logging.EventId eventId,
+        TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+    {
+        if (!IsEnabled(logLevel)) return;
+        var message = formatter(state, exception);
+        if (exception != null) message += " " + exception;
+        _fileLogger.Log(SharedFileLogger.LevelName(logLevel), _categoryName, message);
+    }
+}

@@ -1,0 +1,42 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http.HttpResults;
+using Microsoft.Extensions.DependencyInjection;
+using Priretec.RD.App.Components;
+using Priretec.RD.App.Services;
+
+namespace Priretec.RD.App;
+
+/// <summary>
+/// The program's start. On this platform the MAUI window is an ASP.NET Core host serving the
+/// Razor components to a browser tab on 127.0.0.1; the registrations are the app's own.
+/// </summary>
+public static class MauiProgram
+{
+    /// <summary>Read by code that runs outside a component's injection scope (JS entry points).</summary>
+    public static IServiceProvider? ServiceProvider { get; private set; }
+
+    public static void Main(string[] args) => CreateApp(args).Run();
+
+    public static WebApplication CreateApp(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        if (string.IsNullOrEmpty(builder.Configuration["urls"]))
+            builder.WebHost.UseUrls("http://127.0.0.1:5080");
+
+        // Serves wwwroot and the framework script from the build output, as the published window would.
+        builder.WebHost.UseStaticWebAssets();
+        builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+        builder.Services.AddHttpClient();
+        builder.Services.AddSingleton<FileLoggerService>();
+
+        var app = builder.Build();
+        ServiceProvider = app.Services;
+        app.UseAntiforgery();
+        app.MapStaticAssets();
+        app.MapRazorComponents<Components.App>().AddInteractiveServerRenderMode();
+        // A window hosts every address; the Router inside it shows its own not-found text.
+        app.MapFallback(() => new RazorComponentResult<Components.App>());
+        return app;
+    }
+}
