@@ -29,6 +29,7 @@ public static class MauiProgram
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         builder.Services.AddHttpClient();
         builder.Services.AddSingleton<FileLoggerService>();
+        builder.Services.AddScoped<CanvasRenderingService>();
 
         var app = builder.Build();
         ServiceProvider = app.Services;

@@ -1,0 +1,12 @@
+// Stand-in for the Windows clipboard (Priretec.RD.Platform.Windows.Clipboard): this machine has
+// no desktop clipboard, so the device keeps its clipboard text in memory.
+namespace Priretec.RD.Platform.Windows.Clipboard;
+
+public static class ClipboardText
+{
+    private static string _text = "";
+
+    public static string Get() => Volatile.Read(ref _text);
+
+    public static void Set(string text) => Volatile.Write(ref _text, text);
+}
