@@ -14,9 +14,9 @@ public static class DxgiScreenCapture
         return [new MonitorInfo(0, @"\\.\DISPLAY1", SyntheticScreen.Width, SyntheticScreen.Height, 0, 0, true)];
     }
 
-    /// <summary>One frame of the given output as JPEG; only output 0 exists.</summary>
-    public static byte[] CaptureJpeg(uint outputIndex, int quality) =>
+    /// <summary>One frame of the given output as JPEG, scaled to width×height when given; only output 0 exists.</summary>
+    public static byte[] CaptureJpeg(uint outputIndex, int quality, int width = 0, int height = 0) =>
         outputIndex == 0
-            ? SyntheticScreen.CaptureJpeg(quality)
+            ? SyntheticScreen.CaptureJpeg(quality, width, height)
             : throw new ArgumentOutOfRangeException(nameof(outputIndex), "no such output");
 }

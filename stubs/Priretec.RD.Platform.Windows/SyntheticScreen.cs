@@ -45,8 +45,8 @@ public static class SyntheticScreen
         }
     }
 
-    /// <summary>Draws the screen as it is now and encodes it as one JPEG frame.</summary>
-    public static byte[] CaptureJpeg(int quality)
+    /// <summary>Draws the screen as it is now and encodes it as one JPEG frame, scaled when a size is given.</summary>
+    public static byte[] CaptureJpeg(int quality, int width = 0, int height = 0)
     {
         using var surface = SKSurface.Create(new SKImageInfo(Width, Height));
         var canvas = surface.Canvas;
@@ -68,6 +68,14 @@ public static class SyntheticScreen
         using var arrow = new SKPaint { Color = SKColors.Yellow, IsAntialias = true };
         canvas.DrawPath(path, arrow);
         using var image = surface.Snapshot();
+        if (width > 0 && height > 0 && (width != Width || height != Height))
+        {
+            using var scaled = SKSurface.Create(new SKImageInfo(width, height));
+            scaled.Canvas.DrawImage(image, new SKRect(0, 0, width, height), new SKSamplingOptions(SKFilterMode.Linear));
+            using var shrunk = scaled.Snapshot();
+            using var scaledData = shrunk.Encode(SKEncodedImageFormat.Jpeg, quality);
+            return scaledData.ToArray();
+        }
         using var data = image.Encode(SKEncodedImageFormat.Jpeg, quality);
         return data.ToArray();
     }

@@ -1,0 +1,352 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.Extensions.Logging;
+using Microsoft.JSInterop;
+using Priretec.RD.Client.Core.Network;
+using Priretec.RD.Client.Core.Network.Tcp;
+using Priretec.RD.Client.Core.Video;
+using Priretec.RD.Common.Protocol;
+using static Priretec.RD.Common.Protocol.SignalingMessage;
+
+namespace Priretec.RD.App.Services.Models;
+
+/// <summary>
+/// One viewer connection to a host: waits for the host's answer, runs the key exchange, carries
+/// the host's screen to a canvas and this side's input, quality and clipboard to the host.
+/// </summary>
+public sealed class ViewerSession
+{
+    private static readonly TimeSpan ApprovalTimeout = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan KeyExchangeTimeout = TimeSpan.FromSeconds(15);
+    /// <summary>Canvas-size changes smaller than this fraction are not worth a new encode size.</summary>
+    private const double ResolutionIgnoreFraction = 0.05;
+    private const int ResolutionCoalesceMs = 500;
+
+    private readonly SignalingClient _signaling;
+    private readonly NetworkConfigService _config;
+    private readonly ILogger _log;
+    private readonly string _myId;
+    private readonly string _secretHex;
+    private readonly TaskCompletionSource<SignalingMessage> _answer = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly TaskCompletionSource<RelayReady> _offer = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly TaskCompletionSource<KeyCommit> _hostCommit = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly ResolutionCoalescer _resolution = new();
+    private readonly ViewerCeilingAuthority _ceiling = new();
+    private CanvasRenderingService? _renderer;
+    private ViewerKeyExchange? _keyExchange;
+    private long _inputSequence;
+    private long _lastResolutionSendTick;
+    private int _appliedWidth, _appliedHeight;
+    private int _pushInFlight;
+    private int _framesDropped, _droppedAtKeyframeRequest;
+    private int _closed;
+
+    internal ViewerSession(SignalingClient signaling, NetworkConfigService config, ILoggerFactory loggerFactory,
+        IJSRuntime js, string myId, string peerId, string sessionId, string secretHex)
+    {
+        _signaling = signaling;
+        _config = config;
+        _log = loggerFactory.CreateLogger<ViewerSession>();
+        _renderer = new CanvasRenderingService(js);
+        _myId = myId;
+        _secretHex = secretHex;
+        PeerId = peerId;
+        SessionId = sessionId;
+        MaxBitrate = config.Effective.Video.MaxBitrateBps;
+        RequestedFps = config.Effective.Video.TargetFps;
+    }
+
+    /// <summary>The first frame of the host's screen arrived.</summary>
+    public event Action? OnVideoStarted;
+    /// <summary>The session is over; the reason code.</summary>
+    public event Action<string?>? OnDisconnected;
+    /// <summary>The host's statistics (JSON) while the stats relay is on.</summary>
+    public event Action<string>? OnStatsUpdated;
+    /// <summary>A host notice for the viewer (type, message), e.g. ctrlAltDelFailed.</summary>
+    public event Action<string, string>? OnControlMessage;
+    public event Action<string>? OnClipboardReceived;
+    public event Action<IReadOnlyList<MonitorInfo>>? OnMonitorLayoutReceived;
+    public event Action<bool>? OnPeerSharingChanged;
+    public event Action<string>? OnTransportDegraded;
+    public event Action? OnTransportRestored;
+    /// <summary>The host ended the session or its signalling link dropped; the reason.</summary>
+    public event Action<string>? OnPeerLeft;
+    public event Action<string>? OnInputFault;
+
+    public string SessionId { get; }
+    public string PeerId { get; }
+    public ViewerSessionState State { get; private set; } = ViewerSessionState.Connecting;
+    public StreamTransport? CurrentTransport { get; private set; }
+    public TcpFileLinkCoordinator? TcpFileLink { get; private set; }
+    public MediaSessionState MediaState => CurrentTransport?.MediaState ?? MediaSessionState.Idle;
+    public TransportLayer? ActiveTransportLayer => CurrentTransport?.ActiveLayer;
+    public bool IsRelayTransportActive => CurrentTransport is { IsConnected: true, IsDirectUdp: false };
+    public bool CanRetryDirectConnection => IsRelayTransportActive && _signaling.IsConnected;
+    public bool SignalingContextAvailable => _signaling.IsConnected;
+    public bool IsPeerSharing { get; private set; }
+    public IReadOnlyList<MonitorInfo>? HostMonitors { get; private set; }
+    public uint ActiveMonitorId { get; private set; }
+    public long MaxBitrate { get; private set; }
+    public int RequestedFps { get; private set; }
+    public int HostTargetFps { get; private set; }
+    public long HostEffectiveBitrate { get; private set; }
+    public int RequestedEncodeWidth { get; private set; }
+    public int RequestedEncodeHeight { get; private set; }
+    public double ResolutionScale { get; private set; } = 1.0;
+    public bool FilePathIsDirect => TcpFileLink?.LinkKind == TcpFileLinkKind.Direct;
+    public long FramesReceived { get; private set; }
+    public DiagSnapshot? LastSnapshot { get; private set; }
+
+    /// <summary>Waits for the host to accept, then the key exchange and the transport.</summary>
+    internal async Task OpenAsync()
+    {
+        var answer = await _answer.Task.WaitAsync(ApprovalTimeout);
+        if (answer is ConnectReject reject) throw new InvalidOperationException(reject.Reason);
+        if (answer is Error error) throw new InvalidOperationException(error.Message);
+        State = ViewerSessionState.WaitingForOffer;
+
+        var offer = await _offer.Task.WaitAsync(KeyExchangeTimeout);
+        var problem = KeyExchangeGuard.RelayReadyOfferProblem(KeyExchangePolicy.Resolve(_config.Effective.KeyExchange),
+            offer.KeyScheme ?? "", offer.EphemeralPublicKey ?? "");
+        if (problem is not null) throw new InvalidOperationException(problem);
+        _keyExchange = new ViewerKeyExchange(_secretHex, offer.EncryptionNonce, PeerId, _myId);
+        await _signaling.SendAsync(_keyExchange.CreateCommit(PeerId, offer.EphemeralPublicKey!));
+        var hostCommit = await _hostCommit.Task.WaitAsync(KeyExchangeTimeout);
+        if (!_keyExchange.VerifyHostCommit(hostCommit) || _keyExchange.Encryption is null)
+            throw new InvalidOperationException("host key proof did not verify");
+
+        var transport = new StreamTransport(PeerId, false, _keyExchange.Encryption, _config.Effective,
+            m => _signaling.SendAsync(m), () => _signaling.IsConnected, _log);
+        transport.OnControlMessage += HandleControl;
+        transport.OnMediaReceived += HandleMedia;
+        transport.OnPathChanged += (from, to) =>
+        {
+            if (to == TransportLayer.DirectUdp) OnTransportRestored?.Invoke();
+            else OnTransportDegraded?.Invoke("RELAY_" + to.ToString().ToUpperInvariant());
+        };
+        transport.OnDisconnected += reason => _ = CloseAsync(reason, tellPeer: false);
+        CurrentTransport = transport;
+        await transport.StartAsync();
+        State = ViewerSessionState.Connected;
+        _log.LogInformation("Session {Session} with host {Peer} is up on {Layer}", SessionId, PeerId, transport.ActiveLayer);
+    }
+
+    internal void HandleSignal(SignalingMessage message)
+    {
+        switch (message)
+        {
+            case ConnectAccept or ConnectReject:
+                _answer.TrySetResult(message);
+                break;
+            case Error error when !_answer.Task.IsCompleted:
+                _answer.TrySetResult(error);
+                break;
+            case RelayReady offer:
+                _offer.TrySetResult(offer);
+                break;
+            case KeyCommit commit:
+                _hostCommit.TrySetResult(commit);
+                break;
+            case PeerLeft left:
+                _answer.TrySetResult(new ConnectReject(PeerId, SessionId, left.Reason));
+                OnPeerLeft?.Invoke(left.Reason);
+                _ = CloseAsync(left.Reason, tellPeer: false);
+                break;
+            default:
+                CurrentTransport?.HandleSignaling(message);
+                break;
+        }
+    }
+
+    /// <summary>Draws this session's frames through another window's renderer from now on.</summary>
+    public void AttachRenderer(CanvasRenderingService renderer)
+    {
+        _renderer = renderer;
+        _droppedAtKeyframeRequest = _framesDropped;
+        Send(new { type = "requestKeyframe" }, ControlTier.Volatile);
+    }
+
+    public Task SendInputAsync(InputEvent e)
+    {
+        var wire = RemoteInputEvent.FromWire(e, SessionId, Interlocked.Increment(ref _inputSequence));
+        if (CurrentTransport?.SubmitControl(InputEventCodec.Serialize(wire), ControlTier.Confirmed) != true)
+            OnInputFault?.Invoke("input not sent: the transport is not connected");
+        return Task.CompletedTask;
+    }
+
+    public Task SendDataAsync(string json)
+    {
+        CurrentTransport?.SubmitControl(json, ControlTier.Confirmed);
+        return Task.CompletedTask;
+    }
+
+    public Task SendInputLockStateAsync(bool locked) => Send(new { type = "inputLock", locked }, ControlTier.Reported);
+
+    public Task PushClipboardTextAsync(string text) => Send(new { type = "clipboard", text }, ControlTier.Confirmed);
+
+    public Task SendCtrlAltDelAsync() => Send(new { type = "ctrlAltDel" }, ControlTier.Confirmed);
+
+    public Task EnableStatsRelayAsync() => Send(new { type = "statsRelay", enabled = true }, ControlTier.Reported);
+
+    public Task DisableStatsRelayAsync() => Send(new { type = "statsRelay", enabled = false }, ControlTier.Reported);
+
+    /// <summary>The user's bitrate and frame-rate ceiling: it stays until the user picks "auto".</summary>
+    public Task SetUserVideoQualityAsync(long maxBitrateBps, int fps)
+    {
+        _ceiling.UserPickedCeiling();
+        (MaxBitrate, RequestedFps) = (maxBitrateBps, fps);
+        return Send(new { type = "videoQuality", maxBitrate = maxBitrateBps, fps }, ControlTier.Confirmed);
+    }
+
+    /// <summary>Automatic quality: the picture follows the canvas size.</summary>
+    public Task SetAutoQualityAsync(long maxBitrate, int canvasW, int canvasH)
+    {
+        _ceiling.AutoApplied();
+        (MaxBitrate, ResolutionScale) = (maxBitrate, 1.0);
+        return RequestResolutionAsync(canvasW, canvasH, force: false);
+    }
+
+    public Task SetQualityAsync(double scale, string label, long maxBitrate, int canvasW, int canvasH)
+    {
+        _ceiling.UserPickedCeiling();
+        (MaxBitrate, ResolutionScale) = (maxBitrate, scale);
+        _log.LogInformation("Quality preset {Label}: scale {Scale}, {Bitrate} bps", label, scale, maxBitrate);
+        return RequestResolutionAsync((int)(canvasW * scale), (int)(canvasH * scale), force: true);
+    }
+
+    /// <summary>A fixed encode size; 0×0 returns to the host's native size.</summary>
+    public Task SetEncodeSizeAsync(int width, int height)
+    {
+        (RequestedEncodeWidth, RequestedEncodeHeight) = (width, height);
+        if (width > 0 && height > 0) return RequestResolutionAsync(width, height, force: true);
+        var native = HostMonitors?.FirstOrDefault(m => m.Id == ActiveMonitorId);
+        return native is null ? Task.CompletedTask : RequestResolutionAsync((int)native.Width, (int)native.Height, force: true);
+    }
+
+    public async Task<bool> RetryDirectConnectionAsync() =>
+        CurrentTransport is { } transport && await transport.RetryDirectAsync();
+
+    public Task RequestFileResumeAsync(Guid fileId, long confirmedBytes) =>
+        TcpFileLink?.Session is { } files ? files.RequestResumeAsync(fileId, confirmedBytes, default) : Task.CompletedTask;
+
+    /// <summary>Ends the session: tells the host (unless it left first) and closes the transport.</summary>
+    internal async Task CloseAsync(string reason, bool tellPeer)
+    {
+        if (Interlocked.Exchange(ref _closed, 1) != 0) return;
+        State = ViewerSessionState.Disconnected;
+        _answer.TrySetResult(new ConnectReject(PeerId, SessionId, reason));
+        if (tellPeer && CurrentTransport is { IsConnected: true } t)
+            await t.SendControlAsync(JsonSerializer.Serialize(new { type = "bye", reason }));
+        if (CurrentTransport is { } transport) await transport.DisposeAsync();
+        if (TcpFileLink is { } files) await files.DisposeAsync();
+        _keyExchange?.Dispose();
+        OnDisconnected?.Invoke(reason);
+    }
+
+    private async Task RequestResolutionAsync(int width, int height, bool force)
+    {
+        var since = _lastResolutionSendTick == 0 ? double.MaxValue : Environment.TickCount64 - _lastResolutionSendTick;
+        switch (_resolution.Decide(width, height, force, CurrentTransport?.IsConnected == true, _appliedWidth, _appliedHeight,
+                    since, ResolutionIgnoreFraction, ResolutionCoalesceMs, out var delayMs))
+        {
+            case ResolutionSendDecision.Send:
+                await SendResolutionAsync(width, height);
+                break;
+            case ResolutionSendDecision.Defer:
+                _ = Task.Delay(delayMs).ContinueWith(async _ =>
+                {
+                    var (w, h) = _resolution.TakePending();
+                    if (w > 0 && h > 0) await SendResolutionAsync(w, h);
+                }, TaskScheduler.Default);
+                break;
+        }
+    }
+
+    private Task SendResolutionAsync(int width, int height)
+    {
+        (_appliedWidth, _appliedHeight, _lastResolutionSendTick) = (width, height, Environment.TickCount64);
+        var json = SetResolutionPayload.Build(width, height, MaxBitrate, _ceiling.ManualOnWire, RequestedFps);
+        CurrentTransport?.SubmitControl(json, ControlTier.Confirmed);
+        return Task.CompletedTask;
+    }
+
+    private void HandleMedia(byte[] frame)
+    {
+        FramesReceived++;
+        if (FramesReceived == 1)
+        {
+            State = ViewerSessionState.Connected;
+            OnVideoStarted?.Invoke();
+        }
+        // One frame in flight to the page; a frame arriving meanwhile is dropped, not queued.
+        if (_renderer is not { } renderer || Interlocked.Exchange(ref _pushInFlight, 1) == 1)
+        {
+            _framesDropped++;
+            return;
+        }
+        _ = PushAsync(renderer, frame);
+    }
+
+    private async Task PushAsync(CanvasRenderingService renderer, byte[] frame)
+    {
+        try
+        {
+            var result = await renderer.PushFrameAsync(frame);
+            if (result == FramePushResult.Accepted) return;
+            _framesDropped++;
+            // Nothing drawn yet and frames are being lost: ask for a fresh whole picture.
+            if (KeyframeRequestGate.DecoderIsStarving(false, _framesDropped, _droppedAtKeyframeRequest))
+            {
+                _droppedAtKeyframeRequest = _framesDropped;
+                Send(new { type = "requestKeyframe" }, ControlTier.Volatile);
+            }
+        }
+        finally
+        {
+            Interlocked.Exchange(ref _pushInFlight, 0);
+        }
+    }
+
+    private void HandleControl(string json)
+    {
+        JsonObject? node;
+        try { node = JsonNode.Parse(json) as JsonObject; }
+        catch (JsonException) { return; }
+        if (node?["type"]?.GetValue<string>() is not { } type) return;
+        switch (type)
+        {
+            case "monitors":
+                HostMonitors = node["monitors"].Deserialize<List<MonitorInfo>>() ?? [];
+                ActiveMonitorId = HostMonitors.FirstOrDefault(m => m.IsPrimary)?.Id ?? 0;
+                OnMonitorLayoutReceived?.Invoke(HostMonitors);
+                break;
+            case "sharing":
+                IsPeerSharing = node["sharing"]?.GetValue<bool>() == true;
+                OnPeerSharingChanged?.Invoke(IsPeerSharing);
+                break;
+            case "stats":
+                HostTargetFps = node["fps"]?.GetValue<int>() ?? HostTargetFps;
+                HostEffectiveBitrate = (long)((node["bitrateMbps"]?.GetValue<double>() ?? 0) * 1_000_000);
+                LastSnapshot = new DiagSnapshot { Fps = HostTargetFps, BitrateMbps = HostEffectiveBitrate / 1e6, IsDirectUdp = CurrentTransport?.IsDirectUdp == true };
+                OnStatsUpdated?.Invoke(json);
+                break;
+            case "clipboard":
+                OnClipboardReceived?.Invoke(node["text"]?.GetValue<string>() ?? "");
+                break;
+            case "bye":
+                var reason = node["reason"]?.GetValue<string>() ?? "host_closed";
+                OnPeerLeft?.Invoke(reason);
+                _ = CloseAsync(reason, tellPeer: false);
+                break;
+            default:
+                OnControlMessage?.Invoke(type, node["message"]?.GetValue<string>() ?? "");
+                break;
+        }
+    }
+
+    private Task Send(object payload, ControlTier tier)
+    {
+        CurrentTransport?.SubmitControl(JsonSerializer.Serialize(payload), tier);
+        return Task.CompletedTask;
+    }
+}

@@ -1,0 +1,156 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.JSInterop;
+using Priretec.RD.App.Services;
+using Priretec.RD.App.Services.Models;
+using Priretec.RD.Client.Core.Network;
+using Priretec.RD.Client.Core.Session;
+using Priretec.RD.Common.Protocol;
+using Priretec.RD.Platform.Windows.Capture;
+using Priretec.RD.Tests.Signaling;
+using Xunit;
+
+namespace Priretec.RD.Tests.Sessions;
+
+/// <summary>
+/// Host and viewer managers of two machines joined through the stand-in signalling server; each
+/// test starts behind the licence check, at ViewerSessionManager.CreateSessionAsync.
+/// </summary>
+public class SessionTests(SignalingServerFixture server) : IClassFixture<SignalingServerFixture>
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
+    private const string Password = "246810";
+
+    /// <summary>The viewer's page: answers the scripts' calls and keeps the frames it is asked to draw.</summary>
+    private sealed class Page : IJSRuntime
+    {
+        public readonly TaskCompletionSource<byte[]> Frame = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public ValueTask<T> InvokeAsync<T>(string identifier, object?[]? args)
+        {
+            if (identifier == "Priretec.RDVideo.pushFrame") Frame.TrySetResult((byte[])args![1]!);
+            object reply = typeof(T) == typeof(string) ? "accepted" : typeof(T) == typeof(bool) ? true : null!;
+            return ValueTask.FromResult((T)reply);
+        }
+
+        public ValueTask<T> InvokeAsync<T>(string identifier, CancellationToken ct, object?[]? args) => InvokeAsync<T>(identifier, args);
+    }
+
+    private async Task<(SignalingClient Client, string Id)> RegisteredAsync(NetworkConfigService config)
+    {
+        var settings = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { [SignalingEndpoint.ConfigurationKey] = server.WsUrl })
+            .Build();
+        var client = new SignalingClient(settings, config, NullLogger<SignalingClient>.Instance);
+        await client.ConnectAsync();
+        var id = ClientCredentials.GenerateClientId();
+        Assert.True(await client.RegisterAsync(id, PasswordHash.Compute(id, Password)));
+        return (client, id);
+    }
+
+    private async Task<(HostSessionManager Host, string HostId, ViewerSessionManager Viewer, string ViewerId)> MachinesAsync()
+    {
+        NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
+        var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
+        var (hostLink, hostId) = await RegisteredAsync(config);
+        var (viewerLink, viewerId) = await RegisteredAsync(config);
+        var host = new HostSessionManager(hostLink, config, NullLoggerFactory.Instance);
+        host.Initialize(hostId, PasswordHash.Compute(hostId, Password), new Page(), false, hasPeerPassword: true);
+        return (host, hostId, new ViewerSessionManager(viewerLink, config, NullLoggerFactory.Instance), viewerId);
+    }
+
+    private static async Task<ViewerSession> OpenAsync(ViewerSessionManager viewer, string hostId, Page page)
+    {
+        var opened = new TaskCompletionSource<ViewerSession>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Assert.NotNull(await viewer.CreateSessionAsync(hostId, Password, page, s => opened.TrySetResult(s)));
+        return await opened.Task.WaitAsync(Wait);
+    }
+
+    [Fact]
+    public async Task AViewerWithThePasswordIsAcceptedAndTheSessionOpensOnBothSides()
+    {
+        var (host, hostId, viewer, viewerId) = await MachinesAsync();
+        var active = new TaskCompletionSource<ConnectionState>(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.OnStateChanged += s => { if (s == ConnectionState.SessionActive) active.TrySetResult(s); };
+
+        var session = await OpenAsync(viewer, hostId, new Page());
+
+        await active.Task.WaitAsync(Wait);
+        Assert.Equal(viewerId, host.ConnectedPeerId);
+        Assert.Equal(ViewerSessionState.Connected, session.State);
+    }
+
+    [Fact]
+    public async Task WithoutAPasswordTheHostIsAskedAndItsRejectionReachesTheViewer()
+    {
+        var (host, hostId, viewer, viewerId) = await MachinesAsync();
+        var asked = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.OnIncomingConnection += peer => asked.TrySetResult(peer);
+        var failed = new TaskCompletionSource<(string, string)>(TaskCreationOptions.RunContinuationsAsynchronously);
+        viewer.OnConnectionFailed += (peer, reason) => failed.TrySetResult((peer, reason));
+
+        Assert.NotNull(await viewer.CreateSessionAsync(hostId, "", new Page(), _ => { }));
+        Assert.Equal(viewerId, await asked.Task.WaitAsync(Wait));
+        await host.RejectConnectionAsync();
+
+        Assert.Equal((hostId, "host declined"), await failed.Task.WaitAsync(Wait));
+        Assert.Empty(viewer.Sessions);
+    }
+
+    [Fact]
+    public async Task AWrongPasswordIsRefused()
+    {
+        var (host, hostId, viewer, _) = await MachinesAsync();
+        var failed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        viewer.OnConnectionFailed += (_, reason) => failed.TrySetResult(reason);
+
+        Assert.Null(await viewer.CreateSessionAsync(hostId, "135790", new Page(), _ => { }));
+
+        Assert.Equal("invalid password", await failed.Task.WaitAsync(Wait));
+        Assert.Null(host.CurrentSession);
+    }
+
+    [Fact]
+    public async Task AfterTheHostSharesTheViewerReceivesAFrame()
+    {
+        var (host, hostId, viewer, _) = await MachinesAsync();
+        var page = new Page();
+        await OpenAsync(viewer, hostId, page);
+
+        Assert.True(await host.CurrentSession!.StartScreenShareAsync(null));
+
+        var frame = await page.Frame.Task.WaitAsync(Wait);
+        Assert.Equal(new byte[] { 0xFF, 0xD8 }, frame[..2]);
+    }
+
+    [Fact]
+    public async Task AViewerClickArrivesAtTheHostInjectorAtTheRightPosition()
+    {
+        var (host, hostId, viewer, _) = await MachinesAsync();
+        var session = await OpenAsync(viewer, hostId, new Page());
+        await host.CurrentSession!.StartScreenShareAsync(null);
+
+        // A click at the middle of a half-size picture lands in the middle of the screen.
+        await session.SendInputAsync(new InputEvent.MouseDown(MouseButton.Left, 320, 180,
+            SyntheticScreen.Width / 2, SyntheticScreen.Height / 2));
+
+        var expected = (MouseButton.Left, SyntheticScreen.Width / 2, SyntheticScreen.Height / 2);
+        for (var i = 0; i < 100 && SyntheticScreen.LastClick != expected; i++) await Task.Delay(100);
+        Assert.Equal(expected, SyntheticScreen.LastClick);
+    }
+
+    [Fact]
+    public async Task DisconnectEndsBothSides()
+    {
+        var (host, hostId, viewer, _) = await MachinesAsync();
+        var session = await OpenAsync(viewer, hostId, new Page());
+        var ended = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        session.OnDisconnected += reason => ended.TrySetResult(reason);
+
+        await host.DisconnectAsync();
+
+        Assert.Equal("host_closed", await ended.Task.WaitAsync(Wait));
+        Assert.Null(host.CurrentSession);
+        Assert.Empty(viewer.Sessions);
+    }
+}
