@@ -31,6 +31,8 @@ public static class MauiProgram
         builder.Services.AddSingleton<FileLoggerService>();
         builder.Services.AddScoped<CanvasRenderingService>();
 
+        Microsoft.Maui.Storage.FilePicker.Default.PickedPath = builder.Configuration["PickFile"];
+
         var app = builder.Build();
         ServiceProvider = app.Services;
         app.UseAntiforgery();

@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
 using Microsoft.JSInterop;
 using Priretec.RD.Client.Core.Network;
-using Priretec.RD.Client.Core.Network.Tcp;
 using Priretec.RD.Client.Core.Video;
 using Priretec.RD.Common.Protocol;
 using static Priretec.RD.Common.Protocol.SignalingMessage;
@@ -14,7 +13,7 @@ namespace Priretec.RD.App.Services.Models;
 /// One viewer connection to a host: waits for the host's answer, runs the key exchange, carries
 /// the host's screen to a canvas and this side's input, quality and clipboard to the host.
 /// </summary>
-public sealed class ViewerSession
+public sealed partial class ViewerSession
 {
     private static readonly TimeSpan ApprovalTimeout = TimeSpan.FromSeconds(60);
     private static readonly TimeSpan KeyExchangeTimeout = TimeSpan.FromSeconds(15);
@@ -23,6 +22,8 @@ public sealed class ViewerSession
     private const int ResolutionCoalesceMs = 500;
 
     private readonly SignalingClient _signaling;
+    /// <summary>What the session opened and closes with it (the transport, the file link).</summary>
+    private readonly List<IAsyncDisposable> _owned = [];
     private readonly NetworkConfigService _config;
     private readonly ILogger _log;
     private readonly string _myId;
@@ -77,7 +78,6 @@ public sealed class ViewerSession
     public string PeerId { get; }
     public ViewerSessionState State { get; private set; } = ViewerSessionState.Connecting;
     public StreamTransport? CurrentTransport { get; private set; }
-    public TcpFileLinkCoordinator? TcpFileLink { get; private set; }
     public MediaSessionState MediaState => CurrentTransport?.MediaState ?? MediaSessionState.Idle;
     public TransportLayer? ActiveTransportLayer => CurrentTransport?.ActiveLayer;
     public bool IsRelayTransportActive => CurrentTransport is { IsConnected: true, IsDirectUdp: false };
@@ -93,7 +93,6 @@ public sealed class ViewerSession
     public int RequestedEncodeWidth { get; private set; }
     public int RequestedEncodeHeight { get; private set; }
     public double ResolutionScale { get; private set; } = 1.0;
-    public bool FilePathIsDirect => TcpFileLink?.LinkKind == TcpFileLinkKind.Direct;
     public long FramesReceived { get; private set; }
     public DiagSnapshot? LastSnapshot { get; private set; }
 
@@ -115,8 +114,7 @@ public sealed class ViewerSession
         if (!_keyExchange.VerifyHostCommit(hostCommit) || _keyExchange.Encryption is null)
             throw new InvalidOperationException("host key proof did not verify");
 
-        var transport = new StreamTransport(PeerId, false, _keyExchange.Encryption, _config.Effective,
-            m => _signaling.SendAsync(m), () => _signaling.IsConnected, _log);
+        var transport = new StreamTransport(_signaling, PeerId, false, _keyExchange.Encryption, _config.Effective, _log);
         transport.OnControlMessage += HandleControl;
         transport.OnMediaReceived += HandleMedia;
         transport.OnPathChanged += (from, to) =>
@@ -126,8 +124,10 @@ public sealed class ViewerSession
         };
         transport.OnDisconnected += reason => _ = CloseAsync(reason, tellPeer: false);
         CurrentTransport = transport;
-        await transport.StartAsync();
+        _owned.Add(transport);
+        if (!await transport.ConnectAsync()) throw new InvalidOperationException("connection failed: no path to the host");
         State = ViewerSessionState.Connected;
+        StartFileLink();
         _log.LogInformation("Session {Session} with host {Peer} is up on {Layer}", SessionId, PeerId, transport.ActiveLayer);
     }
 
@@ -151,9 +151,6 @@ public sealed class ViewerSession
                 _answer.TrySetResult(new ConnectReject(PeerId, SessionId, left.Reason));
                 OnPeerLeft?.Invoke(left.Reason);
                 _ = CloseAsync(left.Reason, tellPeer: false);
-                break;
-            default:
-                CurrentTransport?.HandleSignaling(message);
                 break;
         }
     }
@@ -226,9 +223,6 @@ public sealed class ViewerSession
     public async Task<bool> RetryDirectConnectionAsync() =>
         CurrentTransport is { } transport && await transport.RetryDirectAsync();
 
-    public Task RequestFileResumeAsync(Guid fileId, long confirmedBytes) =>
-        TcpFileLink?.Session is { } files ? files.RequestResumeAsync(fileId, confirmedBytes, default) : Task.CompletedTask;
-
     /// <summary>Ends the session: tells the host (unless it left first) and closes the transport.</summary>
     internal async Task CloseAsync(string reason, bool tellPeer)
     {
@@ -237,11 +231,13 @@ public sealed class ViewerSession
         _answer.TrySetResult(new ConnectReject(PeerId, SessionId, reason));
         if (tellPeer && CurrentTransport is { IsConnected: true } t)
             await t.SendControlAsync(JsonSerializer.Serialize(new { type = "bye", reason }));
-        if (CurrentTransport is { } transport) await transport.DisposeAsync();
-        if (TcpFileLink is { } files) await files.DisposeAsync();
+        foreach (var owned in _owned) await owned.DisposeAsync();
         _keyExchange?.Dispose();
         OnDisconnected?.Invoke(reason);
     }
+
+    /// <summary>Opens the TCP file link beside the transport (ViewerSession.Files.cs).</summary>
+    partial void StartFileLink();
 
     private async Task RequestResolutionAsync(int width, int height, bool force)
     {
