@@ -18,6 +18,14 @@ public enum ControlTier {
     /// A message whose delivery must be acknowledged.
     /// </summary>
     Confirmed = 2,
+
+    /// <summary>
+    /// An acknowledgement. Never superseded, so a full queue cannot evict it; not acknowledged itself.
+    /// </summary>
+    Ordered = 3,
+
+    /// <summary>The App's name for <see cref="Volatile"/>.</summary>
+    Disposable = Volatile,
 }
 
 /// <summary>
