@@ -126,10 +126,7 @@ public sealed class AutoNetworkOptimizer
         // Without adaptive bitrate there is no ladder, and the user's settings apply as given.
         if (!baseline.Video.AdaptiveBitrate) return baseline;
         // A copy, so setting Video and Reason leaves the caller's baseline untouched.
-        var config = baseline with { };
-        config.Video = VideoAtRung(baseline.Video, 0, StartupBitrateBps);
-        config.Reason = "floor-rung-start";
-        return config;
+        return baseline with { Video = VideoAtRung(baseline.Video, 0, StartupBitrateBps), Reason = "floor-rung-start" };
     }
 
     /// <summary>

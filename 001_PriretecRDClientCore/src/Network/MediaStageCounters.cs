@@ -162,8 +162,8 @@ public sealed class MediaStageCounters
             LastCompletedFrameId: Volatile.Read(ref counters.LastCompletedFrameId),
             MillisecondsSinceLastStart: startTick == 0 ? null : Environment.TickCount64 - startTick,
             MillisecondsSinceLastCompletion: completionTick == 0 ? null : Environment.TickCount64 - completionTick,
-            LastCompletionMilliseconds: BitConverter.Int64BitsToDouble(Volatile.Read(ref counters.LastMsBits)),
-            MeanCompletionMilliseconds: completed > 0 ? totalBits / 1000d / completed : 0.0,
+            LastElapsedMs: BitConverter.Int64BitsToDouble(Volatile.Read(ref counters.LastMsBits)),
+            AverageElapsedMs: completed > 0 ? totalBits / 1000d / completed : 0.0,
             LastDropFrameId: dropped <= 0 ? null : Volatile.Read(ref counters.LastDropFrameId),
             LastDropReason: dropped <= 0 ? null : Volatile.Read(ref counters.LastDropReason));
     }

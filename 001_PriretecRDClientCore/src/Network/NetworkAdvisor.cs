@@ -56,7 +56,7 @@ public static class NetworkAdvisor
                 RecommendationSeverity.Important, "UDP_BLOCKED",
                 "ترافیک کنترل از رله می‌گذرد ولی مسیر UDP هرگز تأیید نشد — بسته‌های UDP در مسیر مسدود یا دور ریخته می‌شوند.",
                 "روی حالت رله بمانید؛ این پایدارترین گزینه در این شبکه است. در تنظیمات می‌توانید تعداد نمونه‌های موفق پروب را بیشتر کنید تا مسیرهای کندتر هم شانس بررسی پیدا کنند.",
-                parameter: "probe.requiredSuccessSamples", newValue: "2"));
+                Parameter: "probe.requiredSuccessSamples", SuggestedValue: "2"));
         }
 
         // && binds tighter than ||, so either a dead-path report from the peer or a delivery ratio
@@ -68,7 +68,7 @@ public static class NetworkAdvisor
                 RecommendationSeverity.Critical, "UDP_ONE_WAY",
                 $"مسیر UDP یک‌طرفه است: پینگ‌ها پاسخ می‌گیرند ولی تحویل فریم ویدئو {FormatRatio(o.FrameDeliveryRatio)} است.",
                 "این وضعیت معمولاً روی اینترنت همراه/CGNAT رخ می‌دهد و با کم کردن کیفیت درست نمی‌شود. برگشت خودکار به رله تصویر را برمی‌گرداند؛ اگر خاموش است، روشنش کنید.",
-                parameter: "fallback.automaticRelayFallback", newValue: "true"));
+                Parameter: "fallback.automaticRelayFallback", SuggestedValue: "true"));
         }
 
         // An RTT of zero means it was not measured, and at least one miss is required, so a tight
@@ -86,7 +86,7 @@ public static class NetworkAdvisor
                 $"مهلت پاسخ KeepAlive ({o.KeepaliveTimeoutMs}ms) کمتر از {AggressiveTimeoutFactor:F0} برابر " +
                 $"RTT اندازه‌گیری‌شده ({o.RttMs:F0}ms) است؛ بعضی پاسخ‌ها دیر می‌رسند و مسیر سالم «مرد» گزارش می‌شود.",
                 "مهلت را بلندتر کنید تا یک پاسخ دیررس به افتادن اتصال نینجامد.",
-                parameter: "keepAlive.responseTimeoutMs", newValue: suggested.ToString()));
+                Parameter: "keepAlive.responseTimeoutMs", SuggestedValue: suggested.ToString()));
         }
 
         if (o.NatMappingUnstable || o.EndpointChanges > 0)
@@ -107,7 +107,7 @@ public static class NetworkAdvisor
                     : "نگاشت NAT پایدار به نظر نمی‌رسد.",
                 "مهلت تحمل جابه‌جایی نشانی را زیاد کنید تا یک تغییر پورت زودگذر مسیر را نشکند؛ " +
                 "وگرنه هر جابه‌جایی، اتصال مستقیم را می‌بازد و کار به رله می‌رسد.",
-                parameter: "udp.endpointDriftGraceMs", newValue: suggested.ToString()));
+                Parameter: "udp.endpointDriftGraceMs", SuggestedValue: suggested.ToString()));
         }
 
         // Fragment sizing must allow for the transport the media is about to ride on. A
@@ -115,7 +115,7 @@ public static class NetworkAdvisor
         // extra bytes, after which the application is still doing everything right while
         // the datagram is gone. These findings exist so that failure is stated rather
         // than discovered as a frozen picture.
-        var safePayload = UdpWireProtocol.SafeFragmentPayload(o.MtuEstimate, viaRelay: !o.IsDirectUdp);
+        var safePayload = UdpWireProtocol.SafeFragmentPayload(o.MtuEstimate, isRelayed: !o.IsDirectUdp);
         // A zero or negative effective payload means none was reported, so the configured maximum
         // stands in for what is on the wire.
         var effectivePayload = o.EffectiveFragmentPayload > 0 ? o.EffectiveFragmentPayload : o.MaxFragmentPayload;
@@ -131,7 +131,7 @@ public static class NetworkAdvisor
                 $"تنظیم {o.MaxFragmentPayload}B در برابر MTU اندازه‌گیری‌شده ({o.MtuEstimate}B) — سقف این " +
                 $"مسیر با حساب سربار خود ترنسپورت {safePayload}B است و اکنون {effectivePayload}B فرستاده می‌شود.",
                 "اندازه‌ی بسته را روی همان سقف بگذارید تا تنظیم و سیم یکی باشند؛ کم کردن بیت‌ریت اندازه‌ی هیچ بسته‌ای را کم نمی‌کند.",
-                parameter: "udp.maxFragmentPayload", newValue: suggested.ToString()));
+                Parameter: "udp.maxFragmentPayload", SuggestedValue: suggested.ToString()));
         }
         else if (o.MtuSendFailures > 0)
         {
@@ -156,7 +156,7 @@ public static class NetworkAdvisor
                     $"سوکت {o.MtuSendFailures} بسته‌ی {rejectedPayload + framing}B را به دلیل اندازه رد کرد " +
                     "(reason=UDP_MTU_FAILURE) — این سقف مسیر است، نه شلوغی لینک.",
                     "بسته‌ی UDP را کوچک‌تر کنید؛ کم کردن بیت‌ریت تعداد بسته‌ها را زیاد می‌کند ولی اندازه‌ی هر یک را کم نمی‌کند.",
-                    parameter: "udp.maxFragmentPayload", newValue: suggested.ToString()));
+                    Parameter: "udp.maxFragmentPayload", SuggestedValue: suggested.ToString()));
             }
             else
             {
@@ -200,8 +200,8 @@ public static class NetworkAdvisor
                 $"سقف بیت‌ریت ویدئو ({o.LinkBitrateBps / 1_000_000.0:F1}Mbps) از بازده اندازه‌گیری‌شده‌ی لینک " +
                 $"({o.RelayThroughputBps / 1_000_000.0:F1}Mbps) بیشتر است.",
                 "سقف بیت‌ریت را نزدیک بازده واقعی ببرید تا صف پر نشود و تأخیر انباشته نشود.",
-                parameter: "video.maxBitrateBps",
-                newValue: (((long)(o.RelayThroughputBps * 0.8 / 100_000)) * 100_000L).ToString()));
+                Parameter: "video.maxBitrateBps",
+                SuggestedValue: (((long)(o.RelayThroughputBps * 0.8 / 100_000)) * 100_000L).ToString()));
         }
 
         if (o.MillisecondsSinceNetworkChange < NetworkChangeGraceMs)

@@ -21,7 +21,7 @@ public sealed record SignalingReconnectPolicy(
     /// <summary>
     /// Settings pass through unchanged; a ReconnectMaxAttempts of 0 or less yields Unlimited.
     /// </summary>
-    public static SignalingReconnectPolicy From(Client.Core.Settings.SignalingSettings settings) =>
+    public static SignalingReconnectPolicy From(SignalingSettings settings) =>
         new SignalingReconnectPolicy(
             FirstDelayMs: settings.ReconnectBaseMs,
             MaxDelayMs: settings.ReconnectMaxMs,

@@ -95,7 +95,7 @@ public static class TransportPathPlanner
         // Defaulted so a call that predates the cause is told nothing — and the planner, finding
         // nothing to read, falls back to the move it always made. Nothing is promoted on a reading
         // this method did not receive, and nothing is refused because of it either.
-        var stay = new PathMove(current, current, VerdictReason(verdict), evidenceCode: evidenceCode);
+        var stay = new PathMove(current, current, VerdictReason(verdict), EvidenceCode: evidenceCode);
 
         // Latency, jitter and loss leave media flowing: the call plays on a degraded link, and going
         // to the relay trades that for certainly worse. Keep it until the media stops or collapses.
@@ -107,7 +107,7 @@ public static class TransportPathPlanner
                 return new(current, current, available.TurnRelayUsable
                     ? "this layer is already the one the relay would improve on"
                     : "no TURN relay can carry this session, so an unstable direct path stays",
-                    evidenceCode: evidenceCode);
+                    EvidenceCode: evidenceCode);
 
             // What the instability is ABOUT. Latency, jitter and loss leave media flowing, so the
             // call plays on a degraded link and going to the relay trades that for certainly worse -
@@ -119,14 +119,14 @@ public static class TransportPathPlanner
             // timing, so the minimum hold only matters once the cause is fatal.
             if (!CannotCarryMedia(cause))
                 return new(current, current, $"{CauseWord(cause)} is answered by the encoder ladder, not by another path",
-                    evidenceCode: evidenceCode);
+                    EvidenceCode: evidenceCode);
 
             // And what stops flapping between two bad links. Leaving the layer acted on costs a full
             // recovery for the trip back, so a path is not left the instant it is convicted - it is
             // allowed the minimum time a verdict has to mean anything.
             if (timing.IsTooYoungToLeave)
                 return new(current, current, $"the current layer has carried the session for {timing.CurrentLayerMs}ms, under the {timing.MinimumActiveMs}ms it has to hold before leaving it counts as flapping",
-                    evidenceCode: evidenceCode);
+                    EvidenceCode: evidenceCode);
 
             // Reached only from the direct path, with TURN usable, delivery not acknowledged, and
             // the layer no longer too young.
@@ -155,7 +155,7 @@ public static class TransportPathPlanner
                 new(current, TransportLayer.WebSocketRelay, "the TURN relay no longer carries media",
                     "RELAY_FALLBACK", evidenceCode),
             TransportLayer.WebSocketRelay =>
-                new(current, current, "the server relay is already the last layer", evidenceCode: evidenceCode),
+                new(current, current, "the server relay is already the last layer", EvidenceCode: evidenceCode),
             _ => new(current, TransportLayer.None, "nothing is left to carry the session",
                 "SESSION_DISCONNECTED", evidenceCode)
         };

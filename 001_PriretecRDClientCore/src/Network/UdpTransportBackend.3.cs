@@ -585,7 +585,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
                 _logger.LogInformation("UDP path {Endpoint} accepted on its probe echo — bidirectional validation is off by request", accepted);
                 return accepted;
             }
-            if (await ValidateMediaPathAsync(accepted, reverse: false, cancellationToken, validationDeadlineTick, ProbeRtt?.TotalMilliseconds ?? double.NaN).ConfigureAwait(false))
+            if (await ValidateMediaPathAsync(accepted, viaRelay: false, cancellationToken, validationDeadlineTick, ProbeRtt?.TotalMilliseconds ?? double.NaN).ConfigureAwait(false))
             {
                 // Evidence in the log: what passed, and with which burst settings.
                 _logger.LogInformation(

@@ -893,13 +893,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
         // The payload is everything after the 6-byte header.
         var payload = new byte[length - 6];
         Buffer.BlockCopy(data, 6, payload, 0, payload.Length);
-        RaiseDataReceived(payload, payload.Length, new ReassemblyEvidence(
-            ReceivedFragments: 1,
-            TotalFragments: 1,
-            FecRecoveryRatio: 0,
-            PartialPayload: false,
-            MessageId: msgId,
-            Source: _lastSourceEndPoint));
+        RaiseDataReceived(payload, payload.Length, new ReassemblyEvidence(1, 1, 0, false, msgId, _lastSourceEndPoint));
     }
 
     private void RaiseDataReceived(

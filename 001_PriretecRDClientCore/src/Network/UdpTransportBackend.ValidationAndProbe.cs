@@ -452,7 +452,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
         long now = Environment.TickCount64;
         lock (_peerProbeRunSync)
         {
-            PruneProbeRunsLocked(now);
+            PruneStalePeerProbeRuns(now);
             if (!_peerProbeRuns.TryGetValue(peer, out var run))
             {
                 // At most 32 runs are kept. A new sender beyond that evicts the run seen longest

@@ -117,11 +117,11 @@ public sealed class NetworkDiagnosticService
         DateTime now = DateTime.UtcNow;
         // Side combines the role and the UTC time, as in "viewer-yyyyMMdd-HHmmss".
         SessionDiagnosticsInput input = new(
-            Utc: now, Side: $"{(isHost ? "host" : "viewer")}-{now:yyyyMMdd-HHmmss}",
-            PerformanceLineage: null, Profile: _config.Optimizer?.Profile ?? Priretec.RD.Client.Core.Network.LinkProfile.Normal,
-            Transport: transport.ActiveLayer.ToString(), Health: transport.LastHealth,
-            ResettlementAdmission: null, MediaReport: null,
-            History: _config.Optimizer?.History)
+            now, $"{(isHost ? "host" : "viewer")}-{now:yyyyMMdd-HHmmss}",
+            null, _config.Optimizer?.Profile ?? Priretec.RD.Client.Core.Network.LinkProfile.Normal,
+            transport.ActiveLayer.ToString(), transport.LastHealth,
+            null, null,
+            _config.Optimizer?.History)
         {
             TransferTimeline = TransferTimeline()
         };
@@ -297,7 +297,7 @@ public sealed class NetworkDiagnosticService
             TurnMode = effective.Turn.Mode,
             // What was dialled.
             TurnServerUri = udp?.TurnDialledUri,
-            TurnTransport = udp?.TurnDialledUri is not null && TurnEndpoint.TryParse(udp.TurnDialledUri, ref dialled)
+            TurnTransport = udp?.TurnDialledUri is not null && TurnEndpoint.TryParse(udp.TurnDialledUri, out dialled)
                 ? TurnEndpoint.TransportName(dialled.Transport) : null,
             TurnAllocated = udp?.TurnIsAllocated ?? false,
             TurnRelayAddress = udp?.TurnRelayEndPoint?.ToString(),
