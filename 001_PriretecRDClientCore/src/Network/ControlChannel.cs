@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 
-using Priretec.RD.Common.Transport;
 
 using Microsoft.Extensions.Logging;
 

@@ -51,24 +51,3 @@ public interface INatPmpPortMapper
     Task<NatPmpMapping?> MapAsync(int internalPort, IPAddress gateway, CancellationToken ct = default);
     Task ReleaseAsync(NatPmpMapping mapping, CancellationToken ct = default);
 }
-
-/// <summary>Source of the effective network configuration and its changes.</summary>
-public interface INetworkConfigSource
-{
-    EffectiveNetworkConfig Effective { get; }
-    event Action<EffectiveNetworkConfig>? EffectiveChanged;
-}
-
-/// <summary>
-/// What a session needs of each path backend (UDP, TURN over TCP/TLS, punched TCP). Messages are
-/// opaque and already sealed end to end by the layer above.
-/// </summary>
-public interface ITransportBackend : IAsyncDisposable
-{
-    event Action<byte[], int, ReassemblyEvidence?>? OnDataReceived;
-    event Action? OnDisconnected;
-    bool IsActive { get; }
-    long BytesSent { get; }
-    long BytesReceived { get; }
-    Task SendAsync(byte[] data, int offset, int length, CancellationToken ct = default);
-}

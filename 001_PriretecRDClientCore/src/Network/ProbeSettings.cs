@@ -5,12 +5,12 @@ namespace Priretec.RD.Client.Core.Network;
 /// </summary>
 public sealed record ProbeSettings
 {
-    public int CandidateTimeoutMs { get; init; } = 1500;
-    public int CapacityProbeRungTimeoutMs { get; init; } = 410;
-    public int BurstPacketSize { get; init; } = 900;
-    public int BurstPacketCount { get; init; } = 8;
-    public int BurstRequiredEchoes { get; init; } = 6;
-    public int RequiredSuccessSamples { get; init; } = 2;
-    public bool BidirectionalValidation { get; init; } = true;
-    public bool MediaBasedValidation { get; init; } = true;
+    public int CandidateTimeoutMs { get; set; } = 1500;
+    public int CapacityProbeRungTimeoutMs { get; set; } = 410;
+    public int BurstPacketSize { get; set; } = 900;
+    public int BurstPacketCount { get; set; } = 8;
+    public int BurstRequiredEchoes { get; set; } = 6;
+    public int RequiredSuccessSamples { get; set; } = 2;
+    public bool BidirectionalValidation { get; set; } = true;
+    public bool MediaBasedValidation { get; set; } = true;
 }

@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using Priretec.RD.Common.Network;
 using Microsoft.Extensions.Logging;
 using SIPSorcery.Net;
 

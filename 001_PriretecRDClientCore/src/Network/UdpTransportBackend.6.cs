@@ -3,8 +3,6 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using Priretec.RD.Client.Core.Diagnostics;
-using Priretec.RD.Client.Core.Models;
 using Microsoft.Extensions.Logging;
 namespace Priretec.RD.Client.Core.Network;
 /// <summary>

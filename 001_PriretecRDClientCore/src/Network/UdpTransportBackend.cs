@@ -4,9 +4,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using Priretec.RD.Common.Security;
 using Microsoft.Extensions.Logging;
-using Priretec.RD.Client.Core.Audio;
 
 namespace Priretec.RD.Client.Core.Network
 {
