@@ -4,6 +4,7 @@ using Microsoft.JSInterop;
 using Priretec.RD.App.Services;
 using Priretec.RD.App.Services.Models;
 using Priretec.RD.Client.Core.Network;
+using Priretec.RD.Client.Core.Network.Tcp;
 using Priretec.RD.Client.Core.Session;
 using Priretec.RD.Common.Protocol;
 using Priretec.RD.Platform.Windows.Capture;
@@ -56,7 +57,9 @@ public class SessionTests(SignalingServerFixture server) : IClassFixture<Signali
         var (viewerLink, viewerId) = await RegisteredAsync(config);
         var host = new HostSessionManager(hostLink, config, NullLoggerFactory.Instance);
         host.Initialize(hostId, PasswordHash.Compute(hostId, Password), new Page(), false, hasPeerPassword: true);
-        return (host, hostId, new ViewerSessionManager(viewerLink, config, NullLoggerFactory.Instance), viewerId);
+        var viewerAsHost = new HostSessionManager(viewerLink, config, NullLoggerFactory.Instance);
+        viewerAsHost.Initialize(viewerId, PasswordHash.Compute(viewerId, Password), new Page(), false, hasPeerPassword: true);
+        return (host, hostId, new ViewerSessionManager(viewerLink, config, viewerAsHost, NullLoggerFactory.Instance), viewerId);
     }
 
     private static async Task<ViewerSession> OpenAsync(ViewerSessionManager viewer, string hostId, Page page)
@@ -78,6 +81,9 @@ public class SessionTests(SignalingServerFixture server) : IClassFixture<Signali
         await active.Task.WaitAsync(Wait);
         Assert.Equal(viewerId, host.ConnectedPeerId);
         Assert.Equal(ViewerSessionState.Connected, session.State);
+        for (var i = 0; i < 100 && host.TcpFileLink?.LinkState != TcpFileLinkState.Connected; i++) await Task.Delay(100);
+        Assert.Equal(TcpFileLinkState.Connected, host.TcpFileLink?.LinkState);
+        Assert.Equal(TcpFileLinkState.Connected, session.TcpFileLink?.LinkState);
     }
 
     [Fact]

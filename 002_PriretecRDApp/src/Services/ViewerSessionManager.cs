@@ -19,15 +19,19 @@ public sealed class ViewerSessionManager
 
     private readonly SignalingClient _signaling;
     private readonly NetworkConfigService _config;
+    private readonly HostSessionManager _host;
     private readonly ILoggerFactory _loggerFactory;
     private readonly ILogger<ViewerSessionManager> _log;
     private readonly ConcurrentDictionary<string, ViewerSession> _sessions = new();
     private readonly ConcurrentDictionary<string, TaskCompletionSource<ConnectResult>> _results = new();
 
-    public ViewerSessionManager(SignalingClient signaling, NetworkConfigService config, ILoggerFactory loggerFactory)
+    /// <summary>The host manager knows the hash this machine registered with, which the file relay checks.</summary>
+    public ViewerSessionManager(SignalingClient signaling, NetworkConfigService config, HostSessionManager host,
+        ILoggerFactory loggerFactory)
     {
         _signaling = signaling;
         _config = config;
+        _host = host;
         _loggerFactory = loggerFactory;
         _log = loggerFactory.CreateLogger<ViewerSessionManager>();
         _signaling.OnMessage += HandleSignal;
@@ -60,7 +64,8 @@ public sealed class ViewerSessionManager
 
         var sessionId = Guid.NewGuid().ToString();
         var hash = string.IsNullOrEmpty(password) ? null : PasswordHash.Compute(peerId, password);
-        var session = new ViewerSession(_signaling, _config, _loggerFactory, js, _signaling.RegisteredId, peerId, sessionId, hash ?? "");
+        var session = new ViewerSession(_signaling, _config, _loggerFactory, js, _signaling.RegisteredId,
+            _host.RegistrationHash, peerId, sessionId, hash ?? "");
         var answer = new TaskCompletionSource<ConnectResult>(TaskCreationOptions.RunContinuationsAsynchronously);
         _results[sessionId] = answer;
         _sessions[sessionId] = session;

@@ -25,8 +25,10 @@ public sealed partial class ViewerSession
     /// <summary>What the session opened and closes with it (the transport, the file link).</summary>
     private readonly List<IAsyncDisposable> _owned = [];
     private readonly NetworkConfigService _config;
+    private readonly ILoggerFactory _loggerFactory;
     private readonly ILogger _log;
     private readonly string _myId;
+    private readonly string _registrationHash;
     private readonly string _secretHex;
     private readonly TaskCompletionSource<SignalingMessage> _answer = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly TaskCompletionSource<RelayReady> _offer = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -43,11 +45,13 @@ public sealed partial class ViewerSession
     private int _closed;
 
     internal ViewerSession(SignalingClient signaling, NetworkConfigService config, ILoggerFactory loggerFactory,
-        IJSRuntime js, string myId, string peerId, string sessionId, string secretHex)
+        IJSRuntime js, string myId, string registrationHash, string peerId, string sessionId, string secretHex)
     {
         _signaling = signaling;
         _config = config;
+        _loggerFactory = loggerFactory;
         _log = loggerFactory.CreateLogger<ViewerSession>();
+        _registrationHash = registrationHash;
         _renderer = new CanvasRenderingService(js);
         _myId = myId;
         _secretHex = secretHex;
@@ -147,6 +151,9 @@ public sealed partial class ViewerSession
             case KeyCommit commit:
                 _hostCommit.TrySetResult(commit);
                 break;
+            case TcpFileEndpoint or TcpFileRelayReady:
+                HandleFileSignal(message);
+                break;
             case PeerLeft left:
                 _answer.TrySetResult(new ConnectReject(PeerId, SessionId, left.Reason));
                 OnPeerLeft?.Invoke(left.Reason);
@@ -238,6 +245,13 @@ public sealed partial class ViewerSession
 
     /// <summary>Opens the TCP file link beside the transport (ViewerSession.Files.cs).</summary>
     partial void StartFileLink();
+
+    partial void HandleFileSignal(SignalingMessage message);
+
+    partial void HandleFileControl(string type, JsonObject node);
+
+    /// <summary>The secret both ends hold: the password hash, or the key exchange's session secret without one.</summary>
+    private string SharedSecretHex => _secretHex.Length > 0 ? _secretHex : _keyExchange?.SessionSecretHex ?? "";
 
     private async Task RequestResolutionAsync(int width, int height, bool force)
     {
@@ -333,6 +347,9 @@ public sealed partial class ViewerSession
                 var reason = node["reason"]?.GetValue<string>() ?? "host_closed";
                 OnPeerLeft?.Invoke(reason);
                 _ = CloseAsync(reason, tellPeer: false);
+                break;
+            case "resumeFile":
+                HandleFileControl(type, node);
                 break;
             default:
                 OnControlMessage?.Invoke(type, node["message"]?.GetValue<string>() ?? "");
