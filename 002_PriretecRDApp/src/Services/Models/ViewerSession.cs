@@ -42,6 +42,7 @@ public sealed partial class ViewerSession
     private int _appliedWidth, _appliedHeight;
     private int _pushInFlight;
     private int _framesDropped, _droppedAtKeyframeRequest;
+    private bool _hasPicture;
     private int _closed;
 
     internal ViewerSession(SignalingClient signaling, NetworkConfigService config, ILoggerFactory loggerFactory,
@@ -166,6 +167,7 @@ public sealed partial class ViewerSession
     public void AttachRenderer(CanvasRenderingService renderer)
     {
         _renderer = renderer;
+        _hasPicture = false;
         _droppedAtKeyframeRequest = _framesDropped;
         Send(new { type = "requestKeyframe" }, ControlTier.Volatile);
     }
@@ -289,11 +291,7 @@ public sealed partial class ViewerSession
             OnVideoStarted?.Invoke();
         }
         // One frame in flight to the page; a frame arriving meanwhile is dropped, not queued.
-        if (_renderer is not { } renderer || Interlocked.Exchange(ref _pushInFlight, 1) == 1)
-        {
-            _framesDropped++;
-            return;
-        }
+        if (_renderer is not { } renderer || Interlocked.Exchange(ref _pushInFlight, 1) == 1) return;
         _ = PushAsync(renderer, frame);
     }
 
@@ -302,10 +300,15 @@ public sealed partial class ViewerSession
         try
         {
             var result = await renderer.PushFrameAsync(frame);
-            if (result == FramePushResult.Accepted) return;
+            if (result == FramePushResult.Accepted)
+            {
+                _hasPicture = true;
+                return;
+            }
             _framesDropped++;
-            // Nothing drawn yet and frames are being lost: ask for a fresh whole picture.
-            if (KeyframeRequestGate.DecoderIsStarving(false, _framesDropped, _droppedAtKeyframeRequest))
+            // No picture yet and frames are being lost on a bound canvas: ask for a fresh whole one.
+            if (result != FramePushResult.Unavailable
+                && KeyframeRequestGate.DecoderIsStarving(_hasPicture, _framesDropped, _droppedAtKeyframeRequest))
             {
                 _droppedAtKeyframeRequest = _framesDropped;
                 Send(new { type = "requestKeyframe" }, ControlTier.Volatile);
