@@ -358,13 +358,15 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
     }
 
     /// <summary>
-    /// Whether an inbound datagram is a probe response: the nonce echo (5 bytes: 0xfc +
-    /// 4-byte nonce), the path-token echo (1 byte, 0xfc) or a control ACK (1 byte, 0xfe).
+    /// Whether an inbound datagram is a probe response: the correlated echo (13 bytes: 0xfe +
+    /// 12-byte nonce), the nonce echo (5 bytes: 0xfc + 4-byte nonce), the path-token echo
+    /// (1 byte, 0xfc) or a control ACK (1 byte, 0xfe).
     /// </summary>
     private static bool IsProbeResponse(byte[] buffer) => buffer.Length switch
     {
         1 => buffer[0] is 0xfe or 0xfc,
         5 => buffer[0] == 0xfc, // 5-byte 0xfc nonce echo
+        UdpWireProtocol.CorrelatedProbeSize => buffer[0] == UdpWireProtocol.CtrlProbeEcho,
         _ => false,
     };
 

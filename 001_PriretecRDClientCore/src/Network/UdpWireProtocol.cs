@@ -447,10 +447,9 @@ public static class UdpWireProtocol
         value[3] = (byte)xport;
         for (int index = 0; index < 4; index++)
         {
-            // Each address byte is XORed with the matching cookie byte and with the matching one
-            // of the first four transaction-id bytes. Only the transaction-id read undoes this.
-            value[4 + index] = (byte)((address[index] ^ (StunMagicCookie >> (24 - 8 * index)) & 0xFF)
-                                      ^ transactionId[index]);
+            // Each address byte is XORed with the matching cookie byte; RFC 5389 keys only IPv6
+            // with the transaction id.
+            value[4 + index] = (byte)(address[index] ^ (StunMagicCookie >> (24 - 8 * index)) & 0xFF);
         }
 
         return value;
@@ -485,11 +484,6 @@ public static class UdpWireProtocol
         for (int index = 0; index < 4; index++)
         {
             address[index] = (byte)(value[valueOffset + 4 + index] ^ (StunMagicCookie >> (24 - 8 * index) & 0xFF));
-            if (transactionId != null)
-            {
-                // This undoes the extra transaction-id XOR that BuildXorAddress applies.
-                address[index] = (byte)(address[index] ^ transactionId[index]);
-            }
         }
 
         return new IPEndPoint(new IPAddress(address), port);
