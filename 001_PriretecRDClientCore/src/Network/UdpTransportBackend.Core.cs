@@ -11,7 +11,7 @@ namespace Priretec.RD.Client.Core.Network;
 public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDisposable
 {
     /// <summary>Marker, 8-byte nonce, index and run length of a numbered probe; also the correlated probe's nonce size.</summary>
-    private const int ProbeRunHeaderBytes = UdpWireProtocol.ProbeNonceSize;
+    private const int ProbeRunHeaderBytes = 12;
     private const int ExpiredIdRingSize = 256;
     /// <summary>Period of the reassembly sweep that also sends the NACKs.</summary>
     private const int CleanupIntervalMs = 100;
@@ -171,11 +171,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
     public int TurnRenewalDueMs => !TurnIsAllocated ? -1
         : (int)Math.Max(0, _turnLeasedTick + TurnRenewalSeconds(_turnLifetimeSeconds) * 1000L - Environment.TickCount64);
     public long TurnRefreshCount => Interlocked.Read(in _turnRefreshCount);
-    public long TurnAllocationCount => Interlocked.Read(in _turnAllocationCount);
-    public long TurnStaleNonceRetries => Interlocked.Read(in _turnStaleNonceRetries);
     public string? TurnLastError => _turnLastError;
-    public int StunTransactionMismatches => Volatile.Read(in _stunTransactionMismatches);
-    public int StunPeakAsks => Volatile.Read(in _stunPeakAsks);
 
     /// <summary>
     /// Takes the session's effective settings. Called before <see cref="InitializeAsync"/>: the
@@ -215,9 +211,6 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
         _logger.LogInformation("[UDP] Peer moved {Previous} → {Current}: a sealed datagram from the new address opened, so it is adopted (reason={Code})",
             previous, endpoint, "UDP_ENDPOINT_CHANGED");
     }
-
-    /// <summary>The largest fragment payload the peer says it accepts; zero lifts the limit.</summary>
-    public void SetPeerAcceptedFragmentPayload(int bytes) => Volatile.Write(ref _peerAcceptedFragmentPayload, Math.Max(0, bytes));
 
     private ushort? TurnChannelOf(IPEndPoint peer) => _turnPeers.TryGetValue(peer, out var state) ? state.Channel : null;
 
