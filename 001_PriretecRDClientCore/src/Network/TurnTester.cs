@@ -1,21 +1,18 @@
 namespace Priretec.RD.Client.Core.Network;
 
+/// <summary>The stages of the TURN test in the order the panel numbers them (its row is the value plus one).</summary>
 public enum TurnTestStage
 {
-    ServerSelection,
+    UriValidation,
     DnsResolution,
+    TransportOpen,
     StunBinding,
-    TurnAllocation,
+    Allocate,
+    RelayedAddress,
     CreatePermission,
-    AddressMapping,
-    RelayDataRoundTrip,
-    RoundTripTime,
-    RelayAddress,
-    ChannelBinding,
-    ChannelMapping,
-    ChannelRelayRoundTrip,
-    NetworkRouting,
-    UdpRelayExchange,
+    ChannelBind,
+    MediaRoundTrip,
+    Latency,
 }
 
 /// Success/Failed are results. NotExecuted and Skipped are not, and
@@ -52,7 +49,7 @@ public sealed record TurnTestReport(
 
     /// Whether the relay carried the client's own traffic out and back.
     /// Everything below this point is diagnosis, not the answer.
-    public bool CarriesMedia => Step(TurnTestStage.RelayDataRoundTrip)?.Outcome == TurnTestOutcome.Success;
+    public bool CarriesMedia => Step(TurnTestStage.MediaRoundTrip)?.Outcome == TurnTestOutcome.Success;
 
     /// The stages that actually ran and failed — the agent's starting
     /// point, without re-reading every step.
@@ -61,19 +58,19 @@ public sealed record TurnTestReport(
 
     /// The address the relay handed out, for the console and the UI.
     public string? RelayAddress =>
-        Step(TurnTestStage.RelayAddress)?.Outcome == TurnTestOutcome.Success
-            ? Step(TurnTestStage.RelayAddress)!.Detail : null;
+        Step(TurnTestStage.RelayedAddress)?.Outcome == TurnTestOutcome.Success
+            ? Step(TurnTestStage.RelayedAddress)!.Detail : null;
 
     /// <summary>
     /// Null when the stage is missing or recorded no ValueMs.
     /// </summary>
-    public long? RoundTripMs => Step(TurnTestStage.RoundTripTime)?.ValueMs;
+    public long? RoundTripMs => Step(TurnTestStage.Latency)?.ValueMs;
 
     public string Summary()
     {
         // Failures keeps step order, so this is the earliest stage that failed.
         var failed = Failures.FirstOrDefault();
-        // With no Failed step, NotExecuted and Skipped steps still count in the total, e.g. 12/14
+        // With no Failed step, NotExecuted and Skipped steps still count in the total, e.g. 8/10
         // when two stages were skipped.
         return failed is null
             ? $"'{Name}': {Steps.Count(s => s.Outcome == TurnTestOutcome.Success)}/{Steps.Count} steps passed, " +
