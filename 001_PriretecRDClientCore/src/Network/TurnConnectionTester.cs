@@ -13,11 +13,20 @@ namespace Priretec.RD.Client.Core.Network;
 /// </summary>
 public sealed class TurnConnectionTester(ILogger logger)
 {
+    /// <summary>
+    /// Default settings, except that a test is not a session: its sockets take ephemeral ports, never the
+    /// warm-start port the next session punches from.
+    /// </summary>
+    static readonly EffectiveNetworkConfig TestConfig =
+        new("turn-test", new(), new(), new(), new() { WarmStartEnabled = false }, new(), new(), new(), new(), new());
+
     public async Task<TurnTestReport> TestAsync(TurnServerSettings server, string? password, CancellationToken ct)
     {
         var steps = new List<TurnTestStep>();
         var caller = new UdpTransportBackend(logger);
         var echo = new UdpTransportBackend(logger);
+        caller.ApplyNetworkConfig(TestConfig);
+        echo.ApplyNetworkConfig(TestConfig);
         var clock = Stopwatch.StartNew();
         var stage = TurnTestStage.UriValidation;
 
