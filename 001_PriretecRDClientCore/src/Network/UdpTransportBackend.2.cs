@@ -55,11 +55,12 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
             // The transaction id is read from the bytes exactly as they were sent, never re-derived from a parse
             // that could normalise it.
             var requestId = UdpWireProtocol.TransactionIdOfSent(stunBytes);
+            // The waiter is filed before the request leaves, so an answer faster than the send's return is not lost.
+            var answer = _dispatcher!.Router.WaitForAsync(
+                requestId, TimeSpan.FromMilliseconds(Math.Max(1, timeoutMs)), server, "STUN binding", default, true);
             await _udpClient!.SendAsync(stunBytes, stunBytes.Length, server).ConfigureAwait(false);
 
-            var response = await _dispatcher!.Router.WaitForAsync(
-                requestId, TimeSpan.FromMilliseconds(Math.Max(1, timeoutMs)), server, "STUN binding", default, true)
-                .ConfigureAwait(false);
+            var response = await answer.ConfigureAwait(false);
             if (response is null)
             {
                 return null;
@@ -297,6 +298,9 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
         // The transaction id is read back out of the bytes that were sent rather than out of the message; the id
         // on the wire is what the reply is filed and answered under.
         var transactionId = UdpWireProtocol.TransactionIdOfSent(bytes);
+        // The reply is matched by transaction id and server endpoint. Null means no answer within
+        // the timeout. The waiter is filed before sending, so an answer faster than the send's return is not lost.
+        var answer = _dispatcher.Router.WaitForAsync(transactionId, timeout, _turnServerEndPoint, what, default, false);
         try
         {
             await _udpClient.SendAsync(bytes, bytes.Length, _turnServerEndPoint).ConfigureAwait(false);
@@ -310,10 +314,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
             return null;
         }
 
-        // The reply is matched by transaction id and server endpoint. Null means no answer within
-        // the timeout.
-        return await _dispatcher.Router.WaitForAsync(transactionId, timeout, _turnServerEndPoint, what, default, false)
-            .ConfigureAwait(false);
+        return await answer.ConfigureAwait(false);
     }
 
     /// <summary>
