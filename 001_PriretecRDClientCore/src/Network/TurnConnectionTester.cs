@@ -22,63 +22,19 @@ public sealed class TurnConnectionTester(ILogger logger)
 
     public async Task<TurnTestReport> TestAsync(TurnServerSettings server, string? password, CancellationToken ct)
     {
-        var steps = new List<TurnTestStep>();
+        var run = new Run();
         var caller = new UdpTransportBackend(logger);
         var echo = new UdpTransportBackend(logger);
         caller.ApplyNetworkConfig(TestConfig);
         echo.ApplyNetworkConfig(TestConfig);
-        var clock = Stopwatch.StartNew();
-        var stage = TurnTestStage.UriValidation;
-
-        bool Record(bool passed, string detail, string? code = null, long? valueMs = null)
-        {
-            steps.Add(new TurnTestStep(stage, passed ? TurnTestOutcome.Success : TurnTestOutcome.Failed,
-                detail, passed ? null : code, clock.ElapsedMilliseconds, valueMs));
-            stage++;
-            return passed;
-        }
-
-        // The backend keeps its last TURN failure as "CODE: detail".
-        bool Failed(UdpTransportBackend side, string code, string detail)
-        {
-            var last = side.TurnLastError;
-            var split = last?.IndexOf(": ") ?? -1;
-            return split > 0 ? Record(false, last![(split + 2)..], last[..split]) : Record(false, detail, code);
-        }
-
         try
         {
-            if (!TurnEndpoint.TryParse(server.Uri, out var endpoint, out var reason))
-                Record(false, reason, NetworkEventCodes.TurnUriInvalid);
-            else if (endpoint.Transport != TurnTransportKind.Udp)
-                Record(false, $"this client runs TURN over UDP only, not {TurnEndpoint.TransportName(endpoint.Transport)}",
-                    NetworkEventCodes.TurnTransportUnsupported);
-            else if (Record(true, endpoint.CanonicalUri)
-                && await ResolveAsync(endpoint, Record, ct))
-            {
-                var step = TimeSpan.FromMilliseconds(Math.Max(1000, server.AllocationTimeoutMs));
-                await Task.WhenAll(
-                    caller.InitializeAsync(endpoint.CanonicalUri, server.Username, password, step, ct),
-                    echo.InitializeAsync(endpoint.CanonicalUri, server.Username, password, step, ct));
-                var reflexive = caller.ReflexiveEndPoint ?? caller.UnverifiedReflexiveEndPoint;
-                _ = (caller.LocalEndPoint is { } local
-                        ? Record(true, $"UDP socket bound on {local}", valueMs: caller.TurnSocketBindElapsedMs)
-                        : Record(false, "no UDP socket could be bound", NetworkEventCodes.UdpSocketError))
-                    && (reflexive is not null
-                        ? Record(true, $"the server sees this client as {reflexive}", valueMs: caller.TurnStunBindingElapsedMs)
-                        : Record(false, "the server did not answer a STUN Binding", NetworkEventCodes.StunBindingFailed))
-                    && (string.IsNullOrEmpty(server.Username)
-                        ? Record(false, "the server needs a username and password to allocate", NetworkEventCodes.TurnCredentialMissing)
-                        : !caller.TurnIsAllocated ? Failed(caller, NetworkEventCodes.TurnAllocationFailed, "no relay was allocated")
-                        : !echo.TurnIsAllocated ? Failed(echo, NetworkEventCodes.TurnAllocationFailed, "no second relay was allocated")
-                        : Record(true, $"lifetime {caller.TurnLifetimeSeconds}s", valueMs: caller.TurnAllocateElapsedMs))
-                    && await RelayAsync(caller, echo, server, Record, Failed, ct);
-            }
+            await StagesAsync(run, caller, echo, server, password, ct);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            logger.LogWarning(ex, "[TURN-TEST] Stage {Stage} threw", stage);
-            Record(false, ex.Message);
+            logger.LogWarning(ex, "[TURN-TEST] Stage {Stage} threw", run.Stage);
+            run.Fail(ex.Message, null);
         }
         finally
         {
@@ -86,58 +42,152 @@ public sealed class TurnConnectionTester(ILogger logger)
             await echo.DisposeAsync();
         }
 
-        for (var rest = stage; rest <= TurnTestStage.Latency; rest++)
-            steps.Add(TurnTestStep.NotExecuted(rest));
-        var report = new TurnTestReport(server.Id, server.Name, DateTimeOffset.UtcNow, steps);
+        var report = new TurnTestReport(server.Id, server.Name, DateTimeOffset.UtcNow, run.Finish());
         logger.LogInformation("[TURN-TEST] {Summary}", report.Summary());
         return report;
     }
 
-    static async Task<bool> ResolveAsync(TurnEndpoint endpoint, Func<bool, string, string?, long?, bool> record, CancellationToken ct)
+    static async Task StagesAsync(Run run, UdpTransportBackend caller, UdpTransportBackend echo,
+        TurnServerSettings server, string? password, CancellationToken ct)
     {
+        if (!TurnEndpoint.TryParse(server.Uri, out var endpoint, out var reason))
+        {
+            run.Fail(reason, NetworkEventCodes.TurnUriInvalid);
+            return;
+        }
+        if (endpoint.Transport != TurnTransportKind.Udp)
+        {
+            run.Fail($"this client runs TURN over UDP only, not {TurnEndpoint.TransportName(endpoint.Transport)}",
+                NetworkEventCodes.TurnTransportUnsupported);
+            return;
+        }
+        run.Pass(endpoint.CanonicalUri);
+
         var watch = Stopwatch.StartNew();
+        IPAddress? address;
         try
         {
-            var addresses = await Dns.GetHostAddressesAsync(endpoint.Host, ct);
-            var v4 = addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
-            return v4 is not null
-                ? record(true, $"{endpoint.Host} → {v4}", null, watch.ElapsedMilliseconds)
-                : record(false, $"{endpoint.Host} has no IPv4 address", NetworkEventCodes.TurnDnsFailed, null);
+            address = (await Dns.GetHostAddressesAsync(endpoint.Host, ct))
+                .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
         }
         catch (SocketException ex)
         {
-            return record(false, $"{endpoint.Host}: {ex.Message}", NetworkEventCodes.TurnDnsFailed, null);
+            run.Fail($"{endpoint.Host}: {ex.Message}", NetworkEventCodes.TurnDnsFailed);
+            return;
         }
-    }
+        if (address is null)
+        {
+            run.Fail($"{endpoint.Host} has no IPv4 address", NetworkEventCodes.TurnDnsFailed);
+            return;
+        }
+        run.Pass($"{endpoint.Host} → {address}", watch.ElapsedMilliseconds);
 
-    /// <summary>Relayed address, permissions, channel and the round trip through both relays.</summary>
-    static async Task<bool> RelayAsync(UdpTransportBackend caller, UdpTransportBackend echo, TurnServerSettings server,
-        Func<bool, string, string?, long?, bool> record, Func<UdpTransportBackend, string, string, bool> failed,
-        CancellationToken ct)
-    {
+        var step = TimeSpan.FromMilliseconds(Math.Max(1000, server.AllocationTimeoutMs));
+        await Task.WhenAll(
+            caller.InitializeAsync(endpoint.CanonicalUri, server.Username, password, step, ct),
+            echo.InitializeAsync(endpoint.CanonicalUri, server.Username, password, step, ct));
+        if (caller.LocalEndPoint is not { } local)
+        {
+            run.Fail("no UDP socket could be bound", NetworkEventCodes.UdpSocketError);
+            return;
+        }
+        run.Pass($"UDP socket bound on {local}", caller.TurnSocketBindElapsedMs);
+
+        if ((caller.ReflexiveEndPoint ?? caller.UnverifiedReflexiveEndPoint) is not { } reflexive)
+        {
+            run.Fail("the server did not answer a STUN Binding", NetworkEventCodes.StunBindingFailed);
+            return;
+        }
+        run.Pass($"the server sees this client as {reflexive}", caller.TurnStunBindingElapsedMs);
+
+        if (string.IsNullOrEmpty(server.Username))
+        {
+            run.Fail("the server needs a username and password to allocate", NetworkEventCodes.TurnCredentialMissing);
+            return;
+        }
+        foreach (var side in new[] { caller, echo })
+        {
+            if (!side.TurnIsAllocated)
+            {
+                run.Fail(side, "no relay was allocated", NetworkEventCodes.TurnAllocationFailed);
+                return;
+            }
+        }
+        run.Pass($"lifetime {caller.TurnLifetimeSeconds}s", caller.TurnAllocateElapsedMs);
+
         if (caller.TurnRelayEndPoint is not { } callerRelay || echo.TurnRelayEndPoint is not { } echoRelay)
-            return record(false, "the allocation named no relayed address", NetworkEventCodes.TurnAllocationFailed, null);
-        record(true, callerRelay.ToString(), null, null);
+        {
+            run.Fail("the allocation named no relayed address", NetworkEventCodes.TurnAllocationFailed);
+            return;
+        }
+        run.Pass(callerRelay.ToString());
 
+        // Each relay must let the other's traffic in before anything can cross.
         var timeout = TimeSpan.FromMilliseconds(Math.Max(1000, server.ConnectionTimeoutMs));
-        if (!await caller.PrepareTurnPeerAsync(echoRelay, timeout))
-            return failed(caller, NetworkEventCodes.TurnPermissionFailed, $"no permission for {echoRelay}");
-        if (!await echo.PrepareTurnPeerAsync(callerRelay, timeout))
-            return failed(echo, NetworkEventCodes.TurnPermissionFailed, $"no permission for {callerRelay}");
-        record(true, $"{callerRelay} and {echoRelay} may reach each other", null, null);
+        foreach (var (side, peer) in new[] { (caller, echoRelay), (echo, callerRelay) })
+        {
+            if (!await side.PrepareTurnPeerAsync(peer, timeout))
+            {
+                run.Fail(side, $"no permission for {peer}", NetworkEventCodes.TurnPermissionFailed);
+                return;
+            }
+        }
+        run.Pass($"{callerRelay} and {echoRelay} may reach each other");
 
         if (caller.TurnFraming is not { } framing || !framing.StartsWith("ChannelData", StringComparison.Ordinal))
-            return record(false, "the relay bound no channel; data would travel as Send indications",
-                NetworkEventCodes.TurnChannelBindFailed, null);
-        record(true, framing, null, null);
+        {
+            run.Fail("the relay bound no channel; data would travel as Send indications",
+                NetworkEventCodes.TurnChannelBindFailed);
+            return;
+        }
+        run.Pass(framing);
 
         // The echoing side answers probes through its own relay, as a session's peer would.
         echo.ConnectToPeer(callerRelay, useTurnRelay: true);
         if (!await caller.ProbeViaTurnRelayAsync(echoRelay, timeout, ct))
-            return failed(caller, NetworkEventCodes.TurnDataFailed, "nothing came back through the relay");
-        record(true, "a media-sized burst went out and came back through the relay", null, null);
+        {
+            run.Fail(caller, "nothing came back through the relay", NetworkEventCodes.TurnDataFailed);
+            return;
+        }
+        run.Pass("a media-sized burst went out and came back through the relay");
 
         var rtt = (long)(caller.RelayProbeRtt?.TotalMilliseconds ?? 0);
-        return record(true, $"{rtt} ms through both relays", null, rtt);
+        run.Pass($"{rtt} ms through both relays", rtt);
+    }
+
+    /// <summary>The steps so far; each Pass or Fail records the current stage and moves to the next.</summary>
+    sealed class Run
+    {
+        readonly List<TurnTestStep> _steps = new();
+        readonly Stopwatch _clock = Stopwatch.StartNew();
+
+        public TurnTestStage Stage { get; private set; }
+
+        public void Pass(string detail, long? valueMs = null) => Add(TurnTestOutcome.Success, detail, null, valueMs);
+
+        public void Fail(string detail, string? code) => Add(TurnTestOutcome.Failed, detail, code, null);
+
+        /// <summary>The backend keeps its last TURN failure as "CODE: detail"; without one the stage's own words stand.</summary>
+        public void Fail(UdpTransportBackend side, string detail, string code)
+        {
+            var last = side.TurnLastError;
+            var split = last?.IndexOf(": ") ?? -1;
+            if (split > 0)
+                Fail(last![(split + 2)..], last[..split]);
+            else
+                Fail(detail, code);
+        }
+
+        public IReadOnlyList<TurnTestStep> Finish()
+        {
+            while (Stage <= TurnTestStage.Latency)
+                _steps.Add(TurnTestStep.NotExecuted(Stage++));
+            return _steps;
+        }
+
+        void Add(TurnTestOutcome outcome, string detail, string? code, long? valueMs)
+        {
+            _steps.Add(new TurnTestStep(Stage++, outcome, detail, code, _clock.ElapsedMilliseconds, valueMs));
+        }
     }
 }
