@@ -43,6 +43,9 @@ public static class FileWindowPolicy
     public const int UnmeasuredAckTimeoutMs = 8 * 1000;
     public const int AckRttFactor = 4;
     public const int MaxConcurrentSends = 3;
+    /// <summary>The file lane's rate band, the clamp a lane probe is held to before sizing.</summary>
+    public const long MinimumRateBps = 256_000;
+    public const long MaximumRateBps = 20_000_000;
 
     /// <summary>Equal-share law: every active sender keeps its own
     /// window/N whenever that is at least two chunks, otherwise the smaller of
