@@ -11,8 +11,8 @@ public sealed record ClipboardDownloadInfo(
     long TotalBytes,
     long BytesWritten,
     ClipboardDownloadState State,
-    string DestinationPath,
-    string Message,
+    string? DestinationPath,
+    string? Message,
     bool ResumedFromDisk,
     double SpeedBytesPerSecond = 0)
 {

@@ -1868,6 +1868,8 @@ public sealed class FileTransferManager : IAsyncDisposable
                 while (!verdict.Task.IsCompleted && Environment.TickCount64 < verdictDeadline && !ct.IsCancellationRequested)
                 {
                     await SendMessageAsync(new FileTransferMessage.VerifyRequest(transferId), ct).ConfigureAwait(false);
+                    // Waiting for the receiver's hash is not a stall; the verdict deadline bounds it.
+                    state.Touch();
                     // WhenAny does not throw when the delay is cancelled; the loop condition then
                     // sees the cancellation.
                     await Task.WhenAny(verdict.Task, Task.Delay(1500, ct)).ConfigureAwait(false);
@@ -2005,6 +2007,13 @@ public sealed class FileTransferManager : IAsyncDisposable
         // Verification is queued only by a newly accepted chunk that completes the set; a repeated
         // last chunk does not queue it again.
         await coalescer.AcceptAsync(chunk, accepted, ct).ConfigureAwait(false);
+        // A new chunk is progress: the receiver's bytes and idle clock move, so the stall sweep
+        // does not fail a receive that is still arriving.
+        if (accepted == ChunkAcceptResult.Accepted)
+        {
+            state.BytesTransferred = (ulong)assembler.AckedBytes;
+            state.Touch();
+        }
 
         // If this was the last piece, queue whole-file verification and finalization.
         if (accepted != ChunkAcceptResult.Accepted || !assembler.HasEveryChunk)

@@ -112,14 +112,14 @@ public sealed class TcpFileTransferSession : IAsyncDisposable
             () => Volatile.Read(ref _channel).Budget,
             new CurrentChannelObserver(() => Volatile.Read(ref _channel)),
             maxActiveTransfers,
-            queueLimit: 16,
-            sendQueueByteLimit: 64L * 1024 * 1024,
+            maxQueuedOffers: 16,
+            maxInFlightBytes: 64L * 1024 * 1024,
             // Control traffic (heartbeats, acks, the resume handshake) bypasses the chunk queue.
-            sendDirect: SendAsync,
+            sendDataPriorityAsync: SendAsync,
             true,
             // The link counts as busy while it is not connected, its heartbeat has expired, or the peer
             // has gone quiet for longer than the deferral threshold.
-            linkIsBusy: () =>
+            linkUnresponsive: () =>
             {
                 var channel = Volatile.Read(ref _channel);
                 if (channel is null) return true;
