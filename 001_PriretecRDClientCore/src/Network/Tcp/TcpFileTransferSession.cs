@@ -573,6 +573,9 @@ public sealed class TcpFileTransferSession : IAsyncDisposable
     public Task AcceptTransferAsync(Guid transferId, string destinationDirectory, CancellationToken ct = default,
         DuplicatePolicy policy = DuplicatePolicy.Rename)
     {
+        // The dialog accepts every offer here: a folder or a batch lands under the chosen folder whole.
+        if (GetTrees().Any(t => t.TreeId == transferId)) return AcceptTreeAsync(transferId, destinationDirectory, ct);
+        if (GetBatches().Any(b => b.BatchId == transferId)) return AcceptBatchAsync(transferId, destinationDirectory, ct);
         // The lookup supplies the filename for resolving the destination; an unknown id throws
         // InvalidOperationException.
         var state = _manager.GetTransfers().FirstOrDefault(t => t.TransferId == transferId)

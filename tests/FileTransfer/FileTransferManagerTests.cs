@@ -1,0 +1,35 @@
+using System.Security.Cryptography;
+using Microsoft.Extensions.Logging.Abstractions;
+using Priretec.RD.Client.Core.FileTransfer;
+using Priretec.RD.Common.Protocol;
+using Xunit;
+
+namespace Priretec.RD.Tests.FileTransfer;
+
+public sealed class FileTransferManagerTests
+{
+    [Fact]
+    public async Task ArrivingChunksKeepAReceiveOutOfTheStallSweep()
+    {
+        await using var manager = new FileTransferManager(NullLogger<FileTransferManager>.Instance,
+            (_, _) => Task.CompletedTask, startTelemetryTimer: false) { NoProgressTimeoutMs = 150 };
+        var data = RandomNumberGenerator.GetBytes(3 * 16384);
+        var id = Guid.NewGuid();
+        string Hex(ReadOnlySpan<byte> bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
+        await manager.HandleMessageAsync(new FileTransferMessage.Request(id, "slow.bin", (ulong)data.Length, 16384, 3, Hex(data), "", ""));
+        var dir = Directory.CreateTempSubdirectory("stall-").FullName;
+        await manager.AcceptTransferAsync(id, Path.Combine(dir, "slow.bin"));
+
+        for (var i = 0; i < 2; i++)
+        {
+            await Task.Delay(100);
+            var chunk = data.AsSpan(i * 16384, 16384).ToArray();
+            await manager.HandleMessageAsync(new FileTransferMessage.Chunk(id, i, (ulong)(i * 16384), 16384, 3, Hex(chunk), chunk));
+        }
+
+        // 200 ms since the accept, but the last chunk landed just now: the receive is alive.
+        Assert.Equal(0, manager.FailStalledTransfers());
+        Assert.Equal(2UL * 16384, manager.GetTransfers().Single().BytesTransferred);
+        Directory.Delete(dir, recursive: true);
+    }
+}
