@@ -614,10 +614,11 @@ public partial class Home : IAsyncDisposable
         _fileDialogMode = FileTransferDialog.DialogMode.ActiveTransfers;
         if (session != null)
         {
-            // A save path with no folder part, such as "report.pdf", falls back to the Desktop.
+            // A save path with no folder part, such as "report.pdf", falls back to the default
+            // download folder (Downloads, else the Desktop; the Desktop is empty on Linux).
             var directory = Path.GetDirectoryName(args.SavePath);
             if (string.IsNullOrEmpty(directory))
-                directory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+                directory = ClipboardFileDownloader.DefaultDirectory();
             try
             {
                 await session.AcceptTransferAsync(args.TransferId, directory, _tcpFileCts.Token);

@@ -94,10 +94,10 @@ public partial class RemoteViewer : ComponentBase, IAsyncDisposable
         {
             var saveDirectory = System.IO.Path.GetDirectoryName(args.SavePath);
             // A bare file name such as "a.txt" gives no directory, so the file is saved to the
-            // Desktop instead.
+            // default download folder (Downloads, else the Desktop; the Desktop is empty on Linux).
             if (string.IsNullOrEmpty(saveDirectory))
             {
-                saveDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+                saveDirectory = ClipboardFileDownloader.DefaultDirectory();
             }
 
             try
