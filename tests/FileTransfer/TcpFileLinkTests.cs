@@ -156,4 +156,20 @@ public sealed class TcpFileLinkTests : IAsyncLifetime
         // Chunks acknowledged before the cut were not sent again.
         Assert.True(done.RepairSends < done.FreshSends / 2, $"repairs {done.RepairSends} of {done.FreshSends}");
     }
+
+    [Fact]
+    public async Task DialWithAnotherPasswordIsRefusedAndTheListenerStaysOpen()
+    {
+        var sessionId = Guid.NewGuid();
+        var nonce = RandomNumberGenerator.GetBytes(32);
+        await using var host = new TcpFileChannel(NullLogger.Instance, sessionId);
+        await using var stranger = new TcpFileChannel(NullLogger.Instance, sessionId);
+        var accept = host.StartHostAsync(0, "AA11", nonce, _cts.Token);
+        var endpoint = new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, host.LocalEndPoint!.Port);
+
+        await Assert.ThrowsAnyAsync<Exception>(() => stranger.ConnectAsync(endpoint, "BB22", nonce, _cts.Token));
+
+        Assert.False(accept.IsCompleted);
+        Assert.NotEqual(TcpFileLinkState.Connected, host.State);
+    }
 }
