@@ -7,7 +7,8 @@ namespace Priretec.RD.Client.Core.Network.Tcp;
 
 /// <summary>
 /// A router port mapping for the host's file listener, advertised as an extra public candidate,
-/// plus the address rules the coordinator orders and filters candidates by.
+/// plus the address rules the coordinator orders and filters candidates by. <see cref="AcquireAsync"/>
+/// stands in for the router mapping (README, "Stand-ins"): no gateway is reachable here.
 /// </summary>
 public sealed class TcpFilePortLease : IAsyncDisposable
 {
