@@ -30,6 +30,7 @@ public sealed class FileTransferManagerTests
         // 200 ms since the accept, but the last chunk landed just now: the receive is alive.
         Assert.Equal(0, manager.FailStalledTransfers());
         Assert.Equal(2UL * 16384, manager.GetTransfers().Single().BytesTransferred);
+        await manager.CancelTransferAsync(id);
         Directory.Delete(dir, recursive: true);
     }
 }
