@@ -17,7 +17,7 @@ namespace Priretec.RD.Tests.Sessions;
 /// Host and viewer managers of two machines joined through the stand-in signalling server; each
 /// test starts behind the licence check, at ViewerSessionManager.CreateSessionAsync.
 /// </summary>
-public class SessionTests(SignalingServerFixture server) : IClassFixture<SignalingServerFixture>
+public partial class SessionTests(SignalingServerFixture server) : IClassFixture<SignalingServerFixture>
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
     private const string Password = "246810";

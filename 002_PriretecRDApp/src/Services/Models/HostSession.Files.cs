@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
 using Priretec.RD.Client.Core.FileTransfer;
@@ -10,8 +11,13 @@ namespace Priretec.RD.App.Services.Models;
 /// <summary>The session's TCP file link: direct when the viewer can dial it, else through the server's relay.</summary>
 public sealed partial class HostSession
 {
+    private readonly ClipboardFileLane _clipboardLane = new();
+    /// <summary>An announce asked for off the direct path, sent once the path is direct.</summary>
+    private int _announceHeld;
+
     public TcpFileLinkCoordinator? TcpFileLink { get; private set; }
-    public bool FilePathIsDirect => TcpFileLink?.LinkKind == TcpFileLinkKind.Direct;
+    /// <summary>Clipboard files travel on the session's transport, and only on its direct path.</summary>
+    public bool FilePathIsDirect => CurrentTransport?.IsDirectUdp == true;
 
     internal event Action<FileTransferState>? OnTransferChanged;
     internal event Action<FileTransferState>? OnIncomingTransfer;
@@ -23,8 +29,24 @@ public sealed partial class HostSession
         return Task.CompletedTask;
     }
 
+    /// <summary>Announces this device's clipboard files to the viewer, or holds the announce until the path is direct.</summary>
+    public void PushClipboardFilesNow()
+    {
+        if (!FilePathIsDirect)
+        {
+            Interlocked.Exchange(ref _announceHeld, 1);
+            return;
+        }
+        if (_clipboardLane.Announce() is { } announce) Send(announce, ControlTier.Confirmed);
+        else _log.LogInformation("Clipboard files: this device's clipboard holds no files to announce");
+    }
+
     partial void StartFileLink()
     {
+        CurrentTransport!.OnPathChanged += (_, to) =>
+        {
+            if (to == TransportLayer.DirectUdp && Interlocked.Exchange(ref _announceHeld, 0) == 1) PushClipboardFilesNow();
+        };
         var sessionId = Guid.Parse(SessionId);
         var link = new TcpFileLinkCoordinator(_loggerFactory, sessionId, PeerId, SharedSecretHex,
             m => _signaling.SendAsync(m),
@@ -54,11 +76,30 @@ public sealed partial class HostSession
 
     partial void HandleFileSignal(SignalingMessage message) => TcpFileLink?.HandleSignaling(message);
 
-    /// <summary>The viewer holds part of a file this side sent: send the rest.</summary>
+    /// <summary>
+    /// The viewer asks for a slice of an announced clipboard file, offers its own clipboard files,
+    /// or holds part of a file this side sent (send the rest).
+    /// </summary>
     partial void HandleFileControl(string type, JsonObject node)
     {
+        if (type == ClipboardFileLane.RequestType)
+        {
+            _ = AnswerClipboardRequestAsync(node);
+            return;
+        }
+        if (type == ClipboardFileLane.AnnounceType)
+        {
+            _log.LogInformation("The viewer offers {Count} clipboard files", node["files"]?.AsArray().Count);
+            return;
+        }
         if (TcpFileLink?.Session is not { } files || node["fileId"]?.GetValue<Guid>() is not { } fileId) return;
         _ = files.ResumeSendAsync(fileId).ContinueWith(
             t => _log.LogWarning(t.Exception, "Resume of {File} failed", fileId), TaskContinuationOptions.OnlyOnFaulted);
+    }
+
+    private async Task AnswerClipboardRequestAsync(JsonObject request)
+    {
+        if (CurrentTransport is { } transport)
+            await transport.SendControlAsync(JsonSerializer.Serialize(await _clipboardLane.AnswerAsync(request)));
     }
 }

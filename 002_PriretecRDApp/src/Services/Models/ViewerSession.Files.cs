@@ -1,5 +1,7 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
+using Priretec.RD.Client.Core.FileTransfer;
 using Priretec.RD.Client.Core.Network;
 using Priretec.RD.Client.Core.Network.Tcp;
 using Priretec.RD.Common.Protocol;
@@ -12,15 +14,87 @@ public sealed partial class ViewerSession
     /// <summary>The host's file-link messages that came before this side's link existed.</summary>
     private readonly List<SignalingMessage> _earlyFileSignals = [];
 
+    private readonly ClipboardFileLane _clipboardLane = new();
+    /// <summary>Host list positions still shown, in the host's order; a removed file leaves the list.</summary>
+    private List<int> _shownHostFiles = [];
+    /// <summary>Downloads and an announce asked for off the direct path, started once it is direct.</summary>
+    private readonly List<(int HostIndex, string Folder)> _heldDownloads = [];
+    private int _announceHeld;
+
     public TcpFileLinkCoordinator? TcpFileLink { get; private set; }
-    public bool FilePathIsDirect => TcpFileLink?.LinkKind == TcpFileLinkKind.Direct;
+    /// <summary>Clipboard files travel on the session's transport, and only on its direct path.</summary>
+    public bool FilePathIsDirect => CurrentTransport?.IsDirectUdp == true;
+    public ClipboardFileDownloader? ClipboardDownloads { get; private set; }
+    /// <summary>The host's last announced clipboard files, less those the user removed.</summary>
+    public IReadOnlyList<ClipboardFileInfo> HostClipboardFiles => _shownHostFiles.Select(i => _hostFiles[i]).ToArray();
+    public IReadOnlyList<int> HostClipboardFileIndices => _shownHostFiles.ToArray();
+    private ClipboardFileInfo[] _hostFiles = [];
+
+    /// <summary>The host announced the files on its clipboard.</summary>
+    public event Action<ClipboardFileInfo[]>? OnClipboardFilesReceived;
+    /// <summary>This side's clipboard files could not be offered; why.</summary>
+    public event Action<string>? OnClipboardFilePushFailed;
 
     /// <summary>Asks the host to send the rest of a file this side holds part of.</summary>
     public Task RequestFileResumeAsync(Guid fileId, long confirmedBytes) =>
         Send(new { type = "resumeFile", fileId, offset = confirmedBytes }, ControlTier.Confirmed);
 
+    /// <summary>Offers this device's clipboard files to the host, or holds the offer until the path is direct.</summary>
+    public void PushClipboardFilesNow()
+    {
+        if (!FilePathIsDirect)
+        {
+            Interlocked.Exchange(ref _announceHeld, 1);
+            return;
+        }
+        if (_clipboardLane.Announce() is { } announce) _ = Send(announce, ControlTier.Confirmed);
+        else OnClipboardFilePushFailed?.Invoke("کلیپ‌بورد این دستگاه فایلی ندارد");
+    }
+
+    /// <summary>Starts (or continues) the download of a host clipboard file; null when it waits for the direct path.</summary>
+    public ClipboardDownloadInfo? StartClipboardDownload(int hostIndex, string folder)
+    {
+        if (ClipboardDownloads is not { } downloads || hostIndex < 0 || hostIndex >= _hostFiles.Length) return null;
+        if (!FilePathIsDirect)
+        {
+            lock (_heldDownloads) _heldDownloads.Add((hostIndex, folder));
+            return null;
+        }
+        return downloads.Start(_hostFiles[hostIndex], hostIndex, folder);
+    }
+
+    public void PauseClipboardDownload(Guid downloadId) => ClipboardDownloads?.Pause(downloadId);
+
+    public void ResumeClipboardDownload(Guid downloadId) => ClipboardDownloads?.Resume(downloadId);
+
+    public void CancelClipboardDownload(Guid downloadId) => ClipboardDownloads?.Cancel(downloadId);
+
+    /// <summary>Hides a host file from the list; the host's positions of the others stay.</summary>
+    public void RemoveHostClipboardFile(int hostIndex) => _shownHostFiles = _shownHostFiles.Where(i => i != hostIndex).ToList();
+
+    /// <summary>The direct path came (back): what waited for it goes now.</summary>
+    private void OnDirectPath()
+    {
+        if (Interlocked.Exchange(ref _announceHeld, 0) == 1) PushClipboardFilesNow();
+        (int HostIndex, string Folder)[] held;
+        lock (_heldDownloads)
+        {
+            held = [.. _heldDownloads];
+            _heldDownloads.Clear();
+        }
+        foreach (var (index, folder) in held) StartClipboardDownload(index, folder);
+    }
+
     partial void StartFileLink()
     {
+        ClipboardDownloads = new ClipboardFileDownloader(_loggerFactory.CreateLogger<ClipboardFileDownloader>(),
+            (streamId, index, offset, length) => CurrentTransport is { } t
+                ? t.SendControlAsync(JsonSerializer.Serialize(ClipboardFileLane.Request(streamId, index, offset, length)))
+                : Task.CompletedTask);
+        CurrentTransport!.OnPathChanged += (_, to) =>
+        {
+            if (to == TransportLayer.DirectUdp) OnDirectPath();
+        };
         var sessionId = Guid.Parse(SessionId);
         var link = new TcpFileLinkCoordinator(_loggerFactory, sessionId, PeerId, SharedSecretHex,
             m => _signaling.SendAsync(m),
@@ -57,9 +131,24 @@ public sealed partial class ViewerSession
         }
     }
 
-    /// <summary>The host holds part of a file this side sent: send the rest.</summary>
+    /// <summary>
+    /// The host announces its clipboard files or answers a chunk request, or holds part of a file
+    /// this side sent (send the rest).
+    /// </summary>
     partial void HandleFileControl(string type, JsonObject node)
     {
+        switch (type)
+        {
+            case ClipboardFileLane.AnnounceType:
+                var announced = node["files"].Deserialize<ClipboardFileInfo[]>() ?? [];
+                (_hostFiles, _shownHostFiles) = (announced, Enumerable.Range(0, announced.Length).ToList());
+                ClipboardDownloads?.OnPeerFileList(announced);
+                OnClipboardFilesReceived?.Invoke(announced);
+                return;
+            case ClipboardFileLane.ReplyType:
+                ClipboardDownloads?.TryHandleBinaryResponse(ClipboardFileLane.ToDatagram(node));
+                return;
+        }
         if (TcpFileLink?.Session is not { } files || node["fileId"]?.GetValue<Guid>() is not { } fileId) return;
         _ = files.ResumeSendAsync(fileId).ContinueWith(
             t => _log.LogWarning(t.Exception, "Resume of {File} failed", fileId), TaskContinuationOptions.OnlyOnFaulted);

@@ -241,6 +241,7 @@ public sealed partial class ViewerSession
         if (tellPeer && CurrentTransport is { IsConnected: true } t)
             await t.SendControlAsync(JsonSerializer.Serialize(new { type = "bye", reason }));
         foreach (var owned in _owned) await owned.DisposeAsync();
+        ClipboardDownloads?.Dispose();
         _keyExchange?.Dispose();
         OnDisconnected?.Invoke(reason);
     }
@@ -351,7 +352,7 @@ public sealed partial class ViewerSession
                 OnPeerLeft?.Invoke(reason);
                 _ = CloseAsync(reason, tellPeer: false);
                 break;
-            case "resumeFile":
+            case "resumeFile" or ClipboardFileLane.AnnounceType or ClipboardFileLane.ReplyType:
                 HandleFileControl(type, node);
                 break;
             default:

@@ -1,0 +1,87 @@
+using System.Security.Cryptography;
+using Priretec.RD.App.Services.Models;
+using Priretec.RD.Client.Core.FileTransfer;
+using Priretec.RD.Client.Core.Network.Tcp;
+using Priretec.RD.Common.Protocol;
+using Priretec.RD.Platform.Windows.Clipboard;
+using Xunit;
+
+namespace Priretec.RD.Tests.Sessions;
+
+/// <summary>Files across an open session: over the TCP file link both ways, and the host's clipboard files.</summary>
+public partial class SessionTests
+{
+    private static string NewFile(int size)
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("session-files-").FullName, $"f{size}.bin");
+        File.WriteAllBytes(path, RandomNumberGenerator.GetBytes(size));
+        return path;
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(100);
+        Assert.True(condition(), "timed out");
+    }
+
+    [Fact]
+    public async Task AFileGoesFromHostToViewerAndAnotherFromViewerToHost()
+    {
+        var (host, hostId, viewer, _) = await MachinesAsync();
+        var session = await OpenAsync(viewer, hostId, new Page());
+        await Until(() => host.TcpFileSession?.LinkState == TcpFileLinkState.Connected
+                          && session.TcpFileLink?.LinkState == TcpFileLinkState.Connected);
+        var into = Directory.CreateTempSubdirectory("session-files-in-").FullName;
+
+        // The viewer accepts as RemoteViewer's file poll does; the host as Home's incoming request does.
+        var viewerFiles = session.TcpFileLink!.Session!;
+        viewerFiles.IncomingTransferRequest += (_, s) => _ = viewerFiles.AcceptTransferAsync(s.TransferId, into);
+        host.OnTcpFileIncomingRequest += s => _ = host.TcpFileSession!.AcceptTransferAsync(s.TransferId, into);
+        var hostDone = new TaskCompletionSource<FileTransferState>(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.OnTcpFileTransferChanged += s =>
+        {
+            if (s.Status is FileTransferStatus.Completed or FileTransferStatus.Failed && s.Direction == FileTransferDirection.Receiving)
+                hostDone.TrySetResult(s);
+        };
+        var viewerDone = new TaskCompletionSource<FileTransferState>(TaskCreationOptions.RunContinuationsAsynchronously);
+        session.TcpFileLink.TransferCompleted += (_, s) => { if (s.Direction == FileTransferDirection.Receiving) viewerDone.TrySetResult(s); };
+
+        var down = NewFile(300_000);
+        await host.TcpFileSession!.SendFileAsync(down);
+        Assert.Equal(FileTransferStatus.Completed, (await viewerDone.Task.WaitAsync(Wait)).Status);
+        Assert.Equal(File.ReadAllBytes(down), File.ReadAllBytes(Path.Combine(into, Path.GetFileName(down))));
+
+        var up = NewFile(200_000);
+        await viewerFiles.SendFileAsync(up);
+        Assert.Equal(FileTransferStatus.Completed, (await hostDone.Task.WaitAsync(Wait)).Status);
+        Assert.Equal(File.ReadAllBytes(up), File.ReadAllBytes(Path.Combine(into, Path.GetFileName(up))));
+    }
+
+    [Fact]
+    public async Task AHostClipboardFileDownloadedWithAPauseAndAResumeArrivesWhole()
+    {
+        var (host, hostId, viewer, _) = await MachinesAsync();
+        var session = await OpenAsync(viewer, hostId, new Page());
+        var offered = NewFile(3_000_000);
+        Assert.True(ClipboardFileCopy.TryCopy([offered]));
+        var announced = new TaskCompletionSource<ClipboardFileInfo[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+        session.OnClipboardFilesReceived += files => announced.TrySetResult(files);
+
+        await Until(() => host.CurrentSession!.FilePathIsDirect && session.FilePathIsDirect);
+        host.CurrentSession!.PushClipboardFilesNow();
+        Assert.Equal(Path.GetFileName(offered), (await announced.Task.WaitAsync(Wait)).Single().FileName);
+
+        var into = Directory.CreateTempSubdirectory("clipboard-in-").FullName;
+        var started = session.StartClipboardDownload(0, into)!;
+        ClipboardDownloadInfo Download() => session.ClipboardDownloads!.Snapshot().Single(d => d.DownloadId == started.DownloadId);
+        await Until(() => Download().State == ClipboardDownloadState.Downloading);
+        session.PauseClipboardDownload(started.DownloadId);
+        Assert.Equal(ClipboardDownloadState.Paused, Download().State);
+        Assert.True(Download().BytesWritten < 3_000_000);
+
+        session.ResumeClipboardDownload(started.DownloadId);
+        await Until(() => Download().State is ClipboardDownloadState.Completed or ClipboardDownloadState.Failed);
+        Assert.Equal(ClipboardDownloadState.Completed, Download().State);
+        Assert.Equal(File.ReadAllBytes(offered), File.ReadAllBytes(Download().DestinationPath!));
+    }
+}
