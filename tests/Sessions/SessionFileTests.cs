@@ -1,6 +1,12 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using Microsoft.Extensions.Logging.Abstractions;
+using Priretec.RD.App.Services;
 using Priretec.RD.App.Services.Models;
 using Priretec.RD.Client.Core.FileTransfer;
+using Priretec.RD.Client.Core.Network;
+using Priretec.RD.Client.Core.Session;
 using Priretec.RD.Client.Core.Network.Tcp;
 using Priretec.RD.Common.Protocol;
 using Priretec.RD.Platform.Windows.Clipboard;
@@ -54,6 +60,47 @@ public partial class SessionTests
         var up = NewFile(200_000);
         await viewerFiles.SendFileAsync(up);
         Assert.Equal(FileTransferStatus.Completed, (await hostDone.Task.WaitAsync(Wait)).Status);
+        Assert.Equal(File.ReadAllBytes(up), File.ReadAllBytes(Path.Combine(into, Path.GetFileName(up))));
+    }
+
+    /// <summary>
+    /// The file link as the sessions build it, with the host advertising only a port nobody
+    /// listens on: the viewer's dial is refused and the link runs through the server's /ws-file.
+    /// </summary>
+    [Fact]
+    public async Task WhenTheDirectDialIsRefusedTheFileLinkIsRelayedThroughTheServer()
+    {
+        NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
+        var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
+        var (hostLink, hostId) = await RegisteredAsync(config);
+        var (viewerLink, viewerId) = await RegisteredAsync(config);
+        using var closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        var refusedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        var sessionId = Guid.NewGuid();
+        var secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+        TcpFileLinkCoordinator Link(SignalingClient link, string me, string peer) =>
+            new(NullLoggerFactory.Instance, sessionId, peer, secret, m => link.SendAsync(m),
+                isHost => TcpFileLinkSupport.BuildFileRelayUri(link.ServerUrl, sessionId, isHost, me, PasswordHash.Compute(me, Password)),
+                _ => [new TransportCandidate("127.0.0.1", refusedPort, "host")]);
+        await using var host = Link(hostLink, hostId, viewerId);
+        await using var viewer = Link(viewerLink, viewerId, hostId);
+        hostLink.OnMessage += m => { if (m is SignalingMessage.TcpFileRelayReady) host.HandleSignaling(m); };
+        viewerLink.OnMessage += m => { if (m is SignalingMessage.TcpFileEndpoint) viewer.HandleSignaling(m); };
+        _ = host.RunHostAsync();
+        _ = viewer.RunViewerAsync();
+        await Until(() => host.LinkState == TcpFileLinkState.Connected && viewer.LinkState == TcpFileLinkState.Connected);
+        Assert.Equal(TcpFileLinkKind.Relay, viewer.LinkKind);
+
+        var into = Directory.CreateTempSubdirectory("relayed-in-").FullName;
+        var done = new TaskCompletionSource<FileTransferState>(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.IncomingTransferRequest += (_, s) => _ = host.Session!.AcceptTransferAsync(s.TransferId, into);
+        host.TransferCompleted += (_, s) => done.TrySetResult(s);
+        host.TransferFailed += (_, s) => done.TrySetResult(s);
+        var up = NewFile(200_000);
+        await viewer.Session!.SendFileAsync(up);
+        Assert.Equal(FileTransferStatus.Completed, (await done.Task.WaitAsync(Wait)).Status);
         Assert.Equal(File.ReadAllBytes(up), File.ReadAllBytes(Path.Combine(into, Path.GetFileName(up))));
     }
 
