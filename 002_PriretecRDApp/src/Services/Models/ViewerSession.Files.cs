@@ -32,8 +32,6 @@ public sealed partial class ViewerSession
 
     /// <summary>The host announced the files on its clipboard.</summary>
     public event Action<ClipboardFileInfo[]>? OnClipboardFilesReceived;
-    /// <summary>This side's clipboard files could not be offered; why.</summary>
-    public event Action<string>? OnClipboardFilePushFailed;
 
     /// <summary>Asks the host to send the rest of a file this side holds part of.</summary>
     public Task RequestFileResumeAsync(Guid fileId, long confirmedBytes) =>
