@@ -17,7 +17,7 @@ public class KeyExchangeTests
         using var viewer = new ViewerKeyExchange(Secret, Nonce, "1234567890", "9876543210");
 
         var offer = host.CreateOffer("9876543210");
-        var commit = viewer.CreateCommit("1234567890", offer.EphemeralPublicKey);
+        var commit = viewer.CreateCommit("1234567890", offer.EphemeralPublicKey!);
         var result = host.Accept(commit, "9876543210");
         Assert.Equal(KeyExchangeVerdict.Accepted, result.Verdict);
         Assert.True(viewer.VerifyHostCommit(result.Reply!));
@@ -39,7 +39,7 @@ public class KeyExchangeTests
     {
         using var host = new HostKeyExchange(Secret, Nonce, "1234567890", "9876543210");
         using var viewer = new ViewerKeyExchange(Secret, Nonce, "1234567890", "9876543210");
-        var commit = viewer.CreateCommit("1234567890", host.CreateOffer("9876543210").EphemeralPublicKey);
+        var commit = viewer.CreateCommit("1234567890", host.CreateOffer("9876543210").EphemeralPublicKey!);
 
         var forged = host.Accept(commit with { IdentityProof = Flip(commit.IdentityProof) }, "9876543210");
         Assert.Equal(KeyExchangeVerdict.ProofRejected, forged.Verdict);
