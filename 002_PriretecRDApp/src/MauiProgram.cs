@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.Extensions.DependencyInjection;
 using Priretec.RD.App.Components;
 using Priretec.RD.App.Services;
+using Priretec.RD.License;
 
 namespace Priretec.RD.App;
 
@@ -29,6 +30,8 @@ public static class MauiProgram
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         builder.Services.AddHttpClient();
         builder.Services.AddSingleton<FileLoggerService>();
+        // The licence server's address is the setting LicenseServer (the stand-in's http origin).
+        builder.Services.AddSingleton<LicenseService>();
 
         var app = builder.Build();
         ServiceProvider = app.Services;
