@@ -15,7 +15,10 @@ public static class ReconnectCredentials
 
     private static string FilePath => OverrideFilePath is { Length: > 0 } path
         ? path
-        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Priretec.RD", "reconnect.json");
+        // Create: on a fresh profile the folder may not exist yet, and an empty path would put
+        // the file in the working directory.
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolderOption.Create), "Priretec.RD", "reconnect.json");
 
     public static void Save(string clientId, string passwordHash, string peerId, string serverUrl)
     {

@@ -37,7 +37,10 @@ public sealed class LicenseService
 
     public static string FilePath => OverrideFilePath is { Length: > 0 } path
         ? path
-        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Priretec.RD", "license.txt");
+        // Create: on a fresh profile the folder may not exist yet, and an empty path would put
+        // the file in the working directory.
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolderOption.Create), "Priretec.RD", "license.txt");
 
     private sealed record Answer(bool Valid, string? Status);
 
