@@ -32,14 +32,13 @@ public static class MauiProgram
         builder.Services.AddHttpClient();
         builder.Services.AddSingleton<FileLoggerService>();
         builder.Services.AddScoped<CanvasRenderingService>();
-
-        Microsoft.Maui.Storage.FilePicker.Default.PickedPath = builder.Configuration["PickFile"];
         // The licence server's address is the setting LicenseServer (the stand-in's http origin).
         builder.Services.AddSingleton<LicenseService>();
         // The signalling address is the setting SignalingServer (SignalingEndpoint.Resolve).
         builder.Services.AddSingleton<NetworkConfigService>();
         builder.Services.AddSingleton<SignalingClient>();
         builder.Services.AddSingleton<SignalingPresenceProbe>();
+        Microsoft.Maui.Storage.FilePicker.Default.PickedPath = builder.Configuration["PickFile"];
 
         var app = builder.Build();
         ServiceProvider = app.Services;
