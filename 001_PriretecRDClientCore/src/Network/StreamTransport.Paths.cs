@@ -82,7 +82,7 @@ public sealed partial class StreamTransport
     /// </summary>
     public async Task<bool> RetryDirectAsync(bool automatic = false)
     {
-        var resolution = P2PRetryPolicy.Resolve(IsConnected, _signalingLive(), MediaState, _layer);
+        var resolution = P2PRetryPolicy.Resolve(IsConnected, _signaling.IsConnected, MediaState, _layer);
         if (resolution != P2PRetryResolution.NegotiateDirect) return resolution == P2PRetryResolution.AlreadyDirect;
         P2PRetryChain.RequestSent(_logger, _peerId, _layer);
         await NegotiateAsync(Interlocked.Read(ref _generation) + 1, TransportLayer.DirectUdp, "retry", _life.Token).ConfigureAwait(false);
@@ -90,17 +90,12 @@ public sealed partial class StreamTransport
         return IsDirectUdp;
     }
 
-    /// <summary>
-    /// Signalling messages addressed to this transport (candidates, step results, relay frames,
-    /// TCP punch). Returns false for a message that is not the transport's.
-    /// </summary>
-    public bool HandleSignaling(SignalingMessage message)
+    /// <summary>The peer's signalling messages that belong to the transport (candidates, step results, TCP punch).</summary>
+    private void OnSignaling(SignalingMessage message)
     {
+        if (message.FromId != _peerId || _disposed) return;
         switch (message)
         {
-            case SignalingMessage.RelayData data:
-                _relay.Deliver(data);
-                return true;
             case SignalingMessage.TransportCandidates candidates:
                 Slot(_peerCandidates, candidates.Generation).TrySetResult(candidates);
                 // A peer that starts a newer negotiation is followed; the first one is started by ConnectAsync.
@@ -109,22 +104,23 @@ public sealed partial class StreamTransport
                     P2PRetryChain.RequestReceived(_logger, _peerId, _layer);
                     _ = NegotiateAsync(candidates.Generation, ParseLayer(candidates.StartLayer), "peer-request", _life.Token);
                 }
-                return true;
+                break;
             case SignalingMessage.TransportPathResult result:
                 Slot(_peerResults, (result.Generation, result.Step)).TrySetResult(result.Ok);
-                return true;
+                break;
             case TcpPunchRequest request:
                 _ = RunTcpPunchAsync(request.Generation, request);
-                return true;
+                break;
             case TcpPunchResponse response:
                 _tcpPunchCoordinator.OnResponse(response);
-                return true;
+                break;
             case TcpPunchReady ready:
                 _tcpPunchCoordinator.OnReady(ready);
-                return true;
+                break;
         }
-        return false;
     }
+
+    private Task SendSignalingAsync(SignalingMessage message) => _signaling.SendAsync(message, _life.Token);
 
     private static TaskCompletionSource<T> Slot<TKey, T>(ConcurrentDictionary<TKey, TaskCompletionSource<T>> slots, TKey key)
         where TKey : notnull =>
@@ -140,7 +136,7 @@ public sealed partial class StreamTransport
             Interlocked.Exchange(ref _generation, Math.Max(generation, Interlocked.Read(ref _generation)));
             var negotiation = _config.Negotiation;
             var local = await GatherAsync(ct).ConfigureAwait(false);
-            await _sendSignaling(new SignalingMessage.TransportCandidates(_peerId, generation, local, startAt.ToString())).ConfigureAwait(false);
+            await SendSignalingAsync(new SignalingMessage.TransportCandidates(_peerId, generation, local, startAt.ToString())).ConfigureAwait(false);
             var peer = await WaitAsync(Slot(_peerCandidates, generation).Task, negotiation.ClampRemoteWait(), ct).ConfigureAwait(false);
             var remote = UdpCandidatePolicy.SelectRemote(peer?.Candidates ?? []);
             P2PRetryChain.Candidates(_logger, Side, remote);
@@ -337,7 +333,7 @@ public sealed partial class StreamTransport
     /// <summary>Tells the peer how this side fared on a step and waits for its word; both must have got through.</summary>
     private async Task<bool> AgreeAsync(long generation, string step, bool ok, int waitMs, CancellationToken ct)
     {
-        await _sendSignaling(new SignalingMessage.TransportPathResult(_peerId, generation, step, ok)).ConfigureAwait(false);
+        await SendSignalingAsync(new SignalingMessage.TransportPathResult(_peerId, generation, step, ok)).ConfigureAwait(false);
         if (!ok) return false;
         var peer = Slot(_peerResults, (generation, step)).Task;
         var done = await Task.WhenAny(peer, Task.Delay(waitMs + _config.Negotiation.ClampRemoteWait(), ct)).ConfigureAwait(false);
@@ -644,7 +640,7 @@ public sealed partial class StreamTransport
         if (!TransportDiversityOptions.TcpPunchEligible(_layer) || Interlocked.Exchange(ref _tcpPunching, 1) == 1) return;
         try
         {
-            var run = _tcpPunchCoordinator.RunAsync(generation, _peerId, _sendSignaling, _life.Token);
+            var run = _tcpPunchCoordinator.RunAsync(generation, _peerId, SendSignalingAsync, _life.Token);
             if (request is not null) _tcpPunchCoordinator.OnRequest(request);
             if (await run.ConfigureAwait(false) is not { Connected: true, Connection: { } connection }) return;
             var backend = new TcpPunchBackend(connection, _logger);

@@ -27,8 +27,7 @@ public sealed partial class StreamTransport : IAsyncDisposable
     private readonly bool _isHost;
     private readonly TransportEncryption _encryption;
     private readonly EffectiveNetworkConfig _config;
-    private readonly Func<SignalingMessage, Task> _sendSignaling;
-    private readonly Func<bool> _signalingLive;
+    private readonly SignalingClient _signaling;
     private readonly ILogger _logger;
     private readonly ControlChannel _control;
     private readonly MediaSessionStateMachine _media;
@@ -49,28 +48,32 @@ public sealed partial class StreamTransport : IAsyncDisposable
     private long _directAttempts, _directSuccesses;
     private int _transportFailures;
 
+    /// <summary>
+    /// <paramref name="encryption"/> is the key exchange's result for this session; the transport
+    /// owns it from here on. Signalling messages from <paramref name="peerId"/> are read off
+    /// <paramref name="signaling"/> directly.
+    /// </summary>
     public StreamTransport(
+        SignalingClient signaling,
         string peerId,
         bool isHost,
         TransportEncryption encryption,
         EffectiveNetworkConfig config,
-        Func<SignalingMessage, Task> sendSignaling,
-        Func<bool> signalingLive,
         ILogger logger)
     {
+        _signaling = signaling;
         _peerId = peerId;
         _isHost = isHost;
         _encryption = encryption;
         _config = config;
-        _sendSignaling = sendSignaling;
-        _signalingLive = signalingLive;
         _logger = logger;
         _control = new ControlChannel(DeliverControlAsync, logger, ControlChannelOptions.Default);
         _media = new MediaSessionStateMachine(logger);
-        _relay = new WebSocketRelayBackend(peerId, sendSignaling, signalingLive);
+        _relay = new WebSocketRelayBackend(peerId, signaling);
         _relay.OnDataReceived += (data, length, _) => OnFrame(_relay, data, length, null);
         QualityMonitor = new ConnectionQualityMonitor(config.Fallback);
         _tcpPunchCoordinator = new TcpPunchCoordinator(logger);
+        _signaling.OnMessage += OnSignaling;
     }
 
     /// <summary>An inbound control message for the session (acks and the transport's own are kept back).</summary>
@@ -317,6 +320,7 @@ public sealed partial class StreamTransport : IAsyncDisposable
         if (_disposed) return;
         _disposed = true;
         _life.Cancel();
+        _signaling.OnMessage -= OnSignaling;
         _healthTimer?.Dispose();
         _media.End("SESSION_ENDED");
         _state = TransportState.Disconnected;
@@ -327,6 +331,7 @@ public sealed partial class StreamTransport : IAsyncDisposable
         if (_tcpPunch is not null) await _tcpPunch.DisposeAsync().ConfigureAwait(false);
         if (_udp is not null) await _udp.DisposeAsync().ConfigureAwait(false);
         await _relay.DisposeAsync().ConfigureAwait(false);
+        _encryption.Dispose();
         _life.Dispose();
     }
 }

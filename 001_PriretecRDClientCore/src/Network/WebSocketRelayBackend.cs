@@ -3,24 +3,23 @@ using Priretec.RD.Common.Protocol;
 namespace Priretec.RD.Client.Core.Network;
 
 /// <summary>
-/// The floor of every session: sealed frames ride the signalling WebSocket as relay_data
-/// messages, and the server forwards them to the peer. It needs no negotiation, so it is live
-/// whenever signalling is.
+/// The floor of every session: sealed frames ride the signalling WebSocket as binary relay
+/// frames (<see cref="RelayFrame"/>), and the server passes them to the peer. It needs no
+/// negotiation, so it is live whenever signalling is.
 /// </summary>
 public sealed class WebSocketRelayBackend : ITransportBackend, IAsyncDisposable
 {
     private readonly string _peerId;
-    private readonly Func<SignalingMessage, Task> _send;
-    private readonly Func<bool> _signalingLive;
+    private readonly SignalingClient _signaling;
     private long _bytesSent;
     private long _bytesReceived;
     private volatile bool _disposed;
 
-    public WebSocketRelayBackend(string peerId, Func<SignalingMessage, Task> send, Func<bool> signalingLive)
+    public WebSocketRelayBackend(string peerId, SignalingClient signaling)
     {
         _peerId = peerId;
-        _send = send;
-        _signalingLive = signalingLive;
+        _signaling = signaling;
+        _signaling.OnBinary += OnBinary;
     }
 
     public event Action<byte[], int, ReassemblyEvidence?>? OnDataReceived;
@@ -28,23 +27,21 @@ public sealed class WebSocketRelayBackend : ITransportBackend, IAsyncDisposable
     /// <summary>Never raised by this backend: the signalling client reports its own loss.</summary>
     public event Action? OnDisconnected { add { } remove { } }
 
-    public bool IsActive => !_disposed && _signalingLive();
+    public bool IsActive => !_disposed && _signaling.IsConnected;
     public long BytesSent => Interlocked.Read(ref _bytesSent);
     public long BytesReceived => Interlocked.Read(ref _bytesReceived);
 
     public async Task SendAsync(byte[] data, int offset, int length, CancellationToken ct = default)
     {
-        await _send(new SignalingMessage.RelayData(_peerId, Convert.ToBase64String(data, offset, length))).ConfigureAwait(false);
+        await _signaling.SendBinaryAsync(RelayFrame.Build(_peerId, data.AsSpan(offset, length)), ct).ConfigureAwait(false);
         Interlocked.Add(ref _bytesSent, length);
     }
 
-    /// <summary>A relay_data message from the peer; malformed base64 is dropped.</summary>
-    public void Deliver(SignalingMessage.RelayData message)
+    /// <summary>Frames from other peers (other sessions on this socket) are not ours.</summary>
+    private void OnBinary(ReadOnlyMemory<byte> frame)
     {
-        if (_disposed) return;
-        byte[] data;
-        try { data = Convert.FromBase64String(message.Data); }
-        catch (FormatException) { return; }
+        if (_disposed || !RelayFrame.TryParse(frame, out var from, out var payload) || from != _peerId) return;
+        var data = payload.ToArray();
         Interlocked.Add(ref _bytesReceived, data.Length);
         OnDataReceived?.Invoke(data, data.Length, null);
     }
@@ -52,6 +49,7 @@ public sealed class WebSocketRelayBackend : ITransportBackend, IAsyncDisposable
     public ValueTask DisposeAsync()
     {
         _disposed = true;
+        _signaling.OnBinary -= OnBinary;
         return ValueTask.CompletedTask;
     }
 }
