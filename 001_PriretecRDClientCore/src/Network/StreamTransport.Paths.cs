@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Priretec.RD.Common.Protocol;
@@ -44,13 +45,14 @@ public sealed partial class StreamTransport
     private bool _demoted;
     private long _recoveryDueTick, _recoveryWindowStartTick;
     private int _recoveryAttempts, _recoveryAttemptsInWindow;
-    private long _peerMediaReceived, _peerMediaAtLastTick, _sentAtLastTick;
+    private long _peerMediaReceived, _sentTwoTicksAgo, _sentAtLastTick;
     private bool _peerReportsDead;
     private double? _peerDelivery;
     private long _lastCompleted, _lastExpired;
     private string _interfaceSignature = "";
     private long _networkChangeTick, _networkChanges, _natMappingChanges;
     private IPEndPoint? _lastReflexive;
+    private TurnConfig? _offeredTurn;
 
     public IReadOnlyList<NetworkInterfaceCatalog.LocalInterfaceInfo> LocalInterfaces { get; private set; } =
         Array.Empty<NetworkInterfaceCatalog.LocalInterfaceInfo>();
@@ -185,7 +187,8 @@ public sealed partial class StreamTransport
         var list = new List<TransportCandidate>();
         LocalInterfaces = NetworkInterfaceCatalog.Snapshot();
         _interfaceSignature = NetworkInterfaceCatalog.Signature(LocalInterfaces);
-        if (_config.HolePunch.Enabled || TurnServer(stream: false) is not null)
+        var udpTurn = await TurnServerAsync(stream: false, ct).ConfigureAwait(false);
+        if (_config.HolePunch.Enabled || udpTurn is not null)
         {
             // A backend whose socket died (or was disposed) is replaced; a live one keeps its pinhole.
             if (_udp is { IsAlive: false })
@@ -205,8 +208,7 @@ public sealed partial class StreamTransport
             }
             if (!IsUdpLayer(_layer))
             {
-                var turn = TurnServer(stream: false);
-                await _udp!.InitializeAsync(turn?.Server.Uri, turn?.Server.Username, turn?.Password, null, ct, rebindSocket: fresh)
+                await _udp!.InitializeAsync(udpTurn?.Uri, udpTurn?.Username, udpTurn?.Password, null, ct, rebindSocket: fresh)
                     .ConfigureAwait(false);
             }
             var port = _udp!.LocalEndPoint?.Port ?? 0;
@@ -220,12 +222,12 @@ public sealed partial class StreamTransport
             if (_udp.TurnIsAllocated && _udp.TurnRelayEndPoint is { } relay)
                 list.Add(new TransportCandidate(relay.Address.ToString(), relay.Port, "relay"));
         }
-        if (_turnStream is not { IsAllocated: true } && TurnServer(stream: true) is { } streamTurn
-            && TurnEndpoint.TryParse(streamTurn.Server.Uri, out var endpoint))
+        if (_turnStream is not { IsAllocated: true } && await TurnServerAsync(stream: true, ct).ConfigureAwait(false) is { } streamTurn
+            && TurnEndpoint.TryParse(streamTurn.Uri, out var endpoint))
         {
             if (_turnStream is not null) await _turnStream.DisposeAsync().ConfigureAwait(false);
-            _turnStream = new TurnStreamClient(_logger, endpoint, streamTurn.Server.Username, streamTurn.Password,
-                TimeSpan.FromMilliseconds(streamTurn.Server.AllocationTimeoutMs));
+            _turnStream = new TurnStreamClient(_logger, endpoint, streamTurn.Username, streamTurn.Password,
+                TimeSpan.FromMilliseconds(_config.Negotiation.ClampTurnBudget()));
             try
             {
                 await _turnStream.ConnectAsync(ct).ConfigureAwait(false);
@@ -242,17 +244,42 @@ public sealed partial class StreamTransport
         return UdpCandidatePolicy.Select(list);
     }
 
-    /// <summary>The first enabled TURN server of the wanted kind (UDP, or TCP/TLS), with its stored password.</summary>
-    private (TurnServerSettings Server, string Password)? TurnServer(bool stream)
+    /// <summary>
+    /// The TURN relay of the wanted kind (UDP, or TCP/TLS): in Manual mode the first enabled
+    /// configured server with its stored password, in Automatic mode the one the signalling server
+    /// offers with its credentials.
+    /// </summary>
+    private async Task<(string Uri, string Username, string Password)?> TurnServerAsync(bool stream, CancellationToken ct)
     {
-        if (_config.Turn.Mode != TurnMode.Manual) return null;
-        foreach (var server in _config.Turn.Candidates())
-        {
-            if (!TurnEndpoint.TryParse(server.Uri, out var endpoint) || (endpoint.Transport != TurnTransportKind.Udp) != stream) continue;
-            TurnCredentialStore.TryGetPassword(server.Id, out var password);
-            return (server, password ?? "");
-        }
+        bool OfKind(string uri) => TurnEndpoint.TryParse(uri, out var endpoint) && (endpoint.Transport != TurnTransportKind.Udp) == stream;
+        if (_config.Turn.Mode == TurnMode.Manual)
+            foreach (var server in _config.Turn.Candidates().Where(s => OfKind(s.Uri)))
+            {
+                TurnCredentialStore.TryGetPassword(server.Id, out var password);
+                return (server.Uri, server.Username, password);
+            }
+        if (_config.Turn.Mode == TurnMode.Automatic && await OfferedTurnAsync(ct).ConfigureAwait(false) is { Enabled: true } offered)
+            foreach (var uri in offered.Urls.Where(OfKind))
+                return (uri, offered.Username ?? "", offered.Credential ?? "");
         return null;
+    }
+
+    /// <summary>What the signalling server offers at /api/turn-config, asked once per transport.</summary>
+    private async Task<TurnConfig> OfferedTurnAsync(CancellationToken ct)
+    {
+        if (_offeredTurn is not null) return _offeredTurn;
+        var url = SignalingHttpOrigin.FromWebSocketUrl(_signaling.ServerUrl) + "/api/turn-config";
+        try
+        {
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+            _offeredTurn = await http.GetFromJsonAsync<TurnConfig>(url, ct).ConfigureAwait(false) ?? TurnConfig.Disabled;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or NotSupportedException)
+        {
+            _logger.LogInformation("[TRANSPORT] No TURN offer from {Url}: {Error}", url, ex.Message);
+            _offeredTurn = TurnConfig.Disabled;
+        }
+        return _offeredTurn;
     }
 
     private static bool IsUdpLayer(TransportLayer layer) => layer is TransportLayer.DirectUdp or TransportLayer.TurnRelay;
@@ -445,7 +472,8 @@ public sealed partial class StreamTransport
             {
                 type = PathReportType,
                 media = MediaFramesReceived,
-                dead = decision.Inbound == LinkHealth.Silent,
+                // Nothing at all arrives here: whatever we still receive, our way out is dead for the peer.
+                dead = health.InboundSilenceMs >= _config.Fallback.InboundSilenceGraceMs,
             }), ControlTier.Volatile);
             if (NetworkInterfaceCatalog.Signature(NetworkInterfaceCatalog.Snapshot()) is var signature && signature != _interfaceSignature)
             {
@@ -471,11 +499,10 @@ public sealed partial class StreamTransport
         var now = Environment.TickCount64;
         var sent = Interlocked.Read(ref _mediaFramesSent);
         var peerReceived = Interlocked.Read(ref _peerMediaReceived);
-        // The share of what we sent since the last tick that the peer says it received.
-        if (sent > _sentAtLastTick)
-            _peerDelivery = Math.Clamp((double)(peerReceived - _peerMediaAtLastTick) / (sent - _sentAtLastTick), 0, 1);
-        _sentAtLastTick = sent;
-        _peerMediaAtLastTick = peerReceived;
+        // The share the peer says it received of what we had sent two ticks ago: its report lags
+        // by up to a tick plus the trip.
+        if (_sentTwoTicksAgo > 0) _peerDelivery = Math.Min(1, (double)peerReceived / _sentTwoTicksAgo);
+        (_sentTwoTicksAgo, _sentAtLastTick) = (_sentAtLastTick, sent);
         var inboundSilence = SinceTick(Interlocked.Read(ref _lastInboundTick));
         var received = MediaFramesReceived;
         var udp = IsUdpLayer(_layer) ? _udp : null;
