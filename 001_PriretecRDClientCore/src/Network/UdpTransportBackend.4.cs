@@ -334,8 +334,12 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
         }
     }
 
+    /// <summary>
+    /// A permitted TURN peer is answered through the relay even before the session moves onto it:
+    /// its allocation admits only this side's relayed address.
+    /// </summary>
     private (byte[] Data, IPEndPoint Destination) WrapForPath(byte[] packet, IPEndPoint peer) =>
-        _useTurnRelay && _turnServerEndPoint is not null
+        (_useTurnRelay || _turnPeers.ContainsKey(peer)) && _turnServerEndPoint is not null
             ? WrapForRelay(packet, peer)
             : (packet, peer);
 
