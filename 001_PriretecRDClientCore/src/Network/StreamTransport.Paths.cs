@@ -45,7 +45,7 @@ public sealed partial class StreamTransport
     private bool _demoted;
     private long _recoveryDueTick, _recoveryWindowStartTick;
     private int _recoveryAttempts, _recoveryAttemptsInWindow;
-    private long _peerMediaReceived, _sentTwoTicksAgo, _sentAtLastTick;
+    private long _peerMediaReceived, _sentAtPreviousReport, _lastReportTick;
     private bool _peerReportsDead;
     private double? _peerDelivery;
     private long _lastCompleted, _lastExpired;
@@ -441,10 +441,17 @@ public sealed partial class StreamTransport
         Switch(layer, _relay, TransportState.RelayActiveAfterFallback, "the peer moved the session", NetworkEventCodes.PeerRequested);
     }
 
+    /// <summary>
+    /// The peer's delivery report: the share it received of what we had sent by its previous
+    /// report, a full cadence ago, so frames still in flight do not count as lost.
+    /// </summary>
     private void OnPathReport(JsonElement root)
     {
-        Interlocked.Exchange(ref _peerMediaReceived, root.GetProperty("media").GetInt64());
+        var received = root.GetProperty("media").GetInt64();
+        Interlocked.Exchange(ref _peerMediaReceived, received);
         _peerReportsDead = root.GetProperty("dead").GetBoolean();
+        if (_sentAtPreviousReport > 0) _peerDelivery = Math.Min(1, (double)received / _sentAtPreviousReport);
+        _sentAtPreviousReport = Interlocked.Read(ref _mediaFramesSent);
     }
 
     /// <summary>
@@ -468,13 +475,19 @@ public sealed partial class StreamTransport
                 _state = decision.Verdict is PathVerdict.Degraded or PathVerdict.Suspicious ? TransportState.UdpDegraded : TransportState.UdpActive;
             LastHealth = health with { Verdict = decision.Verdict.ToString(), VerdictReason = decision.Reason };
             Observe(health);
-            _control.Submit(JsonSerializer.Serialize(new
+            // The delivery report rides the acknowledgement cadence.
+            var now = Environment.TickCount64;
+            if (now - _lastReportTick >= AckCadence.IntervalMs(_config.Fallback.AckIntervalMs, health.RttMs ?? 0, _config.Fallback.AckRttFactor))
             {
-                type = PathReportType,
-                media = MediaFramesReceived,
-                // Nothing at all arrives here: whatever we still receive, our way out is dead for the peer.
-                dead = health.InboundSilenceMs >= _config.Fallback.InboundSilenceGraceMs,
-            }), ControlTier.Volatile);
+                _lastReportTick = now;
+                _control.Submit(JsonSerializer.Serialize(new
+                {
+                    type = PathReportType,
+                    media = MediaFramesReceived,
+                    // Nothing at all arrives here: whatever we still receive, our way out is dead for the peer.
+                    dead = health.InboundSilenceMs >= _config.Fallback.InboundSilenceGraceMs,
+                }), ControlTier.Volatile);
+            }
             if (NetworkInterfaceCatalog.Signature(NetworkInterfaceCatalog.Snapshot()) is var signature && signature != _interfaceSignature)
             {
                 _interfaceSignature = signature;
@@ -499,10 +512,6 @@ public sealed partial class StreamTransport
         var now = Environment.TickCount64;
         var sent = Interlocked.Read(ref _mediaFramesSent);
         var peerReceived = Interlocked.Read(ref _peerMediaReceived);
-        // The share the peer says it received of what we had sent two ticks ago: its report lags
-        // by up to a tick plus the trip.
-        if (_sentTwoTicksAgo > 0) _peerDelivery = Math.Min(1, (double)peerReceived / _sentTwoTicksAgo);
-        (_sentTwoTicksAgo, _sentAtLastTick) = (_sentAtLastTick, sent);
         var inboundSilence = SinceTick(Interlocked.Read(ref _lastInboundTick));
         var received = MediaFramesReceived;
         var udp = IsUdpLayer(_layer) ? _udp : null;

@@ -43,6 +43,7 @@ public sealed partial class StreamTransport : IAsyncDisposable
 
     private long _mediaFramesSent, _mediaSendDropped, _mediaFramesReceived, _lastMediaTick, _lastInboundTick;
     private long _lastFrameSentId;
+    private long _peerEpoch = -1;
     private int _pathEpoch;
     private int _ackedEpoch = -1;
     private long _directAttempts, _directSuccesses;
@@ -184,6 +185,8 @@ public sealed partial class StreamTransport : IAsyncDisposable
         catch (Exception ex) when (ex is not OperationCanceledException || !_life.IsCancellationRequested)
         {
             _logger.LogDebug(ex, "[TRANSPORT] Send of a {Kind} frame on {Backend} failed", kind == KindMedia ? "media" : "control", backend.GetType().Name);
+            // A closed socket is not a full one: the path is gone.
+            if (RelayWriteFaultPolicy.IsTerminal(ex)) OnBackendLost(backend);
             return false;
         }
     }
@@ -252,6 +255,11 @@ public sealed partial class StreamTransport : IAsyncDisposable
     {
         var frameId = BinaryPrimitives.ReadInt64BigEndian(plain.AsSpan(1));
         var epoch = BinaryPrimitives.ReadInt32BigEndian(plain.AsSpan(9));
+        // A late frame of a path the peer has already left is dropped; the first of a new one
+        // starts the stream over.
+        var verdict = MediaStreamEpochPolicy.Classify(Interlocked.Read(ref _peerEpoch), epoch);
+        if (!MediaStreamEpochPolicy.MayConfirmPath(verdict)) return;
+        Interlocked.Exchange(ref _peerEpoch, epoch);
         var received = Interlocked.Increment(ref _mediaFramesReceived);
         Interlocked.Exchange(ref _lastMediaTick, Environment.TickCount64);
         OnMediaReceived?.Invoke(plain.AsSpan(1 + MediaHeaderBytes).ToArray());
