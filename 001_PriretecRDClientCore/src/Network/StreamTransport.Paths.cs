@@ -550,6 +550,43 @@ public sealed partial class StreamTransport
             JitterSampleMs: udp is not null && double.IsFinite(udp.KeepaliveJitterSampleMs) ? udp.KeepaliveJitterSampleMs : null);
     }
 
+    /// <summary>
+    /// What the network optimizer measures on this path: the smoothed quality, the UDP backend's
+    /// own figures when the path is UDP, and the caller's video readings.
+    /// </summary>
+    public NetworkMeasurements CaptureMeasurements(double videoFps, double? frameDeliveryRate, long relayThroughputBps, bool manualQualityChosen)
+    {
+        var health = LastHealth;
+        var snapshot = QualityMonitor?.Snapshot;
+        var udp = IsUdpLayer(_layer) ? _udp : null;
+        // Stable since the later of the last move and the last endpoint change.
+        var sinceChangeMs = Math.Min(Environment.TickCount64 - _layerSinceTick, udp?.MillisecondsSinceEndpointChange ?? int.MaxValue);
+        return new NetworkMeasurements
+        {
+            RttMs = snapshot?.SmoothedRttMs ?? health?.RttMs ?? 0,
+            JitterMs = snapshot?.SmoothedJitterMs ?? 0,
+            LossRate = snapshot?.SmoothedLossRate ?? 0,
+            UdpDeliveryRate = udp is { MediaDatagramsReceived: > 0 } ? 1 - (snapshot?.SmoothedLossRate ?? 0) : null,
+            BidirectionalUdp = udp is { PacketsReceived: > 0, BytesSent: > 0 },
+            MediaFlowing = MediaSilenceMs < _config.Fallback.MediaStallMs || health?.SendsMedia == true,
+            NatMappingStable = udp is null || udp.EndpointChanges == 0,
+            EndpointChanges = (int)Math.Min(int.MaxValue, udp?.EndpointChanges ?? 0),
+            MtuEstimate = udp?.ObservedPathMtuBytes ?? 0,
+            MtuSendFailures = udp?.MtuSendFailures ?? 0,
+            VideoFps = videoFps,
+            FrameDeliveryRate = frameDeliveryRate ?? PeerDeliveryRatio,
+            RelayThroughputBps = relayThroughputBps,
+            SendsMedia = Interlocked.Read(ref _mediaFramesSent) > 0,
+            ManualQualityChosen = manualQualityChosen,
+            StableSeconds = Math.Max(0, sinceChangeMs) / 1000.0,
+            IsDirectUdp = IsDirectUdp,
+            IsWebSocketRelay = _layer == TransportLayer.WebSocketRelay,
+            TransportHealthy = QualityMonitor?.Health != PathHealth.Failed,
+            QualityStableForUpgrade = snapshot is null || snapshot.Health is PathHealth.Healthy or PathHealth.Unknown,
+            ConsecutiveKeepaliveMisses = health?.ConsecutiveMissedKeepalives ?? 0,
+        };
+    }
+
     /// <summary>Feeds the quality monitor, the control channel's RTO, FEC and the congestion signal.</summary>
     private void Observe(TransportHealth health)
     {
