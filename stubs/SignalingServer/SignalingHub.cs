@@ -11,7 +11,7 @@ using static Priretec.RD.Common.Protocol.SignalingMessage;
 
 namespace Priretec.RD.Stubs.SignalingServer;
 
-public sealed class SignalingHub(ILogger<SignalingHub> log)
+public sealed partial class SignalingHub(ILogger<SignalingHub> log)
 {
     private sealed class Peer(WebSocket socket)
     {
@@ -46,8 +46,9 @@ public sealed class SignalingHub(ILogger<SignalingHub> log)
         var peer = new Peer(socket);
         try
         {
-            while (await ReceiveTextAsync(socket, ctx.RequestAborted) is { } text)
-                await HandleAsync(peer, text);
+            while (await ReceiveAsync(socket, ctx.RequestAborted) is { } frame)
+                if (frame.Text is { } text) await HandleAsync(peer, text);
+                else await RelayAsync(peer, frame.Binary!);
         }
         catch (Exception ex) when (ex is WebSocketException or OperationCanceledException)
         {
@@ -178,6 +179,7 @@ public sealed class SignalingHub(ILogger<SignalingHub> log)
             partners = [.. peer.Partners];
         }
 
+        _relayPace.TryRemove(peer.Id, out _);
         log.LogInformation("{Id} left", peer.Id);
         foreach (var id in partners)
             if (_registered.TryGetValue(id, out var partner))
@@ -205,8 +207,8 @@ public sealed class SignalingHub(ILogger<SignalingHub> log)
         }
     }
 
-    /// <summary>One whole text message, or null once the socket closes. Binary frames are skipped.</summary>
-    private static async Task<string?> ReceiveTextAsync(WebSocket socket, CancellationToken ct)
+    /// <summary>One whole message (text, or a binary relay frame), or null once the socket closes.</summary>
+    private static async Task<(string? Text, byte[]? Binary)?> ReceiveAsync(WebSocket socket, CancellationToken ct)
     {
         var buffer = new byte[16 * 1024];
         using var message = new MemoryStream();
@@ -218,9 +220,9 @@ public sealed class SignalingHub(ILogger<SignalingHub> log)
             message.Write(buffer, 0, result.Count);
             if (!result.EndOfMessage)
                 continue;
-            if (result.MessageType == WebSocketMessageType.Text)
-                return Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length);
-            message.SetLength(0);
+            return result.MessageType == WebSocketMessageType.Text
+                ? (Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length), null)
+                : (null, message.ToArray());
         }
     }
 }

@@ -28,12 +28,21 @@ public static class SignalingServerApp
         app.MapGet("/api/presence", (string? ids, SignalingHub hub) =>
             (ids ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Distinct().ToDictionary(id => id, hub.IsOnline));
-        // TURN is not offered here; STUN is, where StunAdvertisement names a reachable address.
+        // TURN is offered when the server is started with --Turn:Url (and --Turn:Username,
+        // --Turn:Credential), e.g. a coturn on loopback; STUN where StunAdvertisement names a reachable address.
         app.MapGet("/api/turn-config", (HttpContext ctx, StunResponder stun) =>
         {
             var stunUrl = StunAdvertisement.FromEnvironment(stun.Port, ctx.Request.Host.Value,
                 ctx.Request.Headers["X-Forwarded-Host"], stun.BoundToLoopback);
-            return Results.Ok(new { enabled = false, urls = Array.Empty<string>(), stunUrls = stunUrl is null ? [] : new[] { stunUrl } });
+            var turnUrl = app.Configuration["Turn:Url"];
+            return Results.Ok(new
+            {
+                enabled = turnUrl is not null,
+                urls = turnUrl is null ? Array.Empty<string>() : [turnUrl],
+                username = app.Configuration["Turn:Username"],
+                credential = app.Configuration["Turn:Credential"],
+                stunUrls = stunUrl is null ? [] : new[] { stunUrl }
+            });
         });
         // The licence server: no number is known to it, so every check is refused.
         app.MapPost("/api/license/check", () => Results.Ok(new { valid = false, status = "not_found" }));

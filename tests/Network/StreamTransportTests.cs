@@ -1,0 +1,179 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging.Abstractions;
+using Priretec.RD.Client.Core.Network;
+using Priretec.RD.Client.Core.Session;
+using Priretec.RD.Stubs.SignalingServer;
+using Priretec.RD.Tests.Signaling;
+using Xunit;
+
+namespace Priretec.RD.Tests.Network;
+
+public class StreamTransportTests(SignalingServerFixture server) : IClassFixture<SignalingServerFixture>
+{
+    /// <summary>No configured STUN, no warm-start port, a short health tick, no automatic recovery.</summary>
+    private static NetworkConfiguration Settings()
+    {
+        var net = new NetworkConfiguration();
+        net.Stun.Servers = [];
+        net.HolePunch = net.HolePunch with { WarmStartEnabled = false };
+        net.KeepAlive = net.KeepAlive with { IntervalMs = 500 };
+        net.Recovery = net.Recovery with { AutomaticP2PRecovery = false };
+        return net;
+    }
+
+    private static async Task<SignalingClient> SignalingAsync(string wsUrl, string id)
+    {
+        NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
+        var config = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { [SignalingEndpoint.ConfigurationKey] = wsUrl })
+            .Build();
+        var client = new SignalingClient(config, new NetworkConfigService(NullLogger<NetworkConfigService>.Instance),
+            NullLogger<SignalingClient>.Instance);
+        await client.ConnectAsync();
+        Assert.True(await client.RegisterAsync(id, PasswordHash.Compute(id, "123456")));
+        return client;
+    }
+
+    /// <summary>A host and a viewer transport sharing one session key, connected through the stand-in server.</summary>
+    private async Task<(StreamTransport Host, StreamTransport Viewer)> ConnectAsync(NetworkConfiguration settings, string? wsUrl = null)
+    {
+        var (hostId, viewerId) = (ClientCredentials.GenerateClientId(), ClientCredentials.GenerateClientId());
+        var (hostSignaling, viewerSignaling) = (await SignalingAsync(wsUrl ?? server.WsUrl, hostId), await SignalingAsync(wsUrl ?? server.WsUrl, viewerId));
+        var (secret, nonce) = (RandomNumberGenerator.GetBytes(32), RandomNumberGenerator.GetBytes(16));
+        var config = EffectiveNetworkConfig.FromUser(settings);
+        var host = new StreamTransport(hostSignaling, viewerId, true,
+            TransportEncryption.FromEcdh(secret, nonce, true, "Priretec.RD-e2e-v2"), config, NullLogger.Instance);
+        var viewer = new StreamTransport(viewerSignaling, hostId, false,
+            TransportEncryption.FromEcdh(secret, nonce, false, "Priretec.RD-e2e-v2"), config, NullLogger.Instance);
+        var connected = await Task.WhenAll(host.ConnectAsync(), viewer.ConnectAsync());
+        Assert.Equal([true, true], connected);
+        return (host, viewer);
+    }
+
+    /// <summary>One media frame and one acknowledged control message from host to viewer; the control message is handled once.</summary>
+    private static async Task AssertCarriesAsync(StreamTransport host, StreamTransport viewer)
+    {
+        var controls = new ConcurrentQueue<string>();
+        viewer.OnControlMessage += controls.Enqueue;
+        var media = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+        viewer.OnMediaReceived += frame => media.TrySetResult(frame);
+
+        Assert.True(host.SubmitControl("{\"type\":\"clipboard_text\",\"text\":\"سلام\"}", ControlTier.Confirmed));
+        Assert.True(await host.SendMediaAsync([1, 2, 3, 4]));
+
+        Assert.Equal([1, 2, 3, 4], await media.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        // The viewer's first-frame acknowledgement confirms the host's media on this path.
+        await Until(() => MediaPhaseMap.IsMediaConfirmed(host.MediaState));
+        await Task.Delay(1000);
+        Assert.Single(controls, c => c.Contains("clipboard_text"));
+    }
+
+    private static async Task Until(Func<bool> condition, int timeoutMs = 15_000)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!condition())
+        {
+            Assert.True(clock.ElapsedMilliseconds < timeoutMs, "condition not reached in time");
+            await Task.Delay(100);
+        }
+    }
+
+    [Fact]
+    public async Task TwoTransportsConnectDirectlyAndCarryControlAndMedia()
+    {
+        var (host, viewer) = await ConnectAsync(Settings());
+        await using var _ = host;
+        await using var __ = viewer;
+
+        Assert.Equal((TransportLayer.DirectUdp, TransportLayer.DirectUdp), (host.ActiveLayer, viewer.ActiveLayer));
+        await AssertCarriesAsync(host, viewer);
+    }
+
+    [Fact]
+    public async Task WithTheDirectPathDisabledTheyConnectThroughTheServerRelay()
+    {
+        var settings = Settings();
+        settings.HolePunch = settings.HolePunch with { Enabled = false };
+        var (host, viewer) = await ConnectAsync(settings);
+        await using var _ = host;
+        await using var __ = viewer;
+
+        Assert.Equal((TransportLayer.WebSocketRelay, TransportLayer.WebSocketRelay), (host.ActiveLayer, viewer.ActiveLayer));
+        await AssertCarriesAsync(host, viewer);
+    }
+
+    [Fact]
+    public async Task WithTurnForcedTheyConnectThroughTheTurnRelay()
+    {
+        await using var turn = await Coturn.StartAsync();
+        // A server of its own that offers the coturn relay (Automatic TURN mode takes the server's offer).
+        var offering = SignalingServerApp.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning",
+            $"--Turn:Url=turn:127.0.0.1:{turn.Port}?transport=udp", "--Turn:Username=rd", "--Turn:Credential=secret"]);
+        await offering.StartAsync();
+        await using var _s = offering;
+        var settings = Settings();
+        settings.HolePunch = settings.HolePunch with { Enabled = false };
+        var (host, viewer) = await ConnectAsync(settings, "ws" + offering.Urls.First()["http".Length..] + "/ws");
+        await using var _ = host;
+        await using var __ = viewer;
+
+        Assert.Equal((TransportLayer.TurnRelay, TransportLayer.TurnRelay), (host.ActiveLayer, viewer.ActiveLayer));
+        await AssertCarriesAsync(host, viewer);
+    }
+
+    [Fact]
+    public async Task ADirectPathThatStopsAnsweringIsNoticedAndTheSessionGoesOnOverTheRelay()
+    {
+        var (host, viewer) = await ConnectAsync(Settings());
+        await using var _ = host;
+        await using var __ = viewer;
+        Assert.Equal(TransportLayer.DirectUdp, host.ActiveLayer);
+
+        // The viewer's socket goes away: the host's keepalives go unanswered.
+        await ((UdpTransportBackend)viewer.ActiveBackend!).DisposeAsync();
+
+        await Until(() => host.ActiveLayer == TransportLayer.WebSocketRelay && viewer.ActiveLayer == TransportLayer.WebSocketRelay);
+        Assert.True(host.TransportFailures + viewer.TransportFailures >= 1);
+        await AssertCarriesAsync(host, viewer);
+    }
+
+    /// <summary>Debian's coturn on a free loopback port, relaying on this machine's own address.</summary>
+    private sealed class Coturn : IAsyncDisposable
+    {
+        private readonly Process _process;
+        public int Port { get; }
+
+        private Coturn(Process process, int port) => (_process, Port) = (process, port);
+
+        public static async Task<Coturn> StartAsync()
+        {
+            int port;
+            using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+            // A relay address on loopback would be refused as a candidate, so it is this machine's own NIC address.
+            var relayIp = NetworkInterfaceCatalog.CandidateAddresses(NetworkInterfaceCatalog.Snapshot()).First();
+            var process = Process.Start(new ProcessStartInfo("turnserver",
+                $"-n --lt-cred-mech --user=rd:secret --listening-ip=127.0.0.1 --listening-port={port} --relay-ip={relayIp} --min-port=49152 " +
+                "--max-port=65535 --no-tls --no-dtls --no-cli --realm=test --allow-loopback-peers --log-file=stdout")
+            { RedirectStandardOutput = true, RedirectStandardError = true })!;
+            var ready = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            process.OutputDataReceived += (_, e) => { if (e.Data?.Contains("Total General servers") == true) ready.TrySetResult(); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            await Task.WhenAny(ready.Task, Task.Delay(3000));
+            return new Coturn(process, port);
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            _process.Kill();
+            await _process.WaitForExitAsync();
+            _process.Dispose();
+        }
+    }
+}
