@@ -304,13 +304,15 @@ public sealed partial class StreamTransport : IAsyncDisposable
     private const string PathReportType = "path_report";
     private const string PathMoveType = "path_move";
 
-    /// <summary>The layer names the first-frame acknowledgement carries (FirstFrameAckValidator's).</summary>
+    /// <summary>
+    /// The layer names the first-frame acknowledgement carries (FirstFrameAckValidator's). The
+    /// punched TCP path is the server relay's upgrade and shares its media states.
+    /// </summary>
     private static string LayerKey(TransportLayer layer) => layer switch
     {
         TransportLayer.DirectUdp => "direct-udp",
         TransportLayer.TurnRelay => "turn-relay",
-        TransportLayer.WebSocketRelay => "server-relay",
-        TransportLayer.TcpPunch => "tcp-punch",
+        TransportLayer.WebSocketRelay or TransportLayer.TcpPunch => "server-relay",
         _ => "none",
     };
 
