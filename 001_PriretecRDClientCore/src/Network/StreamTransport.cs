@@ -342,6 +342,5 @@ public sealed partial class StreamTransport : IAsyncDisposable
         if (_udp is not null) await _udp.DisposeAsync().ConfigureAwait(false);
         await _relay.DisposeAsync().ConfigureAwait(false);
         _encryption.Dispose();
-        _life.Dispose();
     }
 }
