@@ -61,6 +61,8 @@ public partial class SessionTests
         await viewerFiles.SendFileAsync(up);
         Assert.Equal(FileTransferStatus.Completed, (await hostDone.Task.WaitAsync(Wait)).Status);
         Assert.Equal(File.ReadAllBytes(up), File.ReadAllBytes(Path.Combine(into, Path.GetFileName(up))));
+        // Home's transfer list still shows both, finished.
+        Assert.Equal(2, host.TcpFileSession.GetTransfersForDisplay().Count(t => t.Status == FileTransferStatus.Completed));
     }
 
     /// <summary>
@@ -109,7 +111,7 @@ public partial class SessionTests
     {
         var (host, hostId, viewer, _) = await MachinesAsync();
         var session = await OpenAsync(viewer, hostId, new Page());
-        var offered = NewFile(3_000_000);
+        var offered = NewFile(1_000_000);
         Assert.True(ClipboardFileCopy.TryCopy([offered]));
         var announced = new TaskCompletionSource<ClipboardFileInfo[]>(TaskCreationOptions.RunContinuationsAsynchronously);
         session.OnClipboardFilesReceived += files => announced.TrySetResult(files);
@@ -124,7 +126,7 @@ public partial class SessionTests
         await Until(() => Download().State == ClipboardDownloadState.Downloading);
         session.PauseClipboardDownload(started.DownloadId);
         Assert.Equal(ClipboardDownloadState.Paused, Download().State);
-        Assert.True(Download().BytesWritten < 3_000_000);
+        Assert.True(Download().BytesWritten < 1_000_000);
 
         session.ResumeClipboardDownload(started.DownloadId);
         await Until(() => Download().State is ClipboardDownloadState.Completed or ClipboardDownloadState.Failed);

@@ -134,6 +134,8 @@ public sealed class TcpFileTransferSession : IAsyncDisposable
             });
         Wire(_channel);
         _manager.TransferFailed += (_, state) => RememberFailure(state);
+        // The manager drops a completed transfer too; the user still sees it until dismissed.
+        _manager.TransferCompleted += (_, state) => RememberFailure(state);
     }
 
     private void Wire(TcpFileChannel channel)
@@ -435,7 +437,7 @@ public sealed class TcpFileTransferSession : IAsyncDisposable
         }
     }
 
-    /// <summary>Live transfers plus recently failed ones, the set a user should see.</summary>
+    /// <summary>Live transfers plus recently failed or completed ones, the set a user should see.</summary>
     public IReadOnlyList<FileTransferState> GetTransfersForDisplay()
     {
         // The manager snapshot is taken outside _recentGate.
