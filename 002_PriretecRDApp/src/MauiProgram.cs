@@ -38,6 +38,11 @@ public static class MauiProgram
         builder.Services.AddSingleton<NetworkConfigService>();
         builder.Services.AddSingleton<SignalingClient>();
         builder.Services.AddSingleton<SignalingPresenceProbe>();
+        builder.Services.AddSingleton<FFmpegSetupService>();
+        builder.Services.AddSingleton<HostSessionManager>();
+        builder.Services.AddSingleton<ViewerSessionManager>();
+        builder.Services.AddSingleton<ViewerTabManager>();
+        builder.Services.AddSingleton<NetworkDiagnosticService>();
         Microsoft.Maui.Storage.FilePicker.Default.PickedPath = builder.Configuration["PickFile"];
 
         var app = builder.Build();
