@@ -29,6 +29,8 @@ public static class MauiProgram
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         builder.Services.AddHttpClient();
         builder.Services.AddSingleton<FileLoggerService>();
+        // Per window: the page hands its room to the fullscreen view shown over it.
+        builder.Services.AddScoped<CollaborationViewerService>();
 
         var app = builder.Build();
         ServiceProvider = app.Services;
