@@ -60,7 +60,10 @@ public sealed class CollaborationSessionManager : IAsyncDisposable
 
     public event EventHandler<ParticipantInfo>? ParticipantJoined;
     public event EventHandler<ParticipantInfo>? ParticipantLeft;
-    /// <summary>A sharer's picture became available (its first frame) or went away (it stopped sharing).</summary>
+    /// <summary>
+    /// A sharer's picture changed: it started or stopped sharing (its tile comes or goes), or its
+    /// first frame arrived (the tile can be drawn).
+    /// </summary>
     public event EventHandler<string>? PeerVideoReady;
     /// <summary>The text goes through PersianText.</summary>
     public event EventHandler<string>? Error;
@@ -106,19 +109,17 @@ public sealed class CollaborationSessionManager : IAsyncDisposable
             throw new InvalidOperationException(failed.Reason);
     }
 
-    /// <summary>Starts sending my screen to the room; false when the room or the capture is not there.</summary>
+    /// <summary>Starts sending my screen to the room; false when there is no room to send it to.</summary>
     public async Task<bool> StartScreenShareAsync()
     {
         if (IsSharing) return true;
         if (State.SessionCode is null) return false;
         try
         {
-            // A first capture proves the screen can be read before the room hears I share.
-            var first = DxgiScreenCapture.CaptureJpeg(0, JpegQuality);
+            // The first frame follows a tick later, once the others' pages show my tile to draw it on.
             await SendAsync(new RoomSharing(true));
-            await SendAsync(new RoomFrame(State.MyClientId!, first));
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is WebSocketException or InvalidOperationException)
         {
             _log.LogWarning(ex, "Screen share failed to start");
             return false;
@@ -298,11 +299,8 @@ public sealed class CollaborationSessionManager : IAsyncDisposable
                     break;
                 case RoomSharingChanged s:
                     State.Participants = [.. State.Participants.Select(x => x.Id == s.Participant.Id ? s.Participant : x)];
-                    // Another sharer's picture is announced by its first frame; a stop, or my own
-                    // change, is announced here.
                     if (!s.Participant.IsSharing) _frames.TryRemove(s.Participant.Id, out _);
-                    if (!s.Participant.IsSharing || s.Participant.Id == State.MyClientId)
-                        PeerVideoReady?.Invoke(this, s.Participant.Id);
+                    PeerVideoReady?.Invoke(this, s.Participant.Id);
                     break;
                 case RoomFrame f:
                     var first = !_frames.ContainsKey(f.ParticipantId);
