@@ -256,7 +256,7 @@ public sealed class CollaborationSessionManager : IAsyncDisposable
                 message.Write(buffer, 0, result.Count);
                 if (!result.EndOfMessage) continue;
                 if (result.MessageType == WebSocketMessageType.Text)
-                    Dispatch(SignalingSerializer.Deserialize(Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length)));
+                    Dispatch(Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length));
                 message.SetLength(0);
             }
         }
@@ -272,11 +272,11 @@ public sealed class CollaborationSessionManager : IAsyncDisposable
     }
 
     /// <summary>Keeps the state in the order the server sent it, then tells the page.</summary>
-    private void Dispatch(SignalingMessage? message)
+    private void Dispatch(string json)
     {
         try
         {
-            switch (message)
+            switch (SignalingSerializer.Deserialize(json))
             {
                 case RoomJoined j:
                     State.SessionCode = j.SessionCode;
@@ -311,8 +311,8 @@ public sealed class CollaborationSessionManager : IAsyncDisposable
         }
         catch (Exception ex)
         {
-            // A subscriber's fault must not end the receive loop.
-            _log.LogError(ex, "Collaboration subscriber failed");
+            // Neither an unreadable message nor a subscriber's fault may end the receive loop.
+            _log.LogError(ex, "Collaboration message not handled");
         }
     }
 }
