@@ -143,7 +143,8 @@ public sealed class CollaborationSessionManager : IAsyncDisposable
         try
         {
             // The page's scripts find the canvas by id at each frame, so one binding per id serves a
-            // canvas drawn again (the fullscreen view reopened).
+            // canvas drawn again (the fullscreen view reopened); a canvas not on the page yet when
+            // bound is bound again next time.
             if (!_canvases.TryGetValue(canvasId, out var canvas))
             {
                 canvas = new CanvasRenderingService(_js);
@@ -151,7 +152,9 @@ public sealed class CollaborationSessionManager : IAsyncDisposable
                 _canvases[canvasId] = canvas;
             }
 
-            return await canvas.PushFrameAsync(jpeg) == FramePushResult.Accepted;
+            var drawn = await canvas.PushFrameAsync(jpeg);
+            if (drawn == FramePushResult.Unavailable) _canvases.TryRemove(canvasId, out _);
+            return drawn == FramePushResult.Accepted;
         }
         catch (Exception ex) when (ex is JSException or JSDisconnectedException or TaskCanceledException or InvalidOperationException)
         {
