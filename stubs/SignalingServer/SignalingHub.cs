@@ -11,7 +11,7 @@ using static Priretec.RD.Common.Protocol.SignalingMessage;
 
 namespace Priretec.RD.Stubs.SignalingServer;
 
-public sealed class SignalingHub(ILogger<SignalingHub> log)
+public sealed class SignalingHub(ILogger<SignalingHub> log, CollaborationRooms rooms)
 {
     private sealed class Peer(WebSocket socket)
     {
@@ -74,7 +74,8 @@ public sealed class SignalingHub(ILogger<SignalingHub> log)
             return;
         }
 
-        switch (SignalingSerializer.Deserialize(text))
+        var message = SignalingSerializer.Deserialize(text);
+        switch (message)
         {
             case Register r:
                 await RegisterAsync(peer, r);
@@ -84,6 +85,9 @@ public sealed class SignalingHub(ILogger<SignalingHub> log)
                 break;
             case ConnectRequest c:
                 await ConnectAsync(peer, c);
+                break;
+            default:
+                await rooms.HandleAsync(peer, message, m => SendAsync(peer, m));
                 break;
         }
     }
@@ -169,6 +173,7 @@ public sealed class SignalingHub(ILogger<SignalingHub> log)
 
     private async Task LeaveAsync(Peer peer)
     {
+        await rooms.LeaveAsync(peer);
         if (peer.Id is null) return;
         string[] partners;
         lock (_gate)

@@ -1,6 +1,7 @@
 // Stand-in for the signalling server the program dials (not part of this code): WebSocket /ws
-// (register, connect requests, relay of session messages), /ws-file (TCP file relay), GET /health,
-// the presence lookup, the TURN/STUN advertisement, a UDP STUN responder and the licence check.
+// (register, connect requests, relay of session messages, collaboration rooms), /ws-file (TCP file
+// relay), GET /health, the presence lookup, the TURN/STUN advertisement, a UDP STUN responder and
+// the licence check.
 using Priretec.RD.Common.Net;
 
 namespace Priretec.RD.Stubs.SignalingServer;
@@ -17,6 +18,7 @@ public static class SignalingServerApp
             builder.WebHost.UseUrls("http://127.0.0.1:5090");
         builder.Services.AddSingleton<SignalingHub>();
         builder.Services.AddSingleton<FileRelay>();
+        builder.Services.AddSingleton<CollaborationRooms>();
         builder.Services.AddSingleton<StunResponder>();
         builder.Services.AddHostedService(sp => sp.GetRequiredService<StunResponder>());
 
