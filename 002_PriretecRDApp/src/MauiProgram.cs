@@ -31,14 +31,21 @@ public static class MauiProgram
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         builder.Services.AddHttpClient();
         builder.Services.AddSingleton<FileLoggerService>();
+        builder.Services.AddScoped<CanvasRenderingService>();
         // The licence server's address is the setting LicenseServer (the stand-in's http origin).
         builder.Services.AddSingleton<LicenseService>();
         // The signalling address is the setting SignalingServer (SignalingEndpoint.Resolve).
         builder.Services.AddSingleton<NetworkConfigService>();
         builder.Services.AddSingleton<SignalingClient>();
         builder.Services.AddSingleton<SignalingPresenceProbe>();
+        builder.Services.AddSingleton<FFmpegSetupService>();
+        builder.Services.AddSingleton<HostSessionManager>();
+        builder.Services.AddSingleton<ViewerSessionManager>();
+        builder.Services.AddSingleton<ViewerTabManager>();
+        builder.Services.AddSingleton<NetworkDiagnosticService>();
         // Per window: the page hands its room to the fullscreen view shown over it.
         builder.Services.AddScoped<CollaborationViewerService>();
+        Microsoft.Maui.Storage.FilePicker.Default.PickedPath = builder.Configuration["PickFile"];
 
         var app = builder.Build();
         ServiceProvider = app.Services;
