@@ -43,6 +43,8 @@ public static class MauiProgram
         builder.Services.AddSingleton<ViewerSessionManager>();
         builder.Services.AddSingleton<ViewerTabManager>();
         builder.Services.AddSingleton<NetworkDiagnosticService>();
+        // Per window: the page hands its room to the fullscreen view shown over it.
+        builder.Services.AddScoped<CollaborationViewerService>();
         Microsoft.Maui.Storage.FilePicker.Default.PickedPath = builder.Configuration["PickFile"];
 
         var app = builder.Build();
