@@ -26,7 +26,7 @@ public partial class SessionTests
 
     private static async Task Until(Func<bool> condition)
     {
-        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(100);
+        for (var i = 0; i < 2000 && !condition(); i++) await Task.Delay(10);
         Assert.True(condition(), "timed out");
     }
 
@@ -111,7 +111,7 @@ public partial class SessionTests
     {
         var (host, hostId, viewer, _) = await MachinesAsync();
         var session = await OpenAsync(viewer, hostId, new Page());
-        var offered = NewFile(1_000_000);
+        var offered = NewFile(3_000_000);
         Assert.True(ClipboardFileCopy.TryCopy([offered]));
         var announced = new TaskCompletionSource<ClipboardFileInfo[]>(TaskCreationOptions.RunContinuationsAsynchronously);
         session.OnClipboardFilesReceived += files => announced.TrySetResult(files);
@@ -126,7 +126,7 @@ public partial class SessionTests
         await Until(() => Download().State == ClipboardDownloadState.Downloading);
         session.PauseClipboardDownload(started.DownloadId);
         Assert.Equal(ClipboardDownloadState.Paused, Download().State);
-        Assert.True(Download().BytesWritten < 1_000_000);
+        Assert.True(Download().BytesWritten < 3_000_000);
 
         session.ResumeClipboardDownload(started.DownloadId);
         await Until(() => Download().State is ClipboardDownloadState.Completed or ClipboardDownloadState.Failed);
