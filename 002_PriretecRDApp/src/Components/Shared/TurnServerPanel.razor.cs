@@ -538,7 +538,7 @@ public class TurnServerPanel : ComponentBase, IDisposable
 
     public void Dispose() => Config.EffectiveChanged -= OnExternalChange;
 
-    private void OnExternalChange(EffectiveNetworkConfig _)
+    private void OnExternalChange(EffectiveNetworkConfig effective)
     {
         // While the user has unsaved edits, external changes are ignored, so the staged edits are
         // never overwritten by a reload.
