@@ -1,0 +1,68 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.JSInterop;
+using Priretec.RD.App.Services;
+using Priretec.RD.Client.Core.Network;
+using Priretec.RD.Client.Core.Session;
+using Priretec.RD.Tests.Signaling;
+using Xunit;
+
+namespace Priretec.RD.Tests.App;
+
+/// <summary>The network page's report of a live session, with host and viewer joined through the stand-in server.</summary>
+public class NetworkDiagnosticsTests(SignalingServerFixture server) : IClassFixture<SignalingServerFixture>
+{
+    private const string Password = "864213";
+
+    /// <summary>A page that answers every script call.</summary>
+    private sealed class Page : IJSRuntime
+    {
+        public ValueTask<T> InvokeAsync<T>(string identifier, object?[]? args) =>
+            ValueTask.FromResult((T)(typeof(T) == typeof(string) ? "accepted" : typeof(T) == typeof(bool) ? true : (object)null!));
+
+        public ValueTask<T> InvokeAsync<T>(string identifier, CancellationToken ct, object?[]? args) => InvokeAsync<T>(identifier, args);
+    }
+
+    private async Task<(SignalingClient, string)> RegisteredAsync(NetworkConfigService config)
+    {
+        var settings = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { [SignalingEndpoint.ConfigurationKey] = server.WsUrl }).Build();
+        var client = new SignalingClient(settings, config, NullLogger<SignalingClient>.Instance);
+        await client.ConnectAsync();
+        var id = ClientCredentials.GenerateClientId();
+        Assert.True(await client.RegisterAsync(id, PasswordHash.Compute(id, Password)));
+        return (client, id);
+    }
+
+    [Fact]
+    public async Task TheSavedReportHoldsTheLiveFiguresOfTheConnectedSession()
+    {
+        NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
+        var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
+        var (hostLink, hostId) = await RegisteredAsync(config);
+        var (viewerLink, _) = await RegisteredAsync(config);
+        var host = new HostSessionManager(hostLink, config, NullLoggerFactory.Instance);
+        host.Initialize(hostId, PasswordHash.Compute(hostId, Password), new Page(), false, hasPeerPassword: true);
+        var viewer = new ViewerSessionManager(viewerLink, config,
+            new HostSessionManager(viewerLink, config, NullLoggerFactory.Instance), NullLoggerFactory.Instance);
+        var diagnostics = new NetworkDiagnosticService(config, host, viewer, NullLogger<NetworkDiagnosticService>.Instance);
+        Assert.Null(diagnostics.SaveSessionReport(out _));
+
+        var opened = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        await viewer.CreateSessionAsync(hostId, Password, new Page(), _ => opened.TrySetResult());
+        await opened.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        var transport = host.CurrentSession!.CurrentTransport!;
+        for (var i = 0; i < 100 && transport.LastHealth is null; i++) await Task.Delay(100);
+
+        var live = diagnostics.CaptureLiveStats();
+        Assert.True(live.HasSession);
+        var path = diagnostics.SaveSessionReport(out var error);
+        Assert.True(path is not null, error);
+        var report = await File.ReadAllTextAsync(path);
+        File.Delete(path);
+        Assert.Contains("session=host-", report);
+        Assert.Contains($"layer={transport.ActiveLayer}", report);
+        Assert.Contains($"health={transport.LastHealth!.State} path={transport.LastHealth.Path}", report);
+        await host.DisconnectAsync();
+    }
+}
