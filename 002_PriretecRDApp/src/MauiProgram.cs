@@ -2,6 +2,8 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Priretec.RD.Client.Core.Network;
 using Priretec.RD.App.Components;
 using Priretec.RD.App.Services;
 
@@ -29,6 +31,9 @@ public static class MauiProgram
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         builder.Services.AddHttpClient();
         builder.Services.AddSingleton<FileLoggerService>();
+        // The network page and its background services (issue 10): the log file takes every category.
+        builder.Services.AddSingleton<ILoggerProvider>(sp => new FileLoggerProvider(sp.GetRequiredService<FileLoggerService>()));
+        builder.Services.AddSingleton<NetworkConfigService>();
 
         var app = builder.Build();
         ServiceProvider = app.Services;
