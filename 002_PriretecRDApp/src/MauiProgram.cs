@@ -3,9 +3,10 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Priretec.RD.Client.Core.Network;
 using Priretec.RD.App.Components;
 using Priretec.RD.App.Services;
+using Priretec.RD.Client.Core.Network;
+using Priretec.RD.License;
 
 namespace Priretec.RD.App;
 
@@ -31,9 +32,14 @@ public static class MauiProgram
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         builder.Services.AddHttpClient();
         builder.Services.AddSingleton<FileLoggerService>();
+        // The licence server's address is the setting LicenseServer (the stand-in's http origin).
+        builder.Services.AddSingleton<LicenseService>();
+        // The signalling address is the setting SignalingServer (SignalingEndpoint.Resolve).
+        builder.Services.AddSingleton<NetworkConfigService>();
+        builder.Services.AddSingleton<SignalingClient>();
+        builder.Services.AddSingleton<SignalingPresenceProbe>();
         // The network page and its background services (issue 10): the log file takes every category.
         builder.Services.AddSingleton<ILoggerProvider>(sp => new FileLoggerProvider(sp.GetRequiredService<FileLoggerService>()));
-        builder.Services.AddSingleton<NetworkConfigService>();
 
         var app = builder.Build();
         ServiceProvider = app.Services;
