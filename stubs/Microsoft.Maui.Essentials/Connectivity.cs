@@ -1,11 +1,17 @@
-// Stand-in for Microsoft.Maui.Networking.Connectivity (MAUI Essentials, which throws on plain
-// net10.0): ConnectivityChanged is raised from System.Net.NetworkInformation's address and
-// availability changes, with the access read from the machine's interfaces.
+// Stand-in for Microsoft.Maui.Networking.Connectivity: the change event comes from the OS's
+// network-address notifications, with the access the remaining interfaces give.
 using System.Net.NetworkInformation;
 
 namespace Microsoft.Maui.Networking;
 
-public enum NetworkAccess { Unknown, None, Local, ConstrainedInternet, Internet }
+public enum NetworkAccess
+{
+    Unknown,
+    None,
+    Local,
+    ConstrainedInternet,
+    Internet
+}
 
 public sealed class ConnectivityChangedEventArgs(NetworkAccess access) : EventArgs
 {
@@ -16,26 +22,29 @@ public sealed class Connectivity
 {
     public static Connectivity Current { get; } = new();
 
-    public event EventHandler<ConnectivityChangedEventArgs>? ConnectivityChanged;
+    private EventHandler<ConnectivityChangedEventArgs>? _changed;
 
-    private Connectivity()
+    /// <summary>The OS notification is hooked while anyone listens.</summary>
+    public event EventHandler<ConnectivityChangedEventArgs>? ConnectivityChanged
     {
-        NetworkChange.NetworkAddressChanged += (_, _) => Raise();
-        NetworkChange.NetworkAvailabilityChanged += (_, _) => Raise();
-    }
-
-    public NetworkAccess NetworkAccess
-    {
-        get
+        add
         {
-            // An interface that is up and routes somewhere (a gateway) counts as internet; one that
-            // is only up, as the local network.
-            var up = NetworkInterface.GetAllNetworkInterfaces().Where(n =>
-                n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback).ToList();
-            if (up.Count == 0) return NetworkAccess.None;
-            return up.Any(n => n.GetIPProperties().GatewayAddresses.Count > 0) ? NetworkAccess.Internet : NetworkAccess.Local;
+            if (_changed is null) NetworkChange.NetworkAddressChanged += OnAddressChanged;
+            _changed += value;
+        }
+        remove
+        {
+            _changed -= value;
+            if (_changed is null) NetworkChange.NetworkAddressChanged -= OnAddressChanged;
         }
     }
 
-    private void Raise() => ConnectivityChanged?.Invoke(this, new ConnectivityChangedEventArgs(NetworkAccess));
+    public NetworkAccess NetworkAccess =>
+        NetworkInterface.GetAllNetworkInterfaces().Any(n => n.OperationalStatus == OperationalStatus.Up
+                                                            && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+            ? NetworkAccess.Internet
+            : NetworkAccess.None;
+
+    private void OnAddressChanged(object? sender, EventArgs e) =>
+        _changed?.Invoke(this, new ConnectivityChangedEventArgs(NetworkAccess));
 }
