@@ -32,17 +32,29 @@ public static class MauiProgram
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         builder.Services.AddHttpClient();
         builder.Services.AddSingleton<FileLoggerService>();
+        builder.Services.AddScoped<CanvasRenderingService>();
         // The licence server's address is the setting LicenseServer (the stand-in's http origin).
         builder.Services.AddSingleton<LicenseService>();
         // The signalling address is the setting SignalingServer (SignalingEndpoint.Resolve).
         builder.Services.AddSingleton<NetworkConfigService>();
         builder.Services.AddSingleton<SignalingClient>();
         builder.Services.AddSingleton<SignalingPresenceProbe>();
-        // The network page and its background services (issue 10): the log file takes every category.
+        builder.Services.AddSingleton<FFmpegSetupService>();
+        builder.Services.AddSingleton<HostSessionManager>();
+        builder.Services.AddSingleton<ViewerSessionManager>();
+        builder.Services.AddSingleton<ViewerTabManager>();
+        builder.Services.AddSingleton<NetworkDiagnosticService>();
+        Microsoft.Maui.Storage.FilePicker.Default.PickedPath = builder.Configuration["PickFile"];
+        // The network page and its background services (issue 10): the log file takes every category,
+        // and the tuner and route telemetry are built at the start, since their timers are their job.
         builder.Services.AddSingleton<ILoggerProvider>(sp => new FileLoggerProvider(sp.GetRequiredService<FileLoggerService>()));
+        builder.Services.AddSingleton<NetworkAutoTuner>();
+        builder.Services.AddSingleton<P2PRouteTelemetryService>();
 
         var app = builder.Build();
         ServiceProvider = app.Services;
+        app.Services.GetRequiredService<NetworkAutoTuner>();
+        app.Services.GetRequiredService<P2PRouteTelemetryService>();
         app.UseAntiforgery();
         app.MapStaticAssets();
         app.MapRazorComponents<Components.App>().AddInteractiveServerRenderMode();
