@@ -44,6 +44,8 @@ public static class MauiProgram
         builder.Services.AddSingleton<ViewerSessionManager>();
         builder.Services.AddSingleton<ViewerTabManager>();
         builder.Services.AddSingleton<NetworkDiagnosticService>();
+        // Per window: the page hands its room to the fullscreen view shown over it.
+        builder.Services.AddScoped<CollaborationViewerService>();
         Microsoft.Maui.Storage.FilePicker.Default.PickedPath = builder.Configuration["PickFile"];
         // The network page and its background services (issue 10): the log file takes every category,
         // and the tuner and route telemetry are built at the start, since their timers are their job.
