@@ -30,6 +30,7 @@ public static class HostIdentity
     static readonly byte[] PasswordEntropy = Encoding.UTF8.GetBytes(PasswordEntropyTag);
 
     private static readonly object Gate = new();
+    private static string? _runPassword;
     private static string? _cached;
 
     /// <summary>
@@ -93,7 +94,9 @@ public static class HostIdentity
     {
         lock (Gate)
         {
-            string? password = TryLoadPassword();
+            // Where no blob can be stored (off Windows) the password of this run stands in, so it
+            // stays stable across retries and page loads.
+            string? password = TryLoadPassword() ?? _runPassword;
             // A missing, undecryptable or invalid stored password is replaced by a fresh one and
             // persisted.
             if (ClientCredentials.IsValidPassword(password))
@@ -170,8 +173,8 @@ public static class HostIdentity
             // A blob takes precedence, and a plaintext Password next to it is ignored.
             if (!string.IsNullOrEmpty(f.PasswordBlob))
             {
-                // Off Windows no blob can be read or written, so no password survives between
-                // calls.
+                // Off Windows no blob can be read or written; the caller keeps the password of
+                // this run instead.
                 if (!OperatingSystem.IsWindows())
                     return null;
 
@@ -227,6 +230,7 @@ public static class HostIdentity
 
     private static void TrySavePassword(string password)
     {
+        _runPassword = password;
         try
         {
             // Id order is cache, then file, then machine-name derivation. The result is cached so
