@@ -240,7 +240,7 @@ public sealed partial class ViewerSession
         _answer.TrySetResult(new ConnectReject(PeerId, SessionId, reason));
         if (tellPeer && CurrentTransport is { IsConnected: true } t)
             await t.SendControlAsync(JsonSerializer.Serialize(new { type = "bye", reason }));
-        foreach (var owned in _owned) await owned.DisposeAsync();
+        foreach (var owned in _owned.ToArray()) await owned.DisposeAsync();
         _keyExchange?.Dispose();
         OnDisconnected?.Invoke(reason);
     }
