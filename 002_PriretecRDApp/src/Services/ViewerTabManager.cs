@@ -6,7 +6,7 @@ namespace Priretec.RD.App.Services;
 /// The viewer windows and the session tabs in each. A window asked for (a session opened from
 /// Home) waits, with its first tab, until a viewer window claims it.
 /// </summary>
-public sealed class ViewerTabManager
+public sealed partial class ViewerTabManager
 {
     private readonly ConcurrentDictionary<string, List<string>> _windows = new();
     private readonly ConcurrentQueue<string> _pendingWindows = new();

@@ -258,7 +258,7 @@ public partial class RemoteViewer : ComponentBase, IAsyncDisposable
         // The file-link poll runs fire-and-forget at a 500 ms period until its token is cancelled.
         _filePollCts = new System.Threading.CancellationTokenSource();
         _filePollTimer = new PeriodicTimer(TimeSpan.FromMilliseconds(500));
-        _ = PollFileLinkAsync();
+        _ = StartViewerFilePollAsync();
     }
 
     protected override async Task OnAfterRenderAsync(bool firstRender)

@@ -9,5 +9,7 @@ public enum ViewerSessionState
     WaitingForOffer,
     Connected,
     Disconnected,
-    Error
+    Error,
+    /// <summary>This side's own connection dropped; the host may still be there.</summary>
+    ClientDisconnected
 }
