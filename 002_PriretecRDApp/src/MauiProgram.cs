@@ -4,6 +4,8 @@ using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.Extensions.DependencyInjection;
 using Priretec.RD.App.Components;
 using Priretec.RD.App.Services;
+using Priretec.RD.Client.Core.Network;
+using Priretec.RD.License;
 
 namespace Priretec.RD.App;
 
@@ -32,6 +34,12 @@ public static class MauiProgram
         builder.Services.AddScoped<CanvasRenderingService>();
 
         Microsoft.Maui.Storage.FilePicker.Default.PickedPath = builder.Configuration["PickFile"];
+        // The licence server's address is the setting LicenseServer (the stand-in's http origin).
+        builder.Services.AddSingleton<LicenseService>();
+        // The signalling address is the setting SignalingServer (SignalingEndpoint.Resolve).
+        builder.Services.AddSingleton<NetworkConfigService>();
+        builder.Services.AddSingleton<SignalingClient>();
+        builder.Services.AddSingleton<SignalingPresenceProbe>();
 
         var app = builder.Build();
         ServiceProvider = app.Services;
