@@ -13,7 +13,7 @@ namespace Priretec.RD.App.Services;
 /// The viewer role of this machine: asks hosts for sessions through the signalling server and
 /// keeps the sessions it opened, one per host tab.
 /// </summary>
-public sealed class ViewerSessionManager
+public sealed partial class ViewerSessionManager
 {
     private static readonly TimeSpan ServerAnswerTimeout = TimeSpan.FromSeconds(10);
 
@@ -62,8 +62,14 @@ public sealed class ViewerSessionManager
         if (!string.IsNullOrEmpty(localEndpoint))
             _log.LogInformation("Direct address {Endpoint} given for {Peer}; the request still goes through the server", localEndpoint, peerId);
 
+        return await RequestAsync(peerId, string.IsNullOrEmpty(password) ? null : PasswordHash.Compute(peerId, password),
+            js, onSessionOpened);
+    }
+
+    /// <summary>The request itself, with the password already hashed (a reconnect has only the hash).</summary>
+    private async Task<ViewerSession?> RequestAsync(string peerId, string? hash, IJSRuntime js, Action<ViewerSession> onSessionOpened)
+    {
         var sessionId = Guid.NewGuid().ToString();
-        var hash = string.IsNullOrEmpty(password) ? null : PasswordHash.Compute(peerId, password);
         var session = new ViewerSession(_signaling, _config, _loggerFactory, js, _signaling.RegisteredId,
             _host.RegistrationHash, peerId, sessionId, hash ?? "");
         var answer = new TaskCompletionSource<ConnectResult>(TaskCreationOptions.RunContinuationsAsynchronously);

@@ -21,4 +21,7 @@ public sealed partial class ViewerSession
     /// <summary>Null until the host reports its integrity level.</summary>
     public bool? IsHostElevated { get; private set; }
     public bool? IsHostSystemLevel { get; private set; }
+
+    /// <summary>The hash the session was asked for with; null when the host's user approved it instead.</summary>
+    internal string? PasswordHashHex => _secretHex.Length > 0 ? _secretHex : null;
 }
