@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.Extensions.DependencyInjection;
 using Priretec.RD.App.Components;
 using Priretec.RD.App.Services;
+using Priretec.RD.Client.Core.Capture;
 using Priretec.RD.Client.Core.Network;
 using Priretec.RD.License;
 
@@ -38,6 +39,9 @@ public static class MauiProgram
         builder.Services.AddSingleton<NetworkConfigService>();
         builder.Services.AddSingleton<SignalingClient>();
         builder.Services.AddSingleton<SignalingPresenceProbe>();
+        // The viewer windows: their tabs, and the keyboard hook (none on this platform).
+        builder.Services.AddSingleton<ViewerTabManager>();
+        builder.Services.AddSingleton<ISystemKeyInterceptor, Priretec.RD.Platform.Windows.Input.WindowsSystemKeyInterceptor>();
         Microsoft.Maui.Storage.FilePicker.Default.PickedPath = builder.Configuration["PickFile"];
 
         var app = builder.Build();

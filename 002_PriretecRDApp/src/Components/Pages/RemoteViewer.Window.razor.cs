@@ -137,14 +137,10 @@ public partial class RemoteViewer
         }
     }
 
-    /// <summary>Ends the session of a tab and drops the tab.</summary>
+    /// <summary>Ends the session of a tab and drops the tab; the window's input moves on with the next tab.</summary>
     private async Task CloseTab(string sessionId)
     {
-        if (sessionId == _activeSessionId)
-        {
-            _inputRouter?.SetActiveSession(null);
-            await TryInvokeJsAsync("Priretec.RDInput.stop");
-        }
+        if (sessionId == _activeSessionId) _inputRouter?.SetActiveSession(null);
         await TryInvokeJsAsync("Priretec.RDVideo.dispose", sessionId);
         await SessionManager.RemoveSessionAsync(sessionId);
         if (_windowId is not null) await TabManager.RemoveTabAsync(_windowId, sessionId);

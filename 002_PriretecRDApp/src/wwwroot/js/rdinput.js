@@ -8,6 +8,12 @@ window.Priretec.RDInput = (function () {
     let activeSession = null;
     let handlers = null;
     let pendingMove = null;
+    let canvasId = null;
+    // The viewer window passes no .NET object: its calls go to the router's static entry points.
+    let viewerMode = false;
+    // While the native keyboard hook delivers keys, this script sends none (one key provider).
+    let nativeKeyboard = false;
+    let locked = false;
 
     const buttonNames = ["left", "middle", "right", "xbutton1", "xbutton2"];
 
@@ -25,8 +31,20 @@ window.Priretec.RDInput = (function () {
     }
 
     function call(method, ...args) {
-        if (!target || !activeSession) return;
-        target.invokeMethodAsync(method, ...args).catch(err => console.warn("RDInput: " + method + " failed: " + err));
+        if (!activeSession) return;
+        const sent = viewerMode
+            ? DotNet.invokeMethodAsync("Priretec.RD.App", "Viewer" + method.substring(2), activeSession, ...args)
+            : target ? target.invokeMethodAsync(method, ...args) : null;
+        if (sent) sent.catch(err => console.warn("RDInput: " + method + " failed: " + err));
+    }
+
+    function onPointerLockChange() {
+        // Esc (or the OS) took the pointer back: input is no longer locked.
+        if (locked && document.pointerLockElement !== canvas) {
+            locked = false;
+            if (navigator.keyboard && navigator.keyboard.unlock) navigator.keyboard.unlock();
+            if (viewerMode) DotNet.invokeMethodAsync("Priretec.RD.App", "ViewerLockChanged", false).catch(() => { });
+        }
     }
 
     function attach() {
@@ -59,10 +77,12 @@ window.Priretec.RDInput = (function () {
             },
             contextmenu: e => e.preventDefault(),
             keydown: e => {
+                if (nativeKeyboard) return;
                 e.preventDefault();
                 call("OnKeyDown", e.key, modifiers(e));
             },
             keyup: e => {
+                if (nativeKeyboard) return;
                 e.preventDefault();
                 call("OnKeyUp", e.key, modifiers(e));
             },
@@ -77,10 +97,14 @@ window.Priretec.RDInput = (function () {
         handlers = null;
     }
 
-    function initialize(canvasId, dotnetRef, options) {
+    function initialize(id, dotnetRef, options) {
         detach();
-        canvas = document.getElementById(canvasId);
+        canvasId = id;
+        canvas = document.getElementById(id);
         target = dotnetRef || null;
+        viewerMode = !dotnetRef;
+        document.removeEventListener("pointerlockchange", onPointerLockChange);
+        document.addEventListener("pointerlockchange", onPointerLockChange);
         if (!canvas) return false;
         attach();
         return true;
@@ -97,5 +121,38 @@ window.Priretec.RDInput = (function () {
         activeSession = null;
     }
 
-    return { initialize, setActiveSession, stop };
+    // Grabs pointer and keyboard (where the browser allows), so every key reaches the host.
+    function lock() {
+        locked = true;
+        if (canvas && canvas.requestPointerLock) {
+            const p = canvas.requestPointerLock();
+            if (p && p.catch) p.catch(() => { });
+        }
+        if (navigator.keyboard && navigator.keyboard.lock) navigator.keyboard.lock().catch(() => { });
+    }
+
+    function unlock() {
+        locked = false;
+        if (document.pointerLockElement === canvas) document.exitPointerLock();
+        if (navigator.keyboard && navigator.keyboard.unlock) navigator.keyboard.unlock();
+    }
+
+    function setNativeKeyboardActive(active) {
+        nativeKeyboard = !!active;
+    }
+
+    // The page re-rendered the canvas element: listen on the new one.
+    function reattachIfNeeded() {
+        if (!canvasId) return;
+        const current = document.getElementById(canvasId);
+        if (!current || current === canvas) return;
+        const keep = target;
+        initialize(canvasId, keep, null);
+    }
+
+    function focus() {
+        if (canvas) canvas.focus();
+    }
+
+    return { initialize, setActiveSession, stop, lock, unlock, setNativeKeyboardActive, reattachIfNeeded, focus };
 })();
