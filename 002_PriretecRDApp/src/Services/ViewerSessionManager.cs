@@ -112,7 +112,7 @@ public sealed partial class ViewerSessionManager
 
     public async Task<IReadOnlyList<DiscoveredPeer>> DiscoverLocalPeersAsync(TimeSpan window)
     {
-        await using var discovery = new LanPeerDiscovery(_signaling.RegisteredId, LanPeerDiscovery.DiscoveryPort,
+        await using var discovery = new LanPeerDiscovery(_signaling.RegisteredId, LanDiscoveryPort,
             _loggerFactory.CreateLogger<LanPeerDiscovery>());
         await discovery.StartAsync();
         await Task.Delay(window);
