@@ -1,0 +1,172 @@
+using System.Net;
+using System.Text.Json;
+using Bunit;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.JSInterop;
+using Priretec.RD.App.Components.Pages;
+using Priretec.RD.App.Components.Shared;
+using Priretec.RD.App.Services;
+using Priretec.RD.App.Services.Models;
+using Priretec.RD.Client.Core.Capture;
+using Priretec.RD.Client.Core.Network;
+using Priretec.RD.Client.Core.Session;
+using Priretec.RD.Platform.Windows.Input;
+using Priretec.RD.Tests.Signaling;
+using SkiaSharp;
+using Xunit;
+
+namespace Priretec.RD.Tests.App;
+
+/// <summary>
+/// The viewer window (RemoteViewer) on a session opened behind the licence check, between two
+/// machines joined through the stand-in signalling server; the page's scripts are bUnit's.
+/// </summary>
+public class RemoteViewerTests(SignalingServerFixture server) : IClassFixture<SignalingServerFixture>, IAsyncDisposable
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
+    private const string Password = "246810";
+    private readonly BunitContext _page = new();
+
+    /// <summary>The page that opened the session (Home): it draws nothing.</summary>
+    private sealed class Home : IJSRuntime
+    {
+        public ValueTask<T> InvokeAsync<T>(string identifier, object?[]? args) =>
+            ValueTask.FromResult((T)(typeof(T) == typeof(string) ? "accepted" : typeof(T) == typeof(bool) ? true : (object)null!));
+
+        public ValueTask<T> InvokeAsync<T>(string identifier, CancellationToken ct, object?[]? args) => InvokeAsync<T>(identifier, args);
+    }
+
+    private async Task<(SignalingClient, string)> RegisteredAsync(NetworkConfigService config)
+    {
+        var settings = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { [SignalingEndpoint.ConfigurationKey] = server.WsUrl }).Build();
+        var client = new SignalingClient(settings, config, NullLogger<SignalingClient>.Instance);
+        await client.ConnectAsync();
+        var id = ClientCredentials.GenerateClientId();
+        Assert.True(await client.RegisterAsync(id, PasswordHash.Compute(id, Password)));
+        return (client, id);
+    }
+
+    /// <summary>A host sharing its screen, a viewer session open to it, and the viewer window showing it.</summary>
+    private async Task<(HostSessionManager Host, ViewerSessionManager Viewer, ViewerSession Session, IRenderedComponent<RemoteViewer> Window)> OpenAsync()
+    {
+        NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
+        var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
+        var (hostLink, hostId) = await RegisteredAsync(config);
+        var (viewerLink, viewerId) = await RegisteredAsync(config);
+        var host = new HostSessionManager(hostLink, config, NullLoggerFactory.Instance);
+        host.Initialize(hostId, PasswordHash.Compute(hostId, Password), new Home(), false, hasPeerPassword: true);
+        var viewerAsHost = new HostSessionManager(viewerLink, config, NullLoggerFactory.Instance);
+        viewerAsHost.Initialize(viewerId, PasswordHash.Compute(viewerId, Password), new Home(), false, hasPeerPassword: true);
+        var viewer = new ViewerSessionManager(viewerLink, config, viewerAsHost, NullLoggerFactory.Instance);
+        var tabs = new ViewerTabManager(viewer);
+
+        var opened = new TaskCompletionSource<ViewerSession>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Assert.NotNull(await viewer.CreateSessionAsync(hostId, Password, new Home(), s =>
+        {
+            tabs.OpenViewerForSession(s.SessionId, hostId);
+            opened.TrySetResult(s);
+        }));
+        var session = await opened.Task.WaitAsync(Wait);
+        Assert.True(await host.CurrentSession!.StartScreenShareAsync(null));
+
+        _page.JSInterop.Mode = JSRuntimeMode.Loose;
+        _page.JSInterop.Setup<string>("Priretec.RDVideo.pushFrame", _ => true).SetResult("accepted");
+        _page.JSInterop.Setup<JsonElement>("Priretec.RDVideo.getCanvasSize", _ => true)
+            .SetResult(JsonDocument.Parse("""{"width":1280,"height":720}""").RootElement);
+        _page.ComponentFactories.AddStub<ConnectionDialog>();
+        _page.Services.AddLogging();
+        _page.Services.AddSingleton<ISystemKeyInterceptor, WindowsSystemKeyInterceptor>();
+        _page.Services.AddSingleton<FileLoggerService>();
+        _page.Services.AddScoped<CanvasRenderingService>();
+        _page.Services.AddSingleton(tabs);
+        _page.Services.AddSingleton(viewer);
+        return (host, viewer, session, _page.Render<RemoteViewer>());
+    }
+
+    /// <summary>The frames the window's canvas was handed for the session, as JPEG bytes.</summary>
+    private List<byte[]> FramesFor(string sessionId) => _page.JSInterop.Invocations["Priretec.RDVideo.pushFrame"]
+        .Where(i => (string?)i.Arguments[0] == sessionId).Select(i => (byte[])i.Arguments[1]!).ToList();
+
+    [Fact]
+    public async Task TheWindowBindsItsCanvasToTheSessionAndDrawsItsFrames()
+    {
+        var (_, _, session, window) = await OpenAsync();
+
+        window.WaitForAssertion(() => Assert.NotEmpty(FramesFor(session.SessionId)), Wait);
+        Assert.Contains(_page.JSInterop.Invocations["Priretec.RDVideo.initialize"],
+            i => i.Arguments.SequenceEqual(new object?[] { "viewerCanvas", session.SessionId }));
+        window.WaitForAssertion(() => Assert.DoesNotContain("در انتظار تصویر", window.Markup), Wait);
+    }
+
+    [Fact]
+    public async Task AQualityPresetReachesTheHostWhichSendsTheSmallerPicture()
+    {
+        var (_, _, session, window) = await OpenAsync();
+        window.WaitForAssertion(() => Assert.NotEmpty(FramesFor(session.SessionId)), Wait);
+
+        window.Find(".toolbar .menu button").Click();
+        window.FindAll(".quality-menu button").First(b => b.TextContent.StartsWith("متوسط")).Click();
+
+        // Half of the 1280×720 canvas.
+        window.WaitForAssertion(() => Assert.Contains(FramesFor(session.SessionId), f =>
+        {
+            using var codec = SKCodec.Create(new MemoryStream(f));
+            return codec.Info.Width == 640 && codec.Info.Height == 360;
+        }), Wait);
+    }
+
+    [Fact]
+    public async Task ClosingTheTabEndsTheSession()
+    {
+        var (host, viewer, session, window) = await OpenAsync();
+        window.WaitForAssertion(() => Assert.Single(window.FindAll(".tab")), Wait);
+
+        await window.InvokeAsync(() => window.Find(".tab-close").Click());
+
+        window.WaitForAssertion(() => Assert.Empty(window.FindAll(".tab")), Wait);
+        Assert.Null(viewer.GetSession(session.SessionId));
+        for (var i = 0; i < 100 && host.CurrentSession is not null; i++) await Task.Delay(100);
+        Assert.Null(host.CurrentSession);
+    }
+
+    [Fact]
+    public async Task LanDiscoveryFindsAHostAnnouncingOnLoopback()
+    {
+        var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
+        var (link, id) = await RegisteredAsync(config);
+        var port = FreeUdpPort();
+        var viewer = new ViewerSessionManager(link, config, new HostSessionManager(link, config, NullLoggerFactory.Instance),
+            NullLoggerFactory.Instance) { LanDiscoveryPort = port };
+        await using var host = new LanPeerDiscovery("1234567890", FreeUdpPort())
+        {
+            AnnounceEndPoint = new IPEndPoint(IPAddress.Parse("192.168.7.20"), 5358),
+        };
+        using var stop = new CancellationTokenSource();
+        var announcing = Task.Run(async () =>
+        {
+            while (!stop.IsCancellationRequested)
+            {
+                await host.AdvertiseOnceAsync(new IPEndPoint(IPAddress.Loopback, port));
+                await Task.Delay(100);
+            }
+        });
+
+        var peers = await viewer.DiscoverLocalPeersAsync(TimeSpan.FromSeconds(1));
+        stop.Cancel();
+        await announcing;
+
+        var peer = Assert.Single(peers);
+        Assert.Equal(("1234567890", "192.168.7.20:5358"), (peer.ClientId, peer.Endpoint.ToString()));
+    }
+
+    private static int FreeUdpPort()
+    {
+        using var socket = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)socket.Client.LocalEndPoint!).Port;
+    }
+
+    public async ValueTask DisposeAsync() => await _page.DisposeAsync();
+}
