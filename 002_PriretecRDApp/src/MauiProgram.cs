@@ -41,6 +41,7 @@ public static class MauiProgram
         builder.Services.AddSingleton<SignalingPresenceProbe>();
         // The viewer windows: their tabs, and the keyboard hook (none on this platform).
         builder.Services.AddSingleton<ViewerTabManager>();
+        builder.Services.AddSingleton<InputMessageRouter>();
         builder.Services.AddSingleton<ISystemKeyInterceptor, Priretec.RD.Platform.Windows.Input.WindowsSystemKeyInterceptor>();
         Microsoft.Maui.Storage.FilePicker.Default.PickedPath = builder.Configuration["PickFile"];
 

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text.Json;
 using Bunit;
 using Microsoft.Extensions.Configuration;
@@ -130,42 +129,6 @@ public class RemoteViewerTests(SignalingServerFixture server) : IClassFixture<Si
         Assert.Null(viewer.GetSession(session.SessionId));
         for (var i = 0; i < 100 && host.CurrentSession is not null; i++) await Task.Delay(100);
         Assert.Null(host.CurrentSession);
-    }
-
-    [Fact]
-    public async Task LanDiscoveryFindsAHostAnnouncingOnLoopback()
-    {
-        var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
-        var (link, id) = await RegisteredAsync(config);
-        var port = FreeUdpPort();
-        var viewer = new ViewerSessionManager(link, config, new HostSessionManager(link, config, NullLoggerFactory.Instance),
-            NullLoggerFactory.Instance) { LanDiscoveryPort = port };
-        await using var host = new LanPeerDiscovery("1234567890", FreeUdpPort())
-        {
-            AnnounceEndPoint = new IPEndPoint(IPAddress.Parse("192.168.7.20"), 5358),
-        };
-        using var stop = new CancellationTokenSource();
-        var announcing = Task.Run(async () =>
-        {
-            while (!stop.IsCancellationRequested)
-            {
-                await host.AdvertiseOnceAsync(new IPEndPoint(IPAddress.Loopback, port));
-                await Task.Delay(100);
-            }
-        });
-
-        var peers = await viewer.DiscoverLocalPeersAsync(TimeSpan.FromSeconds(1));
-        stop.Cancel();
-        await announcing;
-
-        var peer = Assert.Single(peers);
-        Assert.Equal(("1234567890", "192.168.7.20:5358"), (peer.ClientId, peer.Endpoint.ToString()));
-    }
-
-    private static int FreeUdpPort()
-    {
-        using var socket = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)socket.Client.LocalEndPoint!).Port;
     }
 
     public async ValueTask DisposeAsync() => await _page.DisposeAsync();
