@@ -1199,6 +1199,7 @@ public partial class Home : IAsyncDisposable
                     // point, so failed or refused attempts are never remembered.
                     _joinInfo = "";
                     TabManager.OpenViewerForSession(s.SessionId, peerId);
+                    _ = InvokeAsync(() => JSRuntime.InvokeVoidAsync("Priretec.RDTabDrag.openWindow").AsTask());
                     if (!SavedConnectionStore.Remember(peerId, peerPassword))
                         Logger.LogWarning("Could not persist saved connection card for {PeerId}", peerId);
                     Logger.LogInformation("Opened viewer for peer {PeerId} after host approval", peerId);

@@ -49,7 +49,7 @@ window.Priretec.RDTabDrag = (function () {
                 const outside = e.clientX < 0 || e.clientY < 0 || e.clientX > window.innerWidth || e.clientY > window.innerHeight;
                 if (!outside) return;
                 target.invokeMethodAsync("OnTabDetached", sessionId, Math.round(e.screenX), Math.round(e.screenY))
-                    .then(() => window.open("viewer", "_blank"))
+                    .then(openWindow)
                     .catch(err => console.warn("RDTabDrag: detach failed: " + err));
             },
         };
@@ -62,6 +62,12 @@ window.Priretec.RDTabDrag = (function () {
         };
         window.addEventListener("storage", handlers.storage);
         return true;
+    }
+
+    // A new viewer window is a new browser tab at the viewer route; where pop-ups are blocked this
+    // tab becomes the viewer.
+    function openWindow() {
+        if (!window.open("viewer", "_blank")) location.href = "viewer";
     }
 
     function setTabBarWindowId(id) {
@@ -80,5 +86,5 @@ window.Priretec.RDTabDrag = (function () {
         target = null;
     }
 
-    return { initialize, setTabBarWindowId, dispose };
+    return { initialize, setTabBarWindowId, dispose, openWindow };
 })();
