@@ -12,8 +12,6 @@ public sealed partial class ViewerSession
     /// <summary>The host's automatic quality changed; the text for the quality button.</summary>
     public event Action<string>? OnAutoQualityChanged;
     public event Action<MediaTransition>? OnMediaStateChanged;
-    /// <summary>This side's clipboard files could not be announced to the host; the reason.</summary>
-    public event Action<string>? OnClipboardFilePushFailed;
 
     /// <summary>A TURN relay is set up, so a server relay means TURN failed rather than was missing.</summary>
     public bool IsTurnConfigured => _config.Effective.Turn.Servers.Count > 0;
