@@ -39,8 +39,12 @@ public static class MauiProgram
         builder.Services.AddSingleton<NetworkConfigService>();
         builder.Services.AddSingleton<SignalingClient>();
         builder.Services.AddSingleton<SignalingPresenceProbe>();
-        // The viewer windows: their tabs, and the keyboard hook (none on this platform).
+        builder.Services.AddSingleton<FFmpegSetupService>();
+        builder.Services.AddSingleton<HostSessionManager>();
+        builder.Services.AddSingleton<ViewerSessionManager>();
         builder.Services.AddSingleton<ViewerTabManager>();
+        builder.Services.AddSingleton<NetworkDiagnosticService>();
+        // The viewer windows' input and keyboard hook (none on this platform).
         builder.Services.AddSingleton<InputMessageRouter>();
         builder.Services.AddSingleton<ISystemKeyInterceptor, Priretec.RD.Platform.Windows.Input.WindowsSystemKeyInterceptor>();
         Microsoft.Maui.Storage.FilePicker.Default.PickedPath = builder.Configuration["PickFile"];
