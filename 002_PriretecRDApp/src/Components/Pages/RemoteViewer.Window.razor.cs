@@ -130,6 +130,8 @@ public partial class RemoteViewer
                 return;
             await CanvasRenderer.BindAsync("viewerCanvas", sessionId);
             session.AttachRenderer(CanvasRenderer);
+            // A session adopted with its picture already running raises no first-frame event again.
+            if (session.FramesReceived > 0) HandleVideoStarted();
         }
         catch (Exception ex)
         {
