@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Priretec.RD.App.Components;
 using Priretec.RD.App.Services;
 using Priretec.RD.Client.Core.Capture;
@@ -47,10 +48,19 @@ public static class MauiProgram
         // The viewer windows' input and keyboard hook (none on this platform).
         builder.Services.AddSingleton<InputMessageRouter>();
         builder.Services.AddSingleton<ISystemKeyInterceptor, Priretec.RD.Platform.Windows.Input.WindowsSystemKeyInterceptor>();
+        // Per window: the page hands its room to the fullscreen view shown over it.
+        builder.Services.AddScoped<CollaborationViewerService>();
         Microsoft.Maui.Storage.FilePicker.Default.PickedPath = builder.Configuration["PickFile"];
+        // The network page and its background services (issue 10): the log file takes every category,
+        // and the tuner and route telemetry are built at the start, since their timers are their job.
+        builder.Services.AddSingleton<ILoggerProvider>(sp => new FileLoggerProvider(sp.GetRequiredService<FileLoggerService>()));
+        builder.Services.AddSingleton<NetworkAutoTuner>();
+        builder.Services.AddSingleton<P2PRouteTelemetryService>();
 
         var app = builder.Build();
         ServiceProvider = app.Services;
+        app.Services.GetRequiredService<NetworkAutoTuner>();
+        app.Services.GetRequiredService<P2PRouteTelemetryService>();
         app.UseAntiforgery();
         app.MapStaticAssets();
         app.MapRazorComponents<Components.App>().AddInteractiveServerRenderMode();
