@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Priretec.RD.App.Components;
 using Priretec.RD.App.Services;
+using Priretec.RD.Client.Core.Capture;
 using Priretec.RD.Client.Core.Network;
 using Priretec.RD.License;
 
@@ -44,6 +45,9 @@ public static class MauiProgram
         builder.Services.AddSingleton<ViewerSessionManager>();
         builder.Services.AddSingleton<ViewerTabManager>();
         builder.Services.AddSingleton<NetworkDiagnosticService>();
+        // The viewer windows' input and keyboard hook (none on this platform).
+        builder.Services.AddSingleton<InputMessageRouter>();
+        builder.Services.AddSingleton<ISystemKeyInterceptor, Priretec.RD.Platform.Windows.Input.WindowsSystemKeyInterceptor>();
         // Per window: the page hands its room to the fullscreen view shown over it.
         builder.Services.AddScoped<CollaborationViewerService>();
         Microsoft.Maui.Storage.FilePicker.Default.PickedPath = builder.Configuration["PickFile"];
