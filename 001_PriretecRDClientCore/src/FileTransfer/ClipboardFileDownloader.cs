@@ -205,7 +205,9 @@ public sealed class ClipboardFileDownloader : IDisposable
         _logger.LogInformation(
             "Clipboard download started: {FileName} ({Bytes} bytes, from offset {Offset}, window {Window}, to {Directory})",
             item.FileName, item.TotalBytes, item.BytesWritten, window.Describe(), destinationDirectory);
-        // The item reports Waiting until RunAsync marks it Downloading.
+        // The item reports Waiting until RunAsync marks it Downloading. The loop counts as running
+        // from here, so a resume before it starts wakes it instead of starting a second one.
+        item.LoopRunning = true;
         _ = Task.Run(() => RunAsync(item));
         return item.ToInfo();
     }
@@ -381,7 +383,8 @@ public sealed class ClipboardFileDownloader : IDisposable
     {
         // LoopRunning tells ResumeItem whether to wake this loop or start a new one.
         item.LoopRunning = true;
-        item.State = ClipboardDownloadState.Downloading;
+        // A pause that came before the loop started stands; the loop parks until the resume.
+        if (!item.IsPaused) item.State = ClipboardDownloadState.Downloading;
         item.StartedTick = Environment.TickCount64;
         item.ResetSpeedSample(); // timing starts with the loop, not at pause/queue time
         try
