@@ -161,11 +161,10 @@ public sealed partial class StreamTransport : IAsyncDisposable
         BinaryPrimitives.WriteInt64BigEndian(body, id);
         BinaryPrimitives.WriteInt32BigEndian(body.AsSpan(8), Volatile.Read(ref _pathEpoch));
         frame.CopyTo(body, MediaHeaderBytes);
+        // Noted before the send returns: the peer's first-frame acknowledgement can arrive first.
+        Interlocked.Exchange(ref _lastFrameSentId, id);
         if (await SendFrameAsync(backend, KindMedia, body).ConfigureAwait(false))
-        {
-            Interlocked.Exchange(ref _lastFrameSentId, id);
             return true;
-        }
         Interlocked.Increment(ref _mediaSendDropped);
         return false;
     }
