@@ -141,7 +141,12 @@ public sealed partial class ViewerSession
         switch (message)
         {
             case ConnectAccept or ConnectReject:
-                _answer.TrySetResult(message);
+                // A refusal after the answer is the host's goodbye through the server.
+                if (!_answer.TrySetResult(message) && message is ConnectReject ended && Volatile.Read(ref _closed) == 0)
+                {
+                    OnPeerLeft?.Invoke(ended.Reason);
+                    _ = CloseAsync(ended.Reason, tellPeer: false);
+                }
                 break;
             case Error error when !_answer.Task.IsCompleted:
                 _answer.TrySetResult(error);
