@@ -37,24 +37,14 @@ public class RemoteViewerTests(SignalingServerFixture server) : IClassFixture<Si
         public ValueTask<T> InvokeAsync<T>(string identifier, CancellationToken ct, object?[]? args) => InvokeAsync<T>(identifier, args);
     }
 
-    private async Task<(SignalingClient, string)> RegisteredAsync(NetworkConfigService config)
-    {
-        var settings = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { [SignalingEndpoint.ConfigurationKey] = server.WsUrl }).Build();
-        var client = new SignalingClient(settings, config, NullLogger<SignalingClient>.Instance);
-        await client.ConnectAsync();
-        var id = ClientCredentials.GenerateClientId();
-        Assert.True(await client.RegisterAsync(id, PasswordHash.Compute(id, Password)));
-        return (client, id);
-    }
 
     /// <summary>A host sharing its screen, a viewer session open to it, and the viewer window showing it.</summary>
     private async Task<(HostSessionManager Host, ViewerSessionManager Viewer, ViewerSession Session, IRenderedComponent<RemoteViewer> Window)> OpenAsync()
     {
         NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
         var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
-        var (hostLink, hostId) = await RegisteredAsync(config);
-        var (viewerLink, viewerId) = await RegisteredAsync(config);
+        var (hostLink, hostId) = await server.RegisteredAsync(config, Password);
+        var (viewerLink, viewerId) = await server.RegisteredAsync(config, Password);
         var host = new HostSessionManager(hostLink, config, NullLoggerFactory.Instance);
         host.Initialize(hostId, PasswordHash.Compute(hostId, Password), new Home(), false, hasPeerPassword: true);
         var viewerAsHost = new HostSessionManager(viewerLink, config, NullLoggerFactory.Instance);

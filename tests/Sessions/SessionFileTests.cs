@@ -74,8 +74,8 @@ public partial class SessionTests
     {
         NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
         var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
-        var (hostLink, hostId) = await RegisteredAsync(config);
-        var (viewerLink, viewerId) = await RegisteredAsync(config);
+        var (hostLink, hostId) = await server.RegisteredAsync(config, Password);
+        var (viewerLink, viewerId) = await server.RegisteredAsync(config, Password);
         using var closed = new TcpListener(IPAddress.Loopback, 0);
         closed.Start();
         var refusedPort = ((IPEndPoint)closed.LocalEndpoint).Port;

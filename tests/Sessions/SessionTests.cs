@@ -37,24 +37,13 @@ public partial class SessionTests(SignalingServerFixture server) : IClassFixture
         public ValueTask<T> InvokeAsync<T>(string identifier, CancellationToken ct, object?[]? args) => InvokeAsync<T>(identifier, args);
     }
 
-    private async Task<(SignalingClient Client, string Id)> RegisteredAsync(NetworkConfigService config)
-    {
-        var settings = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { [SignalingEndpoint.ConfigurationKey] = server.WsUrl })
-            .Build();
-        var client = new SignalingClient(settings, config, NullLogger<SignalingClient>.Instance);
-        await client.ConnectAsync();
-        var id = ClientCredentials.GenerateClientId();
-        Assert.True(await client.RegisterAsync(id, PasswordHash.Compute(id, Password)));
-        return (client, id);
-    }
 
     private async Task<(HostSessionManager Host, string HostId, ViewerSessionManager Viewer, string ViewerId)> MachinesAsync()
     {
         NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
         var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
-        var (hostLink, hostId) = await RegisteredAsync(config);
-        var (viewerLink, viewerId) = await RegisteredAsync(config);
+        var (hostLink, hostId) = await server.RegisteredAsync(config, Password);
+        var (viewerLink, viewerId) = await server.RegisteredAsync(config, Password);
         var host = new HostSessionManager(hostLink, config, NullLoggerFactory.Instance);
         host.Initialize(hostId, PasswordHash.Compute(hostId, Password), new Page(), false, hasPeerPassword: true);
         var viewerAsHost = new HostSessionManager(viewerLink, config, NullLoggerFactory.Instance);

@@ -1,4 +1,8 @@
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging.Abstractions;
+using Priretec.RD.Client.Core.Network;
+using Priretec.RD.Client.Core.Session;
 using Priretec.RD.Stubs.SignalingServer;
 using Xunit;
 
@@ -18,6 +22,18 @@ public sealed class SignalingServerFixture : IAsyncLifetime
         _app = SignalingServerApp.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
         await _app.StartAsync();
         HttpOrigin = _app.Urls.First();
+    }
+
+    /// <summary>A signalling client on this server, registered under a fresh ID with the password.</summary>
+    public async Task<(SignalingClient Client, string Id)> RegisteredAsync(NetworkConfigService config, string password)
+    {
+        var settings = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { [SignalingEndpoint.ConfigurationKey] = WsUrl }).Build();
+        var client = new SignalingClient(settings, config, NullLogger<SignalingClient>.Instance);
+        await client.ConnectAsync();
+        var id = ClientCredentials.GenerateClientId();
+        Assert.True(await client.RegisterAsync(id, PasswordHash.Compute(id, password)));
+        return (client, id);
     }
 
     public async Task DisposeAsync()
