@@ -24,7 +24,7 @@ public sealed partial class ViewerSessionManager
         _log.LogInformation("Session {Session} with {Peer} starts over ({Reason})", sessionId, old.PeerId, reason);
         await RemoveSessionAsync(sessionId);
         var opened = new TaskCompletionSource<ViewerSession>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var session = await RequestAsync(old.PeerId, old.PasswordHashHex, js, s => opened.TrySetResult(s));
+        var session = await RequestAsync(_signaling, old.PeerId, old.PasswordHashHex, js, s => opened.TrySetResult(s));
         if (session is null) return null;
         OnDisconnectedWhileOpening(session, opened);
         try

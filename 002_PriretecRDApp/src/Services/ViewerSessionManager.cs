@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.Extensions.Logging;
 using Microsoft.JSInterop;
 using Priretec.RD.App.Services.Models;
@@ -10,8 +12,8 @@ using static Priretec.RD.Common.Protocol.SignalingMessage;
 namespace Priretec.RD.App.Services;
 
 /// <summary>
-/// The viewer role of this machine: asks hosts for sessions through the signalling server and
-/// keeps the sessions it opened, one per host tab.
+/// The viewer role of this machine: asks hosts for sessions through the signalling server, or over
+/// a direct link to a host's own address, and keeps the sessions it opened, one per host tab.
 /// </summary>
 public sealed partial class ViewerSessionManager
 {
@@ -46,31 +48,62 @@ public sealed partial class ViewerSessionManager
 
     public ViewerSession? GetSession(string sessionId) => _sessions.GetValueOrDefault(sessionId);
 
+    /// <summary>Without a server this machine goes by the ID it would register.</summary>
+    private string OwnId => string.IsNullOrEmpty(_signaling.RegisteredId) ? HostIdentity.GetOrCreateId() : _signaling.RegisteredId;
+
     /// <summary>
-    /// Sends the connect request and returns once the server has answered it: null when it was
-    /// refused (OnConnectionFailed says why), else the session, which opens when the host accepts
-    /// (<paramref name="onSessionOpened"/>) or fails later through OnConnectionFailed.
+    /// Sends the connect request and returns once the server, or the host at
+    /// <paramref name="localEndpoint"/> ("address:port") when one is given, has answered it: null
+    /// when it was refused (OnConnectionFailed says why), else the session, which opens when the
+    /// host accepts (<paramref name="onSessionOpened"/>) or fails later through OnConnectionFailed.
     /// </summary>
     public async Task<ViewerSession?> CreateSessionAsync(string peerId, string password, IJSRuntime js,
         Action<ViewerSession> onSessionOpened, string? localEndpoint = null)
     {
+        var hash = string.IsNullOrEmpty(password) ? null : PasswordHash.Compute(peerId, password);
+        if (!string.IsNullOrEmpty(localEndpoint))
+            return await DirectAsync(peerId, hash, localEndpoint, js, onSessionOpened);
         if (string.IsNullOrEmpty(_signaling.RegisteredId))
         {
             OnConnectionFailed?.Invoke(peerId, "not registered");
             return null;
         }
-        if (!string.IsNullOrEmpty(localEndpoint))
-            _log.LogInformation("Direct address {Endpoint} given for {Peer}; the request still goes through the server", localEndpoint, peerId);
 
-        return await RequestAsync(peerId, string.IsNullOrEmpty(password) ? null : PasswordHash.Compute(peerId, password),
-            js, onSessionOpened);
+        return await RequestAsync(_signaling, peerId, hash, js, onSessionOpened);
+    }
+
+    /// <summary>Dials the host's direct listener and asks it over that link; the link closes with the session.</summary>
+    private async Task<ViewerSession?> DirectAsync(string peerId, string? hash, string address, IJSRuntime js,
+        Action<ViewerSession> onSessionOpened)
+    {
+        var link = _signaling.CreateDirectLink();
+        try
+        {
+            if (!IPEndPoint.TryParse(address.Trim(), out var endpoint)) throw new FormatException("invalid address " + address);
+            await link.ConnectDirectAsync(endpoint, peerId);
+        }
+        catch (Exception ex) when (ex is FormatException or SocketException or TimeoutException)
+        {
+            _log.LogInformation("Direct connect to {Peer} at {Address} failed: {Reason}", peerId, address, ex.Message);
+            OnConnectionFailed?.Invoke(peerId, ex.Message);
+            return null;
+        }
+
+        link.OnMessage += HandleSignal;
+        link.OnDisconnected += reason => HandleSignal(new PeerLeft(reason) { FromId = peerId });
+        var session = await RequestAsync(link, peerId, hash, js, onSessionOpened);
+        if (session is null) await link.DisconnectAsync();
+        else session.OnDisconnected += why => _ = link.DisconnectAsync();
+        return session;
     }
 
     /// <summary>The request itself, with the password already hashed (a reconnect has only the hash).</summary>
-    private async Task<ViewerSession?> RequestAsync(string peerId, string? hash, IJSRuntime js, Action<ViewerSession> onSessionOpened)
+    private async Task<ViewerSession?> RequestAsync(SignalingClient link, string peerId, string? hash, IJSRuntime js,
+        Action<ViewerSession> onSessionOpened)
     {
         var sessionId = Guid.NewGuid().ToString();
-        var session = new ViewerSession(_signaling, _config, _loggerFactory, js, _signaling.RegisteredId,
+        var myId = OwnId;
+        var session = new ViewerSession(link, _config, _loggerFactory, js, myId,
             _host.RegistrationHash, peerId, sessionId, hash ?? "");
         var answer = new TaskCompletionSource<ConnectResult>(TaskCreationOptions.RunContinuationsAsynchronously);
         _results[sessionId] = answer;
@@ -79,7 +112,8 @@ public sealed partial class ViewerSessionManager
         ConnectResult result;
         try
         {
-            await _signaling.SendAsync(new ConnectRequest(peerId, sessionId, hash));
+            // A direct host learns who asks from this; the server writes its own.
+            await link.SendAsync(new ConnectRequest(peerId, sessionId, hash) { FromId = myId });
             result = await answer.Task.WaitAsync(ServerAnswerTimeout);
         }
         catch (Exception ex) when (ex is TimeoutException or InvalidOperationException or System.Net.WebSockets.WebSocketException)
@@ -112,11 +146,9 @@ public sealed partial class ViewerSessionManager
 
     public async Task<IReadOnlyList<DiscoveredPeer>> DiscoverLocalPeersAsync(TimeSpan window)
     {
-        await using var discovery = new LanPeerDiscovery(_signaling.RegisteredId, LanDiscoveryPort,
+        await using var discovery = new LanPeerDiscovery(OwnId, LanDiscoveryPort,
             _loggerFactory.CreateLogger<LanPeerDiscovery>());
-        await discovery.StartAsync();
-        await Task.Delay(window);
-        return discovery.Peers;
+        return await discovery.DiscoverAsync(window);
     }
 
     /// <summary>Waits for the host's answer, then the key exchange and the transport.</summary>

@@ -958,6 +958,7 @@ public partial class Home : IAsyncDisposable
                 passwordHash = PasswordHash.Compute(clientId, password);
                 Logger.LogInformation("Host credentials ready - ID: {Id} (stable across restarts), password required to connect", clientId);
             }
+            HostSessionManager.ListenDirect(clientId, passwordHash, JSRuntime);
 
             // Connect to server and register ID. A handshake failure (server not reached) is
             // told apart from a refusal (ID still held on the server); both are retried a few
