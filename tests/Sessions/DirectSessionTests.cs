@@ -11,8 +11,12 @@ namespace Priretec.RD.Tests.Sessions;
 /// <summary>The new-tab dialog's direct host address: neither machine has a signalling server.</summary>
 public partial class SessionTests
 {
-    private static (HostSessionManager Host, string HostId, ViewerSessionManager Viewer) ServerlessMachines()
+    private static (HostSessionManager Host, string HostId, ViewerSessionManager Viewer, int Port) ServerlessMachines()
     {
+        using var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, 0);
+        free.Start();
+        var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
         NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
         var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
         // A closed port on this machine: nothing answers there.
@@ -20,18 +24,18 @@ public partial class SessionTests
             new Dictionary<string, string?> { [SignalingEndpoint.ConfigurationKey] = "ws://127.0.0.1:9/ws" }).Build();
         SignalingClient Unconnected() => new(nowhere, config, NullLogger<SignalingClient>.Instance);
         var hostId = ClientCredentials.GenerateClientId();
-        var host = new HostSessionManager(Unconnected(), config, NullLoggerFactory.Instance) { DirectPort = 0 };
+        var host = new HostSessionManager(Unconnected(), config, NullLoggerFactory.Instance) { DirectPort = port };
         host.ListenDirect(hostId, PasswordHash.Compute(hostId, Password), new Page());
         var viewerLink = Unconnected();
         var viewer = new ViewerSessionManager(viewerLink, config,
             new HostSessionManager(viewerLink, config, NullLoggerFactory.Instance), NullLoggerFactory.Instance);
-        return (host, hostId, viewer);
+        return (host, hostId, viewer, port);
     }
 
     [Fact]
     public async Task AHostFoundOnTheLanIsConnectedAtItsAddressWithoutAServer()
     {
-        var (host, hostId, viewer) = ServerlessMachines();
+        var (host, hostId, viewer, _) = ServerlessMachines();
 
         var found = (await viewer.DiscoverLocalPeersAsync(TimeSpan.FromSeconds(2))).Single(p => p.ClientId == hostId);
         var opened = new TaskCompletionSource<ViewerSession>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -39,7 +43,6 @@ public partial class SessionTests
             found.Endpoint.ToString()));
         var session = await opened.Task.WaitAsync(Wait);
 
-        Assert.Equal(host.DirectEndPoint!.Port, found.Endpoint.Port);
         Assert.Equal(HostIdentity.GetOrCreateId(), host.ConnectedPeerId);
         Assert.Equal(ViewerSessionState.Connected, session.State);
         await host.DisconnectAsync();
@@ -50,10 +53,10 @@ public partial class SessionTests
     [Fact]
     public async Task ADirectHostRefusesAWrongPasswordItselfAndAnUnparsableAddressFailsAtOnce()
     {
-        var (host, hostId, viewer) = ServerlessMachines();
+        var (host, hostId, viewer, port) = ServerlessMachines();
         var failed = new List<string>();
         viewer.OnConnectionFailed += (_, reason) => failed.Add(reason);
-        var address = $"10.77.0.1:{host.DirectEndPoint!.Port}";
+        var address = $"10.77.0.1:{port}";
 
         Assert.Null(await viewer.CreateSessionAsync(hostId, "135790", new Page(), _ => { }, address));
         Assert.Null(await viewer.CreateSessionAsync(hostId, Password, new Page(), _ => { }, "host-b:5358"));

@@ -20,10 +20,8 @@ public sealed partial class HostSessionManager
     private static readonly TimeSpan AnnounceInterval = TimeSpan.FromSeconds(1);
     private TcpListener? _directListener;
 
-    /// <summary>The TCP port direct viewers dial; 0 takes a free one, which DirectEndPoint names.</summary>
+    /// <summary>The TCP port direct viewers dial.</summary>
     public int DirectPort { get; init; } = 5358;
-
-    public IPEndPoint? DirectEndPoint => _directListener?.LocalEndpoint as IPEndPoint;
 
     /// <summary>
     /// Called as soon as the credentials are known, before any server is asked, so a host with no
@@ -51,7 +49,7 @@ public sealed partial class HostSessionManager
         }
         _log.LogInformation("Direct viewers are taken on {EndPoint}", listener.LocalEndpoint);
         _ = AcceptDirectAsync(listener);
-        _ = AnnounceAsync(((IPEndPoint)listener.LocalEndpoint).Port);
+        _ = AnnounceAsync(DirectPort);
     }
 
     private async Task AcceptDirectAsync(TcpListener listener)
