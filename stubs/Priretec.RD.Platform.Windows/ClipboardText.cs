@@ -6,7 +6,14 @@ public static class ClipboardText
 {
     private static string _text = "";
 
+    /// <summary>The text was set, as the Windows clipboard listener tells of every change; the new text.</summary>
+    public static event Action<string>? Changed;
+
     public static string Get() => Volatile.Read(ref _text);
 
-    public static void Set(string text) => Volatile.Write(ref _text, text);
+    public static void Set(string text)
+    {
+        Volatile.Write(ref _text, text);
+        Changed?.Invoke(text);
+    }
 }
