@@ -38,6 +38,9 @@ public partial class SessionTests(SignalingServerFixture server) : IClassFixture
     }
 
 
+    /// <summary>The last machine's viewer link, for a test to cut.</summary>
+    private SignalingClient? _viewerLink;
+
     private async Task<(HostSessionManager Host, string HostId, ViewerSessionManager Viewer, string ViewerId)> MachinesAsync()
     {
         NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
@@ -48,6 +51,7 @@ public partial class SessionTests(SignalingServerFixture server) : IClassFixture
         host.Initialize(hostId, PasswordHash.Compute(hostId, Password), new Page(), false, hasPeerPassword: true);
         var viewerAsHost = new HostSessionManager(viewerLink, config, NullLoggerFactory.Instance);
         viewerAsHost.Initialize(viewerId, PasswordHash.Compute(viewerId, Password), new Page(), false, hasPeerPassword: true);
+        _viewerLink = viewerLink;
         return (host, hostId, new ViewerSessionManager(viewerLink, config, viewerAsHost, NullLoggerFactory.Instance), viewerId);
     }
 
@@ -147,5 +151,24 @@ public partial class SessionTests(SignalingServerFixture server) : IClassFixture
         Assert.Equal("host_closed", await ended.Task.WaitAsync(Wait));
         Assert.Null(host.CurrentSession);
         Assert.Empty(viewer.Sessions);
+    }
+
+    [Fact]
+    public async Task ASessionWhoseLinkIsCutAsksForAFullReconnectWhichReopensIt()
+    {
+        var (_, hostId, viewer, viewerId) = await MachinesAsync();
+        var page = new Page();
+        var session = await OpenAsync(viewer, hostId, page);
+        var needed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        viewer.OnFullReconnectNeeded += (id, _) => needed.TrySetResult(id);
+
+        // The viewer loses the server: the host ends its side (the server tells it), so no path is left.
+        await _viewerLink!.DisconnectAsync();
+
+        Assert.Equal(session.SessionId, await needed.Task.WaitAsync(Wait));
+        await _viewerLink.ConnectAsync();
+        Assert.True(await _viewerLink.RegisterAsync(viewerId, PasswordHash.Compute(viewerId, Password)));
+        var reopened = await viewer.RestartSignalingWithFullHandshakeAsync(session.SessionId, page, "link cut");
+        Assert.Equal(ViewerSessionState.Connected, reopened?.State);
     }
 }

@@ -650,6 +650,8 @@ public sealed partial class StreamTransport
             _media.Fail(decision.Reason);
             OnDisconnected?.Invoke(decision.Reason);
         }
+        else if (outcome == PathFailureOutcome.StayOnPath && from == TransportLayer.WebSocketRelay)
+            OnLastPathLost?.Invoke(decision.Reason);
     }
 
     private void ScheduleRecovery(long now)

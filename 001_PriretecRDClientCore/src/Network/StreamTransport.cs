@@ -87,6 +87,11 @@ public sealed partial class StreamTransport : IAsyncDisposable
     public event Action<string>? OnKeyframeRequest;
     /// <summary>Nothing is left to carry the session; the reason code.</summary>
     public event Action<string>? OnDisconnected;
+    /// <summary>
+    /// The server relay, the last path, is gone or judged dead. The transport stays on it
+    /// (PathFailureDecision), but nothing reaches the peer until it comes back; the reason code.
+    /// </summary>
+    public event Action<string>? OnLastPathLost;
     /// <summary>A loss sample the congestion policy calls an emergency.</summary>
     public event Action<string>? OnSevereCongestion;
 

@@ -168,6 +168,7 @@ public sealed partial class ViewerSessionManager
         }
 
         session.OnDisconnected += _ => _sessions.TryRemove(session.SessionId, out ViewerSession? _);
+        session.OnLinkLost += why => OnFullReconnectNeeded?.Invoke(session.SessionId, why);
         onSessionOpened(session);
     }
 

@@ -77,6 +77,8 @@ public sealed partial class ViewerSession
     public event Action? OnTransportRestored;
     /// <summary>The host ended the session or its signalling link dropped; the reason.</summary>
     public event Action<string>? OnPeerLeft;
+    /// <summary>This side's link to the host is lost, not ended by the host: only a new session brings it back.</summary>
+    internal event Action<string>? OnLinkLost;
     public event Action<string>? OnInputFault;
 
     public string SessionId { get; }
@@ -127,7 +129,8 @@ public sealed partial class ViewerSession
             if (to == TransportLayer.DirectUdp) OnTransportRestored?.Invoke();
             else OnTransportDegraded?.Invoke("RELAY_" + to.ToString().ToUpperInvariant());
         };
-        transport.OnDisconnected += reason => _ = CloseAsync(reason, tellPeer: false);
+        transport.OnDisconnected += LinkLost;
+        transport.OnLastPathLost += LinkLost;
         CurrentTransport = transport;
         _owned.Add(transport);
         if (!await transport.ConnectAsync()) throw new InvalidOperationException("connection failed: no path to the host");
@@ -241,6 +244,8 @@ public sealed partial class ViewerSession
     internal async Task CloseAsync(string reason, bool tellPeer)
     {
         if (Interlocked.Exchange(ref _closed, 1) != 0) return;
+        // A session whose link was lost ends to be replaced: its window keeps the tab for the new one.
+        var replaced = State == ViewerSessionState.ClientDisconnected;
         State = ViewerSessionState.Disconnected;
         _answer.TrySetResult(new ConnectReject(PeerId, SessionId, reason));
         if (tellPeer && CurrentTransport is { IsConnected: true } t)
@@ -248,7 +253,16 @@ public sealed partial class ViewerSession
         foreach (var owned in _owned.ToArray()) await owned.DisposeAsync();
         ClipboardDownloads?.Dispose();
         _keyExchange?.Dispose();
-        OnDisconnected?.Invoke(reason);
+        if (!replaced) OnDisconnected?.Invoke(reason);
+    }
+
+    /// <summary>The transport has no way left to the host: told once, the session waits for its replacement.</summary>
+    private void LinkLost(string reason)
+    {
+        if (Volatile.Read(ref _closed) != 0 || State == ViewerSessionState.ClientDisconnected) return;
+        State = ViewerSessionState.ClientDisconnected;
+        _log.LogWarning("Session {Session} lost its link to {Peer} ({Reason})", SessionId, PeerId, reason);
+        OnLinkLost?.Invoke(reason);
     }
 
     /// <summary>Opens the TCP file link beside the transport (ViewerSession.Files.cs).</summary>
