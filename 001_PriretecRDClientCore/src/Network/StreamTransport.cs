@@ -92,6 +92,12 @@ public sealed partial class StreamTransport : IAsyncDisposable
     /// (PathFailureDecision), but nothing reaches the peer until it comes back; the reason code.
     /// </summary>
     public event Action<string>? OnLastPathLost;
+    /// <summary>The media state machine's transitions, rejected ones too (MediaTransition.Accepted tells).</summary>
+    public event Action<MediaTransition>? OnMediaStateChanged
+    {
+        add => _media.StateChanged += value;
+        remove => _media.StateChanged -= value;
+    }
     /// <summary>A loss sample the congestion policy calls an emergency.</summary>
     public event Action<string>? OnSevereCongestion;
 

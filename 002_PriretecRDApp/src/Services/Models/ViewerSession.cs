@@ -131,6 +131,7 @@ public sealed partial class ViewerSession
         };
         transport.OnDisconnected += LinkLost;
         transport.OnLastPathLost += LinkLost;
+        transport.OnMediaStateChanged += t => { if (t.Accepted) OnMediaStateChanged?.Invoke(t); };
         CurrentTransport = transport;
         _owned.Add(transport);
         if (!await transport.ConnectAsync()) throw new InvalidOperationException("connection failed: no path to the host");
