@@ -69,6 +69,21 @@ public sealed partial class ViewerTabManager(ViewerSessionManager sessions)
         }
     }
 
+    /// <summary>A reconnect replaced the tab's session: the tab keeps its place and holds the new one.</summary>
+    public void ReplaceSession(string windowId, string oldSessionId, string newSessionId)
+    {
+        if (!_windows.TryGetValue(windowId, out var ids)) return;
+        lock (ids)
+        {
+            var index = ids.IndexOf(oldSessionId);
+            if (index < 0) return;
+            ids[index] = newSessionId;
+        }
+        _tabStates.TryRemove(oldSessionId, out _);
+        if (_activeTabs.TryGetValue(windowId, out var active) && active == oldSessionId) _activeTabs[windowId] = newSessionId;
+        OnTabsChanged?.Invoke(windowId);
+    }
+
     /// <summary>A tab dragged out of its window: it waits, alone in a new window, for a viewer page to claim it.</summary>
     public void DetachTab(string windowId, string sessionId, int screenX, int screenY)
     {

@@ -471,6 +471,7 @@ public partial class RemoteViewer
                 // Swap to the new session only once the rebuild has succeeded.
                 _activeSessionId = newSession.SessionId;
                 _activeSession = newSession;
+                if (_windowId is not null) TabManager.ReplaceSession(_windowId, sessionId, newSession.SessionId);
 
                 // Re-subscribe to the NEW session
                 _activeSession.OnVideoStarted += HandleVideoStarted;
