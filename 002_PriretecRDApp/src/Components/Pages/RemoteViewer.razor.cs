@@ -447,6 +447,8 @@ public partial class RemoteViewer : ComponentBase, IAsyncDisposable
         _secureDesktopActive = false;
         _transportDegraded = false;
         _peerClosedSession = false;
+        // The claim on returning home belonged to the previous session: this one's end must be heard.
+        _returningHome = 0;
 
         // A pending reconnect countdown belongs to the previous tab and must not tick against the
         // new one.
@@ -585,13 +587,13 @@ public partial class RemoteViewer : ComponentBase, IAsyncDisposable
     ///
     /// Several disconnect triggers can fire for the same session; the
     /// Interlocked.Exchange claim makes every call after the first an
-    /// early return.
+    /// early return until another session becomes the active one.
     /// </summary>
     private void ReturnToMainWindow(string? reason)
     {
         if (_disposed) return;
         // Several disconnect triggers can fire for one session. Only the call that flips the flag
-        // from 0 to 1 proceeds, and every later call returns here.
+        // from 0 to 1 proceeds, and every later call for that session returns here.
         if (Interlocked.Exchange(ref _returningHome, 1) != 0) return;
 
         // Set before the overlay is cleared, so recovery prompts treat the session as ended rather
