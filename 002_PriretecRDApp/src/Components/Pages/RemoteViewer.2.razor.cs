@@ -122,6 +122,8 @@ public partial class RemoteViewer
             // Not awaited; the window is removed in the background.
             TabManager.RemoveWindowAsync(_windowId);
         }
+        // The page is the window: it leaves for Home, as the closed window would leave the main one.
+        Navigation.NavigateTo("/");
     }
 
     // === Native Keyboard Hook → Data Channel ===

@@ -26,6 +26,7 @@ public partial class RemoteViewer : ComponentBase, IAsyncDisposable
     [Inject] private CanvasRenderingService CanvasRenderer { get; set; } = null!;
     [Inject] private ViewerTabManager TabManager { get; set; } = null!;
     [Inject] private ViewerSessionManager SessionManager { get; set; } = null!;
+    [Inject] private NavigationManager Navigation { get; set; } = null!;
 
     private List<TabState> _tabs = new();
     private List<FileTransferState> _tcpFileTransfers = new();
