@@ -96,7 +96,7 @@ public partial class RemoteViewer
         }
     }
 
-    /// <summary>The canvas's displayed size in device pixels; (0, 0) when it cannot be read.</summary>
+    /// <summary>The size of the viewer's screen area around the canvas; (0, 0) when it cannot be read.</summary>
     private async Task<(int Width, int Height)> ReadCanvasSizeAsync()
     {
         try

@@ -39,10 +39,12 @@ window.Priretec.RDVideo = (function () {
         delete targets[key || "default"];
     }
 
+    // The screen area the canvas sits in: the canvas's own box is the last frame's size, so
+    // measuring it would shrink the picture again on each quality change.
     function getCanvasSize(canvasId) {
         const canvas = document.getElementById(canvasId);
         if (!canvas) return { width: 0, height: 0 };
-        const r = canvas.getBoundingClientRect();
+        const r = canvas.parentElement.getBoundingClientRect();
         return { width: Math.round(r.width), height: Math.round(r.height) };
     }
 
