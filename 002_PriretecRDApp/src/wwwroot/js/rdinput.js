@@ -14,6 +14,8 @@ window.Priretec.RDInput = (function () {
     // While the native keyboard hook delivers keys, this script sends none (one key provider).
     let nativeKeyboard = false;
     let locked = false;
+    // The last position sent, in the picture's pixels.
+    let last = null;
 
     const buttonNames = ["left", "middle", "right", "xbutton1", "xbutton2"];
 
@@ -21,9 +23,15 @@ window.Priretec.RDInput = (function () {
         const r = canvas.getBoundingClientRect();
         const w = canvas.width || r.width;
         const h = canvas.height || r.height;
-        const x = r.width > 0 ? (e.clientX - r.left) * w / r.width : 0;
-        const y = r.height > 0 ? (e.clientY - r.top) * h / r.height : 0;
-        return [Math.max(0, Math.min(w - 1, x)), Math.max(0, Math.min(h - 1, y)), w, h];
+        let x = r.width > 0 ? (e.clientX - r.left) * w / r.width : 0;
+        let y = r.height > 0 ? (e.clientY - r.top) * h / r.height : 0;
+        // Under pointer lock clientX/clientY stay where the lock began: the pointer moves by movementX/Y.
+        if (document.pointerLockElement === canvas && last && r.width > 0 && r.height > 0) {
+            x = last[0] + e.movementX * w / r.width;
+            y = last[1] + e.movementY * h / r.height;
+        }
+        last = [Math.max(0, Math.min(w - 1, x)), Math.max(0, Math.min(h - 1, y))];
+        return [last[0], last[1], w, h];
     }
 
     function modifiers(e) {
