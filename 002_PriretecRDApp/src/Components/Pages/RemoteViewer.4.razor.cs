@@ -18,11 +18,12 @@ public partial class RemoteViewer : ComponentBase, IAsyncDisposable
     private sealed partial record ImageSizePreset;
 
     /// <summary>
-    /// Shows a status message, then clears it 4 seconds later. Both steps run on the renderer's
-    /// dispatcher and do nothing once the component is disposed.
+    /// Shows a status message, then clears it 4 seconds later unless a later toast took its place.
+    /// Both steps run on the renderer's dispatcher and do nothing once the component is disposed.
     /// </summary>
     private void ShowToast(string message)
     {
+        var toast = Interlocked.Increment(ref _toastSerial);
         _ = InvokeAsync(async () =>
         {
             if (_disposed) return;
@@ -46,7 +47,8 @@ public partial class RemoteViewer : ComponentBase, IAsyncDisposable
             {
                 await InvokeAsync(() =>
                 {
-                    if (_disposed) return;
+                    // A later toast is cleared by its own timer.
+                    if (_disposed || toast != _toastSerial) return;
                     _toastMessage = null;
                     StateHasChanged();
                 });

@@ -49,6 +49,8 @@ public partial class RemoteViewer
     private int _reconnectAttempts;
     private int _reconnectCountdown;
     private string? _toastMessage;
+    /// <summary>Counts the toasts shown, so a toast's timer knows whether a later one replaced it.</summary>
+    private int _toastSerial;
     private CancellationTokenSource? _filePollCts;
     private PeriodicTimer? _filePollTimer;
     private bool _showFileTransferDialog;
