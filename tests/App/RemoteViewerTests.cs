@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -119,6 +120,59 @@ public class RemoteViewerTests(SignalingServerFixture server) : IClassFixture<Si
         Assert.Null(viewer.GetSession(session.SessionId));
         for (var i = 0; i < 100 && host.CurrentSession is not null; i++) await Task.Delay(100);
         Assert.Null(host.CurrentSession);
+    }
+
+    [Fact]
+    public async Task ASessionEndedInTheWindowAfterAnotherStillLeavesIt()
+    {
+        var (host, viewer, session, window) = await OpenAsync();
+        window.WaitForAssertion(() => Assert.Single(window.FindAll(".tab")), Wait);
+        await host.DisconnectAsync();
+        window.WaitForAssertion(() => Assert.Empty(window.FindAll(".tab")), Wait);
+
+        // The same window opens a new session to the host, as its new-tab dialog does.
+        var tabs = _page.Services.GetRequiredService<ViewerTabManager>();
+        var windowId = window.Find(".tab-bar").GetAttribute("data-window-id")!;
+        for (var i = 0; i < 100 && host.CurrentSession is not null; i++) await Task.Delay(100);
+        Assert.NotNull(await viewer.CreateSessionAsync(session.PeerId, Password, new Home(), s => tabs.AddTab(windowId, s.SessionId)));
+        window.WaitForAssertion(() => Assert.Single(window.FindAll(".tab")), Wait);
+        await host.DisconnectAsync();
+        window.WaitForAssertion(() => Assert.Empty(window.FindAll(".tab")), Wait);
+    }
+
+    [Fact]
+    public async Task ClosingTheWindowEndsItsSessionAndLeavesForHome()
+    {
+        var (_, viewer, session, window) = await OpenAsync();
+        var navigation = _page.Services.GetRequiredService<NavigationManager>();
+        navigation.NavigateTo("viewer");
+
+        window.FindAll(".toolbar > .menu").Last().QuerySelector("button")!.Click();
+        window.FindAll(".dropdown button").First(b => b.TextContent.Contains("بستن پنجره")).Click();
+
+        Assert.Equal(navigation.BaseUri, navigation.Uri);
+        for (var i = 0; i < 100 && viewer.GetSession(session.SessionId) is not null; i++) await Task.Delay(100);
+        Assert.Null(viewer.GetSession(session.SessionId));
+    }
+
+    [Fact]
+    public async Task AToastIsNotClearedByTheTimerOfTheOneBeforeIt()
+    {
+        var (_, _, session, window) = await OpenAsync();
+        window.WaitForAssertion(() => Assert.NotEmpty(FramesFor(session.SessionId)), Wait);
+        void Pick(string preset)
+        {
+            window.Find(".toolbar .menu button").Click();
+            window.FindAll(".quality-menu button").First(b => b.TextContent.StartsWith(preset)).Click();
+        }
+
+        Pick("متوسط");
+        await Task.Delay(3000);
+        Pick("بالا");
+        window.WaitForAssertion(() => Assert.StartsWith("کیفیت: بالا", window.Find(".toast").TextContent), Wait);
+        // Past the first toast's 4 s: the second one still shows.
+        await Task.Delay(1500);
+        Assert.StartsWith("کیفیت: بالا", window.Find(".toast").TextContent);
     }
 
     public async ValueTask DisposeAsync() => await _page.DisposeAsync();
