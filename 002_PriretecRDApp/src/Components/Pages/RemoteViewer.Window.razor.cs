@@ -49,6 +49,8 @@ public partial class RemoteViewer
     private int _reconnectAttempts;
     private int _reconnectCountdown;
     private string? _toastMessage;
+    /// <summary>Counts the toasts shown, so a toast's timer knows whether a later one replaced it.</summary>
+    private int _toastSerial;
     private CancellationTokenSource? _filePollCts;
     private PeriodicTimer? _filePollTimer;
     private bool _showFileTransferDialog;
@@ -96,7 +98,7 @@ public partial class RemoteViewer
         }
     }
 
-    /// <summary>The canvas's displayed size in device pixels; (0, 0) when it cannot be read.</summary>
+    /// <summary>The size of the viewer's screen area around the canvas; (0, 0) when it cannot be read.</summary>
     private async Task<(int Width, int Height)> ReadCanvasSizeAsync()
     {
         try
