@@ -33,4 +33,24 @@ public sealed class FileTransferManagerTests
         await manager.CancelTransferAsync(id);
         Directory.Delete(dir, recursive: true);
     }
+
+    [Fact]
+    public async Task ACancelledSendStopsItsPumpAndStaysCancelled()
+    {
+        await using var manager = new FileTransferManager(NullLogger<FileTransferManager>.Instance,
+            (_, _) => Task.CompletedTask, startTelemetryTimer: false);
+        var file = Path.GetTempFileName();
+        await File.WriteAllBytesAsync(file, RandomNumberGenerator.GetBytes(4 << 20));
+        await manager.SendFileAsync(file);
+        var state = manager.GetTransfers().Single();
+        await manager.HandleMessageAsync(new FileTransferMessage.Accept(state.TransferId));
+        for (var i = 0; i < 100 && manager.ActiveSendCount == 0; i++) await Task.Delay(20);
+
+        // No chunk is ever acknowledged: only the cancel can end the pump this soon.
+        await manager.CancelTransferAsync(state.TransferId);
+        for (var i = 0; i < 100 && manager.ActiveSendCount > 0; i++) await Task.Delay(20);
+        Assert.Equal(0, manager.ActiveSendCount);
+        Assert.Equal(FileTransferStatus.Cancelled, state.Status);
+        File.Delete(file);
+    }
 }

@@ -1390,6 +1390,8 @@ public sealed class FileTransferManager : IAsyncDisposable
         if (_transfers.TryRemove(transferId, out var state))
         {
             state.Status = FileTransferStatus.Cancelled;
+            // A cancelled verdict ends this transfer's send pump without failing it.
+            _verdicts.GetValueOrDefault(transferId)?.TrySetCanceled();
             state.Cleanup();
             await SendMessageAsync(new FileTransferMessage.FileError(transferId, "Cancelled"), ct);
             RaiseSafely(TransferFailed, state, "failed");
@@ -1830,9 +1832,9 @@ public sealed class FileTransferManager : IAsyncDisposable
                     }
                 }
 
-                // A cancelled pump just returns: no failure is reported, and the finally releases
-                // its slot, ledger and job.
-                if (ct.IsCancellationRequested)
+                // A cancelled pump or transfer just returns: no failure is reported, and the
+                // finally releases its slot, ledger and job.
+                if (ct.IsCancellationRequested || verdict.Task.IsCanceled)
                     return;
 
                 state.Phase = FileTransferPhase.AwaitingAck;
