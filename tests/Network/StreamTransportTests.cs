@@ -124,6 +124,11 @@ public class StreamTransportTests(SignalingServerFixture server) : IClassFixture
 
         Assert.Equal((TransportLayer.TurnRelay, TransportLayer.TurnRelay), (host.ActiveLayer, viewer.ActiveLayer));
         await AssertCarriesAsync(host, viewer);
+
+        // A retry of the direct path that fails leaves the session on TURN, not on the server relay.
+        Assert.False(await host.RetryDirectAsync());
+        await Task.Delay(500);
+        Assert.Equal((TransportLayer.TurnRelay, TransportLayer.TurnRelay), (host.ActiveLayer, viewer.ActiveLayer));
     }
 
     [Fact]

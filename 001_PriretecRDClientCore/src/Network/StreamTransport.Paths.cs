@@ -148,9 +148,9 @@ public sealed partial class StreamTransport
 
             if (startAt <= TransportLayer.DirectUdp && await TryDirectAsync(generation, remote, ct).ConfigureAwait(false)) return;
             if (startAt <= TransportLayer.TurnRelay && await TryTurnAsync(generation, peerRelay, ct).ConfigureAwait(false)) return;
-            if (_layer == TransportLayer.WebSocketRelay || !_relay.IsActive)
+            if (_layer is TransportLayer.WebSocketRelay or TransportLayer.TurnRelay || !_relay.IsActive)
             {
-                // Already on the floor, or no floor: an upgrade that failed leaves the session where it was.
+                // Already on a relay, or no floor: an upgrade that failed leaves the session where it was.
                 if (_active is null) _state = TransportState.Disconnected;
                 return;
             }
