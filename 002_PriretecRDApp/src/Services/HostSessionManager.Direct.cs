@@ -45,6 +45,8 @@ public sealed partial class HostSessionManager
         catch (SocketException ex)
         {
             _log.LogWarning("Direct viewers cannot reach this host: port {Port} ({Reason})", DirectPort, ex.Message);
+            // Unset, so a later call tries the port again.
+            lock (_gate) _directListener = null;
             return;
         }
         _log.LogInformation("Direct viewers are taken on {EndPoint}", listener.LocalEndpoint);
