@@ -93,6 +93,26 @@ public partial class SessionTests(SignalingServerFixture server) : IClassFixture
     }
 
     [Fact]
+    public async Task ARequestTheViewerWithdrawsIsDroppedAndHomeStopsAsking()
+    {
+        var (host, hostId, _, _) = await MachinesAsync();
+        var (link, _) = await server.RegisteredAsync(new NetworkConfigService(NullLogger<NetworkConfigService>.Instance), Password);
+        var asked = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.OnIncomingConnection += _ => asked.TrySetResult();
+        var settled = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.OnStateChanged += s => { if (s == ConnectionState.Connected) settled.TrySetResult(); };
+        var sessionId = Guid.NewGuid().ToString();
+
+        await link.SendAsync(new SignalingMessage.ConnectRequest(hostId, sessionId, null));
+        await asked.Task.WaitAsync(Wait);
+        // What ViewerSession.OpenAsync sends when it gives up waiting for the answer.
+        await link.SendAsync(new SignalingMessage.ConnectReject(hostId, sessionId, "no answer from the host"));
+
+        await settled.Task.WaitAsync(Wait);
+        Assert.Null(host.IncomingPeerId);
+    }
+
+    [Fact]
     public async Task AWrongPasswordIsRefused()
     {
         var (host, hostId, viewer, _) = await MachinesAsync();

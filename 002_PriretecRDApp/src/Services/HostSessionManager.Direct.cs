@@ -84,6 +84,8 @@ public sealed partial class HostSessionManager
         if (message is not ConnectRequest request)
         {
             if (CurrentSession is { } session && session.Signaling == link) session.HandleSignal(message);
+            // A withdrawal of the request the user is asked about.
+            else if (message is ConnectReject && _pending?.Link == link) HandleSignal(message);
             return;
         }
         var verified = !string.IsNullOrEmpty(request.PasswordHash);

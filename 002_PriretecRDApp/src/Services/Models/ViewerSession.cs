@@ -104,7 +104,17 @@ public sealed partial class ViewerSession
     /// <summary>Waits for the host to accept, then the key exchange and the transport.</summary>
     internal async Task OpenAsync()
     {
-        var answer = await _answer.Task.WaitAsync(ApprovalTimeout);
+        SignalingMessage answer;
+        try
+        {
+            answer = await _answer.Task.WaitAsync(ApprovalTimeout);
+        }
+        catch (TimeoutException) when (_signaling.IsConnected)
+        {
+            // Giving up withdraws the request through its link, so the host stops asking its user.
+            await _signaling.SendAsync(new ConnectReject(PeerId, SessionId, "no answer from the host"));
+            throw;
+        }
         if (answer is ConnectReject reject) throw new InvalidOperationException(reject.Reason);
         if (answer is Error error) throw new InvalidOperationException(error.Message);
         State = ViewerSessionState.WaitingForOffer;
