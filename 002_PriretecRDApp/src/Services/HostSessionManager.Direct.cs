@@ -45,6 +45,8 @@ public sealed partial class HostSessionManager
         catch (SocketException ex)
         {
             _log.LogWarning("Direct viewers cannot reach this host: port {Port} ({Reason})", DirectPort, ex.Message);
+            // Unset, so a later call tries the port again.
+            lock (_gate) _directListener = null;
             return;
         }
         _log.LogInformation("Direct viewers are taken on {EndPoint}", listener.LocalEndpoint);
@@ -82,6 +84,8 @@ public sealed partial class HostSessionManager
         if (message is not ConnectRequest request)
         {
             if (CurrentSession is { } session && session.Signaling == link) session.HandleSignal(message);
+            // A withdrawal of the request the user is asked about.
+            else if (message is ConnectReject && _pending?.Link == link) HandleSignal(message);
             return;
         }
         var verified = !string.IsNullOrEmpty(request.PasswordHash);
