@@ -16,7 +16,6 @@ namespace Priretec.RD.App.Services.Models;
 public sealed partial class ViewerSession
 {
     private static readonly TimeSpan ApprovalTimeout = TimeSpan.FromSeconds(60);
-    private static readonly TimeSpan KeyExchangeTimeout = TimeSpan.FromSeconds(15);
     /// <summary>Canvas-size changes smaller than this fraction are not worth a new encode size.</summary>
     private const double ResolutionIgnoreFraction = 0.05;
     private const int ResolutionCoalesceMs = 500;
@@ -121,13 +120,13 @@ public sealed partial class ViewerSession
         if (answer is Error error) throw new InvalidOperationException(error.Message);
         State = ViewerSessionState.WaitingForOffer;
 
-        var offer = await _offer.Task.WaitAsync(KeyExchangeTimeout);
+        var offer = await _offer.Task.WaitAsync(TimeSpan.FromMilliseconds(KeyExchangeWaitPolicy.RequiredDeadlineMs));
         var problem = KeyExchangeGuard.RelayReadyOfferProblem(KeyExchangePolicy.Resolve(_config.Effective.KeyExchange),
             offer.KeyScheme ?? "", offer.EphemeralPublicKey ?? "");
         if (problem is not null) throw new InvalidOperationException(problem);
         _keyExchange = new ViewerKeyExchange(_secretHex, offer.EncryptionNonce, PeerId, _myId);
         await _signaling.SendAsync(_keyExchange.CreateCommit(PeerId, offer.EphemeralPublicKey!));
-        var hostCommit = await _hostCommit.Task.WaitAsync(KeyExchangeTimeout);
+        var hostCommit = await _hostCommit.Task.WaitAsync(TimeSpan.FromMilliseconds(KeyExchangeWaitPolicy.RequiredDeadlineMs));
         if (!_keyExchange.VerifyHostCommit(hostCommit) || _keyExchange.Encryption is null)
             throw new InvalidOperationException("host key proof did not verify");
 
