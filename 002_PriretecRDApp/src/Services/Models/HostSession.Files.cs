@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
 using Priretec.RD.Client.Core.FileTransfer;
@@ -25,7 +24,7 @@ public sealed partial class HostSession
     /// <summary>Asks the viewer to send the rest of a file this side holds part of.</summary>
     public Task RequestFileResumeAsync(Guid fileId, long offset, CancellationToken ct)
     {
-        Send(new { type = "resumeFile", fileId, offset }, ControlTier.Confirmed);
+        Send(new { type = "resumeFile", fileId, offset }, "resumeFile", ControlTier.Confirmed);
         return Task.CompletedTask;
     }
 
@@ -37,7 +36,7 @@ public sealed partial class HostSession
             Interlocked.Exchange(ref _announceHeld, 1);
             return;
         }
-        if (_clipboardLane.Announce() is { } announce) Send(announce, ControlTier.Confirmed);
+        if (_clipboardLane.Announce() is { } announce) Send(announce, ClipboardFileLane.AnnounceType, ControlTier.Confirmed);
         else _log.LogInformation("Clipboard files: this device's clipboard holds no files to announce");
     }
 
@@ -97,9 +96,6 @@ public sealed partial class HostSession
             t => _log.LogWarning(t.Exception, "Resume of {File} failed", fileId), TaskContinuationOptions.OnlyOnFaulted);
     }
 
-    private async Task AnswerClipboardRequestAsync(JsonObject request)
-    {
-        if (CurrentTransport is { } transport)
-            await transport.SendControlAsync(JsonSerializer.Serialize(await _clipboardLane.AnswerAsync(request)));
-    }
+    private async Task AnswerClipboardRequestAsync(JsonObject request) =>
+        await ControlMessageSender.SendRawAsync(CurrentTransport, await _clipboardLane.AnswerAsync(request));
 }

@@ -37,7 +37,7 @@ public sealed partial class ViewerSession
 
     /// <summary>Asks the host to send the rest of a file this side holds part of.</summary>
     public Task RequestFileResumeAsync(Guid fileId, long confirmedBytes) =>
-        Send(new { type = "resumeFile", fileId, offset = confirmedBytes }, ControlTier.Confirmed);
+        Send(new { type = "resumeFile", fileId, offset = confirmedBytes }, "resumeFile", ControlTier.Confirmed);
 
     /// <summary>Offers this device's clipboard files to the host, or holds the offer until the path is direct.</summary>
     public void PushClipboardFilesNow()
@@ -47,7 +47,7 @@ public sealed partial class ViewerSession
             Interlocked.Exchange(ref _announceHeld, 1);
             return;
         }
-        if (_clipboardLane.Announce() is { } announce) _ = Send(announce, ControlTier.Confirmed);
+        if (_clipboardLane.Announce() is { } announce) _ = Send(announce, ClipboardFileLane.AnnounceType, ControlTier.Confirmed);
         else OnClipboardFilePushFailed?.Invoke("کلیپ‌بورد این دستگاه فایلی ندارد");
     }
 
@@ -88,9 +88,8 @@ public sealed partial class ViewerSession
     partial void StartFileLink()
     {
         ClipboardDownloads = new ClipboardFileDownloader(_loggerFactory.CreateLogger<ClipboardFileDownloader>(),
-            (streamId, index, offset, length) => CurrentTransport is { } t
-                ? t.SendControlAsync(JsonSerializer.Serialize(ClipboardFileLane.Request(streamId, index, offset, length)))
-                : Task.CompletedTask);
+            (streamId, index, offset, length) =>
+                ControlMessageSender.SendRawAsync(CurrentTransport, ClipboardFileLane.Request(streamId, index, offset, length)));
         CurrentTransport!.OnPathChanged += (_, to) =>
         {
             if (to == TransportLayer.DirectUdp) OnDirectPath();

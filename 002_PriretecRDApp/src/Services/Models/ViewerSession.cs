@@ -187,7 +187,7 @@ public sealed partial class ViewerSession
         _renderer = renderer;
         _hasPicture = false;
         _droppedAtKeyframeRequest = _framesDropped;
-        Send(new { type = "requestKeyframe" }, ControlTier.Volatile);
+        Send(new { type = "requestKeyframe" }, "requestKeyframe", ControlTier.Volatile);
     }
 
     public Task SendInputAsync(InputEvent e)
@@ -204,22 +204,22 @@ public sealed partial class ViewerSession
         return Task.CompletedTask;
     }
 
-    public Task SendInputLockStateAsync(bool locked) => Send(new { type = "inputLock", locked }, ControlTier.Reported);
+    public Task SendInputLockStateAsync(bool locked) => Send(new { type = "inputLock", locked }, "inputLock", ControlTier.Reported);
 
-    public Task PushClipboardTextAsync(string text) => Send(new { type = "clipboard", text }, ControlTier.Confirmed);
+    public Task PushClipboardTextAsync(string text) => Send(new { type = "clipboard", text }, "clipboard", ControlTier.Confirmed);
 
-    public Task SendCtrlAltDelAsync() => Send(new { type = "ctrlAltDel" }, ControlTier.Confirmed);
+    public Task SendCtrlAltDelAsync() => Send(new { type = "ctrlAltDel" }, "ctrlAltDel", ControlTier.Confirmed);
 
-    public Task EnableStatsRelayAsync() => Send(new { type = "statsRelay", enabled = true }, ControlTier.Reported);
+    public Task EnableStatsRelayAsync() => Send(new { type = "statsRelay", enabled = true }, "statsRelay", ControlTier.Reported);
 
-    public Task DisableStatsRelayAsync() => Send(new { type = "statsRelay", enabled = false }, ControlTier.Reported);
+    public Task DisableStatsRelayAsync() => Send(new { type = "statsRelay", enabled = false }, "statsRelay", ControlTier.Reported);
 
     /// <summary>The user's bitrate and frame-rate ceiling: it stays until the user picks "auto".</summary>
     public Task SetUserVideoQualityAsync(long maxBitrateBps, int fps)
     {
         _ceiling.UserPickedCeiling();
         (MaxBitrate, RequestedFps) = (maxBitrateBps, fps);
-        return Send(new { type = "videoQuality", maxBitrate = maxBitrateBps, fps }, ControlTier.Confirmed);
+        return Send(new { type = "videoQuality", maxBitrate = maxBitrateBps, fps }, "videoQuality", ControlTier.Confirmed);
     }
 
     /// <summary>Automatic quality: the picture follows the canvas size.</summary>
@@ -258,8 +258,7 @@ public sealed partial class ViewerSession
         var replaced = State == ViewerSessionState.ClientDisconnected;
         State = ViewerSessionState.Disconnected;
         _answer.TrySetResult(new ConnectReject(PeerId, SessionId, reason));
-        if (tellPeer && CurrentTransport is { IsConnected: true } t)
-            await t.SendControlAsync(JsonSerializer.Serialize(new { type = "bye", reason }));
+        if (tellPeer) await ControlMessageSender.SendRawAsync(CurrentTransport, new { type = "bye", reason });
         foreach (var owned in _owned.ToArray()) await owned.DisposeAsync();
         ClipboardDownloads?.Dispose();
         _keyExchange?.Dispose();
@@ -341,7 +340,7 @@ public sealed partial class ViewerSession
                 && KeyframeRequestGate.DecoderIsStarving(_hasPicture, _framesDropped, _droppedAtKeyframeRequest))
             {
                 _droppedAtKeyframeRequest = _framesDropped;
-                Send(new { type = "requestKeyframe" }, ControlTier.Volatile);
+                Send(new { type = "requestKeyframe" }, "requestKeyframe", ControlTier.Volatile);
             }
         }
         finally
@@ -390,9 +389,6 @@ public sealed partial class ViewerSession
         }
     }
 
-    private Task Send(object payload, ControlTier tier)
-    {
-        CurrentTransport?.SubmitControl(JsonSerializer.Serialize(payload), tier);
-        return Task.CompletedTask;
-    }
+    private Task Send(object payload, string logLabel, ControlTier tier) =>
+        ControlMessageSender.SendAsync(CurrentTransport, _log, SessionId, payload, logLabel, tier);
 }
