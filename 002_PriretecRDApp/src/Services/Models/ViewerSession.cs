@@ -16,7 +16,6 @@ namespace Priretec.RD.App.Services.Models;
 public sealed partial class ViewerSession
 {
     private static readonly TimeSpan ApprovalTimeout = TimeSpan.FromSeconds(60);
-    private static readonly TimeSpan KeyExchangeTimeout = TimeSpan.FromSeconds(15);
     /// <summary>Canvas-size changes smaller than this fraction are not worth a new encode size.</summary>
     private const double ResolutionIgnoreFraction = 0.05;
     private const int ResolutionCoalesceMs = 500;
@@ -121,13 +120,13 @@ public sealed partial class ViewerSession
         if (answer is Error error) throw new InvalidOperationException(error.Message);
         State = ViewerSessionState.WaitingForOffer;
 
-        var offer = await _offer.Task.WaitAsync(KeyExchangeTimeout);
+        var offer = await _offer.Task.WaitAsync(TimeSpan.FromMilliseconds(KeyExchangeWaitPolicy.RequiredDeadlineMs));
         var problem = KeyExchangeGuard.RelayReadyOfferProblem(KeyExchangePolicy.Resolve(_config.Effective.KeyExchange),
             offer.KeyScheme ?? "", offer.EphemeralPublicKey ?? "");
         if (problem is not null) throw new InvalidOperationException(problem);
         _keyExchange = new ViewerKeyExchange(_secretHex, offer.EncryptionNonce, PeerId, _myId);
         await _signaling.SendAsync(_keyExchange.CreateCommit(PeerId, offer.EphemeralPublicKey!));
-        var hostCommit = await _hostCommit.Task.WaitAsync(KeyExchangeTimeout);
+        var hostCommit = await _hostCommit.Task.WaitAsync(TimeSpan.FromMilliseconds(KeyExchangeWaitPolicy.RequiredDeadlineMs));
         if (!_keyExchange.VerifyHostCommit(hostCommit) || _keyExchange.Encryption is null)
             throw new InvalidOperationException("host key proof did not verify");
 
@@ -188,7 +187,7 @@ public sealed partial class ViewerSession
         _renderer = renderer;
         _hasPicture = false;
         _droppedAtKeyframeRequest = _framesDropped;
-        Send(new { type = "requestKeyframe" }, ControlTier.Volatile);
+        Send(new { type = "requestKeyframe" }, "requestKeyframe", ControlTier.Volatile);
     }
 
     public Task SendInputAsync(InputEvent e)
@@ -205,22 +204,22 @@ public sealed partial class ViewerSession
         return Task.CompletedTask;
     }
 
-    public Task SendInputLockStateAsync(bool locked) => Send(new { type = "inputLock", locked }, ControlTier.Reported);
+    public Task SendInputLockStateAsync(bool locked) => Send(new { type = "inputLock", locked }, "inputLock", ControlTier.Reported);
 
-    public Task PushClipboardTextAsync(string text) => Send(new { type = "clipboard", text }, ControlTier.Confirmed);
+    public Task PushClipboardTextAsync(string text) => Send(new { type = "clipboard", text }, "clipboard", ControlTier.Confirmed);
 
-    public Task SendCtrlAltDelAsync() => Send(new { type = "ctrlAltDel" }, ControlTier.Confirmed);
+    public Task SendCtrlAltDelAsync() => Send(new { type = "ctrlAltDel" }, "ctrlAltDel", ControlTier.Confirmed);
 
-    public Task EnableStatsRelayAsync() => Send(new { type = "statsRelay", enabled = true }, ControlTier.Reported);
+    public Task EnableStatsRelayAsync() => Send(new { type = "statsRelay", enabled = true }, "statsRelay", ControlTier.Reported);
 
-    public Task DisableStatsRelayAsync() => Send(new { type = "statsRelay", enabled = false }, ControlTier.Reported);
+    public Task DisableStatsRelayAsync() => Send(new { type = "statsRelay", enabled = false }, "statsRelay", ControlTier.Reported);
 
     /// <summary>The user's bitrate and frame-rate ceiling: it stays until the user picks "auto".</summary>
     public Task SetUserVideoQualityAsync(long maxBitrateBps, int fps)
     {
         _ceiling.UserPickedCeiling();
         (MaxBitrate, RequestedFps) = (maxBitrateBps, fps);
-        return Send(new { type = "videoQuality", maxBitrate = maxBitrateBps, fps }, ControlTier.Confirmed);
+        return Send(new { type = "videoQuality", maxBitrate = maxBitrateBps, fps }, "videoQuality", ControlTier.Confirmed);
     }
 
     /// <summary>Automatic quality: the picture follows the canvas size.</summary>
@@ -259,8 +258,7 @@ public sealed partial class ViewerSession
         var replaced = State == ViewerSessionState.ClientDisconnected;
         State = ViewerSessionState.Disconnected;
         _answer.TrySetResult(new ConnectReject(PeerId, SessionId, reason));
-        if (tellPeer && CurrentTransport is { IsConnected: true } t)
-            await t.SendControlAsync(JsonSerializer.Serialize(new { type = "bye", reason }));
+        if (tellPeer) await ControlMessageSender.SendRawAsync(CurrentTransport, new { type = "bye", reason });
         foreach (var owned in _owned.ToArray()) await owned.DisposeAsync();
         ClipboardDownloads?.Dispose();
         _keyExchange?.Dispose();
@@ -342,7 +340,7 @@ public sealed partial class ViewerSession
                 && KeyframeRequestGate.DecoderIsStarving(_hasPicture, _framesDropped, _droppedAtKeyframeRequest))
             {
                 _droppedAtKeyframeRequest = _framesDropped;
-                Send(new { type = "requestKeyframe" }, ControlTier.Volatile);
+                Send(new { type = "requestKeyframe" }, "requestKeyframe", ControlTier.Volatile);
             }
         }
         finally
@@ -391,9 +389,6 @@ public sealed partial class ViewerSession
         }
     }
 
-    private Task Send(object payload, ControlTier tier)
-    {
-        CurrentTransport?.SubmitControl(JsonSerializer.Serialize(payload), tier);
-        return Task.CompletedTask;
-    }
+    private Task Send(object payload, string logLabel, ControlTier tier) =>
+        ControlMessageSender.SendAsync(CurrentTransport, _log, SessionId, payload, logLabel, tier);
 }
