@@ -35,6 +35,8 @@ public sealed partial class StreamTransport : IAsyncDisposable
     private readonly CancellationTokenSource _life = new();
     private readonly object _sealGate = new();
     private readonly object _openGate = new();
+    /// <summary>The transport's own control messages; every other type is the session's.</summary>
+    private readonly Dictionary<string, Func<string, JsonElement, Task>> _controlHandlers;
 
     private volatile ITransportBackend? _active;
     private volatile bool _disposed;
@@ -75,6 +77,12 @@ public sealed partial class StreamTransport : IAsyncDisposable
         QualityMonitor = new ConnectionQualityMonitor(config.Fallback);
         _tcpPunchCoordinator = new TcpPunchCoordinator(logger);
         _signaling.OnMessage += OnSignaling;
+        _controlHandlers = new()
+        {
+            [FirstFrameAckType] = (_, root) => { OnFirstFrameAck(root); return Task.CompletedTask; },
+            [PathReportType] = (_, root) => { OnPathReport(root); return Task.CompletedTask; },
+            [PathMoveType] = (_, root) => { OnPeerPathMove(root); return Task.CompletedTask; },
+        };
     }
 
     /// <summary>An inbound control message for the session (acks and the transport's own are kept back).</summary>
@@ -243,22 +251,15 @@ public sealed partial class StreamTransport : IAsyncDisposable
 
     private void Dispatch(string json)
     {
-        string? type = null;
-        JsonElement root = default;
+        var toSession = false;
         try
         {
-            using var doc = JsonDocument.Parse(json);
-            root = doc.RootElement.Clone();
-            if (root.TryGetProperty("type", out var t)) type = t.GetString();
+            ControlMessageDispatcher.DispatchAsync(json, _controlHandlers, (_, _) => { toSession = true; return Task.CompletedTask; })
+                .GetAwaiter().GetResult();
         }
-        catch (JsonException) { }
-        switch (type)
-        {
-            case FirstFrameAckType: OnFirstFrameAck(root); break;
-            case PathReportType: OnPathReport(root); break;
-            case PathMoveType: OnPeerPathMove(root); break;
-            default: OnControlMessage?.Invoke(json); break;
-        }
+        // Malformed text is not the transport's either: the session gets it as it came.
+        catch (JsonException) { toSession = true; }
+        if (toSession) OnControlMessage?.Invoke(json);
     }
 
     private void OnMedia(byte[] plain)
