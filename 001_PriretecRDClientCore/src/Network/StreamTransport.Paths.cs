@@ -524,6 +524,9 @@ public sealed partial class StreamTransport
             (_lastCompleted, _lastExpired) = (r.MessagesCompleted, r.MessagesExpired);
             if (completed + expired > 0) loss = (double)expired / (completed + expired);
         }
+        // A probe's round trip owns the estimate, the keepalive's stands in without one.
+        var latency = udp is null ? PathLatencyEvidence.None : PathLatencyPolicy.Resolve(udp.ProbeRttMs, udp.ProbeJitterMs,
+            udp.ProbeJitterSampleMs, udp.KeepaliveRttMs, udp.KeepaliveJitterMs, udp.KeepaliveJitterSampleMs);
         return new TransportHealth(
             _state, ActiveBackendName,
             udp?.MillisecondsSinceLastPacket ?? inboundSilence,
@@ -542,12 +545,12 @@ public sealed partial class StreamTransport
             MediaDatagramsReceived: udp?.MediaDatagramsReceived ?? received,
             ControlSilenceMs: udp?.MillisecondsSinceLastControlDatagram ?? inboundSilence,
             ControlDatagramsReceived: udp?.ControlDatagramsReceived ?? 1,
-            RttMs: udp is not null && double.IsFinite(udp.KeepaliveRttMs) ? udp.KeepaliveRttMs : _control.ControlRttMs,
-            JitterMs: udp is not null && double.IsFinite(udp.KeepaliveJitterMs) ? udp.KeepaliveJitterMs : null,
+            RttMs: latency.RttMs ?? _control.ControlRttMs,
+            JitterMs: latency.JitterMs,
             LossRate: loss,
             SendsMedia: sent > 0,
             ReceivesMedia: received > 0,
-            JitterSampleMs: udp is not null && double.IsFinite(udp.KeepaliveJitterSampleMs) ? udp.KeepaliveJitterSampleMs : null);
+            JitterSampleMs: latency.JitterSampleMs);
     }
 
     /// <summary>
@@ -626,14 +629,7 @@ public sealed partial class StreamTransport
             return;
         }
         var verdict = decision.Verdict is PathVerdict.Dead or PathVerdict.LocalSendFailure ? PathVerdict.NoMedia : decision.Verdict;
-        var code = decision.Reason switch
-        {
-            "unstable-rtt" => NetworkEventCodes.PathUnstableRtt,
-            "unstable-jitter" => NetworkEventCodes.PathUnstableJitter,
-            "unstable-loss" => NetworkEventCodes.PathUnstableLoss,
-            "unstable-delivery" => NetworkEventCodes.PathUnstableDelivery,
-            _ => NetworkEventCodes.UdpKeepaliveTimeout,
-        };
+        var code = NetworkEventCodes.ForReason(decision.Reason);
         var timing = new PathTiming(Environment.TickCount64 - _layerSinceTick, _config.Fallback.MinimumActiveDurationMs);
         var move = TransportPathPlanner.AfterFailure(from, Availability(), verdict, code, timing);
         _logger.LogWarning("[TRANSPORT] Path {Layer} judged {Verdict} ({Reason}): {Move}", from, decision.Verdict, decision.Reason, move);
