@@ -29,6 +29,7 @@ public class StreamTransportTests(SignalingServerFixture server) : IClassFixture
     private static async Task<SignalingClient> SignalingAsync(string wsUrl, string id)
     {
         NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
+        P2PRouteMemory.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"p2p-routes-{Guid.NewGuid():N}.json");
         var config = new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?> { [SignalingEndpoint.ConfigurationKey] = wsUrl })
             .Build();
@@ -91,6 +92,8 @@ public class StreamTransportTests(SignalingServerFixture server) : IClassFixture
         await using var __ = viewer;
 
         Assert.Equal((TransportLayer.DirectUdp, TransportLayer.DirectUdp), (host.ActiveLayer, viewer.ActiveLayer));
+        // The host remembers the viewer's endpoint for the next session (and the warm-start keeper).
+        Assert.Contains(P2PRouteMemory.KeepAliveTargets(), t => t.Port == ((UdpTransportBackend)viewer.ActiveBackend!).LocalEndPoint!.Port);
         await AssertCarriesAsync(host, viewer);
     }
 

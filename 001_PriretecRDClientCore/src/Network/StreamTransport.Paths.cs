@@ -288,6 +288,12 @@ public sealed partial class StreamTransport
     private async Task<bool> TryDirectAsync(long generation, TransportCandidate[] remote, CancellationToken ct)
     {
         var targets = remote.Where(UdpCandidatePolicy.IsDirect).Select(ToEndPoint).OfType<IPEndPoint>().ToList();
+        // The endpoint that carried an earlier session with this peer is tried too: its mapping may still be open.
+        if (P2PRouteMemory.TryGet(_peerId, out var remembered) && ToEndPoint(remembered!) is { } known)
+        {
+            _logger.LogInformation("[TRANSPORT] Remembered direct route {Endpoint} to {Peer} joins the targets", known, _peerId);
+            if (!targets.Contains(known)) targets.Add(known);
+        }
         IPEndPoint? winner = null;
         var udp = _udp;
         if (_config.HolePunch.Enabled && udp is not null && targets.Count > 0 && !IsUdpLayer(_layer))
@@ -316,6 +322,7 @@ public sealed partial class StreamTransport
         _media.TryTransition(MediaSessionState.DirectPendingFrameAck, "DIRECT_PROBE_CONFIRMED");
         Switch(TransportLayer.DirectUdp, udp, _layer == TransportLayer.None ? TransportState.UdpActive : TransportState.UdpActiveAfterRecovery,
             $"direct path to {winner} validated", NetworkEventCodes.P2pRecoverySuccess);
+        P2PRouteMemory.Remember(_peerId, winner, udp.Nat.Type);
         return true;
     }
 

@@ -696,7 +696,9 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
         _udpClient?.Dispose();
 
         // Only once the socket is closed.
-        WarmStartKeeper.Resume(EffectivePunchPort, _holePunch.WarmStartKeepAliveSeconds, _logger);
+        var keepAliveSeconds = NatMappingLifetimePolicy.Resolve(_holePunch.WarmStartKeepAliveSeconds, out var keepAliveReason);
+        _logger.LogDebug("[WARM] Keeper interval {Seconds}s (reason={Code})", keepAliveSeconds, keepAliveReason);
+        WarmStartKeeper.Resume(EffectivePunchPort, keepAliveSeconds, _logger);
 
         // The credential is worth nothing once the allocation is released; don't leave
         // it on the heap.
