@@ -28,7 +28,6 @@ public class NetworkDiagnosticsTests(SignalingServerFixture server) : IClassFixt
     public async Task TheSavedReportHoldsTheLiveFiguresOfTheConnectedSession()
     {
         NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
-        P2PRouteMemory.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"p2p-routes-{Guid.NewGuid():N}.json");
         var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
         var (hostLink, hostId) = await server.RegisteredAsync(config, Password);
         var (viewerLink, _) = await server.RegisteredAsync(config, Password);

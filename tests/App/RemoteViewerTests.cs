@@ -43,7 +43,6 @@ public class RemoteViewerTests(SignalingServerFixture server) : IClassFixture<Si
     private async Task<(HostSessionManager Host, ViewerSessionManager Viewer, ViewerSession Session, IRenderedComponent<RemoteViewer> Window)> OpenAsync()
     {
         NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
-        P2PRouteMemory.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"p2p-routes-{Guid.NewGuid():N}.json");
         var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
         var (hostLink, hostId) = await server.RegisteredAsync(config, Password);
         var (viewerLink, viewerId) = await server.RegisteredAsync(config, Password);

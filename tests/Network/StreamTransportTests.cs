@@ -29,7 +29,6 @@ public class StreamTransportTests(SignalingServerFixture server) : IClassFixture
     private static async Task<SignalingClient> SignalingAsync(string wsUrl, string id)
     {
         NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
-        P2PRouteMemory.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"p2p-routes-{Guid.NewGuid():N}.json");
         var config = new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?> { [SignalingEndpoint.ConfigurationKey] = wsUrl })
             .Build();

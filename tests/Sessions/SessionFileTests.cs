@@ -73,7 +73,6 @@ public partial class SessionTests
     public async Task WhenTheDirectDialIsRefusedTheFileLinkIsRelayedThroughTheServer()
     {
         NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
-        P2PRouteMemory.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"p2p-routes-{Guid.NewGuid():N}.json");
         var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
         var (hostLink, hostId) = await server.RegisteredAsync(config, Password);
         var (viewerLink, viewerId) = await server.RegisteredAsync(config, Password);

@@ -19,6 +19,8 @@ public sealed class SignalingServerFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // Sessions remember their direct routes: the tests keep theirs out of the user's folder.
+        P2PRouteMemory.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"p2p-routes-{Guid.NewGuid():N}.json");
         _app = SignalingServerApp.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
         await _app.StartAsync();
         HttpOrigin = _app.Urls.First();
