@@ -1,10 +1,9 @@
 using System.Buffers.Binary;
-using System.Collections.Concurrent;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using Priretec.RD.Common.Protocol;
 
 namespace Priretec.RD.Client.Core.Network;
 
@@ -33,8 +32,6 @@ public sealed partial class StreamTransport : IAsyncDisposable
     private readonly MediaSessionStateMachine _media;
     private readonly WebSocketRelayBackend _relay;
     private readonly CancellationTokenSource _life = new();
-    private readonly object _sealGate = new();
-    private readonly object _openGate = new();
     /// <summary>The transport's own control messages; every other type is the session's.</summary>
     private readonly Dictionary<string, Func<string, JsonElement, Task>> _controlHandlers;
 
@@ -193,8 +190,7 @@ public sealed partial class StreamTransport : IAsyncDisposable
         var plain = new byte[1 + body.Length];
         plain[0] = kind;
         body.CopyTo(plain, 1);
-        byte[] wire;
-        lock (_sealGate) wire = _encryption.Encrypt(plain, 0, plain.Length);
+        var wire = _encryption.Encrypt(plain, 0, plain.Length);
         try
         {
             await backend.SendAsync(wire, 0, wire.Length, _life.Token).ConfigureAwait(false);
@@ -222,9 +218,10 @@ public sealed partial class StreamTransport : IAsyncDisposable
 
     private void OnFrame(ITransportBackend source, byte[] data, int length, ReassemblyEvidence? evidence)
     {
+        // A frame that does not open (forged, sealed with another session's key, or a replay) is dropped.
         byte[]? plain;
-        lock (_openGate) plain = _encryption.Decrypt(data, 0, length, out _);
-        // A frame that does not open (forged, or a replay) is dropped.
+        try { plain = _encryption.Decrypt(data, 0, length, out _); }
+        catch (CryptographicException) { return; }
         if (plain is not { Length: > 0 }) return;
         // A datagram that opened with the session key proves its source is the peer.
         if (source is UdpTransportBackend udp && _layer == TransportLayer.DirectUdp && ReferenceEquals(source, _active)
