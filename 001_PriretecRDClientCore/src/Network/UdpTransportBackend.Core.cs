@@ -191,12 +191,8 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
     }
 
     /// <summary>Feeds one round's loss evidence to the FEC controller; later sends use the scale it decides.</summary>
-    public FecDecision ObserveFec(FecEvidence evidence)
-    {
-        var decision = _fecController.Observe(evidence, _udpSettings, FecCeiling, EffectiveFecScale);
-        _adaptiveFecScale = decision.Scale;
-        return decision;
-    }
+    public void ObserveFec(FecEvidence evidence) =>
+        _adaptiveFecScale = _fecController.Observe(evidence, _udpSettings, FecCeiling, EffectiveFecScale).Scale;
 
     /// <summary>
     /// Moves the session to a new peer address once the layer above has opened a sealed datagram
