@@ -15,6 +15,7 @@ public sealed partial class ViewerSession
     private readonly List<SignalingMessage> _earlyFileSignals = [];
 
     private readonly ClipboardFileLane _clipboardLane = new();
+    private ClipboardFileInfo[] _hostFiles = [];
     /// <summary>Host list positions still shown, in the host's order; a removed file leaves the list.</summary>
     private List<int> _shownHostFiles = [];
     /// <summary>Downloads and an announce asked for off the direct path, started once it is direct.</summary>
@@ -28,7 +29,6 @@ public sealed partial class ViewerSession
     /// <summary>The host's last announced clipboard files, less those the user removed.</summary>
     public IReadOnlyList<ClipboardFileInfo> HostClipboardFiles => _shownHostFiles.Select(i => _hostFiles[i]).ToArray();
     public IReadOnlyList<int> HostClipboardFileIndices => _shownHostFiles.ToArray();
-    private ClipboardFileInfo[] _hostFiles = [];
 
     /// <summary>The host announced the files on its clipboard.</summary>
     public event Action<ClipboardFileInfo[]>? OnClipboardFilesReceived;
