@@ -51,7 +51,7 @@ public static class MauiProgram
         // Per window: the page hands its room to the fullscreen view shown over it.
         builder.Services.AddScoped<CollaborationViewerService>();
         Microsoft.Maui.Storage.FilePicker.Default.PickedPath = builder.Configuration["PickFile"];
-        // The network page and its background services (issue 10): the log file takes every category,
+        // The network page and its background services: the log file takes every category,
         // and the tuner and route telemetry are built at the start, since their timers are their job.
         builder.Services.AddSingleton<ILoggerProvider>(sp => new FileLoggerProvider(sp.GetRequiredService<FileLoggerService>()));
         builder.Services.AddSingleton<NetworkAutoTuner>();
