@@ -26,7 +26,8 @@ public sealed partial class ViewerSessionManager
         var opened = new TaskCompletionSource<ViewerSession>(TaskCreationOptions.RunContinuationsAsynchronously);
         var session = await RequestAsync(_signaling, old.PeerId, old.PasswordHashHex, js, s => opened.TrySetResult(s));
         if (session is null) return null;
-        OnDisconnectedWhileOpening(session, opened);
+        // A session that fails to open ends the wait.
+        session.OnDisconnected += why => opened.TrySetException(new InvalidOperationException(why));
         try
         {
             return await opened.Task;
@@ -36,9 +37,4 @@ public sealed partial class ViewerSessionManager
             return null;
         }
     }
-
-    /// <summary>A session that fails to open ends the wait.</summary>
-    private static void OnDisconnectedWhileOpening(ViewerSession session, TaskCompletionSource<ViewerSession> opened) =>
-        session.OnDisconnected += why => opened.TrySetException(new InvalidOperationException(why));
-
 }

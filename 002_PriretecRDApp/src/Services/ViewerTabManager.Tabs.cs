@@ -87,10 +87,7 @@ public sealed partial class ViewerTabManager(ViewerSessionManager sessions)
     /// <summary>A tab dragged out of its window: it waits, alone in a new window, for a viewer page to claim it.</summary>
     public void DetachTab(string windowId, string sessionId, int screenX, int screenY)
     {
-        if (!Detach(windowId, sessionId)) return;
-        var newWindow = Guid.NewGuid().ToString("N");
-        _windows[newWindow] = [sessionId];
-        _pendingWindows.Enqueue(newWindow);
+        if (Detach(windowId, sessionId)) OpenViewerForSession(sessionId, Tab(sessionId).PeerId);
     }
 
     /// <summary>A tab dropped on another viewer window's tab bar.</summary>
