@@ -49,8 +49,7 @@ window.Priretec.RDInput = (function () {
     function onPointerLockChange() {
         // Esc (or the OS) took the pointer back: input is no longer locked.
         if (locked && document.pointerLockElement !== canvas) {
-            locked = false;
-            if (navigator.keyboard && navigator.keyboard.unlock) navigator.keyboard.unlock();
+            unlock();
             if (viewerMode) DotNet.invokeMethodAsync("Priretec.RD.App", "ViewerLockChanged", false).catch(() => { });
         }
     }
@@ -154,8 +153,7 @@ window.Priretec.RDInput = (function () {
         if (!canvasId) return;
         const current = document.getElementById(canvasId);
         if (!current || current === canvas) return;
-        const keep = target;
-        initialize(canvasId, keep, null);
+        initialize(canvasId, target, null);
     }
 
     function focus() {

@@ -72,8 +72,6 @@ window.Priretec.RDTabDrag = (function () {
 
     function setTabBarWindowId(id) {
         windowId = id;
-        const bar = document.querySelector(".tab-bar");
-        if (bar) bar.dataset.windowId = id;
     }
 
     function dispose() {
