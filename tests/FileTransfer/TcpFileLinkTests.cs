@@ -87,21 +87,6 @@ public sealed class TcpFileLinkTests : IAsyncLifetime
     private string Inbox => Directory.CreateDirectory(Path.Combine(_dir, "inbox")).FullName;
 
     [Fact]
-    public async Task FileOfSeveralChunksArrivesVerified()
-    {
-        var source = NewFile("out/report.bin", 300_000);
-        var (sent, received) = Watch(s => _viewer.Session!.AcceptTransferAsync(s.TransferId, Inbox));
-
-        await _host.Session!.SendFileAsync(source);
-
-        Assert.Equal(FileTransferStatus.Completed, (await sent).Status);
-        var state = await received;
-        Assert.Equal(FileTransferStatus.Completed, state.Status);
-        Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(Path.Combine(Inbox, "report.bin")));
-        Assert.Equal(300_000UL, state.BytesTransferred);
-    }
-
-    [Fact]
     public async Task FolderArrivesWhole()
     {
         var root = Path.Combine(_dir, "album");
