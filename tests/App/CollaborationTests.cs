@@ -9,24 +9,9 @@ namespace Priretec.RD.Tests.App;
 
 public class CollaborationTests(SignalingServerFixture server) : IClassFixture<SignalingServerFixture>
 {
-    /// <summary>The page's scripts: keeps what pushFrame was given and draws everything.</summary>
-    private sealed class PageScripts : IJSRuntime
-    {
-        public byte[]? Drawn;
-
-        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args) =>
-            InvokeAsync<TValue>(identifier, CancellationToken.None, args);
-
-        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken ct, object?[]? args)
-        {
-            if (identifier == "Priretec.RDVideo.pushFrame") Drawn = (byte[])args![1]!;
-            return ValueTask.FromResult((TValue)(identifier == "Priretec.RDVideo.pushFrame" ? "accepted" : (object)true));
-        }
-    }
-
     private async Task<CollaborationSessionManager> ConnectedAsync(IJSRuntime? js = null)
     {
-        var manager = new CollaborationSessionManager(server.WsUrl, js ?? new PageScripts(), NullLoggerFactory.Instance);
+        var manager = new CollaborationSessionManager(server.WsUrl, js ?? new Page(), NullLoggerFactory.Instance);
         await manager.ConnectAsync();
         return manager;
     }
@@ -65,7 +50,7 @@ public class CollaborationTests(SignalingServerFixture server) : IClassFixture<S
     [Fact]
     public async Task ASharersFrameReachesTheOtherAndIsDrawnOnItsCanvas()
     {
-        var page = new PageScripts();
+        var page = new Page();
         var (ana, bahram) = await RoomOfTwoAsync(page);
         // Her tile first, then her first frame.
         var events = 0;
@@ -77,7 +62,7 @@ public class CollaborationTests(SignalingServerFixture server) : IClassFixture<S
         Assert.Equal(ana.State.MyClientId, await framed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Equal(ana.State.MyClientId, Assert.Single(bahram.State.SharingParticipants).Id);
         Assert.True(await bahram.RenderPeerToCanvasAsync(ana.State.MyClientId!, "grid-canvas-" + ana.State.MyClientId));
-        Assert.Equal([0xFF, 0xD8], page.Drawn![..2]);
+        Assert.Equal([0xFF, 0xD8], (await page.Frame.Task.WaitAsync(TimeSpan.FromSeconds(10)))[..2]);
 
         var stopped = Next<string>(h => bahram.PeerVideoReady += h);
         await ana.StopScreenShareAsync();

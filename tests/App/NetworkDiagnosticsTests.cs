@@ -1,6 +1,4 @@
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.JSInterop;
 using Priretec.RD.App.Services;
 using Priretec.RD.Client.Core.Network;
 using Priretec.RD.Client.Core.Session;
@@ -14,20 +12,9 @@ public class NetworkDiagnosticsTests(SignalingServerFixture server) : IClassFixt
 {
     private const string Password = "864213";
 
-    /// <summary>A page that answers every script call.</summary>
-    private sealed class Page : IJSRuntime
-    {
-        public ValueTask<T> InvokeAsync<T>(string identifier, object?[]? args) =>
-            ValueTask.FromResult((T)(typeof(T) == typeof(string) ? "accepted" : typeof(T) == typeof(bool) ? true : (object)null!));
-
-        public ValueTask<T> InvokeAsync<T>(string identifier, CancellationToken ct, object?[]? args) => InvokeAsync<T>(identifier, args);
-    }
-
-
     [Fact]
     public async Task TheSavedReportHoldsTheLiveFiguresOfTheConnectedSession()
     {
-        NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
         var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
         var (hostLink, hostId) = await server.RegisteredAsync(config, Password);
         var (viewerLink, _) = await server.RegisteredAsync(config, Password);

@@ -1,10 +1,8 @@
 using System.Text.Json;
 using Bunit;
 using Microsoft.AspNetCore.Components;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.JSInterop;
 using Priretec.RD.App.Components.Pages;
 using Priretec.RD.App.Components.Shared;
 using Priretec.RD.App.Services;
@@ -29,32 +27,21 @@ public class RemoteViewerTests(SignalingServerFixture server) : IClassFixture<Si
     private const string Password = "246810";
     private readonly BunitContext _page = new();
 
-    /// <summary>The page that opened the session (Home): it draws nothing.</summary>
-    private sealed class Home : IJSRuntime
-    {
-        public ValueTask<T> InvokeAsync<T>(string identifier, object?[]? args) =>
-            ValueTask.FromResult((T)(typeof(T) == typeof(string) ? "accepted" : typeof(T) == typeof(bool) ? true : (object)null!));
-
-        public ValueTask<T> InvokeAsync<T>(string identifier, CancellationToken ct, object?[]? args) => InvokeAsync<T>(identifier, args);
-    }
-
-
     /// <summary>A host sharing its screen, a viewer session open to it, and the viewer window showing it.</summary>
     private async Task<(HostSessionManager Host, ViewerSessionManager Viewer, ViewerSession Session, IRenderedComponent<RemoteViewer> Window)> OpenAsync()
     {
-        NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
         var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
         var (hostLink, hostId) = await server.RegisteredAsync(config, Password);
         var (viewerLink, viewerId) = await server.RegisteredAsync(config, Password);
         var host = new HostSessionManager(hostLink, config, NullLoggerFactory.Instance);
-        host.Initialize(hostId, PasswordHash.Compute(hostId, Password), new Home(), false, hasPeerPassword: true);
+        host.Initialize(hostId, PasswordHash.Compute(hostId, Password), new Page(), false, hasPeerPassword: true);
         var viewerAsHost = new HostSessionManager(viewerLink, config, NullLoggerFactory.Instance);
-        viewerAsHost.Initialize(viewerId, PasswordHash.Compute(viewerId, Password), new Home(), false, hasPeerPassword: true);
+        viewerAsHost.Initialize(viewerId, PasswordHash.Compute(viewerId, Password), new Page(), false, hasPeerPassword: true);
         var viewer = new ViewerSessionManager(viewerLink, config, viewerAsHost, NullLoggerFactory.Instance);
         var tabs = new ViewerTabManager(viewer);
 
         var opened = new TaskCompletionSource<ViewerSession>(TaskCreationOptions.RunContinuationsAsynchronously);
-        Assert.NotNull(await viewer.CreateSessionAsync(hostId, Password, new Home(), s =>
+        Assert.NotNull(await viewer.CreateSessionAsync(hostId, Password, new Page(), s =>
         {
             tabs.OpenViewerForSession(s.SessionId, hostId);
             opened.TrySetResult(s);
@@ -134,7 +121,7 @@ public class RemoteViewerTests(SignalingServerFixture server) : IClassFixture<Si
         var tabs = _page.Services.GetRequiredService<ViewerTabManager>();
         var windowId = window.Find(".tab-bar").GetAttribute("data-window-id")!;
         for (var i = 0; i < 100 && host.CurrentSession is not null; i++) await Task.Delay(100);
-        Assert.NotNull(await viewer.CreateSessionAsync(session.PeerId, Password, new Home(), s => tabs.AddTab(windowId, s.SessionId)));
+        Assert.NotNull(await viewer.CreateSessionAsync(session.PeerId, Password, new Page(), s => tabs.AddTab(windowId, s.SessionId)));
         window.WaitForAssertion(() => Assert.Single(window.FindAll(".tab")), Wait);
         await host.DisconnectAsync();
         window.WaitForAssertion(() => Assert.Empty(window.FindAll(".tab")), Wait);

@@ -27,7 +27,7 @@ public sealed class TcpFileLinkTests : IAsyncLifetime
         _viewer = Coordinator(sessionId, password, () => _host);
         _ = _host.RunHostAsync(_cts.Token);
         _ = _viewer.RunViewerAsync(_cts.Token);
-        await Until(() => _host.LinkState == TcpFileLinkState.Connected && _viewer.LinkState == TcpFileLinkState.Connected);
+        await Poll.Until(() => _host.LinkState == TcpFileLinkState.Connected && _viewer.LinkState == TcpFileLinkState.Connected);
         Assert.Equal(TcpFileLinkKind.Direct, _viewer.LinkKind);
     }
 
@@ -47,16 +47,6 @@ public sealed class TcpFileLinkTests : IAsyncLifetime
         await _host.DisposeAsync();
         await _viewer.DisposeAsync();
         Directory.Delete(_dir, recursive: true);
-    }
-
-    private static async Task Until(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow + Wait;
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
-            await Task.Delay(20);
-        }
     }
 
     private string NewFile(string path, int size)

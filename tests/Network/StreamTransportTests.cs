@@ -1,7 +1,4 @@
 using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -28,7 +25,6 @@ public class StreamTransportTests(SignalingServerFixture server) : IClassFixture
 
     private static async Task<SignalingClient> SignalingAsync(string wsUrl, string id)
     {
-        NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
         var config = new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?> { [SignalingEndpoint.ConfigurationKey] = wsUrl })
             .Build();
@@ -68,19 +64,9 @@ public class StreamTransportTests(SignalingServerFixture server) : IClassFixture
 
         Assert.Equal([1, 2, 3, 4], await media.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         // The viewer's first-frame acknowledgement confirms the host's media on this path.
-        await Until(() => MediaPhaseMap.IsMediaConfirmed(host.MediaState));
+        await Poll.Until(() => MediaPhaseMap.IsMediaConfirmed(host.MediaState));
         await Task.Delay(1000);
         Assert.Single(controls, c => c.Contains("clipboard_text"));
-    }
-
-    private static async Task Until(Func<bool> condition, int timeoutMs = 15_000)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(clock.ElapsedMilliseconds < timeoutMs, "condition not reached in time");
-            await Task.Delay(100);
-        }
     }
 
     [Fact]
@@ -112,10 +98,10 @@ public class StreamTransportTests(SignalingServerFixture server) : IClassFixture
     [Fact]
     public async Task WithTurnForcedTheyConnectThroughTheTurnRelay()
     {
-        await using var turn = await Coturn.StartAsync();
+        using var turn = new Coturn(NetworkInterfaceCatalog.CandidateAddresses(NetworkInterfaceCatalog.Snapshot()).First());
         // A server of its own that offers the coturn relay (Automatic TURN mode takes the server's offer).
         var offering = SignalingServerApp.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning",
-            $"--Turn:Url=turn:127.0.0.1:{turn.Port}?transport=udp", "--Turn:Username=rd", "--Turn:Credential=secret"]);
+            $"--Turn:Url=turn:127.0.0.1:{turn.Port}?transport=udp", "--Turn:Username=u", "--Turn:Credential=p"]);
         await offering.StartAsync();
         await using var _s = offering;
         var settings = Settings();
@@ -144,43 +130,8 @@ public class StreamTransportTests(SignalingServerFixture server) : IClassFixture
         // The viewer's socket goes away: the host's keepalives go unanswered.
         await ((UdpTransportBackend)viewer.ActiveBackend!).DisposeAsync();
 
-        await Until(() => host.ActiveLayer == TransportLayer.WebSocketRelay && viewer.ActiveLayer == TransportLayer.WebSocketRelay);
+        await Poll.Until(() => host.ActiveLayer == TransportLayer.WebSocketRelay && viewer.ActiveLayer == TransportLayer.WebSocketRelay);
         Assert.True(host.TransportFailures + viewer.TransportFailures >= 1);
         await AssertCarriesAsync(host, viewer);
-    }
-
-    /// <summary>Debian's coturn on a free loopback port, relaying on this machine's own address.</summary>
-    private sealed class Coturn : IAsyncDisposable
-    {
-        private readonly Process _process;
-        public int Port { get; }
-
-        private Coturn(Process process, int port) => (_process, Port) = (process, port);
-
-        public static async Task<Coturn> StartAsync()
-        {
-            int port;
-            using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-                port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
-            // A relay address on loopback would be refused as a candidate, so it is this machine's own NIC address.
-            var relayIp = NetworkInterfaceCatalog.CandidateAddresses(NetworkInterfaceCatalog.Snapshot()).First();
-            var process = Process.Start(new ProcessStartInfo("turnserver",
-                $"-n --lt-cred-mech --user=rd:secret --listening-ip=127.0.0.1 --listening-port={port} --relay-ip={relayIp} --min-port=49152 " +
-                "--max-port=65535 --no-tls --no-dtls --no-cli --realm=test --allow-loopback-peers --log-file=stdout")
-            { RedirectStandardOutput = true, RedirectStandardError = true })!;
-            var ready = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            process.OutputDataReceived += (_, e) => { if (e.Data?.Contains("Total General servers") == true) ready.TrySetResult(); };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            await Task.WhenAny(ready.Task, Task.Delay(3000));
-            return new Coturn(process, port);
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            _process.Kill();
-            await _process.WaitForExitAsync();
-            _process.Dispose();
-        }
     }
 }

@@ -14,12 +14,15 @@ public sealed class Coturn : IDisposable
     readonly Process _server;
     readonly string _dir = Directory.CreateTempSubdirectory("coturn").FullName;
 
-    public Coturn()
+    public Coturn() : this("127.0.0.1") { }
+
+    /// <summary>A session refuses loopback relay candidates: its tests relay on this machine's own address.</summary>
+    internal Coturn(string relayIp)
     {
         using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             Port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
         _server = Process.Start(new ProcessStartInfo("turnserver",
-            $"-n --listening-ip=127.0.0.1 --relay-ip=127.0.0.1 --listening-port={Port} --lt-cred-mech --user=u:p " +
+            $"-n --listening-ip=127.0.0.1 --relay-ip={relayIp} --listening-port={Port} --lt-cred-mech --user=u:p " +
             $"--realm=test --no-tls --no-dtls --allow-loopback-peers --cli-password=x --no-cli " +
             $"--db={_dir}/turndb --pidfile={_dir}/pid --log-file={_dir}/log --no-stdout-log"))!;
 

@@ -17,7 +17,6 @@ public partial class SessionTests
         free.Start();
         var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
-        NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
         var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
         // A closed port on this machine: nothing answers there.
         var nowhere = new ConfigurationBuilder().AddInMemoryCollection(

@@ -24,18 +24,12 @@ public partial class SessionTests
         return path;
     }
 
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 2000 && !condition(); i++) await Task.Delay(10);
-        Assert.True(condition(), "timed out");
-    }
-
     [Fact]
     public async Task AFileGoesFromHostToViewerAndAnotherFromViewerToHost()
     {
         var (host, hostId, viewer, _) = await MachinesAsync();
         var session = await OpenAsync(viewer, hostId, new Page());
-        await Until(() => host.TcpFileSession?.LinkState == TcpFileLinkState.Connected
+        await Poll.Until(() => host.TcpFileSession?.LinkState == TcpFileLinkState.Connected
                           && session.TcpFileLink?.LinkState == TcpFileLinkState.Connected);
         var into = Directory.CreateTempSubdirectory("session-files-in-").FullName;
 
@@ -72,7 +66,6 @@ public partial class SessionTests
     [Fact]
     public async Task WhenTheDirectDialIsRefusedTheFileLinkIsRelayedThroughTheServer()
     {
-        NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
         var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
         var (hostLink, hostId) = await server.RegisteredAsync(config, Password);
         var (viewerLink, viewerId) = await server.RegisteredAsync(config, Password);
@@ -92,7 +85,7 @@ public partial class SessionTests
         viewerLink.OnMessage += m => { if (m is SignalingMessage.TcpFileEndpoint) viewer.HandleSignaling(m); };
         _ = host.RunHostAsync();
         _ = viewer.RunViewerAsync();
-        await Until(() => host.LinkState == TcpFileLinkState.Connected && viewer.LinkState == TcpFileLinkState.Connected);
+        await Poll.Until(() => host.LinkState == TcpFileLinkState.Connected && viewer.LinkState == TcpFileLinkState.Connected);
         Assert.Equal(TcpFileLinkKind.Relay, viewer.LinkKind);
 
         var into = Directory.CreateTempSubdirectory("relayed-in-").FullName;
@@ -116,20 +109,20 @@ public partial class SessionTests
         var announced = new TaskCompletionSource<ClipboardFileInfo[]>(TaskCreationOptions.RunContinuationsAsynchronously);
         session.OnClipboardFilesReceived += files => announced.TrySetResult(files);
 
-        await Until(() => host.CurrentSession!.FilePathIsDirect && session.FilePathIsDirect);
+        await Poll.Until(() => host.CurrentSession!.FilePathIsDirect && session.FilePathIsDirect);
         host.CurrentSession!.PushClipboardFilesNow();
         Assert.Equal(Path.GetFileName(offered), (await announced.Task.WaitAsync(Wait)).Single().FileName);
 
         var into = Directory.CreateTempSubdirectory("clipboard-in-").FullName;
         var started = session.StartClipboardDownload(0, into)!;
         ClipboardDownloadInfo Download() => session.ClipboardDownloads!.Snapshot().Single(d => d.DownloadId == started.DownloadId);
-        await Until(() => Download().State == ClipboardDownloadState.Downloading);
+        await Poll.Until(() => Download().State == ClipboardDownloadState.Downloading);
         session.PauseClipboardDownload(started.DownloadId);
         Assert.Equal(ClipboardDownloadState.Paused, Download().State);
         Assert.True(Download().BytesWritten < 3_000_000);
 
         session.ResumeClipboardDownload(started.DownloadId);
-        await Until(() => Download().State is ClipboardDownloadState.Completed or ClipboardDownloadState.Failed);
+        await Poll.Until(() => Download().State is ClipboardDownloadState.Completed or ClipboardDownloadState.Failed);
         Assert.Equal(ClipboardDownloadState.Completed, Download().State);
         Assert.Equal(File.ReadAllBytes(offered), File.ReadAllBytes(Download().DestinationPath!));
     }

@@ -1,6 +1,4 @@
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.JSInterop;
 using Priretec.RD.App.Services;
 using Priretec.RD.App.Services.Models;
 using Priretec.RD.Client.Core.Network;
@@ -22,28 +20,11 @@ public partial class SessionTests(SignalingServerFixture server) : IClassFixture
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
     private const string Password = "246810";
 
-    /// <summary>The viewer's page: answers the scripts' calls and keeps the frames it is asked to draw.</summary>
-    private sealed class Page : IJSRuntime
-    {
-        public readonly TaskCompletionSource<byte[]> Frame = new(TaskCreationOptions.RunContinuationsAsynchronously);
-
-        public ValueTask<T> InvokeAsync<T>(string identifier, object?[]? args)
-        {
-            if (identifier == "Priretec.RDVideo.pushFrame") Frame.TrySetResult((byte[])args![1]!);
-            object reply = typeof(T) == typeof(string) ? "accepted" : typeof(T) == typeof(bool) ? true : null!;
-            return ValueTask.FromResult((T)reply);
-        }
-
-        public ValueTask<T> InvokeAsync<T>(string identifier, CancellationToken ct, object?[]? args) => InvokeAsync<T>(identifier, args);
-    }
-
-
     /// <summary>The last machine's viewer link, for a test to cut.</summary>
     private SignalingClient? _viewerLink;
 
     private async Task<(HostSessionManager Host, string HostId, ViewerSessionManager Viewer, string ViewerId)> MachinesAsync()
     {
-        NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
         var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
         var (hostLink, hostId) = await server.RegisteredAsync(config, Password);
         var (viewerLink, viewerId) = await server.RegisteredAsync(config, Password);

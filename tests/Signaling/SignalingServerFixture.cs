@@ -19,8 +19,10 @@ public sealed class SignalingServerFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        // Sessions remember their direct routes: the tests keep theirs out of the user's folder.
+        // Sessions remember their direct routes: the tests keep theirs out of the user's folder, and a
+        // settings file of this machine's profile must not override the test server's address.
         P2PRouteMemory.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"p2p-routes-{Guid.NewGuid():N}.json");
+        NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
         _app = SignalingServerApp.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
         await _app.StartAsync();
         HttpOrigin = _app.Urls.First();
