@@ -4,20 +4,18 @@ namespace Microsoft.Maui.Controls;
 
 public class Application
 {
-    public static Application? Current { get; protected set; }
+    public static Application? Current { get; }
 
-    public IReadOnlyList<Window> Windows => _windows;
-
-    private readonly List<Window> _windows = [];
+    public IReadOnlyList<Window> Windows { get; } = [];
 }
 
 public class Window
 {
-    public WindowHandler? Handler { get; protected set; }
+    public WindowHandler? Handler { get; }
 }
 
 /// <summary>The native window behind a MAUI window.</summary>
 public class WindowHandler
 {
-    public object? PlatformView { get; protected set; }
+    public object? PlatformView { get; }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the signalling server's /ws-file endpoint: the TCP file link relayed between a
 // session's host and viewer, each admitted by a proof keyed by its own registration hash.
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Net.WebSockets;
 using Priretec.RD.Common.Protocol;
 
@@ -63,8 +62,7 @@ public sealed class FileRelay(SignalingHub hub, ILogger<FileRelay> log)
     private async Task PumpAsync(WebSocket from, WebSocket to, CancellationToken ct)
     {
         var buffer = new byte[64 * 1024];
-        double tokens = 0;
-        var clock = Stopwatch.StartNew();
+        var pace = new RelayPace();
         while (true)
         {
             var result = await from.ReceiveAsync(buffer, ct);
@@ -77,12 +75,9 @@ public sealed class FileRelay(SignalingHub hub, ILogger<FileRelay> log)
 
             var rate = RelayFairnessPolicy.EffectiveRate(RelayFairnessPolicy.DefaultPerSessionBytesPerSecond,
                 RelayFairnessPolicy.DefaultAggregateBytesPerSecond, Math.Max(1, _sessions.Count));
-            tokens = Math.Min(RelayFairnessPolicy.BurstBytes(rate), tokens + clock.Elapsed.TotalSeconds * rate);
-            clock.Restart();
-            var wait = RelayFairnessPolicy.WaitMs(tokens, result.Count, rate);
+            var wait = pace.Take(result.Count, rate);
             if (wait > 0)
                 await Task.Delay(wait, ct);
-            tokens -= result.Count;
             await to.SendAsync(buffer.AsMemory(0, result.Count), result.MessageType, result.EndOfMessage, ct);
         }
     }

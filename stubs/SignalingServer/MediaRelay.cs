@@ -7,15 +7,29 @@ using Priretec.RD.Common.Protocol;
 
 namespace Priretec.RD.Stubs.SignalingServer;
 
+/// <summary>A sender's token bucket, filled at the rate RelayFairnessPolicy gives it; it starts full.</summary>
+internal sealed class RelayPace
+{
+    private double _tokens = double.PositiveInfinity;
+    private long _tick = Environment.TickCount64;
+
+    /// <summary>Takes the bytes from the bucket; how long to wait before passing them on.</summary>
+    public int Take(int bytes, long rate)
+    {
+        lock (this)
+        {
+            var now = Environment.TickCount64;
+            _tokens = Math.Min(RelayFairnessPolicy.BurstBytes(rate), _tokens + (now - _tick) * rate / 1000.0);
+            _tick = now;
+            var waitMs = RelayFairnessPolicy.WaitMs(_tokens, bytes, rate);
+            _tokens -= bytes;
+            return waitMs;
+        }
+    }
+}
+
 public sealed partial class SignalingHub
 {
-    /// <summary>A sender's token bucket.</summary>
-    private sealed class RelayPace
-    {
-        public double Tokens;
-        public long Tick;
-    }
-
     private readonly ConcurrentDictionary<string, RelayPace> _relayPace = new();
 
     private async Task RelayAsync(Peer sender, byte[] frame)
@@ -25,20 +39,7 @@ public sealed partial class SignalingHub
 
         var rate = RelayFairnessPolicy.EffectiveRate(RelayFairnessPolicy.DefaultPerSessionBytesPerSecond,
             RelayFairnessPolicy.DefaultAggregateBytesPerSecond, Math.Max(1, _relayPace.Count));
-        var pace = _relayPace.GetOrAdd(sender.Id, _ => new RelayPace
-        {
-            Tokens = RelayFairnessPolicy.BurstBytes(rate),
-            Tick = Environment.TickCount64
-        });
-        int waitMs;
-        lock (pace)
-        {
-            var now = Environment.TickCount64;
-            pace.Tokens = Math.Min(RelayFairnessPolicy.BurstBytes(rate), pace.Tokens + (now - pace.Tick) * rate / 1000.0);
-            pace.Tick = now;
-            waitMs = RelayFairnessPolicy.WaitMs(pace.Tokens, payload.Length, rate);
-            pace.Tokens -= payload.Length;
-        }
+        var waitMs = _relayPace.GetOrAdd(sender.Id, _ => new RelayPace()).Take(payload.Length, rate);
         if (waitMs > 0) await Task.Delay(waitMs);
 
         var relayed = RelayFrame.Build(sender.Id, payload.Span);
