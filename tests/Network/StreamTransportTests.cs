@@ -1,9 +1,7 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using Priretec.RD.Client.Core.Network;
-using Priretec.RD.Client.Core.Session;
 using Priretec.RD.Stubs.SignalingServer;
 using Priretec.RD.Tests.Signaling;
 using Xunit;
@@ -23,23 +21,11 @@ public class StreamTransportTests(SignalingServerFixture server) : IClassFixture
         return net;
     }
 
-    private static async Task<SignalingClient> SignalingAsync(string wsUrl, string id)
-    {
-        var config = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { [SignalingEndpoint.ConfigurationKey] = wsUrl })
-            .Build();
-        var client = new SignalingClient(config, new NetworkConfigService(NullLogger<NetworkConfigService>.Instance),
-            NullLogger<SignalingClient>.Instance);
-        await client.ConnectAsync();
-        Assert.True(await client.RegisterAsync(id, PasswordHash.Compute(id, "123456")));
-        return client;
-    }
-
     /// <summary>A host and a viewer transport sharing one session key, connected through the stand-in server.</summary>
     private async Task<(StreamTransport Host, StreamTransport Viewer)> ConnectAsync(NetworkConfiguration settings, string? wsUrl = null)
     {
-        var (hostId, viewerId) = (ClientCredentials.GenerateClientId(), ClientCredentials.GenerateClientId());
-        var (hostSignaling, viewerSignaling) = (await SignalingAsync(wsUrl ?? server.WsUrl, hostId), await SignalingAsync(wsUrl ?? server.WsUrl, viewerId));
+        var (hostSignaling, hostId) = await server.RegisteredAsync(new NetworkConfigService(NullLogger<NetworkConfigService>.Instance), "123456", wsUrl);
+        var (viewerSignaling, viewerId) = await server.RegisteredAsync(new NetworkConfigService(NullLogger<NetworkConfigService>.Instance), "123456", wsUrl);
         var (secret, nonce) = (RandomNumberGenerator.GetBytes(32), RandomNumberGenerator.GetBytes(16));
         var config = EffectiveNetworkConfig.FromUser(settings);
         var host = new StreamTransport(hostSignaling, viewerId, true,

@@ -1,24 +1,22 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using Microsoft.Extensions.Logging.Abstractions;
 using Priretec.RD.Client.Core.Network;
-using Priretec.RD.Common.Net;
+using Priretec.RD.Tests.Signaling;
 using Xunit;
 
 namespace Priretec.RD.Tests.Network;
 
 /// <summary>
-/// The direct UDP path as a session drives it: reflexive discovery against a STUN responder on
-/// loopback, then two backends that probe and validate each other, connect and carry messages.
+/// The direct UDP path as a session drives it: reflexive discovery against the stand-in server's STUN
+/// responder on loopback, then two backends that probe and validate each other, connect and carry messages.
 /// </summary>
-public sealed class UdpTransportBackendTests
+public sealed class UdpTransportBackendTests(SignalingServerFixture server) : IClassFixture<SignalingServerFixture>
 {
     [Fact]
     public async Task StunBindingYieldsThisSocketsAddressAndPort()
     {
-        using var responder = new LoopbackStunResponder();
-        await using var udp = await StartAsync(responder);
+        await using var udp = await StartAsync(server.StunPort);
 
         Assert.Equal(Loopback(udp), udp.ReflexiveEndPoint);
     }
@@ -26,9 +24,8 @@ public sealed class UdpTransportBackendTests
     [Fact]
     public async Task TwoBackendsProbeConnectAndCarryAFragmentedMessageBothWays()
     {
-        using var responder = new LoopbackStunResponder();
-        await using var a = await StartAsync(responder);
-        await using var b = await StartAsync(responder);
+        await using var a = await StartAsync(server.StunPort);
+        await using var b = await StartAsync(server.StunPort);
 
         // Both sides probe at once, as host and viewer do.
         var accepted = await Task.WhenAll(
@@ -45,14 +42,14 @@ public sealed class UdpTransportBackendTests
         Assert.True(b.LastMessageFragmentCount > 1);
     }
 
-    private static async Task<UdpTransportBackend> StartAsync(LoopbackStunResponder responder)
+    private static async Task<UdpTransportBackend> StartAsync(int stunPort)
     {
         var udp = new UdpTransportBackend(NullLogger.Instance);
         // No warm-start port: every socket in the tests is ephemeral.
         udp.ApplyNetworkConfig(EffectiveNetworkConfig.FromUser(
             new NetworkConfiguration { HolePunch = new HolePunchSettings { WarmStartEnabled = false } }));
         // A TURN URI without a user has discovery ask that server alone, never the built-in public list.
-        await udp.InitializeAsync($"turn:127.0.0.1:{responder.Port}");
+        await udp.InitializeAsync($"turn:127.0.0.1:{stunPort}");
         return udp;
     }
 
@@ -67,31 +64,5 @@ public sealed class UdpTransportBackendTests
         var result = await received.Task.WaitAsync(TimeSpan.FromSeconds(5));
         to.OnDataReceived -= take;
         return result;
-    }
-
-    /// <summary>Common's binding responder on a loopback socket, as the stand-in signalling server serves it.</summary>
-    private sealed class LoopbackStunResponder : IDisposable
-    {
-        private readonly UdpClient _socket = new(new IPEndPoint(IPAddress.Loopback, 0));
-
-        public LoopbackStunResponder() => _ = ServeAsync();
-
-        public int Port => ((IPEndPoint)_socket.Client.LocalEndPoint!).Port;
-
-        private async Task ServeAsync()
-        {
-            try
-            {
-                while (true)
-                {
-                    var request = await _socket.ReceiveAsync();
-                    if (StunBindingResponder.TryRespond(request.Buffer, request.RemoteEndPoint) is { } response)
-                        await _socket.SendAsync(response, request.RemoteEndPoint);
-                }
-            }
-            catch (Exception ex) when (ex is ObjectDisposedException or SocketException) { }
-        }
-
-        public void Dispose() => _socket.Dispose();
     }
 }

@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Priretec.RD.Client.Core.Network;
 using Priretec.RD.Client.Core.Session;
@@ -17,6 +18,8 @@ public sealed class SignalingServerFixture : IAsyncLifetime
 
     public string WsUrl => "ws" + HttpOrigin["http".Length..] + "/ws";
 
+    public int StunPort => _app!.Services.GetRequiredService<StunResponder>().Port;
+
     public async Task InitializeAsync()
     {
         // Sessions remember their direct routes: the tests keep theirs out of the user's folder, and a
@@ -28,11 +31,11 @@ public sealed class SignalingServerFixture : IAsyncLifetime
         HttpOrigin = _app.Urls.First();
     }
 
-    /// <summary>A signalling client on this server, registered under a fresh ID with the password.</summary>
-    public async Task<(SignalingClient Client, string Id)> RegisteredAsync(NetworkConfigService config, string password)
+    /// <summary>A signalling client on this server (or the one at wsUrl), registered under a fresh ID with the password.</summary>
+    public async Task<(SignalingClient Client, string Id)> RegisteredAsync(NetworkConfigService config, string password, string? wsUrl = null)
     {
         var settings = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { [SignalingEndpoint.ConfigurationKey] = WsUrl }).Build();
+            .AddInMemoryCollection(new Dictionary<string, string?> { [SignalingEndpoint.ConfigurationKey] = wsUrl ?? WsUrl }).Build();
         var client = new SignalingClient(settings, config, NullLogger<SignalingClient>.Instance);
         await client.ConnectAsync();
         var id = ClientCredentials.GenerateClientId();
