@@ -35,7 +35,7 @@ public static class SignalingServerApp
         app.MapGet("/api/turn-config", (HttpContext ctx, StunResponder stun) =>
         {
             var stunUrl = StunAdvertisement.FromEnvironment(stun.Port, ctx.Request.Host.Value,
-                ctx.Request.Headers["X-Forwarded-Host"], stun.BoundToLoopback);
+                ctx.Request.Headers["X-Forwarded-Host"], boundToLoopback: true);
             var turnUrl = app.Configuration["Turn:Url"];
             return Results.Ok(new
             {

@@ -12,8 +12,6 @@ public sealed class StunResponder(IConfiguration configuration, ILogger<StunResp
 
     public int Port => ((IPEndPoint)_udp.Client.LocalEndPoint!).Port;
 
-    public bool BoundToLoopback => true;
-
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         log.LogInformation("STUN responder on udp 127.0.0.1:{Port}", Port);
