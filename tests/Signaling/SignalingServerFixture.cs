@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Priretec.RD.Client.Core.Network;
 using Priretec.RD.Client.Core.Session;
@@ -17,20 +18,24 @@ public sealed class SignalingServerFixture : IAsyncLifetime
 
     public string WsUrl => "ws" + HttpOrigin["http".Length..] + "/ws";
 
+    public int StunPort => _app!.Services.GetRequiredService<StunResponder>().Port;
+
     public async Task InitializeAsync()
     {
-        // Sessions remember their direct routes: the tests keep theirs out of the user's folder.
+        // Sessions remember their direct routes: the tests keep theirs out of the user's folder, and a
+        // settings file of this machine's profile must not override the test server's address.
         P2PRouteMemory.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"p2p-routes-{Guid.NewGuid():N}.json");
+        NetworkConfigService.OverrideFilePath ??= Path.Combine(Path.GetTempPath(), $"network-config-{Guid.NewGuid():N}.json");
         _app = SignalingServerApp.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
         await _app.StartAsync();
         HttpOrigin = _app.Urls.First();
     }
 
-    /// <summary>A signalling client on this server, registered under a fresh ID with the password.</summary>
-    public async Task<(SignalingClient Client, string Id)> RegisteredAsync(NetworkConfigService config, string password)
+    /// <summary>A signalling client on this server (or the one at wsUrl), registered under a fresh ID with the password.</summary>
+    public async Task<(SignalingClient Client, string Id)> RegisteredAsync(NetworkConfigService config, string password, string? wsUrl = null)
     {
         var settings = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { [SignalingEndpoint.ConfigurationKey] = WsUrl }).Build();
+            .AddInMemoryCollection(new Dictionary<string, string?> { [SignalingEndpoint.ConfigurationKey] = wsUrl ?? WsUrl }).Build();
         var client = new SignalingClient(settings, config, NullLogger<SignalingClient>.Instance);
         await client.ConnectAsync();
         var id = ClientCredentials.GenerateClientId();
