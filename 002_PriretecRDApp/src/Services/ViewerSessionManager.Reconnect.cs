@@ -7,9 +7,6 @@ namespace Priretec.RD.App.Services;
 /// <summary>A session that lost its path to the host is replaced by a new one through the server.</summary>
 public sealed partial class ViewerSessionManager
 {
-    /// <summary>The UDP port LAN discovery listens on; hosts announce to the fixed one.</summary>
-    public int LanDiscoveryPort { get; init; } = Client.Core.Network.LanPeerDiscovery.DiscoveryPort;
-
     /// <summary>(session id, reason): only a new handshake through the server can bring the session back.</summary>
     public event Action<string, string>? OnFullReconnectNeeded;
 

@@ -146,7 +146,7 @@ public sealed partial class ViewerSessionManager
 
     public async Task<IReadOnlyList<DiscoveredPeer>> DiscoverLocalPeersAsync(TimeSpan window)
     {
-        await using var discovery = new LanPeerDiscovery(OwnId, LanDiscoveryPort,
+        await using var discovery = new LanPeerDiscovery(OwnId, LanPeerDiscovery.DiscoveryPort,
             _loggerFactory.CreateLogger<LanPeerDiscovery>());
         return await discovery.DiscoverAsync(window);
     }
