@@ -84,7 +84,7 @@ public class RemoteViewerTests(SignalingServerFixture server) : IClassFixture<Si
         var (_, _, session, window) = await OpenAsync();
         window.WaitForAssertion(() => Assert.NotEmpty(FramesFor(session.SessionId)), Wait);
 
-        window.Find(".toolbar .menu button").Click();
+        await window.Find(".toolbar .menu button").ClickAsync(new());
         window.FindAll(".quality-menu button").First(b => b.TextContent.StartsWith("متوسط")).Click();
 
         // Half of the 1280×720 canvas.
@@ -134,8 +134,8 @@ public class RemoteViewerTests(SignalingServerFixture server) : IClassFixture<Si
         var navigation = _page.Services.GetRequiredService<NavigationManager>();
         navigation.NavigateTo("viewer");
 
-        window.FindAll(".toolbar > .menu").Last().QuerySelector("button")!.Click();
-        window.FindAll(".dropdown button").First(b => b.TextContent.Contains("بستن پنجره")).Click();
+        await window.FindAll(".toolbar > .menu").Last().QuerySelector("button")!.ClickAsync(new());
+        await window.FindAll(".dropdown button").First(b => b.TextContent.Contains("بستن پنجره")).ClickAsync(new());
 
         Assert.Equal(navigation.BaseUri, navigation.Uri);
         for (var i = 0; i < 100 && viewer.GetSession(session.SessionId) is not null; i++) await Task.Delay(100);
@@ -147,15 +147,15 @@ public class RemoteViewerTests(SignalingServerFixture server) : IClassFixture<Si
     {
         var (_, _, session, window) = await OpenAsync();
         window.WaitForAssertion(() => Assert.NotEmpty(FramesFor(session.SessionId)), Wait);
-        void Pick(string preset)
+        async Task Pick(string preset)
         {
-            window.Find(".toolbar .menu button").Click();
-            window.FindAll(".quality-menu button").First(b => b.TextContent.StartsWith(preset)).Click();
+            await window.Find(".toolbar .menu button").ClickAsync(new());
+            await window.FindAll(".quality-menu button").First(b => b.TextContent.StartsWith(preset)).ClickAsync(new());
         }
 
-        Pick("متوسط");
+        await Pick("متوسط");
         await Task.Delay(3000);
-        Pick("بالا");
+        await Pick("بالا");
         window.WaitForAssertion(() => Assert.StartsWith("کیفیت: بالا", window.Find(".toast").TextContent), Wait);
         // Past the first toast's 4 s: the second one still shows.
         await Task.Delay(1500);
