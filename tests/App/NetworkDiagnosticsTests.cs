@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging.Abstractions;
 using Priretec.RD.App.Services;
 using Priretec.RD.Client.Core.Network;
-using Priretec.RD.Client.Core.Session;
 using Priretec.RD.Tests.Signaling;
 using Xunit;
 
@@ -15,13 +14,8 @@ public class NetworkDiagnosticsTests(SignalingServerFixture server) : IClassFixt
     [Fact]
     public async Task TheSavedReportHoldsTheLiveFiguresOfTheConnectedSession()
     {
+        var (host, hostId, viewer, _, _) = await server.MachinesAsync(Password);
         var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
-        var (hostLink, hostId) = await server.RegisteredAsync(config, Password);
-        var (viewerLink, _) = await server.RegisteredAsync(config, Password);
-        var host = new HostSessionManager(hostLink, config, NullLoggerFactory.Instance);
-        host.Initialize(hostId, PasswordHash.Compute(hostId, Password), new Page(), false, hasPeerPassword: true);
-        var viewer = new ViewerSessionManager(viewerLink, config,
-            new HostSessionManager(viewerLink, config, NullLoggerFactory.Instance), NullLoggerFactory.Instance);
         var diagnostics = new NetworkDiagnosticService(config, host, viewer, NullLogger<NetworkDiagnosticService>.Instance);
         Assert.Null(diagnostics.SaveSessionReport(out _));
 

@@ -2,14 +2,11 @@ using System.Text.Json;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using Priretec.RD.App.Components.Pages;
 using Priretec.RD.App.Components.Shared;
 using Priretec.RD.App.Services;
 using Priretec.RD.App.Services.Models;
 using Priretec.RD.Client.Core.Capture;
-using Priretec.RD.Client.Core.Network;
-using Priretec.RD.Client.Core.Session;
 using Priretec.RD.Platform.Windows.Input;
 using Priretec.RD.Tests.Signaling;
 using SkiaSharp;
@@ -30,14 +27,7 @@ public class RemoteViewerTests(SignalingServerFixture server) : IClassFixture<Si
     /// <summary>A host sharing its screen, a viewer session open to it, and the viewer window showing it.</summary>
     private async Task<(HostSessionManager Host, ViewerSessionManager Viewer, ViewerSession Session, IRenderedComponent<RemoteViewer> Window)> OpenAsync()
     {
-        var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
-        var (hostLink, hostId) = await server.RegisteredAsync(config, Password);
-        var (viewerLink, viewerId) = await server.RegisteredAsync(config, Password);
-        var host = new HostSessionManager(hostLink, config, NullLoggerFactory.Instance);
-        host.Initialize(hostId, PasswordHash.Compute(hostId, Password), new Page(), false, hasPeerPassword: true);
-        var viewerAsHost = new HostSessionManager(viewerLink, config, NullLoggerFactory.Instance);
-        viewerAsHost.Initialize(viewerId, PasswordHash.Compute(viewerId, Password), new Page(), false, hasPeerPassword: true);
-        var viewer = new ViewerSessionManager(viewerLink, config, viewerAsHost, NullLoggerFactory.Instance);
+        var (host, hostId, viewer, _, _) = await server.MachinesAsync(Password);
         var tabs = new ViewerTabManager(viewer);
 
         var opened = new TaskCompletionSource<ViewerSession>(TaskCreationOptions.RunContinuationsAsynchronously);

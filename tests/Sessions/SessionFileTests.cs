@@ -27,7 +27,7 @@ public partial class SessionTests
     [Fact]
     public async Task AFileGoesFromHostToViewerAndAnotherFromViewerToHost()
     {
-        var (host, hostId, viewer, _) = await MachinesAsync();
+        var (host, hostId, viewer, _, _) = await server.MachinesAsync(Password);
         var session = await OpenAsync(viewer, hostId, new Page());
         await Poll.Until(() => host.TcpFileSession?.LinkState == TcpFileLinkState.Connected
                           && session.TcpFileLink?.LinkState == TcpFileLinkState.Connected);
@@ -102,7 +102,7 @@ public partial class SessionTests
     [Fact]
     public async Task AHostClipboardFileDownloadedWithAPauseAndAResumeArrivesWhole()
     {
-        var (host, hostId, viewer, _) = await MachinesAsync();
+        var (host, hostId, viewer, _, _) = await server.MachinesAsync(Password);
         var session = await OpenAsync(viewer, hostId, new Page());
         var offered = NewFile(3_000_000);
         Assert.True(ClipboardFileCopy.TryCopy([offered]));

@@ -20,22 +20,6 @@ public partial class SessionTests(SignalingServerFixture server) : IClassFixture
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
     private const string Password = "246810";
 
-    /// <summary>The last machine's viewer link, for a test to cut.</summary>
-    private SignalingClient? _viewerLink;
-
-    private async Task<(HostSessionManager Host, string HostId, ViewerSessionManager Viewer, string ViewerId)> MachinesAsync()
-    {
-        var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
-        var (hostLink, hostId) = await server.RegisteredAsync(config, Password);
-        var (viewerLink, viewerId) = await server.RegisteredAsync(config, Password);
-        var host = new HostSessionManager(hostLink, config, NullLoggerFactory.Instance);
-        host.Initialize(hostId, PasswordHash.Compute(hostId, Password), new Page(), false, hasPeerPassword: true);
-        var viewerAsHost = new HostSessionManager(viewerLink, config, NullLoggerFactory.Instance);
-        viewerAsHost.Initialize(viewerId, PasswordHash.Compute(viewerId, Password), new Page(), false, hasPeerPassword: true);
-        _viewerLink = viewerLink;
-        return (host, hostId, new ViewerSessionManager(viewerLink, config, viewerAsHost, NullLoggerFactory.Instance), viewerId);
-    }
-
     private static async Task<ViewerSession> OpenAsync(ViewerSessionManager viewer, string hostId, Page page)
     {
         var opened = new TaskCompletionSource<ViewerSession>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -46,7 +30,7 @@ public partial class SessionTests(SignalingServerFixture server) : IClassFixture
     [Fact]
     public async Task AViewerWithThePasswordIsAcceptedAndTheSessionOpensOnBothSides()
     {
-        var (host, hostId, viewer, viewerId) = await MachinesAsync();
+        var (host, hostId, viewer, viewerId, _) = await server.MachinesAsync(Password);
         var active = new TaskCompletionSource<ConnectionState>(TaskCreationOptions.RunContinuationsAsynchronously);
         host.OnStateChanged += s => { if (s == ConnectionState.SessionActive) active.TrySetResult(s); };
 
@@ -63,7 +47,7 @@ public partial class SessionTests(SignalingServerFixture server) : IClassFixture
     [Fact]
     public async Task WithoutAPasswordTheHostIsAskedAndItsRejectionReachesTheViewer()
     {
-        var (host, hostId, viewer, viewerId) = await MachinesAsync();
+        var (host, hostId, viewer, viewerId, _) = await server.MachinesAsync(Password);
         var asked = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         host.OnIncomingConnection += peer => asked.TrySetResult(peer);
         var failed = new TaskCompletionSource<(string, string)>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -80,7 +64,7 @@ public partial class SessionTests(SignalingServerFixture server) : IClassFixture
     [Fact]
     public async Task ARequestTheViewerWithdrawsIsDroppedAndHomeStopsAsking()
     {
-        var (host, hostId, _, _) = await MachinesAsync();
+        var (host, hostId, _, _, _) = await server.MachinesAsync(Password);
         var (link, _) = await server.RegisteredAsync(new NetworkConfigService(NullLogger<NetworkConfigService>.Instance), Password);
         var asked = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         host.OnIncomingConnection += _ => asked.TrySetResult();
@@ -100,7 +84,7 @@ public partial class SessionTests(SignalingServerFixture server) : IClassFixture
     [Fact]
     public async Task AWrongPasswordIsRefused()
     {
-        var (host, hostId, viewer, _) = await MachinesAsync();
+        var (host, hostId, viewer, _, _) = await server.MachinesAsync(Password);
         var failed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         viewer.OnConnectionFailed += (_, reason) => failed.TrySetResult(reason);
 
@@ -113,7 +97,7 @@ public partial class SessionTests(SignalingServerFixture server) : IClassFixture
     [Fact]
     public async Task AfterTheHostSharesTheViewerReceivesAFrame()
     {
-        var (host, hostId, viewer, _) = await MachinesAsync();
+        var (host, hostId, viewer, _, _) = await server.MachinesAsync(Password);
         var page = new Page();
         await OpenAsync(viewer, hostId, page);
 
@@ -126,7 +110,7 @@ public partial class SessionTests(SignalingServerFixture server) : IClassFixture
     [Fact]
     public async Task AViewerClickArrivesAtTheHostInjectorAtTheRightPosition()
     {
-        var (host, hostId, viewer, _) = await MachinesAsync();
+        var (host, hostId, viewer, _, _) = await server.MachinesAsync(Password);
         var session = await OpenAsync(viewer, hostId, new Page());
         await host.CurrentSession!.StartScreenShareAsync(null);
 
@@ -142,7 +126,7 @@ public partial class SessionTests(SignalingServerFixture server) : IClassFixture
     [Fact]
     public async Task DisconnectEndsBothSides()
     {
-        var (host, hostId, viewer, _) = await MachinesAsync();
+        var (host, hostId, viewer, _, _) = await server.MachinesAsync(Password);
         var session = await OpenAsync(viewer, hostId, new Page());
         var ended = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
         session.OnDisconnected += reason => ended.TrySetResult(reason);
@@ -157,18 +141,18 @@ public partial class SessionTests(SignalingServerFixture server) : IClassFixture
     [Fact]
     public async Task ASessionWhoseLinkIsCutAsksForAFullReconnectWhichReopensIt()
     {
-        var (_, hostId, viewer, viewerId) = await MachinesAsync();
+        var (_, hostId, viewer, viewerId, viewerLink) = await server.MachinesAsync(Password);
         var page = new Page();
         var session = await OpenAsync(viewer, hostId, page);
         var needed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         viewer.OnFullReconnectNeeded += (id, _) => needed.TrySetResult(id);
 
         // The viewer loses the server: the host ends its side (the server tells it), so no path is left.
-        await _viewerLink!.DisconnectAsync();
+        await viewerLink.DisconnectAsync();
 
         Assert.Equal(session.SessionId, await needed.Task.WaitAsync(Wait));
-        await _viewerLink.ConnectAsync();
-        Assert.True(await _viewerLink.RegisterAsync(viewerId, PasswordHash.Compute(viewerId, Password)));
+        await viewerLink.ConnectAsync();
+        Assert.True(await viewerLink.RegisterAsync(viewerId, PasswordHash.Compute(viewerId, Password)));
         var reopened = await viewer.RestartSignalingWithFullHandshakeAsync(session.SessionId, page, "link cut");
         Assert.Equal(ViewerSessionState.Connected, reopened?.State);
     }

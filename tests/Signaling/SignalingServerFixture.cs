@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using Priretec.RD.App.Services;
 using Priretec.RD.Client.Core.Network;
 using Priretec.RD.Client.Core.Session;
 using Priretec.RD.Stubs.SignalingServer;
@@ -41,6 +42,19 @@ public sealed class SignalingServerFixture : IAsyncLifetime
         var id = ClientCredentials.GenerateClientId();
         Assert.True(await client.RegisterAsync(id, PasswordHash.Compute(id, password)));
         return (client, id);
+    }
+
+    /// <summary>Two machines on this server as Home starts them: a host, and a viewer whose App is a host too.</summary>
+    public async Task<(HostSessionManager Host, string HostId, ViewerSessionManager Viewer, string ViewerId, SignalingClient ViewerLink)> MachinesAsync(string password)
+    {
+        var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
+        var (hostLink, hostId) = await RegisteredAsync(config, password);
+        var (viewerLink, viewerId) = await RegisteredAsync(config, password);
+        var host = new HostSessionManager(hostLink, config, NullLoggerFactory.Instance);
+        host.Initialize(hostId, PasswordHash.Compute(hostId, password), new Page(), false, hasPeerPassword: true);
+        var viewerAsHost = new HostSessionManager(viewerLink, config, NullLoggerFactory.Instance);
+        viewerAsHost.Initialize(viewerId, PasswordHash.Compute(viewerId, password), new Page(), false, hasPeerPassword: true);
+        return (host, hostId, new ViewerSessionManager(viewerLink, config, viewerAsHost, NullLoggerFactory.Instance), viewerId, viewerLink);
     }
 
     public async Task DisposeAsync()
