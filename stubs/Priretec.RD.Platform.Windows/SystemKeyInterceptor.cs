@@ -10,9 +10,11 @@ public enum CaptureMode { Disabled, Enabled }
 
 public sealed class WindowsSystemKeyInterceptor : ISystemKeyInterceptor
 {
-    public event Action<string, bool, bool>? SystemKeyIntercepted;
+    /// <summary>Never raised: no hook swallows a key here.</summary>
+    public event Action<string, bool, bool>? SystemKeyIntercepted { add { } remove { } }
     public event Action<ushort, ushort, bool, bool, KeyModifiers, uint>? KeyEventCaptured;
-    public event Action<string>? LayoutChanged;
+    /// <summary>Never raised: no hook watches the layout here.</summary>
+    public event Action<string>? LayoutChanged { add { } remove { } }
 
     public CaptureMode Mode { get; set; }
     public bool IsInstalled => false;
