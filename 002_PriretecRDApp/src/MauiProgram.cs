@@ -53,7 +53,7 @@ public static class MauiProgram
         Microsoft.Maui.Storage.FilePicker.Default.PickedPath = builder.Configuration["PickFile"];
         // The network page and its background services: the log file takes every category,
         // and the tuner and route telemetry are built at the start, since their timers are their job.
-        builder.Services.AddSingleton<ILoggerProvider>(sp => new FileLoggerProvider(sp.GetRequiredService<FileLoggerService>()));
+        builder.Services.AddSingleton<ILoggerProvider, FileLoggerProvider>();
         builder.Services.AddSingleton<NetworkAutoTuner>();
         builder.Services.AddSingleton<P2PRouteTelemetryService>();
 
