@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.JSInterop;
+using Priretec.RD.App.Components.Pages;
 using Priretec.RD.App.Services.Models;
 using Priretec.RD.Common.Protocol;
 
@@ -32,11 +33,11 @@ public sealed class InputMessageRouter(ViewerSessionManager sessions, ILogger<In
 
     [JSInvokable]
     public static Task ViewerMouseDown(string sessionId, string button, double x, double y, int captureWidth, int captureHeight) =>
-        Route(sessionId, new InputEvent.MouseDown(ParseButton(button), x, y, captureWidth, captureHeight));
+        Route(sessionId, new InputEvent.MouseDown(Home.ParseMouseButton(button), x, y, captureWidth, captureHeight));
 
     [JSInvokable]
     public static Task ViewerMouseUp(string sessionId, string button, double x, double y, int captureWidth, int captureHeight) =>
-        Route(sessionId, new InputEvent.MouseUp(ParseButton(button), x, y, captureWidth, captureHeight));
+        Route(sessionId, new InputEvent.MouseUp(Home.ParseMouseButton(button), x, y, captureWidth, captureHeight));
 
     [JSInvokable]
     public static Task ViewerMouseWheel(string sessionId, double deltaX, double deltaY) =>
@@ -46,7 +47,7 @@ public sealed class InputMessageRouter(ViewerSessionManager sessions, ILogger<In
     public static async Task ViewerKeyDown(string sessionId, string key, JsonElement modifiers)
     {
         if (Router is not { } router) return;
-        var mods = ParseModifiers(modifiers);
+        var mods = Home.ParseModifiers(modifiers);
         if (mods.Ctrl && mods.Alt && key == "End")
         {
             router.OnCtrlAltDelRequested?.Invoke();
@@ -60,7 +61,7 @@ public sealed class InputMessageRouter(ViewerSessionManager sessions, ILogger<In
     [JSInvokable]
     public static Task ViewerKeyUp(string sessionId, string key, JsonElement modifiers)
     {
-        var mods = ParseModifiers(modifiers);
+        var mods = Home.ParseModifiers(modifiers);
         // The stand-in's key-down was never sent, so neither is its key-up.
         if (mods.Ctrl && mods.Alt && key == "End") return Task.CompletedTask;
         return Route(sessionId, new InputEvent.KeyUp(key, mods));
@@ -90,20 +91,4 @@ public sealed class InputMessageRouter(ViewerSessionManager sessions, ILogger<In
             logger.LogDebug(ex, "Input for session {Session} dropped", session.SessionId);
         }
     }
-
-    /// <summary>Unknown names fall back to the left button, as on the host page.</summary>
-    private static MouseButton ParseButton(string button) => button.ToLowerInvariant() switch
-    {
-        "right" => MouseButton.Right,
-        "middle" => MouseButton.Middle,
-        "xbutton1" => MouseButton.XButton1,
-        "xbutton2" => MouseButton.XButton2,
-        _ => MouseButton.Left,
-    };
-
-    private static KeyModifiers ParseModifiers(JsonElement m) => new(
-        m.TryGetProperty("ctrl", out var c) && c.GetBoolean(),
-        m.TryGetProperty("shift", out var s) && s.GetBoolean(),
-        m.TryGetProperty("alt", out var a) && a.GetBoolean(),
-        m.TryGetProperty("meta", out var x) && x.GetBoolean());
 }

@@ -1467,7 +1467,7 @@ public partial class Home : IAsyncDisposable
     /// <summary>
     /// Matching ignores case, and unknown names fall back to the left button.
     /// </summary>
-    private static MouseButton ParseMouseButton(string button) => button.ToLowerInvariant() switch
+    internal static MouseButton ParseMouseButton(string button) => button.ToLowerInvariant() switch
     {
         "left" => MouseButton.Left,
         "right" => MouseButton.Right,
@@ -1498,7 +1498,7 @@ public partial class Home : IAsyncDisposable
         await SendInputEventAsync(new InputEvent.KeyUp(key, ParseModifiers(modifiers)));
     }
 
-    private KeyModifiers ParseModifiers(JsonElement modifiers)
+    internal static KeyModifiers ParseModifiers(JsonElement modifiers)
     {
         var ctrl = false;
         var shift = false;
