@@ -27,9 +27,8 @@ public sealed partial class ViewerTabManager(ViewerSessionManager sessions)
     public TabState? GetActiveTab(string windowId)
     {
         var tabs = GetTabs(windowId).ToList();
-        return _activeTabs.TryGetValue(windowId, out var active)
-            ? tabs.FirstOrDefault(t => t.SessionId == active) ?? tabs.FirstOrDefault()
-            : tabs.FirstOrDefault();
+        _activeTabs.TryGetValue(windowId, out var active);
+        return tabs.FirstOrDefault(t => t.SessionId == active) ?? tabs.FirstOrDefault();
     }
 
     /// <summary>A session opened from the window's new-tab dialog: added and shown.</summary>
