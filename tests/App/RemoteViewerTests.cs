@@ -2,11 +2,13 @@ using System.Text.Json;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Priretec.RD.App.Components.Pages;
 using Priretec.RD.App.Components.Shared;
 using Priretec.RD.App.Services;
 using Priretec.RD.App.Services.Models;
 using Priretec.RD.Client.Core.Capture;
+using Priretec.RD.Client.Core.Network;
 using Priretec.RD.Platform.Windows.Input;
 using Priretec.RD.Tests.Signaling;
 using SkiaSharp;
@@ -25,9 +27,9 @@ public class RemoteViewerTests(SignalingServerFixture server) : IClassFixture<Si
     private readonly BunitContext _page = new();
 
     /// <summary>A host sharing its screen, a viewer session open to it, and the viewer window showing it.</summary>
-    private async Task<(HostSessionManager Host, ViewerSessionManager Viewer, ViewerSession Session, IRenderedComponent<RemoteViewer> Window)> OpenAsync()
+    private async Task<(HostSessionManager Host, ViewerSessionManager Viewer, ViewerSession Session, IRenderedComponent<RemoteViewer> Window, SignalingClient ViewerLink)> OpenAsync()
     {
-        var (host, hostId, viewer, _, _) = await server.MachinesAsync(Password);
+        var (host, hostId, viewer, _, viewerLink) = await server.MachinesAsync(Password);
         var tabs = new ViewerTabManager(viewer);
 
         var opened = new TaskCompletionSource<ViewerSession>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -50,7 +52,24 @@ public class RemoteViewerTests(SignalingServerFixture server) : IClassFixture<Si
         _page.Services.AddScoped<CanvasRenderingService>();
         _page.Services.AddSingleton(tabs);
         _page.Services.AddSingleton(viewer);
-        return (host, viewer, session, _page.Render<RemoteViewer>());
+        return (host, viewer, session, _page.Render<RemoteViewer>(), viewerLink);
+    }
+
+    /// <summary>A second host's session added to the window and shown, as the new-tab dialog adds it.</summary>
+    private async Task<ViewerSession> AddTabAsync(ViewerSessionManager viewer, IRenderedComponent<RemoteViewer> window)
+    {
+        var (_, hostId, _) = await server.HostAsync(new NetworkConfigService(NullLogger<NetworkConfigService>.Instance), Password);
+        var tabs = _page.Services.GetRequiredService<ViewerTabManager>();
+        var windowId = window.Find(".tab-bar").GetAttribute("data-window-id")!;
+        var opened = new TaskCompletionSource<ViewerSession>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Assert.NotNull(await viewer.CreateSessionAsync(hostId, Password, new Page(), s =>
+        {
+            tabs.AddTab(windowId, s.SessionId);
+            opened.TrySetResult(s);
+        }));
+        var session = await opened.Task.WaitAsync(Wait);
+        window.WaitForAssertion(() => Assert.Equal(2, window.FindAll(".tab").Count), Wait);
+        return session;
     }
 
     /// <summary>The frames the window's canvas was handed for the session, as JPEG bytes.</summary>
@@ -60,7 +79,7 @@ public class RemoteViewerTests(SignalingServerFixture server) : IClassFixture<Si
     [Fact]
     public async Task TheWindowBindsItsCanvasToTheSessionAndDrawsItsFrames()
     {
-        var (_, _, session, window) = await OpenAsync();
+        var (_, _, session, window, _) = await OpenAsync();
 
         window.WaitForAssertion(() => Assert.NotEmpty(FramesFor(session.SessionId)), Wait);
         Assert.Contains(_page.JSInterop.Invocations["Priretec.RDVideo.initialize"],
@@ -71,7 +90,7 @@ public class RemoteViewerTests(SignalingServerFixture server) : IClassFixture<Si
     [Fact]
     public async Task AQualityPresetReachesTheHostWhichSendsTheSmallerPicture()
     {
-        var (_, _, session, window) = await OpenAsync();
+        var (_, _, session, window, _) = await OpenAsync();
         window.WaitForAssertion(() => Assert.NotEmpty(FramesFor(session.SessionId)), Wait);
 
         await window.Find(".toolbar .menu button").ClickAsync(new());
@@ -88,7 +107,7 @@ public class RemoteViewerTests(SignalingServerFixture server) : IClassFixture<Si
     [Fact]
     public async Task ClosingTheTabEndsTheSession()
     {
-        var (host, viewer, session, window) = await OpenAsync();
+        var (host, viewer, session, window, _) = await OpenAsync();
         window.WaitForAssertion(() => Assert.Single(window.FindAll(".tab")), Wait);
 
         await window.InvokeAsync(() => window.Find(".tab-close").Click());
@@ -102,7 +121,7 @@ public class RemoteViewerTests(SignalingServerFixture server) : IClassFixture<Si
     [Fact]
     public async Task ASessionEndedInTheWindowAfterAnotherStillLeavesIt()
     {
-        var (host, viewer, session, window) = await OpenAsync();
+        var (host, viewer, session, window, _) = await OpenAsync();
         window.WaitForAssertion(() => Assert.Single(window.FindAll(".tab")), Wait);
         await host.DisconnectAsync();
         window.WaitForAssertion(() => Assert.Empty(window.FindAll(".tab")), Wait);
@@ -118,9 +137,38 @@ public class RemoteViewerTests(SignalingServerFixture server) : IClassFixture<Si
     }
 
     [Fact]
+    public async Task ASessionEndingInATabNotShownTakesItsTab()
+    {
+        var (hostA, viewer, _, window, _) = await OpenAsync();
+        var sessionB = await AddTabAsync(viewer, window);
+
+        await hostA.DisconnectAsync();
+
+        window.WaitForAssertion(() => Assert.Equal(sessionB.SessionId, Assert.Single(window.FindAll(".tab")).GetAttribute("data-session-id")), Wait);
+        Assert.Contains("active", window.Find(".tab").ClassName);
+    }
+
+    [Fact]
+    public async Task ATabWhoseLinkWasLostWhileNotShownOffersTheReconnectOnceShown()
+    {
+        var (_, viewer, sessionA, window, viewerLink) = await OpenAsync();
+        await AddTabAsync(viewer, window);
+        var lostA = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        viewer.OnFullReconnectNeeded += (id, _) => { if (id == sessionA.SessionId) lostA.TrySetResult(); };
+
+        // Without the server the hosts end their sides, so neither session has a path left; judging
+        // a direct path dead took past Wait once in a loaded run.
+        await viewerLink.DisconnectAsync();
+        await lostA.Task.WaitAsync(Wait * 3);
+        await window.Find($".tab[data-session-id='{sessionA.SessionId}']").ClickAsync(new());
+
+        window.WaitForAssertion(() => Assert.Contains("تلاش دوباره تا", window.Markup), Wait);
+    }
+
+    [Fact]
     public async Task ClosingTheWindowEndsItsSessionAndLeavesForHome()
     {
-        var (_, viewer, session, window) = await OpenAsync();
+        var (_, viewer, session, window, _) = await OpenAsync();
         var navigation = _page.Services.GetRequiredService<NavigationManager>();
         navigation.NavigateTo("viewer");
 
@@ -135,7 +183,7 @@ public class RemoteViewerTests(SignalingServerFixture server) : IClassFixture<Si
     [Fact]
     public async Task AToastIsNotClearedByTheTimerOfTheOneBeforeIt()
     {
-        var (_, _, session, window) = await OpenAsync();
+        var (_, _, session, window, _) = await OpenAsync();
         window.WaitForAssertion(() => Assert.NotEmpty(FramesFor(session.SessionId)), Wait);
         async Task Pick(string preset)
         {

@@ -44,16 +44,21 @@ public sealed class SignalingServerFixture : IAsyncLifetime
         return (client, id);
     }
 
+    /// <summary>A host as Home starts it: registered on this server, taking viewers who give the password.</summary>
+    public async Task<(HostSessionManager Host, string Id, SignalingClient Link)> HostAsync(NetworkConfigService config, string password)
+    {
+        var (link, id) = await RegisteredAsync(config, password);
+        var host = new HostSessionManager(link, config, NullLoggerFactory.Instance);
+        host.Initialize(id, PasswordHash.Compute(id, password), new Page(), false, hasPeerPassword: true);
+        return (host, id, link);
+    }
+
     /// <summary>Two machines on this server as Home starts them: a host, and a viewer whose App is a host too.</summary>
     public async Task<(HostSessionManager Host, string HostId, ViewerSessionManager Viewer, string ViewerId, SignalingClient ViewerLink)> MachinesAsync(string password)
     {
         var config = new NetworkConfigService(NullLogger<NetworkConfigService>.Instance);
-        var (hostLink, hostId) = await RegisteredAsync(config, password);
-        var (viewerLink, viewerId) = await RegisteredAsync(config, password);
-        var host = new HostSessionManager(hostLink, config, NullLoggerFactory.Instance);
-        host.Initialize(hostId, PasswordHash.Compute(hostId, password), new Page(), false, hasPeerPassword: true);
-        var viewerAsHost = new HostSessionManager(viewerLink, config, NullLoggerFactory.Instance);
-        viewerAsHost.Initialize(viewerId, PasswordHash.Compute(viewerId, password), new Page(), false, hasPeerPassword: true);
+        var (host, hostId, _) = await HostAsync(config, password);
+        var (viewerAsHost, viewerId, viewerLink) = await HostAsync(config, password);
         return (host, hostId, new ViewerSessionManager(viewerLink, config, viewerAsHost, NullLoggerFactory.Instance), viewerId, viewerLink);
     }
 

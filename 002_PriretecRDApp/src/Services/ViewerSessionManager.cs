@@ -43,6 +43,8 @@ public sealed partial class ViewerSessionManager
     public event Action<string, string>? OnConnectionFailed;
     /// <summary>The server handed the request to the host, which now decides.</summary>
     public event Action<string>? OnRequestDelivered;
+    /// <summary>An open session ended (session id); a lost link replaced by a reconnect is not an end.</summary>
+    public event Action<string>? OnSessionEnded;
 
     public IReadOnlyCollection<ViewerSession> Sessions => _sessions.Values.ToArray();
 
@@ -167,7 +169,11 @@ public sealed partial class ViewerSessionManager
             return;
         }
 
-        session.OnDisconnected += _ => _sessions.TryRemove(session.SessionId, out ViewerSession? _);
+        session.OnDisconnected += _ =>
+        {
+            _sessions.TryRemove(session.SessionId, out ViewerSession? _);
+            OnSessionEnded?.Invoke(session.SessionId);
+        };
         session.OnLinkLost += why => OnFullReconnectNeeded?.Invoke(session.SessionId, why);
         onSessionOpened(session);
     }

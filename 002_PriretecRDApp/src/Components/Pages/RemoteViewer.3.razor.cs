@@ -132,6 +132,7 @@ public partial class RemoteViewer : ComponentBase, IAsyncDisposable
         TabManager.OnTabsChanged -= HandleTabsChanged;
         TabManager.OnActiveTabChanged -= HandleActiveTabChanged;
         SessionManager.OnFullReconnectNeeded -= HandleFullReconnectNeeded;
+        SessionManager.OnSessionEnded -= HandleSessionEnded;
         if (_activeSession != null)
         {
             _activeSession.OnVideoStarted -= HandleVideoStarted;

@@ -329,4 +329,10 @@ public partial class RemoteViewer
     {
         if (sessionId == _activeSessionId && !_peerClosedSession) SafeInvoke(() => ShowReconnectOverlay(reason));
     }
+
+    /// <summary>The shown tab's end returns through ReturnToMainWindow; a tab not shown goes with its session.</summary>
+    private void HandleSessionEnded(string sessionId)
+    {
+        if (sessionId != _activeSessionId && _windowId is not null) _ = TabManager.RemoveTabAsync(_windowId, sessionId);
+    }
 }

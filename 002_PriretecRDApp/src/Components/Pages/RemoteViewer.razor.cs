@@ -242,6 +242,7 @@ public partial class RemoteViewer : ComponentBase, IAsyncDisposable
         TabManager.OnTabsChanged += HandleTabsChanged;
         TabManager.OnActiveTabChanged += HandleActiveTabChanged;
         SessionManager.OnFullReconnectNeeded += HandleFullReconnectNeeded;
+        SessionManager.OnSessionEnded += HandleSessionEnded;
 
         // Load initial tabs
         RefreshTabs();
@@ -516,6 +517,11 @@ public partial class RemoteViewer : ComponentBase, IAsyncDisposable
                     // disconnect event will fire for it anymore; route it
                     // through the same teardown the event path uses.
                     ReturnToMainWindow("Session disconnected");
+                }
+                else if (_activeSession.State == ViewerSessionState.ClientDisconnected)
+                {
+                    // Its link was lost while another tab was shown: the reconnect it was not offered then.
+                    ShowReconnectOverlay("link lost while the tab was hidden");
                 }
             }
         }
