@@ -169,6 +169,10 @@ public sealed class ClipboardFileDownloader : IDisposable
                     item.FileIndex = fileIndex;
                     return item.ToInfo();
                 }
+
+                // The old entry is dropped and its token cancelled, so only the new item owns the partial.
+                _items.Remove(existing.DownloadId);
+                existing.Cancel();
             }
         }
 
