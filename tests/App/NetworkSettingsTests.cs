@@ -47,4 +47,15 @@ public class NetworkSettingsTests
         Assert.NotEmpty(error);
         Assert.Equal(bitrate.Default, bitrate.Get(config.User));
     }
+
+    [Fact]
+    public void AWeakNetworkProfileOfFewerThan480LinesIsImportedAndTheNextStartRunsIt()
+    {
+        var config = Started();
+        config.RestoreDefaults("test");
+
+        Assert.True(config.ImportJson("""{ "weak_network": { "enabled": true, "max_height": 360 } }""", out var error), error);
+        Assert.Equal(360, Started().Effective.Video.MaxHeight);
+        config.RestoreDefaults("test");
+    }
 }

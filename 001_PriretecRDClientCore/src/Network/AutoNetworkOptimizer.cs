@@ -221,8 +221,8 @@ public sealed class AutoNetworkOptimizer
         {
             MaxBitrateBps = bitrate,
             TargetFps = fps,
-            MaxWidth = Math.Clamp(width, 640, ceiling.MaxWidth),
-            MaxHeight = Math.Clamp(height, 480, ceiling.MaxHeight),
+            MaxWidth = Math.Clamp(width, Math.Min(640, ceiling.MaxWidth), ceiling.MaxWidth),
+            MaxHeight = Math.Clamp(height, Math.Min(480, ceiling.MaxHeight), ceiling.MaxHeight),
         };
     }
 
