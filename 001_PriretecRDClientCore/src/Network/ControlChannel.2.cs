@@ -129,7 +129,7 @@ public sealed class ControlChannel : IAsyncDisposable
             if (_queue.Writer.TryWrite(item)) return true;
         }
         var count = Interlocked.Increment(ref _rejected);
-        Unqueue(item, "the control queue is full", count);
+        if (!retry) Unqueue(item, "the control queue is full", count);
         return false;
     }
 
