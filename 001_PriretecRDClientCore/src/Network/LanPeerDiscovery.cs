@@ -109,9 +109,9 @@ public sealed class LanPeerDiscovery : IAsyncDisposable
 		}
 
 		_socket = socket;
-		// The loop stops when either this start's token or disposal is cancelled. _started stays
-		// true afterwards, so later calls do not restart it.
-		_linkedLifetime = CancellationTokenSource.CreateLinkedTokenSource(ct, _lifetime.Token);
+		// The loop stops only when disposal is cancelled; this start's token does not end it.
+		// _started stays true afterwards, so later calls do not restart it.
+		_linkedLifetime = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
 		// Not awaited here. DisposeAsync observes the task.
 		_receiveLoop = ReceiveLoopAsync(socket, _linkedLifetime.Token);
 		lock (_gate) _started = true;
