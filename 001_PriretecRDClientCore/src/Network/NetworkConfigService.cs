@@ -74,6 +74,8 @@ public sealed class NetworkConfigService : INetworkConfigSource
         string? note = null;
         lock (_gate)
         {
+            var previous = _user.Clone();
+            var previousEffective = _effective;
             try
             {
                 // The mutation runs under the lock, before normalization, so a caller may write
@@ -98,6 +100,9 @@ public sealed class NetworkConfigService : INetworkConfigSource
             }
             catch (Exception ex)
             {
+                _user = previous;
+                _effective = previousEffective;
+                Persist(_user);
                 _logger.LogError(ex, "[NETCFG] Apply failed ({Reason}) — previous configuration stays active", reason);
                 return false;
             }
