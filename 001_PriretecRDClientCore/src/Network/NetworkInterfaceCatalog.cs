@@ -350,7 +350,8 @@ public static class NetworkInterfaceCatalog
                 "network monitor", "kernel debug", "pseudo", "minifilter"))
             return LinkKind.Virtual;
 
-        if (Contains(haystack, "cellular", "wwan", "broadband", "mobile", "lte", "5g", "unisoc", "evdo")
+        if (Contains(haystack, "cellular", "wwan", "broadband", "mobile", "unisoc", "evdo")
+            || HasWord(haystack, "lte", "5g")
             || type is NetworkInterfaceType.Wman or NetworkInterfaceType.Wwanpp or NetworkInterfaceType.Wwanpp2)
             return LinkKind.Cellular;
 
@@ -366,6 +367,10 @@ public static class NetworkInterfaceCatalog
 
     private static bool Contains(string text, params string[] needles)
         => needles.Any(n => text.Contains(n, StringComparison.Ordinal));
+
+    private static bool HasWord(string text, params string[] words)
+        => text.Split(new[] { ' ', '-', '_', '(', ')', '/', ',', '#', '.' }, StringSplitOptions.RemoveEmptyEntries)
+               .Any(token => words.Contains(token));
 
     /// <summary>
     /// The declaration order here has no effect on ranking; KindRank decides that.
