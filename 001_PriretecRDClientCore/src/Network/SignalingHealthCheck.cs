@@ -94,7 +94,7 @@ public static class SignalingHealthCheck
             // The budget ran out.
             return new SignalingReachability(false, 0, $"no answer within {budget.TotalSeconds:0.#}s", Elapsed(started));
         }
-        catch (Exception exception) when (exception is SocketException or HttpRequestException or OperationCanceledException)
+        catch (Exception exception) when (exception is SocketException or HttpRequestException)
         {
             // Reports the innermost exception's message, e.g. the socket error inside an
             // HttpRequestException.
