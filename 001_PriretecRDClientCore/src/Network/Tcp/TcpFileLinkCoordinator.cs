@@ -81,6 +81,9 @@ public sealed partial class TcpFileLinkCoordinator : IAsyncDisposable {
     // Whether a reconnect after a relayed link offers direct candidates again.
     private readonly bool _retryDirectOnRelayReconnect;
     private readonly TimeSpan _directDialTimeout;
+    // The upgrade watch beside a relayed link; a reconnect stops it before reading endpoints.
+    private CancellationTokenSource? _upgradeWatchCts;
+    private Task _upgradeWatch = Task.CompletedTask;
 
     // The nonce of the endpoint the current link was negotiated under; a reconnect
     // waits for an endpoint carrying a different one.
@@ -308,6 +311,9 @@ public sealed partial class TcpFileLinkCoordinator : IAsyncDisposable {
     }
 
     private async Task NegotiateViewerReconnectAsync(TcpFileTransferSession session, TimeSpan budget, CancellationToken ct, bool relayOnly) {
+        // The upgrade watch reads the same endpoint channel, so it is stopped first.
+        var watchCts = Interlocked.Exchange(ref _upgradeWatchCts, null);
+        if (watchCts != null) { watchCts.Cancel(); await _upgradeWatch.ConfigureAwait(false); watchCts.Dispose(); }
         // The viewer's wait for the replacement endpoint uses the whole budget, not the 10s
         // per-attempt cap the host applies.
         var endpoint = await WaitForReconnectEndpointAsync(budget, ct).ConfigureAwait(false);
@@ -327,7 +333,7 @@ public sealed partial class TcpFileLinkCoordinator : IAsyncDisposable {
                 // different one.
                 _linkNonceHex = endpoint.ConnectionNonce;
                 return;
-            } catch (Exception ex) when (ex is not OperationCanceledException) {
+            } catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested) {
                 _logger.LogInformation(ex, "TCP_FILE_RECONNECT_DIAL_FAILED {SessionId} peer={Endpoint}", _sessionId, peer);
             }
         }
@@ -471,7 +477,9 @@ public sealed partial class TcpFileLinkCoordinator : IAsyncDisposable {
         _logger.LogInformation("TCP_FILE_LINK_READY {SessionId} path=Relay", _sessionId);
         // Not awaited: the upgrade watch runs beside supervision of the relayed link and ends by
         // itself.
-        _ = UpgradeToDirectWhenOfferedAsync(relay, ct);
+        var upgradeCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        _upgradeWatchCts = upgradeCts;
+        _upgradeWatch = UpgradeToDirectWhenOfferedAsync(relay, upgradeCts.Token);
         await SuperviseLinkAsync(relay, isHost: false, ct).ConfigureAwait(false);
     }
 
@@ -612,6 +620,11 @@ public sealed partial class TcpFileLinkCoordinator : IAsyncDisposable {
                 }
                 var update = await WaitForEndpointUpdateAsync(left, ct).ConfigureAwait(false);
                 if (update == null) return;
+                // An endpoint read after the link moved on belongs to the reconnect; it is queued again.
+                if (session.LinkKind != TcpFileLinkKind.Relay || session.LinkState != TcpFileLinkState.Connected) {
+                    _endpointUpdates.Writer.TryWrite(update);
+                    return;
+                }
                 var peers = SelectDirectPeers(update.Candidates);
                 // An endpoint with no usable candidate, such as a relay-only advertisement, does
                 // not use up the window's dial budget. The loop keeps waiting.
