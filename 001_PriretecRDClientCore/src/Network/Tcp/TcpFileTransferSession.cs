@@ -370,8 +370,8 @@ public sealed class TcpFileTransferSession : IAsyncDisposable
         // that is not there; declare the link down again instead.
         var current = Volatile.Read(ref _channel);
         // Checked after resuming: a replacement that is already Closed or Faulted starts a fresh
-        // loss cycle at once.
-        if (current.State is TcpFileLinkState.Closed or TcpFileLinkState.Faulted)
+        // loss cycle at once, unless the session has given up reconnecting.
+        if (!_cts.IsCancellationRequested && current.State is TcpFileLinkState.Closed or TcpFileLinkState.Faulted)
             MarkLinkDown("replacement channel faulted immediately");
     }
 
