@@ -121,8 +121,9 @@ public sealed class TcpPunchCoordinator
             // 4000 ms gives a 2000 ms wait, and so does 4001 ms. ConnectAsync then receives the
             // whole budget again.
             var remote = await WaitForRemoteCandidatesAsync(budget / 2, ct).ConfigureAwait(false);
-            // Publish never delivers an empty list, so an empty result only means the wait ran out
-            // or ct was cancelled.
+            ct.ThrowIfCancellationRequested();
+            // Publish never delivers an empty list and a cancelled ct has already thrown, so an
+            // empty result only means the wait ran out.
             if (remote.Count == 0)
             {
                 LastResultCode = "TCP_PUNCH_TIMEOUT";
