@@ -54,10 +54,10 @@ public sealed class TcpPunchNegotiator : IAsyncDisposable
         listener.Listen(4);
         var port = ((IPEndPoint)listener.LocalEndPoint!).Port;
         var negotiator = new TcpPunchNegotiator(listener, port, generation, nonce, logger);
-        // Every local address is announced with the listener's port, then cut to at most four by
+        // Every local IPv4 address is announced with the listener's port, then cut to at most four by
         // Filter.
         negotiator.Candidates = TcpPunchEndpoints.Filter(
-            LocalAddresses().Select(a => new TcpPunchEndpoint(a, port)));
+            LocalAddresses().Select(a => new TcpPunchEndpoint(a, port)).Where(e => !e.IsIpv6));
         logger.LogInformation("[TCP-PUNCH] listening on {Port} generation={Generation} candidates=[{Candidates}] {Flags}",
             port, generation, TcpPunchEndpoints.Describe(negotiator.Candidates), TransportDiversityOptions.Describe());
         return negotiator;
