@@ -634,6 +634,16 @@ public sealed class TurnStreamClient : IAsyncDisposable
                 // waiting out its timeout.
                 kvp.Value.TrySetCanceled();
             }
+
+            // When the loop ends on its own rather than through teardown, the connection is closed
+            // here so IsConnected reads false and a later ConnectAsync can start over.
+            if (!ct.IsCancellationRequested)
+            {
+                try { _stream?.Dispose(); } catch { }
+                try { _tcp?.Dispose(); } catch { }
+                _stream = null;
+                _tcp = null;
+            }
         }
     }
 
