@@ -74,7 +74,7 @@ public sealed record TurnTestReport(
         // when two stages were skipped.
         return failed is null
             ? $"'{Name}': {Steps.Count(s => s.Outcome == TurnTestOutcome.Success)}/{Steps.Count} steps passed, " +
-              $"relay carries media"
+              (CarriesMedia ? "relay carries media" : "relay round trip not confirmed")
             : $"'{Name}': stopped at {failed.Stage} ({failed.Code ?? "no code"}) — {failed.Detail}";
     }
 }
