@@ -414,7 +414,13 @@ public sealed class UdpSocketDispatcher
                 }
             }
         }
-        catch (OperationCanceledException) { /* stopping */ }
+        catch (OperationCanceledException)
+        {
+            // Stopping: release DeliverAsync callers whose datagrams were still queued. The
+            // writer is completed by StopAsync, so this ends once the queue is empty.
+            await foreach (var rest in _inbox.Reader.ReadAllAsync().ConfigureAwait(false))
+                rest.Done?.TrySetResult();
+        }
     }
 
     /// <summary>
