@@ -471,7 +471,10 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
 
             // The deadline is reached: this message is not arriving whole — give RS what it
             // has before the buffer disappears.
-            if (kvp.Value.MissingCount > 0 && kvp.Value.TryRecover() > 0 && kvp.Value.IsComplete)
+            var recoveredBytes = kvp.Value.MissingCount > 0 ? kvp.Value.TryRecover() : 0;
+            if (recoveredBytes > 0)
+                Interlocked.Add(ref _bufferedFragmentBytes, recoveredBytes);
+            if (recoveredBytes > 0 && kvp.Value.IsComplete)
             {
                 // CompleteMessage claims the buffer, so if a fragment thread delivered it first,
                 // nothing is delivered twice.
