@@ -105,13 +105,13 @@ public static class UplinkCapacityPolicy
         // minimum bitrate, or 500,000 when none is configured.
         if (observedWindows < WindowsBeforeOwnRateSpeaks || sessionRateBps <= 0)
             return ceiling; // no observation yet: the configured floor is all there is.
-        // The share path applies only when the session's own rate is at most half the threshold.
-        // With a 500,000 threshold, a session at 800,000 is judged against 500,000, one at 200,000
+        // The share path applies only when the session's own rate is at most twice the threshold.
+        // With a 500,000 threshold, a session at 1,200,000 is judged against 500,000, one at 200,000
         // against 100,000, and one at 30,000 against the 20,000 floor.
-        if (sessionRateBps > ceiling * MinSentShareOfSessionRate)
+        if (sessionRateBps > ceiling / MinSentShareOfSessionRate)
             return ceiling; // session clears its own threshold comfortably.
         var share = sessionRateBps * MinSentShareOfSessionRate; // the share path.
-        // Here the share never exceeds half the ceiling, so the clamp only lifts tiny shares to
+        // Here the share never exceeds the ceiling, so the clamp only lifts tiny shares to
         // the absolute floor.
         return Math.Max(AbsoluteMinSentToJudgeBps, Math.Min(ceiling, share));
     }
