@@ -143,8 +143,9 @@ public static class SavedConnectionStore
         {
             try
             {
-                // A missing or unreadable file yields an empty document, so the write below
-                // replaces it with only this entry.
+                // A missing or unparseable file yields an empty document, so the write below
+                // replaces it with only this entry; a file that cannot be read now throws and is
+                // left as it is.
                 var doc = LoadDocumentUnsafe();
                 // The match is ordinal and case-sensitive: "abc" and "ABC" are separate cards.
                 var existing = doc.Connections.FirstOrDefault(c => string.Equals(c.PeerId, peerId, StringComparison.Ordinal));
@@ -245,8 +246,8 @@ public static class SavedConnectionStore
         ProtectedData.Unprotect(Convert.FromBase64String(blob), BuildEntropy(peerId), DataProtectionScope.CurrentUser);
 
     /// <summary>
-    /// The caller must hold Gate. Any read or parse error is swallowed and yields an empty
-    /// document.
+    /// The caller must hold Gate. A parse error yields an empty document; a read error is thrown
+    /// to the caller.
     /// </summary>
     private static SavedConnectionsDocument LoadDocumentUnsafe()
     {
@@ -256,7 +257,7 @@ public static class SavedConnectionStore
             return JsonSerializer.Deserialize<SavedConnectionsDocument>(File.ReadAllText(FilePath))
                    ?? new SavedConnectionsDocument();
         }
-        catch
+        catch (JsonException)
         {
             return new SavedConnectionsDocument();
         }
