@@ -105,6 +105,14 @@ public sealed class ResolutionCoalescer
             // that stays close to what we are actually emitting should not retrigger.
             if (!force && IsImperceptible(targetW, targetH, appliedW, appliedH, ignoreFraction))
             {
+                // The newest size matches what is applied, so an older waiting change is stale.
+                if (_pendingW != 0 || _pendingH != 0)
+                {
+                    _superseded++;
+                }
+
+                _pendingW = 0;
+                _pendingH = 0;
                 return ResolutionSendDecision.Ignore;
             }
 
