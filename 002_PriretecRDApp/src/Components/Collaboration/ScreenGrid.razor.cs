@@ -28,7 +28,7 @@ public class ScreenGrid : ComponentBase, IDisposable
     
     private System.Timers.Timer? _renderTimer;
     /// <summary>
-    /// The timer, the initial call and parameter updates can all start a pass. The lock and
+    /// The timer and each completed render can both start a pass. The lock and
     /// _isRendering allow only one pass at a time.
     /// </summary>
     private readonly object _renderLock = new();
@@ -83,16 +83,17 @@ public class ScreenGrid : ComponentBase, IDisposable
     {
         // Refresh thumbnails every 15 seconds for grid view
         _renderTimer = new System.Timers.Timer(15000);
-        _renderTimer.Elapsed += async (_, __) => await RenderAllThumbnailsAsync();
+        _renderTimer.Elapsed += async (_, __) =>
+        {
+            try { await RenderAllThumbnailsAsync(); }
+            catch (Exception) { /* the next tick tries again */ }
+        };
         _renderTimer.Start();
-        
-        // Initial render
-        _ = RenderAllThumbnailsAsync();
     }
     
-    protected override async Task OnParametersSetAsync()
+    protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        // Re-render when participants change
+        // Initial render, and re-render when participants change, once the canvases exist
         await RenderAllThumbnailsAsync();
     }
     
