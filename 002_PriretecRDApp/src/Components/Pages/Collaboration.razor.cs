@@ -487,8 +487,21 @@ public class Collaboration : ComponentBase, IAsyncDisposable
             ?? throw new InvalidOperationException("SignalingServer not configured in appsettings.json");
 
         // Handlers are attached before ConnectAsync so that events raised while connecting are
-        // already handled. Each call builds a new manager and handlers; nothing here detaches
-        // earlier ones.
+        // already handled. Each call builds a new manager and handlers; an earlier manager is
+        // disposed first.
+        if (_manager != null)
+        {
+            _isLeaving = true;
+            try
+            {
+                await _manager.DisposeAsync();
+            }
+            finally
+            {
+                _manager = null;
+                _isLeaving = false;
+            }
+        }
         _manager = new CollaborationSessionManager(serverUrl, JS, LoggerFactory);
 
         // Manager events may arrive on any thread. The viewer data is copied first, then
