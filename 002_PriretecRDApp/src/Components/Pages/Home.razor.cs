@@ -1323,7 +1323,6 @@ public partial class Home : IAsyncDisposable
             return false;
         }
 
-        var oldPassword = password;
         var newHash = PasswordHash.Compute(clientId, newPassword);
 
         // The splash state is shown while the link is torn down and re-registered.
@@ -1334,7 +1333,7 @@ public partial class Home : IAsyncDisposable
         if (!ok)
         {
             // Restore the host's still-valid previous password on the server.
-            var oldHash = PasswordHash.Compute(clientId, oldPassword);
+            var oldHash = passwordHash;
             // On failure the previous password is registered again. If that also fails the host is
             // left Failed, but the local password stays the old one either way.
             var restored = await RegisterWithHashAsync(oldHash);
