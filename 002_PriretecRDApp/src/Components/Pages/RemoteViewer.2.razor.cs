@@ -401,7 +401,7 @@ public partial class RemoteViewer
         }
     }
 
-    private static int _reconnectInFlight;  // 0 idle / 1 attempting
+    private int _reconnectInFlight;  // 0 idle / 1 attempting
 
     private async Task TryReconnect()
     {
