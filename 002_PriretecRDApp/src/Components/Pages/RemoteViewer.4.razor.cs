@@ -136,6 +136,8 @@ public partial class RemoteViewer : ComponentBase, IAsyncDisposable
         StateHasChanged();
     }
 
+    private readonly HashSet<Guid> _incomingShownIds = new();
+
     private async Task StartViewerFilePollAsync()
     {
         try
@@ -153,7 +155,8 @@ public partial class RemoteViewer : ComponentBase, IAsyncDisposable
                 var latestIncoming = transfers.FirstOrDefault(t =>
                     t.Direction == FileTransferDirection.Incoming &&
                     t.Status == FileTransferStatus.PendingApproval &&
-                    t.TransferId != _lastIncomingShown);
+                    t.TransferId != _lastIncomingShown &&
+                    !_incomingShownIds.Contains(t.TransferId));
                 var currentLinkStatus = BuildLinkStatus(tcpFileLink);
 
                 if (_showFileTransferDialog && _fileDialogMode == Priretec.RD.App.Components.FileTransfer.FileTransferDialog.DialogMode.ClipboardFiles)
@@ -170,7 +173,10 @@ public partial class RemoteViewer : ComponentBase, IAsyncDisposable
                 // This is set before dispatching, so the next tick skips the same transfer even if
                 // the UI update hasn't run yet.
                 if (latestIncoming is not null)
+                {
                     _lastIncomingShown = latestIncoming.TransferId;
+                    _incomingShownIds.Add(latestIncoming.TransferId);
+                }
 
                 SafeInvoke(() =>
                 {
