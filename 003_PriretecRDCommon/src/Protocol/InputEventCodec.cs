@@ -247,8 +247,8 @@ public static class InputEventCodec
     {
         // Preferred wire form: the flat `mods` integer. Fall back to the
         // legacy `modifiers` object for compatibility.
-        if (root.TryGetProperty("mods", out var m) && m.ValueKind == JsonValueKind.Number)
-            return m.GetInt32();
+        if (root.TryGetProperty("mods", out var m) && m.ValueKind == JsonValueKind.Number && m.TryGetInt32(out var mv))
+            return mv;
         // Structured presentation: an object of booleans.
         if (root.TryGetProperty("modifiers", out var o) && o.ValueKind == JsonValueKind.Object)
         {
