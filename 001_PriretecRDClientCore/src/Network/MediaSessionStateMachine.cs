@@ -3,8 +3,7 @@ using Microsoft.Extensions.Logging;
 namespace Priretec.RD.Client.Core.Network;
 
 /// <summary>
-/// Phase 1 of the Zero Link Field Recovery plan: the transport / fallback / media
-/// phases are separate and a phase is only reported as "media-confirmed" when the
+/// The transport / fallback / media phases are separate and a phase is only reported as "media-confirmed" when the
 /// remote STREAM FRAME has actually been displayed (or, for audio-only sessions,
 /// the session was explicitly configured audio-only) — never after a transport
 /// ACK or an empty TURN candidate receive.

@@ -9,8 +9,6 @@ namespace Priretec.RD.Client.Core.Network;
 /// Address and Port-Dependent) versus filtering (the inbound part, which the client CANNOT observe
 /// without a cooperating unsolicited-inbound tester — so Full / Restricted / Port-Restricted are
 /// recorded as known-unknown rather than guessed).
-///
-/// Specpath: specs/p2p-relayless-internet-connectivity/spec.md#nat.endpoint.classifier
 /// </summary>
 public static class NatClassifier
 {
@@ -167,8 +165,7 @@ public static class NatClassifier
 /// Decides when our OWN reflexive endpoint has moved, which makes the published endpoints stale.
 ///
 /// THIS IS OUR OWN ROUTER, NOT THE PEER'S PUBLIC OBSERVATION. A NAT move invalidates every endpoint
-/// we advertised, and we receive no signal for it. Specpath:
-/// specs/p2p-relayless-internet-connectivity/spec.md#nat.outbound.refresh
+/// we advertised, and we receive no signal for it.
 /// </summary>
 public static class NatEndpointChange
 {

@@ -3,10 +3,6 @@ namespace Priretec.RD.Client.Core.Network;
 /// <summary>
 /// Owns the range policy for the endpoint keepalive interval itself. It is independent of any one
 /// isolation port, so its bounds can be compared directly against the measured mapping lifetime.
-///
-/// Specpath:
-/// specs/p2p-relayless-internet-connectivity/spec.md#nat.mapping.keepalive
-/// specs/p2p-relayless-internet-connectivity/spec.md#nat.mapping.lifetime.probe
 /// </summary>
 public static class NatMappingLifetimePolicy
 {

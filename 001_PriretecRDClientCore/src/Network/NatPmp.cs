@@ -18,8 +18,6 @@ public sealed record NatPmpMapping(
 /// <summary>
 /// Decisions NAT-PMP needs, kept apart from the socket so a build without a gateway exercises every
 /// one of them.
-///
-/// Specpath: specs/p2p-relayless-internet-connectivity/spec.md#connection.nat_pmp.grant
 /// </summary>
 public static class NatPmpPolicy
 {
@@ -77,8 +75,6 @@ public static class NatPmpPolicy
     /// <summary>
     /// The default gateway: the first interface that is up, has an IPv4 address and reports a
     /// gateway that parses as an IPv4 address.
-    ///
-    /// Specpath: specs/p2p-relayless-internet-connectivity/spec.md#connection.nat_pmp.grant
     /// </summary>
     public static IPAddress? Gateway(IReadOnlyList<NetworkInterfaceCatalog.LocalInterfaceInfo> interfaces)
     {

@@ -6,8 +6,6 @@ namespace Priretec.RD.Client.Core.Network;
 
 /// <summary>
 /// Places and releases a gateway UDP mapping over NAT-PMP.
-///
-/// Specpath: specs/p2p-relayless-internet-connectivity/spec.md#connection.nat_pmp.grant
 /// </summary>
 public sealed class NatPmpPortMapper : INatPmpPortMapper
 {

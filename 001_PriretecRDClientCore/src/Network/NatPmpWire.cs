@@ -15,8 +15,6 @@ public readonly record struct NatPmpMapResponse(int InternalPort, int ExternalPo
 /// RFC 6887 (PCP) carries the same idea over a different, incompatible wire format — taking a
 /// PCP answer for a NAT-PMP grant is the usual silent failure, so this class speaks the older
 /// protocol only and claims exactly that.
-///
-/// Specpath: specs/p2p-relayless-internet-connectivity/spec.md#connection.nat_pmp.grant
 /// </summary>
 public static class NatPmpWire
 {

@@ -1,7 +1,7 @@
 namespace Priretec.RD.Client.Core.Network;
 
 /// <summary>
-/// Timeliness statistics for datagram reassembly (plan phase 3).
+/// Timeliness statistics for datagram reassembly.
 /// <para>
 /// FEC only repairs a fragment that arrives <b>before</b> the message completes
 /// or expires. A parity datagram that lands after expiry cannot be repaired, so

@@ -406,7 +406,7 @@ public sealed partial class StreamTransport
         _ = ActOnPathAsync(new PathDecision(PathVerdict.LocalSendFailure, "backend-disconnected", 0, true));
     }
 
-    /// <summary>A TURN lease is gone: the planner says where the session goes (gaps/2 §1b).</summary>
+    /// <summary>A TURN lease is gone: the planner says where the session goes.</summary>
     private void OnTurnLeaseLost()
     {
         var move = TransportPathPlanner.AfterTurnLeaseLost(_layer, Availability());

@@ -233,7 +233,7 @@ public sealed partial class StreamTransport : IAsyncDisposable
             OnMedia(plain);
     }
 
-    /// <summary>The inbound order of gaps/2 §1b: classify, dispatch once, mark handled and acknowledge, then note acks.</summary>
+    /// <summary>The inbound order: classify, dispatch once, mark handled and acknowledge, then note acks.</summary>
     private void OnControl(string json)
     {
         var verdict = _control.NoteInbound(json, out var inbound);

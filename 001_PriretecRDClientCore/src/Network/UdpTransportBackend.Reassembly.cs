@@ -7,9 +7,9 @@ using System.Net.Sockets;
 namespace Priretec.RD.Client.Core.Network;
 
 /// <summary>
-/// Fragment intake: drops and duplicates are COUNTED (§1.10 — never silent), and a
+/// Fragment intake: drops and duplicates are COUNTED (never silent), and a
 /// companion fragment of a message that already expired is reported as LATE rather than
-/// recreating the buffer §1.5 just discarded. Recreating it would leave it to expire a
+/// recreating the buffer that was just discarded. Recreating it would leave it to expire a
 /// second time with every fragment "missing", which is exactly the blind spot the
 /// receive-window work is meant to remove.
 /// </summary>
@@ -44,7 +44,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
         // insertion, not after.
         if (!_reassemblyBuffers.TryGetValue(msgId, out var buffer))
         {
-            MakeRoomForBuffer();                       // a new message never outgrows the caps (§1.5)
+            MakeRoomForBuffer();                       // a new message never outgrows the caps
             buffer = _reassemblyBuffers.GetOrAdd(msgId, new FragmentBuffer(totalFrags, _maxFragmentPayload));
         }
 
@@ -159,7 +159,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
     }
 
     /// <summary>
-    /// How long this message is allowed to live, from §1.9. The window is granted on the
+    /// How long this message is allowed to live. The window is granted on the
     /// buffer and recorded there.
     /// </summary>
     private long ReassemblyDeadlineMs(FragmentBuffer buffer)
@@ -169,7 +169,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
             MediaIngressBitsPerSecond,
             _keepaliveRttMs, _keepaliveJitterMs,
             _udpSettings.ReassemblyMinTimeoutMs, _udpSettings.ReassemblyMaxTimeoutMs);
-        return buffer.GrantWindow(deadline);             // granted ONCE; what NACK §1.15 reads back
+        return buffer.GrantWindow(deadline);             // granted ONCE; what NACK reads back
     }
 
     /// <summary>
@@ -263,7 +263,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
     }
 
     /// <summary>
-    /// Self-test of the RELAYED path (§1.18): permit and bind the peer, send a one-byte
+    /// Self-test of the RELAYED path: permit and bind the peer, send a one-byte
     /// probe through the relay and wait for the peer to echo it back.
     /// </summary>
     public async Task<bool> ProbeViaTurnRelayAsync(IPEndPoint peerRelayEndPoint, TimeSpan timeout, CancellationToken cancellationToken = default)
@@ -515,7 +515,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
             return;
 
         // Most endangered first: least time left in the window, then most fragments left
-        // to ask for (§1.15 "nearest-to-deadline first"; IDs wrap, so age is elapsed
+        // to ask for ("nearest-to-deadline first"; IDs wrap, so age is elapsed
         // from a timestamp, never the order in which IDs arrived).
         repairable.Sort((a, b) => UdpRepairSchedule.CompareUrgency(a.Candidate, b.Candidate));
 

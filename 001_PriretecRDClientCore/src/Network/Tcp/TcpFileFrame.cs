@@ -12,7 +12,7 @@ namespace Priretec.RD.Client.Core.Network.Tcp;
 /// Wire codec for the TCP-file-path channel.
 ///
 /// <para><b>Outer record</b> = [<c>"SVTF"</c>(4) + <c>version</c>(1) + <c>blobLength</c>(4 BE)(9)] + AEAD-sealed <b>blob</b>; the received
-/// <em>blob</em> is the AEAD input (RFC-profile doc §9). <c>blobLength</c> covers the whole sealed blob.</para>
+/// <em>blob</em> is the AEAD input. <c>blobLength</c> covers the whole sealed blob.</para>
 ///
 /// <para><b>Sealed/protected inner payload</b> = [type(1) + sessionId(16) + transferId(16) + sequence(8) + payloadLength(4) = 45] + payload.</para>
 ///

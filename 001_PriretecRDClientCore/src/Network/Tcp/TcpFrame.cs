@@ -5,7 +5,7 @@ using System;
 namespace Priretec.RD.Client.Core.Network.Tcp;
 
 /// <summary>
-/// One decoded TCP-file-path frame (doc §9). On a replayed inner frame
+/// One decoded TCP-file-path frame. On a replayed inner frame
 /// <see cref="Replayed"/> is set and the caller must drop it.
 /// </summary>
 public readonly record struct TcpFrame(TcpMessageType Type, Guid SessionId, Guid TransferId, long Sequence, byte[] Payload)
