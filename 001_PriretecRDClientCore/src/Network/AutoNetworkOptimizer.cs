@@ -291,21 +291,21 @@ public sealed class AutoNetworkOptimizer
             // ------------------------------------------------------------------
             var relayAware = !measurements.IsDirectUdp;
             var webSocketRelay = relayAware && measurements.IsWebSocketRelay;
-            var weakLink = NetworkProfilePolicy.Classify(new ProfileEvidence(
+            var profile = NetworkProfilePolicy.Classify(new ProfileEvidence(
                 measurements.IsDirectUdp,
                 haveRtt ? rttMs : null,
                 haveLoss ? lossRate : null,
                 measurements.UdpDeliveryRate,
                 measurements.MtuEstimate));
-            if (weakLink != _profile)
+            if (profile != _profile)
             {
                 // Recorded before _profile is replaced, so the old profile is logged as "from".
-                Record("link.profile", NetworkProfilePolicy.Describe(_profile), NetworkProfilePolicy.Describe(weakLink),
+                Record("link.profile", NetworkProfilePolicy.Describe(_profile), NetworkProfilePolicy.Describe(profile),
                     $"RTT {(haveRtt ? $"{rttMs:F0}ms" : "unmeasured")}, " +
                     $"loss {(haveLoss ? lossRate.ToString("P1") : "unmeasured")}, " +
                     $"delivery {measurements.UdpDeliveryRate?.ToString("P0") ?? "unmeasured"}, " +
                     $"mtu {(measurements.MtuEstimate > 0 ? $"{measurements.MtuEstimate}B" : "unmeasured")}");
-                _profile = weakLink;
+                _profile = profile;
             }
 
             // ------------------------------ Startup bitrate ------------------------------
@@ -699,7 +699,7 @@ public sealed class AutoNetworkOptimizer
                             {
                                 Record("video.uplinkCeiling", $"{bitrate / 1000}kbps", $"{uplinkCeilingBps / 1000}kbps",
                                     $"uplink measured {uplinkCapacityBps / 1000}kbps while this side sent " +
-                                    $"{measurements.UplinkRateBps / 1000.0}kbps — the picture may take {0.6:P0} of the line");
+                                    $"{measurements.UplinkRateBps / 1000.0}kbps — the picture may take {UplinkCapacityPolicy.HeadroomRatio:P0} of the line");
                                 _loggedUplinkCeilingBps = uplinkCeilingBps;
                             }
                             bitrate = uplinkCeilingBps;

@@ -141,7 +141,7 @@ public sealed class ControlChannel : IAsyncDisposable
                 item.Tier, item.Seq, detail, count, "CONTROL_QUEUE_FULL");
         // Only acknowledged messages that received a real id are reported, with 0 attempts because
         // they were never sent.
-        if (ControlTiers.RequiresAcknowledgement(item.Tier) && item.Id != -1L)
+        if (ControlTiers.RequiresAcknowledgement(item.Tier) && item.Id != ControlEnvelope.NoId)
         {
             Interlocked.Increment(ref _unconfirmed);
             OnUnconfirmed?.Invoke(item.Id, 0);
@@ -152,7 +152,7 @@ public sealed class ControlChannel : IAsyncDisposable
     {
         // Increment returns the new value, so subtracting 1 gives a unique seq that starts at 1.
         var seq = Interlocked.Increment(ref _nextSeq) - 1;
-        var id = ControlTiers.RequiresAcknowledgement(tier) ? Interlocked.Increment(ref _nextId) - 1 : -1L;
+        var id = ControlTiers.RequiresAcknowledgement(tier) ? Interlocked.Increment(ref _nextId) - 1 : ControlEnvelope.NoId;
         return Enqueue(new Outbound(ControlEnvelope.Stamp(json, seq, id), tier, seq, id), retry: false);
     }
 
@@ -161,7 +161,7 @@ public sealed class ControlChannel : IAsyncDisposable
         var seq = Interlocked.Increment(ref _nextSeq) - 1;
         // Acks travel on the ordered tier with id -1, so they never enter the pending table and
         // are never retried.
-        return Enqueue(new Outbound(ControlEnvelope.Ack(seq, id), ControlTier.Ordered, seq, -1L), retry: false);
+        return Enqueue(new Outbound(ControlEnvelope.Ack(seq, id), ControlTier.Ordered, seq, ControlEnvelope.NoId), retry: false);
     }
 
     /// <summary>
@@ -170,7 +170,7 @@ public sealed class ControlChannel : IAsyncDisposable
     /// </summary>
     public ControlVerdict NoteInbound(string json, out ControlInbound inbound)
     {
-        inbound = new ControlInbound(-1L, -1L, -1L);
+        inbound = new ControlInbound(-1L, ControlEnvelope.NoId, ControlEnvelope.NoId);
         if (!ControlEnvelope.TryRead(json, out var seq, out var ack, out var epoch))
             return ControlVerdict.Unsequenced;
 
@@ -232,7 +232,7 @@ public sealed class ControlChannel : IAsyncDisposable
                         missing, previous, seq, gapCount, "CONTROL_SEQUENCE_GAP");
             }
         }
-        else if (ack == -1L || Seen(ack))
+        else if (ack == ControlEnvelope.NoId || Seen(ack))
         {
             var dup = Interlocked.Increment(ref _duplicates);
             if (dup <= 3 || dup % 200 == 0)
@@ -244,7 +244,7 @@ public sealed class ControlChannel : IAsyncDisposable
         // Messages that passed the sequence checks are still rejected when they carry an id that
         // MarkHandled already recorded, so a retransmission that arrives with a fresh seq is not
         // run twice.
-        if (ack != -1L && Seen(ack))
+        if (ack != ControlEnvelope.NoId && Seen(ack))
         {
             var dup = Interlocked.Increment(ref _duplicates);
             if (dup <= 3 || dup % 200 == 0)
@@ -262,7 +262,7 @@ public sealed class ControlChannel : IAsyncDisposable
 
     public void MarkHandled(long id)
     {
-        if (id == -1L) return;
+        if (id == ControlEnvelope.NoId) return;
         lock (_handledLock)
         {
             // A repeated id returns early so the order queue never holds the same id twice.

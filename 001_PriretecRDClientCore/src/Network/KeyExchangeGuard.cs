@@ -18,17 +18,17 @@ public static class KeyExchangeGuard
 		// Legacy mode never inspects the offer fields.
 		if (resolvedMode == KeyExchangeMode.Legacy) return null;
 		// Only "ecdh-p256" counts, in any case. A null or other scheme is treated as absent.
-		bool hasScheme = string.Equals(keyScheme, "ecdh-p256", StringComparison.OrdinalIgnoreCase);
+		bool hasScheme = string.Equals(keyScheme, KeyExchangeProof.Scheme, StringComparison.OrdinalIgnoreCase);
 		bool hasKey = !string.IsNullOrWhiteSpace(ephemeralPublicKey);
 		// Every reason begins with IncompleteProtocolText so callers can classify all of them as
 		// terminal.
 		if (resolvedMode == KeyExchangeMode.EcdhRequired && !hasScheme)
-			return $"{IncompleteProtocolText}: relay_ready omitted key_scheme={"ecdh-p256"} " +
+			return $"{IncompleteProtocolText}: relay_ready omitted key_scheme={KeyExchangeProof.Scheme} " +
 			       $"(received {keyScheme ?? "none"}) while required key exchange was expected";
 		// A scheme offered without a key fails in every non-legacy mode, not just the required
 		// one.
-		if (hasScheme && !hasKey) return "signaling protocol incomplete: relay_ready offered ecdh-p256 without ephemeral_public_key";
-		if (resolvedMode == KeyExchangeMode.EcdhRequired && !hasKey) return "signaling protocol incomplete: relay_ready omitted ephemeral_public_key for ecdh-p256";
+		if (hasScheme && !hasKey) return $"{IncompleteProtocolText}: relay_ready offered ecdh-p256 without ephemeral_public_key";
+		if (resolvedMode == KeyExchangeMode.EcdhRequired && !hasKey) return $"{IncompleteProtocolText}: relay_ready omitted ephemeral_public_key for ecdh-p256";
 		return null;
 	}
 }

@@ -64,7 +64,7 @@ public static class NatPmpWire
             throw new ArgumentOutOfRangeException(nameof(suggestedExternalPort));
         }
         // A fresh array is all zero, which supplies the reserved bytes 2-3.
-        var request = new byte[12];
+        var request = new byte[MapRequestBytes];
         request[0] = Version;
         request[1] = opcode;
         // Bytes 2-3 are the reserved field and must be zero on send.

@@ -52,7 +52,7 @@ public static class PathCapacityRegrow
         {
             if (capacity <= 0) return 0;
             // The path capacity excludes the IP/UDP headers: 48 bytes on IPv6, 28 on IPv4.
-            var headers = family == AddressFamily.InterNetworkV6 ? 48 : 28;
+            var headers = family == AddressFamily.InterNetworkV6 ? UdpWireProtocol.Ipv6UdpHeaderBytes : UdpWireProtocol.Ipv4UdpHeaderBytes;
             return UdpWireProtocol.FragmentPayloadForPath(capacity + headers, relayFramingBytes, family);
         }
         return (Payload(previousCapacityBytes, family, relayFramingBytes),

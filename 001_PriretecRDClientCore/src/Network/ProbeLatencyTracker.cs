@@ -525,7 +525,7 @@ public static class PunchBackoffPolicy
     public static int CooldownMs(int consecutiveFailures)
     {
         var steps = Math.Max(0, consecutiveFailures - FreeFailures);
-        var cooldownMs = steps switch
+        return steps switch
         {
             0 => 0,
             1 => 5_000,
@@ -533,7 +533,6 @@ public static class PunchBackoffPolicy
             3 => 30_000,
             _ => MaxCooldownMs,
         };
-        return cooldownMs;
     }
 
     public static bool TryBeginAttempt(int baseBudgetMs, out int budgetMs, out int suppressedForMs)

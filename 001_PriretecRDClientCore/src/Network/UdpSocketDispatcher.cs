@@ -284,7 +284,7 @@ public sealed class UdpSocketDispatcher
             // The cheap count check comes first. Five bytes means the 4-byte channel header plus
             // at least one payload byte.
             if (_turnChannels.Count > 0 && TurnServerEndPoint is not null
-                && TurnServerEndPoint.Equals(source) && length >= 5)
+                && TurnServerEndPoint.Equals(source) && length >= UdpWireProtocol.TurnChannelDataHeaderSize + 1)
             {
                 var candidate = UdpWireProtocol.ReadUInt16(data, 0);
                 if (_turnChannels.TryGetValue(candidate, out var peer))
@@ -306,7 +306,7 @@ public sealed class UdpSocketDispatcher
                     // The payload is attributed to the peer bound to the channel.
                     var payloadLength = (int)UdpWireProtocol.ReadUInt16(data, 2);
                     var payload = new byte[payloadLength];
-                    Buffer.BlockCopy(data, 4, payload, 0, payloadLength);
+                    Buffer.BlockCopy(data, UdpWireProtocol.TurnChannelDataHeaderSize, payload, 0, payloadLength);
                     var payloadKind = UdpWireProtocol.Classify(payload, payloadLength);
                     // The payload is copied into its own exact-size array. It is attributed to the
                     // bound peer, falling back to the server address when no binding was found.

@@ -36,7 +36,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
         var channel = _nextTurnChannel;
         // Numbers wrap inside the channel range. After 0x7FFF is handed out, the next call returns
         // 0x4000 again.
-        _nextTurnChannel = channel >= 0x7FFF ? (ushort)0x4000 : (ushort)(channel + 1);
+        _nextTurnChannel = channel >= UdpWireProtocol.LastTurnChannelNumber ? UdpWireProtocol.FirstTurnChannelNumber : (ushort)(channel + 1);
         return channel;
     }
 
@@ -187,7 +187,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
 
             // A validation datagram that does not start with 0xfb matches no arm and is dropped,
             // though it was already counted above.
-            case DatagramKind.PeerValidation when data[0] == 0xfb:
+            case DatagramKind.PeerValidation when data[0] == UdpWireProtocol.CtrlValidate:
                 RecordInboundProbeRun(data, length);
                 await EchoValidationAsync(data, datagram.Source);
                 break;
@@ -364,8 +364,8 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
     /// </summary>
     private static bool IsProbeResponse(byte[] buffer) => buffer.Length switch
     {
-        1 => buffer[0] is 0xfe or 0xfc,
-        5 => buffer[0] == 0xfc, // 5-byte 0xfc nonce echo
+        1 => buffer[0] is UdpWireProtocol.CtrlProbeEcho or UdpWireProtocol.CtrlKeepalivePong,
+        UdpWireProtocol.KeepalivePingSize => buffer[0] == UdpWireProtocol.CtrlKeepalivePong, // 5-byte 0xfc nonce echo
         UdpWireProtocol.CorrelatedProbeSize => buffer[0] == UdpWireProtocol.CtrlProbeEcho,
         _ => false,
     };
@@ -506,7 +506,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
         // One nonce for the whole burst: every packet repeats it, so any reply to the burst
         // can be tied to this session's challenge.
         var burstNonce = RandomNumberGenerator.GetBytes(ProbeRunHeaderBytes);
-        var request = UdpWireProtocol.BuildCorrelatedProbe(0xff, burstNonce);
+        var request = UdpWireProtocol.BuildCorrelatedProbe(UdpWireProtocol.CtrlProbe, burstNonce);
         var (packets, spacing) = PunchShape();
         var sendFailures = 0;
 
@@ -552,7 +552,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
             // A retry is a resend of the same nonce; wait for an answer before sending again.
             var waitForReply = _dispatcher.WaitForAsync(
                 IsProbeEchoDatagram,
-                TimeSpan.FromMilliseconds(ProbeRetryPolicy.NextRetryWaitMs(null, 180)),
+                TimeSpan.FromMilliseconds(ProbeRetryPolicy.NextRetryWaitMs()),
                 "probe retry", cancellationToken);
 
             if (await waitForReply.ConfigureAwait(false) is { } reply)

@@ -19,8 +19,8 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
     {
         // The first 6 bytes are the fragment header; length must be at least 6. The payload is
         // copied into a buffer of its own.
-        var fragmentData = new byte[length - 6];
-        Buffer.BlockCopy(data, 6, fragmentData, 0, fragmentData.Length);
+        var fragmentData = new byte[length - UdpWireProtocol.FragmentHeaderSize];
+        Buffer.BlockCopy(data, UdpWireProtocol.FragmentHeaderSize, fragmentData, 0, fragmentData.Length);
 
         if (IsRecentlyExpired(msgId))
         {
@@ -189,7 +189,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
             return;
         }
         var span = now - start;
-        if (span < 1000) return;                         // a short window is a burst, not the rate
+        if (span < IngressWindowMs) return;              // a short window is a burst, not the rate
         // Only the thread that swaps the start tick closes the window. Bytes added by losing
         // threads stay in the counter for the next window.
         if (Interlocked.CompareExchange(ref _ingressWindowStartTick, now, start) != start) return;
@@ -482,18 +482,18 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
                 continue;
             }
 
-            var Buffer = ClaimBuffer(kvp.Key);
-            if (Buffer is null) continue;                  // a concurrent fragment completed it first
+            var claimed = ClaimBuffer(kvp.Key);
+            if (claimed is null) continue;                 // a concurrent fragment completed it first
             RememberExpired(kvp.Key);
             var expired = NoteMessageExpired();
             // Only a deadline expiry feeds the fragment-size signal; an eviction under the caps
             // does not.
             NoteReassemblyFailureForFragmentSize();
-            var missingCount = Buffer.TotalFragments - Buffer.ReceivedCount;
+            var missingCount = claimed.TotalFragments - claimed.ReceivedCount;
             Volatile.Write(ref _lastExpiredMessageId, kvp.Key);
             Volatile.Write(ref _lastExpiredMissing, missingCount);
             _logger.LogWarning("[UDP] Message {MsgId} abandoned after {Age}ms with {Missing} of {Total} fragment(s) missing (expired={Count}, window={Window}ms, reason={Code})",
-                kvp.Key, now - Buffer.CreatedAt, missingCount, Buffer.TotalFragments, expired, timeout,
+                kvp.Key, now - claimed.CreatedAt, missingCount, claimed.TotalFragments, expired, timeout,
                 "FRAME_REASSEMBLY_FAILED");
         }
 
@@ -547,7 +547,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
     private bool RequestRepair(ushort msgId, FragmentBuffer buffer, long ageMs, long now)
     {
         // A message this young has not had time to be lost yet.
-        if (ageMs < 50) return false;
+        if (ageMs < NackDelayMs) return false;
 
         // Nowhere to send it, or not allowed to.
         if (_udpClient is null || _peerEndPoint is null || !_active) return false;
@@ -593,9 +593,9 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
         var datagrams = 0;
         // The chunks hold 8 indices each. For example, 19 missing indices go out in 3 datagrams of
         // 8, 8 and 3.
-        for (var offset = 0; offset < indices.Count; offset += 8)
+        for (var offset = 0; offset < indices.Count; offset += UdpWireProtocol.NackMaxEntries)
         {
-            var chunk = indices.GetRange(offset, Math.Min(8, indices.Count - offset));
+            var chunk = indices.GetRange(offset, Math.Min(UdpWireProtocol.NackMaxEntries, indices.Count - offset));
             SendToPeerAsync(UdpWireProtocol.BuildNack(msgId, chunk), _peerEndPoint, "nack request");
             datagrams++;
         }
@@ -643,8 +643,8 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
         if (!_pings.CanSend) return;
 
         var seq = ++_nextPingSequence;
-        var packet = new byte[5];
-        packet[0] = 253;
+        var packet = new byte[UdpWireProtocol.KeepalivePingSize];
+        packet[0] = UdpWireProtocol.CtrlKeepalivePing;
         BitConverter.TryWriteBytes(packet.AsSpan(1), seq);
 
         try

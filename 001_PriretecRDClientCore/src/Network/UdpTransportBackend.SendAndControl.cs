@@ -141,9 +141,9 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
         {
             var fragOffset = i * payload;
             var fragLen = Math.Min(payload, length - fragOffset);
-            var packet = new byte[6 + fragLen];
+            var packet = new byte[UdpWireProtocol.FragmentHeaderSize + fragLen];
             WriteFragmentHeader(packet, msgId, i, totalFragments);
-            Buffer.BlockCopy(data, offset + fragOffset, packet, 6, fragLen);
+            Buffer.BlockCopy(data, offset + fragOffset, packet, UdpWireProtocol.FragmentHeaderSize, fragLen);
             await SendRawPacketAsync(packet, lane, ct);
 
             // Each full row's parity goes out right after that row's last fragment, interleaved
@@ -187,7 +187,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
         ushort id;
         do
             id = (ushort)(Interlocked.Increment(ref _nextMessageId) & 0xFFFF);
-        while (id == 0xF94E);
+        while (id == UdpWireProtocol.ReservedMessageId);
         return id;
     }
 
@@ -283,9 +283,9 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
             }
 
             var fragLen = Math.Min(message.FragmentPayload, message.Payload.Length - fragOffset);
-            var packet = new byte[6 + fragLen];
+            var packet = new byte[UdpWireProtocol.FragmentHeaderSize + fragLen];
             WriteFragmentHeader(packet, msgId, fragIndex, message.TotalFragments);
-            Buffer.BlockCopy(message.Payload, fragOffset, packet, 6, fragLen);
+            Buffer.BlockCopy(message.Payload, fragOffset, packet, UdpWireProtocol.FragmentHeaderSize, fragLen);
 
             // The packet is wrapped here only to measure it, so the repair budget is charged the
             // bytes that actually go on the wire, relay framing included. SendRawPacketAsync wraps
@@ -610,14 +610,14 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
             : System.Net.Sockets.AddressFamily.InterNetwork;
 
     // IP plus UDP header bytes for this socket's address family.
-    private int PathHeaderBytes => SocketAddressFamily == AddressFamily.InterNetworkV6 ? 48 : 28;
+    private int PathHeaderBytes => SocketAddressFamily == AddressFamily.InterNetworkV6 ? UdpWireProtocol.Ipv6UdpHeaderBytes : UdpWireProtocol.Ipv4UdpHeaderBytes;
 
     public int CurrentRelayFramingBytes()
     {
         if (!_useTurnRelay || _turnServerEndPoint is null)
             return 0;
         return TurnChannelOf(_peerEndPoint!) is not null
-            ? 4 // ChannelData binding — the relay leg costs 4 bytes per datagram
+            ? UdpWireProtocol.TurnChannelFramingBytes // ChannelData binding — the relay leg costs 4 bytes per datagram
             : UdpWireProtocol.TurnSendIndicationFramingBytes(SocketAddressFamily);
     }
 
@@ -649,7 +649,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
         // The layout is the 6-byte fragment header, then cols, rows and a 24-bit message length,
         // so only the low 24 bits of the length survive. The total field holds the data-fragment
         // count, without parity.
-        var packet = new byte[6 + 5 + parity.Length];
+        var packet = new byte[UdpWireProtocol.FragmentHeaderSize + UdpWireProtocol.FecMetaSize + parity.Length];
         WriteFragmentHeader(packet, msgId, fecFragIdx, totalDataFrags);
         packet[6] = cols;
         packet[7] = rows;
@@ -738,7 +738,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
 
         switch (data[0])
         {
-            case 0xFF: // Probe — echo it back
+            case UdpWireProtocol.CtrlProbe: // Probe — echo it back
                 LastProbeReceivedFrom = src;
                 _logger.LogDebug("[UDP-DIAG] echoing probe from {Source}", src);
                 // Only the exact correlated length or a bare probe byte gets an echo. Any other
@@ -748,35 +748,35 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
                     NotePeerPathToken(data.AsSpan(1, ProbeRunHeaderBytes));
                     await SendControlAsync(
                         UdpWireProtocol.BuildCorrelatedProbe(
-                            0xFE,
+                            UdpWireProtocol.CtrlProbeEcho,
                             data.AsSpan(1, ProbeRunHeaderBytes)),
                         src,
                         "correlated probe echo");
                 }
                 else if (length == 1)
-                    await SendControlAsync(new byte[] { 0xFE }, src, "legacy probe echo");
+                    await SendControlAsync(new byte[] { UdpWireProtocol.CtrlProbeEcho }, src, "legacy probe echo");
                 return;
 
-            case 0xFD: // Keepalive ping — respond with pong, echo peer's sequence number
+            case UdpWireProtocol.CtrlKeepalivePing: // Keepalive ping — respond with pong, echo peer's sequence number
             {
                 // The four sequence bytes go back exactly as received, so the peer matches its own
                 // ping without this side interpreting them.
                 var pong = length >= 1 + 4
-                    ? new byte[] { 0xFC, data[1], data[2], data[3], data[4] }
-                    : new byte[] { 0xFC }; // Legacy client — pong without echo
+                    ? new byte[] { UdpWireProtocol.CtrlKeepalivePong, data[1], data[2], data[3], data[4] }
+                    : new byte[] { UdpWireProtocol.CtrlKeepalivePong }; // Legacy client — pong without echo
                 await SendControlAsync(pong, src, "keepalive pong");
                 return;
             }
 
-            case 0xFC: // Keepalive pong — match its sequence to a ping in flight; compute RTT
+            case UdpWireProtocol.CtrlKeepalivePong: // Keepalive pong — match its sequence to a ping in flight; compute RTT
                 RecordKeepaliveResponse(data, length);
                 return;
 
-            case 0xF9: // NACK — the peer names fragments it never received
+            case UdpWireProtocol.CtrlNack: // NACK — the peer names fragments it never received
                 await HandleNackAsync(data, length, src);
                 return;
 
-            case 0xF8: // in-band confirmation
+            case UdpWireProtocol.CtrlConfirm: // in-band confirmation
                 // Only a bare one-byte datagram counts as confirmation; longer ones with this type
                 // are ignored.
                 if (length == 1)
@@ -895,8 +895,8 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
         // as late rather than delivered twice.
         RememberCompleted(msgId);
         // The payload is everything after the 6-byte header.
-        var payload = new byte[length - 6];
-        Buffer.BlockCopy(data, 6, payload, 0, payload.Length);
+        var payload = new byte[length - UdpWireProtocol.FragmentHeaderSize];
+        Buffer.BlockCopy(data, UdpWireProtocol.FragmentHeaderSize, payload, 0, payload.Length);
         RaiseDataReceived(payload, payload.Length, new ReassemblyEvidence(1, 1, 0, false, msgId, _lastSourceEndPoint));
     }
 
@@ -935,7 +935,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
             return;
         }
 
-        if (length < 6 + 5)
+        if (length < UdpWireProtocol.FragmentHeaderSize + UdpWireProtocol.FecMetaSize)
         {
             var malformed = Interlocked.Increment(ref _malformedFecDropped);
             if (malformed <= 3 || malformed % 100 == 0)
@@ -954,14 +954,14 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
         var cols = data[6];
         var rows = data[7];
         var declaredMessageLength = (data[8] << 16) | (data[9] << 8) | data[10];
-        var parityLen = length - 6 - 5;
+        var parityLen = length - UdpWireProtocol.FragmentHeaderSize - UdpWireProtocol.FecMetaSize;
         var parity = new byte[parityLen];
         Buffer.BlockCopy(data, 11, parity, 0, parityLen);
 
         long deltaParity = 0;
         // Both dimensions must be 1..30, and the matrix must have a cell for every data fragment;
         // otherwise the parity is discarded.
-        if (cols >= 1 && cols <= 30 && rows >= 1 && rows <= 30 && (rows * cols) >= totalFrags)
+        if (cols >= 1 && cols <= FecMatrixLayout.MaxSide && rows >= 1 && rows <= FecMatrixLayout.MaxSide && (rows * cols) >= totalFrags)
         {
             deltaParity = buffer.AddFecPacket(parityGroup, parity, cols, rows, declaredMessageLength);
         }

@@ -48,10 +48,10 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
             results.Clear();
             foreach (var sample in samples)
             {
-                if (budget.ElapsedMilliseconds >= 5000)
+                if (budget.ElapsedMilliseconds >= ProbeValidationPlan.TotalBudgetMs)
                 {
                     _logger.LogWarning("[UDP-DIAG] Validation of {Endpoint} stopped before sample {Index} of {Total}: the {Budget}ms stall guard expired — a path this slow to answer is not accepted (reason={Reason})",
-                        endpoint, sample.Index + 1, samples.Count, 5000, "validation-budget");
+                        endpoint, sample.Index + 1, samples.Count, ProbeValidationPlan.TotalBudgetMs, ProbeValidationPlan.ReasonBudgetExhausted);
                     break;
                 }
 
@@ -61,7 +61,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
                     && Environment.TickCount64 + sample.WindowMs > deadlineTick)
                 {
                     _logger.LogWarning("[UDP-DIAG] Validation of {Endpoint} stopped before sample {Index} of {Total}: {Left}ms of the negotiation budget is left and the sample needs {Window}ms — the path is not accepted on evidence it was not given time to collect (reason={Reason})",
-                        endpoint, sample.Index + 1, samples.Count, Math.Max(0L, deadlineTick - Environment.TickCount64), sample.WindowMs, "validation-budget");
+                        endpoint, sample.Index + 1, samples.Count, Math.Max(0L, deadlineTick - Environment.TickCount64), sample.WindowMs, ProbeValidationPlan.ReasonBudgetExhausted);
                     break;
                 }
                 // A fresh nonce per sample means late echoes of an earlier sample cannot be
@@ -80,7 +80,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
                 for (int i = 0; i < sample.PacketCount; i++)
                 {
                     var packet = new byte[packetSize];
-                    packet[0] = 251; // validation probe request
+                    packet[0] = UdpWireProtocol.CtrlValidate; // validation probe request
                     System.Buffer.BlockCopy(nonce, 0, packet, 1, nonce.Length);
                     // Packets large enough carry the numbered-probe marker, their index
                     // and the run length, so the receiver can count what arrived.
@@ -129,9 +129,9 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
             if (verdict.Accepted) break;
             // Retry only when the peer answered something, at most three attempts in all.
             bool answeredSomething = results.Count > 0 && results[0].Arrived > 0;
-            bool retryable = verdict.Reason == "insufficient-echoes" && answeredSomething;
-            if (!retryable || attempt + 1 >= 3) break;
-            if (budget.ElapsedMilliseconds >= 5000) break;
+            bool retryable = verdict.Reason == ProbeValidationPlan.ReasonInsufficientEchoes && answeredSomething;
+            if (!retryable || attempt + 1 >= AdaptiveEchoGate.MaxAttempts) break;
+            if (budget.ElapsedMilliseconds >= ProbeValidationPlan.TotalBudgetMs) break;
             // The attempt counter advances only through the ++attempt inside these log arguments.
             // Arguments run left to right, so the echo count logged is the one the next attempt
             // will require. If this call is moved or dropped, the three-attempt cap stops
@@ -152,7 +152,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
         if (!accepted)
         {
             why = $" (reason={verdict.Reason}, code=UDP_BIDIRECTIONAL_VALIDATION_FAILED";
-            if (verdict.Reason == "validation-budget")
+            if (verdict.Reason == ProbeValidationPlan.ReasonBudgetExhausted)
             {
                 // samples is the plan from the last attempt run, so the budget note describes that
                 // attempt.
@@ -258,7 +258,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
             if (room <= 9) continue; // too small to carry the marker and nonce
             var nonce = RandomNumberGenerator.GetBytes(8);
             var packet = new byte[room];
-            packet[0] = 251; // validation probe request
+            packet[0] = UdpWireProtocol.CtrlValidate; // validation probe request
             System.Buffer.BlockCopy(nonce, 0, packet, 1, nonce.Length);
             // There is no run header here. Byte 9 is filler: 9 * 31 = 279, which is 23 as a byte,
             // not 167. So a receiver never records a capacity probe as a numbered probe run.
@@ -500,7 +500,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
     {
         // Requests carry 251 and echoes carry 250. A datagram carrying the nonce under any other
         // marker is not an echo.
-        if (buffer.Length < 9 || buffer[0] != 250) return false; // validation probe response
+        if (buffer.Length < 9 || buffer[0] != UdpWireProtocol.CtrlValidateEcho) return false; // validation probe response
         return buffer.AsSpan(1, 8).SequenceEqual(nonce);
     }
 
@@ -512,7 +512,7 @@ public sealed partial class UdpTransportBackend : ITransportBackend, IAsyncDispo
         // the peer probed, in the opposite direction.
         var reply = new byte[request.Length];
         System.Buffer.BlockCopy(request, 0, reply, 0, request.Length);
-        reply[0] = 250; // validation probe response
+        reply[0] = UdpWireProtocol.CtrlValidateEcho; // validation probe response
         await SendToPeerAsync(reply, source, "validation echo");
     }
 

@@ -20,8 +20,8 @@ namespace Priretec.RD.Client.Core.Network
         /// from here.
         /// </summary>
         private readonly ConcurrentDictionary<IPEndPoint, TurnPeerState> _turnPeers = new();
-        private uint _turnLifetimeSeconds = 600;
-        private ushort _nextTurnChannel = 0x4000;
+        private uint _turnLifetimeSeconds = DefaultTurnLifetimeSeconds;
+        private ushort _nextTurnChannel = UdpWireProtocol.FirstTurnChannelNumber;
         private TimeSpan _turnConnectionTimeout = TurnStepTimeout;
 
         public TimeSpan? ProbeRtt { get; private set; }
@@ -30,10 +30,10 @@ namespace Priretec.RD.Client.Core.Network
         public double ProbeJitterSampleMs => _probeLatency.JitterSampleMs;
         public TimeSpan? RelayProbeRtt { get; private set; }
         private readonly ConcurrentDictionary<ushort, FragmentBuffer> _reassemblyBuffers = new();
-        private readonly int[] _expiredMessageIds = new int[256];
-        private readonly long[] _expiredMessageTicks = new long[256];
-        private readonly int[] _completedMessageIds = new int[256];
-        private readonly long[] _completedMessageTicks = new long[256];
+        private readonly int[] _expiredMessageIds = new int[ExpiredIdRingSize];
+        private readonly long[] _expiredMessageTicks = new long[ExpiredIdRingSize];
+        private readonly int[] _completedMessageIds = new int[ExpiredIdRingSize];
+        private readonly long[] _completedMessageTicks = new long[ExpiredIdRingSize];
         private readonly KeepalivePingLedger _pings = new();
         private double _keepaliveRttMs = double.NaN;
         private double _keepaliveJitterMs = double.NaN;

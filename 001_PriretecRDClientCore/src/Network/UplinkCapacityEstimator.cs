@@ -118,7 +118,7 @@ public static class UplinkCapacityPolicy
 
     /// <summary>The capacity below which recovery needs only
     /// <see cref="CalmWindowsToGrowBelowFloor"/> calm windows.</summary>
-    public static long FloorCapacityBps => (long)Math.Ceiling(333333.3333333334);
+    public static long FloorCapacityBps => (long)Math.Ceiling(MinCeilingBps / HeadroomRatio);
 
     /// <summary>The video ceiling a measured capacity derives — measured minus headroom,
     /// floored at <see cref="MinCeilingBps"/>. Pure; the caller clamps against its own
