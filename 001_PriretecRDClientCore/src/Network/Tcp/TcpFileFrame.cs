@@ -57,15 +57,15 @@ public static class TcpFileFrame
 
         // The whole inner buffer is sealed, so type, ids and sequence are protected along with the
         // payload.
-        byte[] sealed_blob = encryption.Encrypt(inner, 0, inner.Length);
+        byte[] sealedBlob = encryption.Encrypt(inner, 0, inner.Length);
 
-        var outer = new byte[OuterHeaderSize + sealed_blob.Length];
+        var outer = new byte[OuterHeaderSize + sealedBlob.Length];
         Magic.AsSpan().CopyTo(outer.AsSpan(0, 4));
         outer[4] = ProtocolVersion;
         // blobLength is the sealed length, including any encryption overhead, not the payload
         // length.
-        BinaryPrimitives.WriteInt32BigEndian(outer.AsSpan(4 + 1, sizeof(int)), sealed_blob.Length);
-        sealed_blob.CopyTo(outer.AsSpan(OuterHeaderSize));
+        BinaryPrimitives.WriteInt32BigEndian(outer.AsSpan(4 + 1, sizeof(int)), sealedBlob.Length);
+        sealedBlob.CopyTo(outer.AsSpan(OuterHeaderSize));
         return outer;
     }
 

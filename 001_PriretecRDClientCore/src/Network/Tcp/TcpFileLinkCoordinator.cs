@@ -157,7 +157,7 @@ public sealed partial class TcpFileLinkCoordinator : IAsyncDisposable {
     /// </summary>
     public async Task RunHostAsync(CancellationToken ct = default) {
         ThrowIfDisposed();
-        var direct = new TcpFileTransferSession(_loggerFactory, _sessionId, 8);
+        var direct = new TcpFileTransferSession(_loggerFactory, _sessionId, FileTransferManager.DefaultMaxActiveTransfers);
         try {
             await NegotiateHostAsync(direct, ct).ConfigureAwait(false);
         } catch {
@@ -228,10 +228,9 @@ public sealed partial class TcpFileLinkCoordinator : IAsyncDisposable {
         await _sendSignaling(new SignalingMessage.TcpFileEndpoint(_peerId, _sessionId.ToString(), candidates, nonceHex)).ConfigureAwait(false);
         // The listener accepts from here.
         Volatile.Write(ref _directListening, 1);
-        var publicWanted = _advertisePublicCandidate;
         // Not awaited: the router mapping only adds a later candidate and must not hold up the
         // accept/relay race below. It gives up on its own once _directListening is back to zero.
-        if (publicWanted) AnnouncePublicCandidateAsync(endpoint.Port, nonceHex);
+        if (_advertisePublicCandidate) AnnouncePublicCandidateAsync(endpoint.Port, nonceHex);
 
         var winner = await Task.WhenAny(acceptTask, relayRequest.Task).ConfigureAwait(false);
         if (winner == acceptTask && acceptTask.IsCompletedSuccessfully) {
@@ -461,7 +460,7 @@ public sealed partial class TcpFileLinkCoordinator : IAsyncDisposable {
         if (Volatile.Read(ref _disposed) != 0) return;
         _logger.LogInformation("TCP_FILE_RELAY_FALLBACK {SessionId}", _sessionId);
         await _sendSignaling(new SignalingMessage.TcpFileRelayReady(_peerId, _sessionId.ToString(), endpoint.ConnectionNonce)).ConfigureAwait(false);
-        var relay = new TcpFileTransferSession(_loggerFactory, _sessionId, 8);
+        var relay = new TcpFileTransferSession(_loggerFactory, _sessionId, FileTransferManager.DefaultMaxActiveTransfers);
         try {
             await relay.ConnectRelayAsync(_relayUriFactory(false), _passwordHashHex, nonce, ct).ConfigureAwait(false);
         } catch {
@@ -860,7 +859,7 @@ public sealed partial class TcpFileLinkCoordinator : IAsyncDisposable {
     private async Task<TcpFileTransferSession?> TryDialAsync(IPEndPoint endpoint, byte[] nonce, TimeSpan candidateTimeout, CancellationToken ct) {
         // On any failure, cancellation included, the session is closed here and null is returned,
         // so the race only ever sees a live session or null.
-        var session = new TcpFileTransferSession(_loggerFactory, _sessionId, 8);
+        var session = new TcpFileTransferSession(_loggerFactory, _sessionId, FileTransferManager.DefaultMaxActiveTransfers);
         try {
             using var dialCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             dialCts.CancelAfter(candidateTimeout < _directDialTimeout ? candidateTimeout : _directDialTimeout);

@@ -99,7 +99,7 @@ public sealed class TcpFileTransferSession : IAsyncDisposable
     public TimeSpan DrainOnDispose { get; set; } = TimeSpan.FromSeconds(5);
 
     public TcpFileTransferSession(ILoggerFactory loggerFactory, Guid sessionId,
-        int maxActiveTransfers = 8)
+        int maxActiveTransfers = FileTransferManager.DefaultMaxActiveTransfers)
     {
         _logger = loggerFactory.CreateLogger<TcpFileTransferSession>();
         _sessionId = sessionId;
@@ -112,8 +112,8 @@ public sealed class TcpFileTransferSession : IAsyncDisposable
             () => Volatile.Read(ref _channel).Budget,
             new CurrentChannelObserver(() => Volatile.Read(ref _channel)),
             maxActiveTransfers,
-            maxQueuedOffers: 16,
-            maxInFlightBytes: 64L * 1024 * 1024,
+            maxQueuedOffers: FileTransferManager.DefaultMaxQueuedOffers,
+            maxInFlightBytes: FileTransferManager.DefaultMaxInFlightBytes,
             // Control traffic (heartbeats, acks, the resume handshake) bypasses the chunk queue.
             sendDataPriorityAsync: SendAsync,
             true,
@@ -326,15 +326,15 @@ public sealed class TcpFileTransferSession : IAsyncDisposable
     {
         // Refuse once the session is on its way down, on EITHER latch.
         if (Volatile.Read(ref _disposed) != 0 || Volatile.Read(ref _disposing) != 0) return;
-        TaskCompletionSource<string> event_;
+        TaskCompletionSource<string> lost;
         lock (_linkGate)
         {
             if (_linkLost is not null) return; // already down: no duplicate event storm
             // RunContinuationsAsynchronously matters because these sources are completed under
             // _linkGate; awaiters must not resume inline while the lock is held.
-            event_ = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-            event_.TrySetResult(reason);
-            _linkLost = event_;
+            lost = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            lost.TrySetResult(reason);
+            _linkLost = lost;
             _linkUp = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             // Waiters that armed _nextLoss while the link was up are released with the reason; the
             // next waiter gets the completed _linkLost instead.
