@@ -678,11 +678,11 @@ public sealed class ClipboardFileDownloader : IDisposable
             if (File.Exists(item.PartialPath))
             {
                 // Normalize the partial to the announced length.
-                using (var length = new FileStream(item.PartialPath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+                using (var partial = new FileStream(item.PartialPath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
                 {
                     // SetLength cuts a partial that grew past the announced size, or pads a short
                     // one with zeros, before the hash sees it.
-                    length.SetLength(item.TotalBytes);
+                    partial.SetLength(item.TotalBytes);
                 }
 
                 // Content check first: a mismatch means the partial is not what the peer
@@ -814,7 +814,7 @@ public sealed class ClipboardFileDownloader : IDisposable
                     int requestBytes = RequestBytesFor(LossRatio());
                     // Lane rates are held to 256 kbps–20 Mbps before sizing, so a 100 kbps lane is
                     // sized as 256 kbps.
-                    long rate = Math.Clamp(laneBps, 256_000L, 20_000_000L);
+                    long rate = Math.Clamp(laneBps, FileWindowPolicy.MinimumRateBps, FileWindowPolicy.MaximumRateBps);
                     int chunks = WindowChunksForLane(rate, laneRtt, requestBytes);
                     return new WindowChoice(chunks, rate, laneRtt, ChunkTimeoutForLane(rate, laneRtt, chunks, requestBytes), requestBytes);
                 }
@@ -1385,7 +1385,7 @@ public sealed class ClipboardFileDownloader : IDisposable
         /// <summary>The current per-request ack timeout; widened after slow or missing replies.</summary>
         public int ChunkTimeoutMs { get; set; } = DefaultChunkTimeoutMs;
         /// <summary>The current request slice; halved after slow or missing replies.</summary>
-        public int RequestBytes { get; set; } = 128 * 1024;
+        public int RequestBytes { get; set; } = ClipboardFileDownloader.ChunkBytes;
         /// <summary>
         /// Advanced by the loop and reset under _prefixLock by AdoptPrefix, RewindToPrefix and
         /// RestartWindow.
@@ -1532,7 +1532,7 @@ public sealed class ClipboardFileDownloader : IDisposable
                 while (_writtenAhead.Remove(next)) next++;
                 // The cap at TotalBytes is needed because the last block may be shorter than a
                 // chunk.
-                long committed = Math.Min((long)next * ClipboardFileDownloader.ChunkBytes, TotalBytes);
+                long committed = Math.Min(next * ClipboardFileDownloader.ChunkBytes, TotalBytes);
                 if (committed > BytesWritten) BytesWritten = committed;
             }
         }

@@ -189,7 +189,7 @@ public sealed class FileTransferManager : IAsyncDisposable
     private readonly CancellationTokenSource _lifecycle = new();
 
     /// <summary>How many send pumps may work at once on this link.</summary>
-    private readonly SemaphoreSlim _sendSlots = new(3, 3);
+    private readonly SemaphoreSlim _sendSlots = new(FileWindowPolicy.MaxConcurrentSends, FileWindowPolicy.MaxConcurrentSends);
 
     /// <summary>The user-visible story of the transfers this manager knows about.</summary>
     public FileTransferTimeline Timeline { get; } = new(null);
@@ -928,7 +928,7 @@ public sealed class FileTransferManager : IAsyncDisposable
         {
             // Example: the offer is re-sent at about 3, 6, 9, 12 and 15 s, then failed if it is
             // still Pending.
-            var deadline = Environment.TickCount64 + 15_000;
+            var deadline = Environment.TickCount64 + AcceptTimeoutMs;
             try
             {
                 // Cancelling the caller's token ends the re-announcements and also skips the
@@ -1031,7 +1031,7 @@ public sealed class FileTransferManager : IAsyncDisposable
 
         _ = Task.Run(async () =>
         {
-            var deadline = Environment.TickCount64 + 15_000;
+            var deadline = Environment.TickCount64 + AcceptTimeoutMs;
             try
             {
                 while (!ct.IsCancellationRequested && Environment.TickCount64 < deadline)
@@ -1131,7 +1131,7 @@ public sealed class FileTransferManager : IAsyncDisposable
 
         _ = Task.Run(async () =>
         {
-            var deadline = Environment.TickCount64 + 15_000;
+            var deadline = Environment.TickCount64 + AcceptTimeoutMs;
             try
             {
                 while (!ct.IsCancellationRequested && Environment.TickCount64 < deadline)
@@ -2241,7 +2241,7 @@ public sealed class FileTransferManager : IAsyncDisposable
             return;
 
         ledger.OnAck(ack.Bitmap, ack.BitmapStartChunk,
-            out var ackedChunks, out var advancedRttSeconds);
+            out var ackedChunks, out var advancedRttMs);
 
         // Only feed samples from passes that actually advanced the front. Duplicate acks
         // carry no NEW RTT.
@@ -2249,7 +2249,7 @@ public sealed class FileTransferManager : IAsyncDisposable
         {
             // RTT and loss samples come only from acks that advanced the front; a duplicate ack
             // carries no new timing.
-            _linkObserver?.ObserveAck(ledger.AckedBytes, advancedRttSeconds);
+            _linkObserver?.ObserveAck(ledger.AckedBytes, advancedRttMs);
             _linkObserver?.ObserveLoss(ackedChunks, ledger.RetransmitCount);
         }
 
@@ -2394,7 +2394,7 @@ public sealed class FileTransferManager : IAsyncDisposable
         ForgetTree(state.TransferId);
         state.Cleanup();
         FileTransferLog.Lifecycle(_logger, LogLevel.Warning, "fault", state.TransferId,
-            phaseAtFailure, (long)state.BytesTransferred, (long)state.FileSize, (long)state.IdleMs,
+            phaseAtFailure, (long)state.BytesTransferred, (long)state.FileSize, state.IdleMs,
             $"interrupted (journal kept, resumable) reason={reason}");
         // An interruption counts as a failed job in the counters.
         ReleaseJob(state.TransferId, CountFailed);
@@ -2421,7 +2421,7 @@ public sealed class FileTransferManager : IAsyncDisposable
         ForgetTree(state.TransferId);
         state.Cleanup();
         FileTransferLog.Failed(_logger, state.TransferId, phaseAtFailure, (long)state.BytesTransferred,
-            (long)state.FileSize, (long)state.IdleMs, reason);
+            (long)state.FileSize, state.IdleMs, reason);
         ReleaseJob(state.TransferId, CountFailed);
         ForgetVerdict(state.TransferId);
         Cleanup(state.TransferId, abandon: true);
@@ -3078,7 +3078,7 @@ public sealed class FileTransferManager : IAsyncDisposable
             var idleMs = state.IdleMs;
             if (idleMs < timeoutMs) continue;
             FileTransferLog.Lifecycle(_logger, LogLevel.Warning, "offer_expired", state.TransferId,
-                state.Phase, 0, (long)state.FileSize, (long)idleMs,
+                state.Phase, 0, (long)state.FileSize, idleMs,
                 $"reason={OfferExpiredReason} timeoutMs={timeoutMs}");
             Fail(state, $"{OfferExpiredReason} (no answer after {idleMs}ms)");
             expired++;
