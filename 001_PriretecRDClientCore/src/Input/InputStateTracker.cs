@@ -79,11 +79,11 @@ public sealed class InputStateTracker
         // The pad is detached first, so a later Track starts a new pad. An unknown session yields
         // an empty list.
         if (!_sessions.TryRemove(sessionId, out var state)) return Array.Empty<RemoteInputEvent>();
-        List<RemoteInputEvent> out_;
+        List<RemoteInputEvent> releases;
         lock (state.Lock)
         {
             // The extra 4 covers at most one release per modifier bit.
-            out_ = new List<RemoteInputEvent>(state.KeysDown.Count + state.ButtonsDown.Count + 4);
+            releases = new List<RemoteInputEvent>(state.KeysDown.Count + state.ButtonsDown.Count + 4);
             var now = DateTime.UtcNow.Ticks;
             // Synthetic sequences count down from -1, e.g. two keys and a button get -1, -2, -3.
             // RemoteInputGate skips its stale check for sequences of 0 or less.
@@ -93,7 +93,7 @@ public sealed class InputStateTracker
                 bool native = down.Type == RemoteInputEventType.ScanCodeDown;
                 // The copy keeps the down event's SessionId and key fields, so its identity
                 // matches the tracked key.
-                out_.Add(down with
+                releases.Add(down with
                 {
                     Type = native ? RemoteInputEventType.ScanCodeUp : RemoteInputEventType.KeyUp,
                     EventId = Guid.NewGuid(),
@@ -105,7 +105,7 @@ public sealed class InputStateTracker
             }
             // Button releases carry no position: coordinates and capture size are zero.
             foreach (var button in state.ButtonsDown)
-                out_.Add(new RemoteInputEvent
+                releases.Add(new RemoteInputEvent
                 {
                     Type = RemoteInputEventType.MouseUp, Button = button,
                     EventId = Guid.NewGuid(), Sequence = --seq, SessionId = sessionId,
@@ -114,18 +114,18 @@ public sealed class InputStateTracker
             // Modifiers can be pressed without a tracked keydown event (e.g. a peer's modifier-only
             // chord), synthesize explicit Control/Shift/Alt/Meta KeyUp from the accumulated mask.
             if ((state.ModifierMask & 1) != 0)
-                out_.Add(ModifierRelease(sessionId, "Control", ref seq, now));
+                releases.Add(ModifierRelease(sessionId, "Control", ref seq, now));
             if ((state.ModifierMask & 2) != 0)
-                out_.Add(ModifierRelease(sessionId, "Shift", ref seq, now));
+                releases.Add(ModifierRelease(sessionId, "Shift", ref seq, now));
             if ((state.ModifierMask & 4) != 0)
-                out_.Add(ModifierRelease(sessionId, "Alt", ref seq, now));
+                releases.Add(ModifierRelease(sessionId, "Alt", ref seq, now));
             if ((state.ModifierMask & 8) != 0)
-                out_.Add(ModifierRelease(sessionId, "Meta", ref seq, now));
+                releases.Add(ModifierRelease(sessionId, "Meta", ref seq, now));
             state.KeysDown.Clear();
             state.ButtonsDown.Clear();
             state.ModifierMask = 0;
         }
-        return out_;
+        return releases;
     }
 
     /// <summary>Release synthetics for every session (process shutdown / reload).</summary>

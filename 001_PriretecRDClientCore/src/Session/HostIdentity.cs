@@ -280,8 +280,8 @@ public static class HostIdentity
         }
 
         Directory.CreateDirectory(DirPath);
-        var out_ = new IdentityFile { ClientId = clientId, PasswordBlob = blob };
-        string json = JsonSerializer.Serialize(out_, new JsonSerializerOptions
+        var identity = new IdentityFile { ClientId = clientId, PasswordBlob = blob };
+        string json = JsonSerializer.Serialize(identity, new JsonSerializerOptions
         {
             WriteIndented = true,
             DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,
