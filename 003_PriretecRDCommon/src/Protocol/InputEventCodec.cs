@@ -65,10 +65,10 @@ public static class InputEventCodec
             return false;
         }
         // The limit counts UTF-16 chars, not bytes, and is checked before any parsing.
-        if (json.Length > 4096)
+        if (json.Length > RemoteInputEvent.MaxWireCharacters)
         {
             reason = InputRejectReason.Oversized;
-            detail = $"length={json.Length} limit=4096";
+            detail = $"length={json.Length} limit={RemoteInputEvent.MaxWireCharacters}";
             return false;
         }
 
@@ -113,10 +113,10 @@ public static class InputEventCodec
             int v = GetInt(root, "v", 0);
             // A missing or non-integer v reads as 0; anything up to 1, including negatives, is
             // accepted.
-            if (v > 1)
+            if (v > RemoteInputEvent.CurrentVersion)
             {
                 reason = InputRejectReason.UnsupportedVersion;
-                detail = $"v={v} supported=1";
+                detail = $"v={v} supported={RemoteInputEvent.CurrentVersion}";
                 return false;
             }
 
@@ -132,7 +132,7 @@ public static class InputEventCodec
                 TimestampUtcTicks = GetLong(root, "ts", DateTime.UtcNow.Ticks),
             };
             // Checked after building, since SessionId is normalized to non-null first.
-            if (e.SessionId.Length > 128)
+            if (e.SessionId.Length > RemoteInputEvent.MaxSessionIdCharacters)
             {
                 reason = InputRejectReason.InvalidSession;
                 detail = "session id too long";
