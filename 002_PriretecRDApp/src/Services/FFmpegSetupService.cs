@@ -115,7 +115,7 @@ public sealed class FFmpegSetupService
                 _configuration["FFmpeg:PackageSha256"],
                 _configuration["FFmpeg:FallbackUrl"],
                 _configuration["FFmpeg:VCRedistUrl"]);
-            var installer = new FFmpegNativeInstaller(_http, (ILogger)_logger);
+            var installer = new FFmpegNativeInstaller(_http, _logger);
 
             FFmpegProbe probe;
             try

@@ -55,11 +55,11 @@ public static class PersianText
 
         // The id ends at a quote or colon, and the remainder is translated recursively. For
         // example, 'could not connect to "abc": timed out' gives abc plus the timeout text.
-        var cnn = Regex.Match(m, "could not connect to \"?([^\":]+)\"?\\s*:?\\s*(.*)", RegexOptions.IgnoreCase);
-        if (cnn.Success)
+        var couldNotConnect = Regex.Match(m, "could not connect to \"?([^\":]+)\"?\\s*:?\\s*(.*)", RegexOptions.IgnoreCase);
+        if (couldNotConnect.Success)
         {
-            var id = cnn.Groups[1].Value.Trim();
-            var rest = T(cnn.Groups[2].Value);
+            var id = couldNotConnect.Groups[1].Value.Trim();
+            var rest = T(couldNotConnect.Groups[2].Value);
             return string.IsNullOrEmpty(rest) ? $"اتصال به «{id}» برقرار نشد." : $"اتصال به «{id}» برقرار نشد: {rest}";
         }
 

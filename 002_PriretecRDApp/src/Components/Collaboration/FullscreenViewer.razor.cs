@@ -18,7 +18,7 @@ public class FullscreenViewer : ComponentBase, IDisposable
     [Inject] private IJSRuntime JS { get; set; } = null!;
     
     private ElementReference _canvasRef;
-    private string? ActivePeerId;
+    private string? _activePeerId;
     private bool _inputLocked = false;
     private System.Timers.Timer? _renderTimer;
     
@@ -32,7 +32,7 @@ public class FullscreenViewer : ComponentBase, IDisposable
         foreach (var participant in ViewerService.SharingParticipants)
         {
             builder.OpenElement(4, "button");
-            builder.AddAttribute(5, "class", "tab " + (ActivePeerId == participant.Id ? "active" : ""));
+            builder.AddAttribute(5, "class", "tab " + (_activePeerId == participant.Id ? "active" : ""));
             // The foreach variable is fresh on each iteration, so each tab's handler selects its
             // own participant.
             builder.AddAttribute(6, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectTab(participant.Id)));
@@ -86,7 +86,7 @@ public class FullscreenViewer : ComponentBase, IDisposable
     {
         // The service's initial peer wins, then the first sharing participant. With nobody sharing
         // this stays null, so nothing is drawn and the status reads "No active screen".
-        ActivePeerId = ViewerService.InitialPeerId ?? ViewerService.SharingParticipants.FirstOrDefault()?.Id;
+        _activePeerId = ViewerService.InitialPeerId ?? ViewerService.SharingParticipants.FirstOrDefault()?.Id;
         ViewerService.OnActiveTabChanged += OnActiveTabChanged;
         
         // Render at 30 FPS
@@ -103,7 +103,7 @@ public class FullscreenViewer : ComponentBase, IDisposable
     /// </summary>
     private void OnActiveTabChanged(string peerId)
     {
-        ActivePeerId = peerId;
+        _activePeerId = peerId;
         _inputLocked = false;
         InvokeAsync(StateHasChanged);
     }
@@ -113,22 +113,22 @@ public class FullscreenViewer : ComponentBase, IDisposable
     {
         // With no drawing delegate or no active peer, this tick does nothing and the next one
         // checks again.
-        if (ViewerService.RenderPeerToCanvas == null || ActivePeerId == null) return;
+        if (ViewerService.RenderPeerToCanvas == null || _activePeerId == null) return;
         // Your own screen is never drawn here; the status shows "Your screen" instead.
-        if (ActivePeerId == ViewerService.MyClientId) return;
+        if (_activePeerId == ViewerService.MyClientId) return;
         
         // A failed frame is dropped silently so nothing escapes the timer handler. The next tick
         // tries again about 33 ms later.
         try
         {
-            await ViewerService.RenderPeerToCanvas(ActivePeerId, "fullscreen-canvas");
+            await ViewerService.RenderPeerToCanvas(_activePeerId, "fullscreen-canvas");
         }
         catch { }
     }
     
     private void SelectTab(string peerId)
     {
-        ActivePeerId = peerId;
+        _activePeerId = peerId;
         ViewerService.SwitchTab(peerId);
         _inputLocked = false;
         StateHasChanged();
@@ -153,8 +153,8 @@ public class FullscreenViewer : ComponentBase, IDisposable
     
     private string GetConnectionStatus()
     {
-        if (ActivePeerId == null) return "No active screen";
-        if (ActivePeerId == ViewerService.MyClientId) return "Your screen";
+        if (_activePeerId == null) return "No active screen";
+        if (_activePeerId == ViewerService.MyClientId) return "Your screen";
         return "Connected";
     }
     

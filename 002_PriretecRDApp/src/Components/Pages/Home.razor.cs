@@ -44,7 +44,7 @@ public partial class Home : IAsyncDisposable
         typeof(Home).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion?.Split('+')[0] ?? "0.0.0";
 
     // Debug flag for dev panel visibility
-    private readonly bool _isDebugBuild = true; // Always available for debugging
+    private readonly bool _showDebugTools = true; // Always available for debugging
 
     private ConnectionState connectionState = ConnectionState.Disconnected;
     private string clientId = "";
@@ -1265,9 +1265,9 @@ public partial class Home : IAsyncDisposable
             return;
         }
 
-        if (candidate.Length > 10)
+        if (candidate.Length > ClientCredentials.MaxPasswordDigits)
         {
-            errorMessage = $"رمز نمی‌تواند بیشتر از {10} رقم باشد.";
+            errorMessage = $"رمز نمی‌تواند بیشتر از {ClientCredentials.MaxPasswordDigits} رقم باشد.";
             StateHasChanged();
             return;
         }
@@ -1333,13 +1333,11 @@ public partial class Home : IAsyncDisposable
         if (!ok)
         {
             // Restore the host's still-valid previous password on the server.
-            var oldHash = passwordHash;
             // On failure the previous password is registered again. If that also fails the host is
             // left Failed, but the local password stays the old one either way.
-            var restored = await RegisterWithHashAsync(oldHash);
+            var restored = await RegisterWithHashAsync(passwordHash);
             if (restored)
             {
-                passwordHash = oldHash;
                 connectionState = ConnectionState.Connected;
             }
             else

@@ -504,8 +504,7 @@ public partial class RemoteViewer : ComponentBase, IAsyncDisposable
                 _activeMonitorId = _activeSession.ActiveMonitorId;
 
                 // Sync quality panel state from the session.
-                var sess = _activeSession;
-                SyncQualityControlsFromSession(sess);
+                SyncQualityControlsFromSession(_activeSession);
 
                 // For pre-existing alive sessions: decoder and renderer already exist,
                 // re-bind to the canvas. No-op if still in preview/offer pipeline.
@@ -657,7 +656,6 @@ public partial class RemoteViewer : ComponentBase, IAsyncDisposable
                 case "hostStatus":
                     var wasElevated = _hostElevated;
 
-                    var wasSystem = _hostSystemLevel;
                     _hostElevated = _activeSession?.IsHostElevated;
 
                     _hostSystemLevel = _activeSession?.IsHostSystemLevel;

@@ -190,7 +190,7 @@ public class ConnectionDialog : ComponentBase, IDisposable
             builder.OpenElement(45, "input");
             builder.AddAttribute(46, "type", "password");
             builder.AddAttribute(47, "placeholder", "رمز میزبان");
-            builder.AddAttribute(48, "maxlength", "10");
+            builder.AddAttribute(48, "maxlength", ClientCredentials.MaxPasswordDigits);
             builder.AddAttribute(49, "inputmode", "numeric");
             builder.AddAttribute(50, "disabled", _isConnecting);
             builder.AddAttribute(51, "value", BindConverter.FormatValue(_password));

@@ -855,11 +855,9 @@ public class TurnServerPanel : ComponentBase, IDisposable
             if (row.Server.Username.Length > 0 && supplied is null)
                 Say($"«{Name(row)}» نام کاربری دارد اما رمز ذخیره‌شده‌ای ندارد؛ ابتدا رمز را وارد کنید.", error: true);
             var probe = new TurnConnectionTester(Log);
-            var current = row;
             // The tester gets the canonical URI, the same form Save would write. The test cannot
             // be cancelled.
-            var report = await probe.TestAsync(row.Server with { Uri = Canonical(row) }, supplied, CancellationToken.None);
-            current.Report = report;
+            row.Report = await probe.TestAsync(row.Server with { Uri = Canonical(row) }, supplied, CancellationToken.None);
             // The test result reaches the file only for a row that is already saved. For an
             // unsaved row the report lives only in memory.
             if (IsSaved(row))
