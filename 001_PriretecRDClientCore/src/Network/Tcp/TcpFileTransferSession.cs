@@ -133,9 +133,9 @@ public sealed class TcpFileTransferSession : IAsyncDisposable
                        && now - channel.Heartbeat.LastInboundTick > PeerSilenceBeforeDeferringRepairsMs;
             });
         Wire(_channel);
-        _manager.TransferFailed += (_, state) => RememberFailure(state);
+        _manager.TransferFailed += (_, state) => RememberFinished(state);
         // The manager drops a completed transfer too; the user still sees it until dismissed.
-        _manager.TransferCompleted += (_, state) => RememberFailure(state);
+        _manager.TransferCompleted += (_, state) => RememberFinished(state);
     }
 
     private void Wire(TcpFileChannel channel)
@@ -422,18 +422,18 @@ public sealed class TcpFileTransferSession : IAsyncDisposable
     public FileTransferTimeline Timeline => _manager.Timeline;
 
     private readonly object _recentGate = new();
-    private readonly List<FileTransferState> _recentFailures = [];
-    private const int MaxRecentFailures = 8;
+    private readonly List<FileTransferState> _recentFinished = [];
+    private const int MaxRecentFinished = 8;
 
-    private void RememberFailure(FileTransferState state)
+    private void RememberFinished(FileTransferState state)
     {
         lock (_recentGate)
         {
             // One entry per transfer; a repeat failure replaces the older entry and moves it to
             // the end.
-            _recentFailures.RemoveAll(f => f.TransferId == state.TransferId);
-            _recentFailures.Add(state);
-            while (_recentFailures.Count > MaxRecentFailures) _recentFailures.RemoveAt(0);
+            _recentFinished.RemoveAll(f => f.TransferId == state.TransferId);
+            _recentFinished.Add(state);
+            while (_recentFinished.Count > MaxRecentFinished) _recentFinished.RemoveAt(0);
         }
     }
 
@@ -447,8 +447,8 @@ public sealed class TcpFileTransferSession : IAsyncDisposable
         lock (_recentGate)
         {
             // A live entry supersedes a remembered failure of the same transfer.
-            _recentFailures.RemoveAll(f => liveIds.Contains(f.TransferId));
-            return live.Concat(_recentFailures).ToList();
+            _recentFinished.RemoveAll(f => liveIds.Contains(f.TransferId));
+            return live.Concat(_recentFinished).ToList();
         }
     }
 
@@ -459,7 +459,7 @@ public sealed class TcpFileTransferSession : IAsyncDisposable
         var inManager = _manager.Dismiss(transferId);
         lock (_recentGate)
         {
-            var inRecent = _recentFailures.RemoveAll(f => f.TransferId == transferId) > 0;
+            var inRecent = _recentFinished.RemoveAll(f => f.TransferId == transferId) > 0;
             return inManager || inRecent;
         }
     }
