@@ -21,6 +21,8 @@ public class KeyExchangeTests
         var result = host.Accept(commit, "9876543210");
         Assert.Equal(KeyExchangeVerdict.Accepted, result.Verdict);
         Assert.True(viewer.VerifyHostCommit(result.Reply!));
+        // The host answers with a proof of its own, not the viewer's sent back.
+        Assert.NotEqual(commit.IdentityProof, result.Reply!.IdentityProof);
 
         var toViewer = result.Encryption!.Encrypt(Encoding.UTF8.GetBytes("frame"), 0, 5);
         Assert.Equal("frame", Encoding.UTF8.GetString(viewer.Encryption!.Decrypt(toViewer, 0, toViewer.Length, out _)!));

@@ -142,9 +142,12 @@ public sealed class HostKeyExchange : IDisposable
         IsCompleted = true;
         pair.Dispose();
         _pair = null; // The private key is not retained beyond the agreement.
+        // The reply proves over the two keys in the other order: the viewer's own proof sent back
+        // would not verify as the host's.
         return new KeyExchangeResult(
             KeyExchangeVerdict.Accepted, null,
-            new SignalingMessage.KeyCommit(targetId, hostKey, expected), Encryption);
+            new SignalingMessage.KeyCommit(targetId, hostKey, KeyExchangeProof.Compute(
+                secret, _hostId, _viewerId, _nonceHex, commit.EphemeralPublicKey, hostKey)), Encryption);
     }
 
     public void Dispose()

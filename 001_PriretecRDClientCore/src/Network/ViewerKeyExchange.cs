@@ -61,7 +61,10 @@ public sealed class ViewerKeyExchange : IDisposable
         }
     }
 
-    /// <summary>Checks the host's reply proof; false for anything that does not verify.</summary>
+    /// <summary>
+    /// Checks the host's reply proof; false for anything that does not verify. The host proves over
+    /// the two keys in the other order, so the viewer's own proof sent back does not verify.
+    /// </summary>
     public bool VerifyHostCommit(SignalingMessage.KeyCommit commit)
     {
         var pair = _pair;
@@ -69,7 +72,7 @@ public sealed class ViewerKeyExchange : IDisposable
         try
         {
             var expected = KeyExchangeProof.Compute(
-                SessionSecretHex ?? _secretHex, _hostId, _viewerId, _nonceHex, commit.EphemeralPublicKey, pair.PublicKeyHex);
+                SessionSecretHex ?? _secretHex, _hostId, _viewerId, _nonceHex, pair.PublicKeyHex, commit.EphemeralPublicKey);
             if (!KeyExchangeProof.Verify(expected, commit.IdentityProof)) return false;
             HostVerified = true;
             return true;
