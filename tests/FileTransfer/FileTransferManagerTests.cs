@@ -53,4 +53,48 @@ public sealed class FileTransferManagerTests
         Assert.Equal(FileTransferStatus.Cancelled, state.Status);
         File.Delete(file);
     }
+
+    [Fact]
+    public async Task ACancelWhileTheLinkIsDownStillFreesTheJob()
+    {
+        var linkDown = false;
+        await using var manager = new FileTransferManager(NullLogger<FileTransferManager>.Instance,
+            (_, _) => linkDown ? throw new IOException("link down") : Task.CompletedTask, startTelemetryTimer: false);
+        var id = Guid.NewGuid();
+        await manager.HandleMessageAsync(new FileTransferMessage.Request(id, "a.bin", 10, 16384, 1, new string('0', 64), "", ""));
+        Assert.Equal(1, manager.ActiveJobCount);
+
+        linkDown = true;
+        await Assert.ThrowsAsync<IOException>(() => manager.CancelTransferAsync(id));
+        Assert.Empty(manager.GetTransfers());
+        Assert.Equal(0, manager.ActiveJobCount);
+    }
+
+    [Fact]
+    public async Task AnOfferLeftUnansweredAcrossALinkDropIsStillAnOffer()
+    {
+        await using var manager = new FileTransferManager(NullLogger<FileTransferManager>.Instance,
+            (_, _) => Task.CompletedTask, startTelemetryTimer: false);
+        await manager.HandleMessageAsync(new FileTransferMessage.Request(Guid.NewGuid(), "a.bin", 10, 16384, 1, new string('0', 64), "", ""));
+        var offer = manager.GetTransfers().Single();
+
+        manager.SuspendForReconnect("link lost");
+        manager.ResumeAfterReconnect();
+        Assert.Equal(FileTransferStatus.Pending, offer.Status);
+    }
+
+    [Fact]
+    public async Task ADrainWhoseCallerStopsWaitingStillFailsWhatIsLeft()
+    {
+        await using var manager = new FileTransferManager(NullLogger<FileTransferManager>.Instance,
+            (_, _) => Task.CompletedTask, startTelemetryTimer: false);
+        await manager.HandleMessageAsync(new FileTransferMessage.Request(Guid.NewGuid(), "a.bin", 10, 16384, 1, new string('0', 64), "", ""));
+        var offer = manager.GetTransfers().Single();
+
+        using var stop = new CancellationTokenSource(100);
+        var drained = await manager.DrainAsync(TimeSpan.FromSeconds(10), stop.Token);
+        Assert.Equal(1, drained.Failed);
+        Assert.Equal(FileTransferStatus.Failed, offer.Status);
+        Assert.Equal(0, manager.ActiveJobCount);
+    }
 }

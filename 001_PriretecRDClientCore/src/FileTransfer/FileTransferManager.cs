@@ -600,8 +600,10 @@ public sealed class FileTransferManager : IAsyncDisposable
         var paused = 0;
         foreach (var state in _transfers.Values)
         {
-            // Every non-terminal status is paused, including offers still Pending.
-            if (state.Status is FileTransferStatus.Rejected or FileTransferStatus.Cancelled
+            // Every running status is paused. An offer still Pending waits for its answer and its
+            // expiry as before, so a resume does not turn it into a running transfer.
+            if (state.Status is FileTransferStatus.Pending
+                             or FileTransferStatus.Rejected or FileTransferStatus.Cancelled
                              or FileTransferStatus.Failed or FileTransferStatus.Completed
                              or FileTransferStatus.Skipped)
                 continue;
@@ -1393,13 +1395,15 @@ public sealed class FileTransferManager : IAsyncDisposable
             // A cancelled verdict ends this transfer's send pump without failing it.
             _verdicts.GetValueOrDefault(transferId)?.TrySetCanceled();
             state.Cleanup();
-            await SendMessageAsync(new FileTransferMessage.FileError(transferId, "Cancelled"), ct);
             RaiseSafely(TransferFailed, state, "failed");
             ReleaseJob(transferId, CountCancelled);
             ForgetVerdict(transferId);
         }
         Cleanup(transferId, abandon: true);
         DeleteOfferRecord(transferId);
+        // Sent after the local teardown, so nothing stays held even if the send then throws.
+        if (state is not null)
+            await SendMessageAsync(new FileTransferMessage.FileError(transferId, "Cancelled"), ct);
     }
 
     /// <summary>Feed an inbound file-transfer protocol message to the manager.</summary>
@@ -3009,8 +3013,8 @@ public sealed class FileTransferManager : IAsyncDisposable
                !ct.IsCancellationRequested)
         {
             // Polls every 50 ms until no job holds a slot, the timeout passes or the token is
-            // cancelled.
-            await Task.Delay(50, ct).ConfigureAwait(false);
+            // cancelled; a cancelled token ends the wait, and what is left is still failed below.
+            await Task.Delay(50, ct).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
         }
 
         // Everything still tracked, including offers still Pending, is failed now.
