@@ -18,8 +18,8 @@ public readonly record struct PathMove(
 
   /// <summary>True when both the source and target layers are one of the UDP-based layers.</summary>
   public bool SameSocketMove =>
-    From is TransportLayer.UdpShoulder or TransportLayer.TurnRelay &&
-    To is TransportLayer.UdpShoulder or TransportLayer.TurnRelay;
+    From is TransportLayer.DirectUdp or TransportLayer.UdpShoulder or TransportLayer.TurnRelay &&
+    To is TransportLayer.DirectUdp or TransportLayer.UdpShoulder or TransportLayer.TurnRelay;
 
   /// <summary>
   /// A non-move still carries its reason, so a path that stays is reported with why it stayed.
