@@ -600,8 +600,8 @@ public sealed class FileTransferManager : IAsyncDisposable
         var paused = 0;
         foreach (var state in _transfers.Values)
         {
-            // Every running status is paused. An offer still Pending waits for its answer and its
-            // expiry as before, so a resume does not turn it into a running transfer.
+            // Every running status is paused. An offer still Pending keeps waiting for its answer
+            // and its expiry, so a resume does not turn it into a running transfer.
             if (state.Status is FileTransferStatus.Pending
                              or FileTransferStatus.Rejected or FileTransferStatus.Cancelled
                              or FileTransferStatus.Failed or FileTransferStatus.Completed
